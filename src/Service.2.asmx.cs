@@ -330,7 +330,7 @@ public partial class Service : System.Web.Services.WebService
             };
             #pragma warning restore CA2100 // Review SQL queries for security vulnerabilities
             DataSet ds = new DataSet();
-            myConn.RunSql(sql, paramsOA, ref ds);
+            myConn.RunSql(sql, paramsOA, ref ds, false);
             myConn.Close();
             #endregion
             #region <<合作方接口>>
@@ -466,7 +466,7 @@ public partial class Service : System.Web.Services.WebService
                     myConn.MakeInParam("@fd_login_name",SqlDbType.VarChar,50,approvalUserId),
                     myConn.MakeInParam("@fd_id",SqlDbType.VarChar,50,fd_id),
             };
-            myConn.RunSql(sql, paramsOA, ref dataSet);
+            myConn.RunSql(sql, paramsOA, ref dataSet, false);
             dt1 = dataSet.Tables[0];
             dt2 = dataSet.Tables[1];
             //data对象
@@ -541,7 +541,7 @@ public partial class Service : System.Web.Services.WebService
             {
                     myConn.MakeInParam("@fd_login_name",SqlDbType.VarChar,50,Userid),
             };
-            myConn.RunSql(sql, paramsOA, ref dataSet);
+            myConn.RunSql(sql, paramsOA, ref dataSet, false);
             dt1 = dataSet.Tables[0];
             //data对象
             JArray jArray = new JArray();

@@ -14,10 +14,6 @@ using Newtonsoft.Json.Linq;
 /// <summary>
 /// Service 的摘要说明
 /// </summary>
-[WebService(Namespace = "http://oa.example")]
- [WebServiceBinding(ConformsTo = WsiProfiles.BasicProfile1_1)]
-[System.ComponentModel.ToolboxItem(false)]
- [System.Web.Script.Services.ScriptService]
 public partial class Service : System.Web.Services.WebService
 {
     /// <summary>

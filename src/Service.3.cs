@@ -12,7 +12,6 @@ using autoLinkDataBase;
 
 using System.Net;
 using System.Text;
-using VelroTor;
 using Microsoft.Dynamics.BusinessConnectorNet;
 
 public partial class Service : System.Web.Services.WebService

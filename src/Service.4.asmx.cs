@@ -540,7 +540,7 @@ public partial class Service : System.Web.Services.WebService
         string startTime = parms["startTime"].ToString();
         string endTime = parms["endTime"].ToString();
 
-        CBS cbs = new CBS();
+        XmlRequestBuilder cbs = new XmlRequestBuilder();
         cbs.SetXmlType(Module.XmlType.IniPlus);
         cbs.SetFUNNAM("ERQRYTRS");
         cbs.SetInfo("ERQRYTRSA");

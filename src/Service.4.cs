@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using System.IO;
 using System.ComponentModel;
 
-using static ZTFUNCTION;
 
 ///<summary>
 /// 报价系统
@@ -32,7 +31,6 @@ using System.ComponentModel.Design.Serialization;
 using System.Text.RegularExpressions;
 using System.Data.SqlClient;
 using Newtonsoft.Json.Bson;
-using SAP.Middleware.Connector;
 using Microsoft.Dynamics.BusinessConnectorNet;
 
 /// <summary>

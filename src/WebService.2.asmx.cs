@@ -712,4 +712,16 @@ public partial class Service : System.Web.Services.WebService
 
 
 
+    /// <summary>
+    /// 分页：返回第 page 页（从1开始）的 limit 行
+    /// </summary>
+    public static DataTable GetPagedTable(DataTable dt, int page, int limit)
+    {
+        DataTable paged = dt.Clone();
+        for (int i = (page - 1) * limit; i < page * limit && i < dt.Rows.Count; i++)
+        {
+            paged.ImportRow(dt.Rows[i]);
+        }
+        return paged;
+    }
 }

@@ -137,6 +137,12 @@ namespace autoLinkDataBase
                 {
                     conn = new SqlConnection("Data Source=10.7.1.214;Initial Catalog=HX_HY;User ID=sa;Password=***REMOVED***;Connect Timeout=6000;");
                 }
+                // appSettings 的 SqlServerDataSource 设置时，连接改指该地址，Initial Catalog 不变
+                string dataSource = System.Configuration.ConfigurationManager.AppSettings["SqlServerDataSource"];
+                if (conn != null && !string.IsNullOrEmpty(dataSource))
+                {
+                    conn.ConnectionString = new SqlConnectionStringBuilder(conn.ConnectionString) { DataSource = dataSource }.ConnectionString;
+                }
             }
             // A connection that is open or in another state than Closed is left as it is, so
             // nested calls share the same open connection.
