@@ -1,32 +1,229 @@
 // Stand-in for the Dynamics AX Business Connector (Microsoft.Dynamics.BusinessConnectorNet): AX is an ERP host
-// program and is not rebuilt. Only the members that AXhelp calls. (skeleton; filled by the AX issue)
+// program and is not rebuilt. Only the members that AXhelp calls. A company's tables are one JSON file,
+// <AxDataFolder>/<company>.json (table -> list of records, field -> value; an array field is kept under its
+// indexed name, e.g. "Dimension[2]"), read at LogonAs and written on commit. Table and field names compare
+// without case, as in AX. The X++ table methods that the code calls are in XppMethods.cs.
 using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 
 namespace Microsoft.Dynamics.BusinessConnectorNet
 {
     public class Axapta
     {
-        public void LogonAs(string user, string domain, NetworkCredential credential, string company, string language, string objectServer, string configuration) { }
-        public bool Logoff() { return true; }
-        public AxaptaRecord CreateAxaptaRecord(string recordName) { throw new NotImplementedException(); }
-        public void TTSBegin() { }
-        public void TTSCommit() { }
-        public void TTSAbort() { }
+        static readonly object FileLock = new object();
+        string file;
+        int tts;
+        bool dirty;
+        JObject data;
+
+        public void LogonAs(string user, string domain, NetworkCredential credential, string company, string language, string objectServer, string configuration)
+        {
+            file = Path.Combine(ConfigurationManager.AppSettings["AxDataFolder"] ?? "ax", company.ToLowerInvariant() + ".json");
+            try { Load(); }
+            catch { file = null; throw; }
+        }
+
+        public bool Logoff()
+        {
+            bool was = file != null;
+            file = null;
+            data = null;
+            return was;
+        }
+
+        public AxaptaRecord CreateAxaptaRecord(string recordName)
+        {
+            if (file == null) throw new InvalidOperationException("The Business Connector session is not logged on. Call LogonAs first.");
+            return new AxaptaRecord(this, recordName);
+        }
+
+        public void TTSBegin() { tts++; }
+        public void TTSCommit() { if (tts > 0 && --tts == 0) Save(); }
+        public void TTSAbort() { Load(); }
+
+        void Load()
+        {
+            lock (FileLock) data = File.Exists(file) ? JObject.Parse(File.ReadAllText(file, Encoding.UTF8)) : new JObject();
+            tts = 0;
+            dirty = false;
+        }
+
+        void Save()
+        {
+            if (!dirty) return;
+            lock (FileLock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+                File.WriteAllText(file, data.ToString());
+            }
+            dirty = false;
+        }
+
+        /// <summary>Marks the tables changed: written now outside a transaction, at TTSCommit inside one.</summary>
+        internal void Written()
+        {
+            dirty = true;
+            if (tts == 0) Save();
+        }
+
+        internal JArray Table(string name)
+        {
+            var p = data.Property(name, StringComparison.OrdinalIgnoreCase);
+            if (p == null) data.Add(p = new JProperty(name, new JArray()));
+            return (JArray)p.Value;
+        }
+
+        /// <summary>The records of a table whose fields equal the values: Where(table, field1, value1, field2, value2...).</summary>
+        internal List<JObject> Where(string table, params object[] fieldValues)
+        {
+            return Table(table).OfType<JObject>().Where(r =>
+                Enumerable.Range(0, fieldValues.Length / 2).All(i => Same(Field(r, (string)fieldValues[2 * i]), fieldValues[2 * i + 1]))).ToList();
+        }
+
+        internal JObject Find(string table, params object[] fieldValues) { return Where(table, fieldValues).FirstOrDefault(); }
+
+        internal JObject Insert(string table, params object[] fieldValues)
+        {
+            var rec = new JObject();
+            for (int i = 0; i < fieldValues.Length; i += 2) SetField(rec, (string)fieldValues[i], fieldValues[i + 1]);
+            Table(table).Add(rec);
+            Written();
+            return rec;
+        }
+
+        internal void Set(IEnumerable<JObject> records, string field, object value)
+        {
+            foreach (var r in records) SetField(r, field, value);
+            Written();
+        }
+
+        internal int Delete(string table, params object[] fieldValues)
+        {
+            var rows = Where(table, fieldValues);
+            rows.ForEach(r => r.Remove());
+            if (rows.Count > 0) Written();
+            return rows.Count;
+        }
+
+        /// <summary>The next number of a table's sequence (kept in the table NumberSequence), with its prefix.</summary>
+        internal string Next(string table, string prefix)
+        {
+            var seq = Find("NumberSequence", "Table", table) ?? Insert("NumberSequence", "Table", table, "Next", 1);
+            long n = Convert.ToInt64(Field(seq, "Next"));
+            Set(new[] { seq }, "Next", n + 1);
+            return prefix + n.ToString("D6");
+        }
+
+        internal static object Field(JObject rec, string name)
+        {
+            return (rec?.GetValue(name, StringComparison.OrdinalIgnoreCase) as JValue)?.Value ?? "";
+        }
+
+        internal static void SetField(JObject rec, string name, object value)
+        {
+            var token = value is JToken t ? t.DeepClone() : value == null ? JValue.CreateNull() : JToken.FromObject(value);
+            var p = rec.Property(name, StringComparison.OrdinalIgnoreCase);
+            if (p == null) rec.Add(name, token);
+            else p.Value = token;
+        }
+
+        internal static string Text(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""; }
+
+        internal static decimal Number(object value) { return Text(value) == "" ? 0 : Convert.ToDecimal(value, CultureInfo.InvariantCulture); }
+
+        /// <summary>Equal as numbers when both are numbers, else as text without case.</summary>
+        static bool Same(object a, object b)
+        {
+            const NumberStyles n = NumberStyles.Number;
+            return decimal.TryParse(Text(a), n, CultureInfo.InvariantCulture, out var x) && decimal.TryParse(Text(b), n, CultureInfo.InvariantCulture, out var y)
+                ? x == y : string.Equals(Text(a), Text(b), StringComparison.OrdinalIgnoreCase);
+        }
     }
 
     public class AxaptaRecord : IDisposable
     {
-        public object Call(string methodName, params object[] paramList) { throw new NotImplementedException(); }
-        public void Clear() { }
+        /// <summary>Unique keys of the tables that the code inserts into with Insert: mandatory, and one record per key.</summary>
+        static readonly Dictionary<string, string[]> Keys = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["TrvExpTable"] = new[] { "ExpNumber" },
+            ["TrvExpTrans"] = new[] { "ExpNumber", "LineNumber" },
+            ["PurchReqTable"] = new[] { "PurchReqId" },
+            ["PurchReqLine"] = new[] { "PurchReqId", "LineNum" },
+        };
+
+        readonly Axapta ax;
+        internal readonly string Table;
+        JObject buffer = new JObject();
+        JObject selected;
+
+        internal AxaptaRecord(Axapta ax, string table)
+        {
+            this.ax = ax;
+            Table = table;
+        }
+
+        public object Call(string methodName, params object[] paramList) { return XppMethods.Call(ax, this, methodName, paramList ?? new object[0]); }
+
+        public void Clear()
+        {
+            buffer = new JObject();
+            selected = null;
+        }
+
+        /// <summary>The stand-in's tables have no default values.</summary>
         public void InitValue() { }
-        public bool ValidateWrite() { return true; }
-        public void Insert() { }
-        public void Update() { }
-        public void ExecuteStmt(string statement) { }
-        public bool Found { get { return false; } }
-        public object get_Field(string fieldName) { return ""; }
-        public void set_Field(string fieldName, object value) { }
+
+        public bool ValidateWrite() { return KeyOf().All(f => Axapta.Text(get_Field(f)) != ""); }
+
+        public void Insert()
+        {
+            var key = KeyOf().SelectMany(f => new[] { f, get_Field(f) }).ToArray();
+            if (key.Length > 0 && ax.Find(Table, key) != null)
+                throw new InvalidOperationException($"Cannot create a record in {Table}. The record already exists.");
+            ax.Table(Table).Add(buffer.DeepClone());
+            ax.Written();
+        }
+
+        public void Update()
+        {
+            if (selected == null) throw new InvalidOperationException($"Cannot edit a record in {Table}. The record has never been selected.");
+            foreach (var p in buffer.Properties()) Axapta.SetField(selected, p.Name, p.Value);
+            ax.Written();
+        }
+
+        /// <summary>Runs the selects that AXhelp.Update writes: select forupdate * from %1 where %1.F == 'v' &amp;&amp; %1.G == n ...</summary>
+        public void ExecuteStmt(string statement)
+        {
+            const string cond = @"%1\.(?<f>\w+(?:\[\d+\])?) == (?<v>'(?:[^'\\]|\\.)*'|[^\s']+)";
+            var m = Regex.Match(statement, $@"^select forupdate \* from %1 where {cond}(?: && {cond})*$");
+            if (!m.Success) throw new InvalidOperationException("Syntax error in the statement: " + statement);
+            var where = new List<object>();
+            for (int i = 0; i < m.Groups["f"].Captures.Count; i++)
+            {
+                string v = m.Groups["v"].Captures[i].Value;
+                where.Add(m.Groups["f"].Captures[i].Value);
+                where.Add(v.StartsWith("'") ? Regex.Replace(v.Substring(1, v.Length - 2), @"\\(.)", "$1") : v);
+            }
+            selected = ax.Find(Table, where.ToArray());
+            buffer = selected == null ? new JObject() : (JObject)selected.DeepClone();
+        }
+
+        public bool Found { get { return selected != null; } }
+
+        public object get_Field(string fieldName) { return Axapta.Field(buffer, fieldName); }
+
+        public void set_Field(string fieldName, object value) { Axapta.SetField(buffer, fieldName, value); }
+
         public void Dispose() { }
+
+        string[] KeyOf() { return Keys.TryGetValue(Table, out var k) ? k : new string[0]; }
     }
 }
