@@ -46,7 +46,7 @@ http {
   }
 }
 NGINX
-fastcgi-mono-server4 /applications=/:"$ROOT" /socket=tcp:127.0.0.1:19000 > "$RUN/fastcgi.log" 2>&1 & PIDS+=($!)
+MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$ROOT" /socket=tcp:127.0.0.1:19000 > "$RUN/fastcgi.log" 2>&1 & PIDS+=($!)
 nginx -c "$RUN/nginx.conf"
 for i in $(seq 60); do
   curl -sf -X POST http://127.0.0.1:18000/Service.asmx/HW -d '' | grep -q "Hello World" && break

@@ -499,7 +499,7 @@ public partial class Service : System.Web.Services.WebService
         try
         {
             string filename = HttpContext.Current.Request.Form["Name"];
-            string path = @"D:\web_serverce\cynotix4.0\resource\WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
+            string path = ResourceRoot + @"WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -566,7 +566,7 @@ public partial class Service : System.Web.Services.WebService
             }
             #endregion
             module = (module == "" ? "other" : module);
-            string path = ResolveUnderBase(@"D:\web_serverce\cynotix4.0\resource\WebErpFile\", module + "\\" + DateTime.Now.ToString("yyyyMMdd"));
+            string path = ResolveUnderBase(ResourceRoot + @"WebErpFile\", module + "\\" + DateTime.Now.ToString("yyyyMMdd"));
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -605,7 +605,7 @@ public partial class Service : System.Web.Services.WebService
             {
                 throw new Exception("在URL输入需要的文件名参数:urlpath");
             }
-            string fullname = ResolveUnderBase(@"D:\web_serverce\cynotix4.0\resource\WebErpFile\", filepath);
+            string fullname = ResolveUnderBase(ResourceRoot + @"WebErpFile\", filepath);
             if (!File.Exists(fullname))
             {
                 throw new Exception("文件不存在");
@@ -651,7 +651,7 @@ public partial class Service : System.Web.Services.WebService
         try
         {
 
-            string path = @"D:\web_serverce\cynotix4.0\resource\WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
+            string path = ResourceRoot + @"WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
             string fullpatch = ResolveUnderBase(path, Name + ".jpg");
             File.Delete(fullpatch);
             result<object> re = new result<object>();
@@ -678,7 +678,7 @@ public partial class Service : System.Web.Services.WebService
         try
         {
 
-            string fullpatch = ResolveUnderBase(@"D:\web_serverce\cynotix4.0\resource\WebErpFile\", ModuleFile);
+            string fullpatch = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
             File.Delete(fullpatch);
             result<object> re = new result<object>();
             re.msg = "删除成功";
@@ -691,6 +691,17 @@ public partial class Service : System.Web.Services.WebService
             re.code = 400;
             re.msg = d.Message.ToString() + "请检查内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
+        }
+    }
+    /// <summary>
+    /// 资源根目录：appSettings 的 ResourceRoot（相对路径按当前目录），未设置时为 D:\web_serverce\cynotix4.0\resource\
+    /// </summary>
+    private static string ResourceRoot
+    {
+        get
+        {
+            string root = System.Configuration.ConfigurationManager.AppSettings["ResourceRoot"];
+            return root == null ? @"D:\web_serverce\cynotix4.0\resource\" : Path.GetFullPath(root);
         }
     }
     /// <summary>

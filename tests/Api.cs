@@ -14,7 +14,7 @@ using Xunit;
 public static class Api
 {
     public const string Url = "http://127.0.0.1:18000/Service.asmx/";
-    public static readonly string Run = Path.Combine(Path.GetDirectoryName(typeof(Api).Assembly.Location), "../../../../run");
+    public static readonly string Run = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../run"));
 
     /// <summary>POSTs form fields to a web method; returns the status code and the body.</summary>
     public static (int status, string body) Call(string method, params string[] nameValues)
