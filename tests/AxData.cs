@@ -34,6 +34,14 @@ public static class AxData
         File.WriteAllText(FileOf(Co), data.ToString());
     }
 
+    /// <summary>Puts a record with a new key (prefix + unique) in the field, and the fields given; returns the key.</summary>
+    public static string New(string table, string field, string prefix, params object[] fieldValues)
+    {
+        string key = Key(prefix);
+        Put(table, new object[] { field, key }.Concat(fieldValues).ToArray());
+        return key;
+    }
+
     /// <summary>The records of a table whose field has the value.</summary>
     public static List<JObject> Rows(string table, string field, string value, string company = Co)
     {

@@ -78,13 +78,6 @@ public class AxJobsTests
         Assert.Empty(Rows("TrvExpTrans", "ExpNumber", exp));
     }
 
-    static string Employee()
-    {
-        string emp = Key("E");
-        Put("EmplTable", "EmplId", emp, "Dimension[2]", "CC" + emp);
-        return emp;
-    }
-
     /// <summary>A form with the fields given, the others as in the form (ASMX reads the fields its method takes).</summary>
     static string[] With(string[] form, params string[] nameValues)
     {
@@ -97,6 +90,19 @@ public class AxJobsTests
         }
         return f.ToArray();
     }
+
+    /// <summary>Puts a record with a cost centre made from its key; returns the key.</summary>
+    static string WithCentre(string table, string field, string key)
+    {
+        Put(table, field, key, "Dimension[2]", "CC" + key);
+        return key;
+    }
+
+    static string Employee() { return WithCentre("EmplTable", "EmplId", Key("E")); }
+    static string ExpenseReport() { return WithCentre("TrvExpTable", "ExpNumber", Key("EXP")); }
+    static string Requisition() { return WithCentre("PurchReqTable", "PurchReqId", Key("PR")); }
+    static string PricedItem() { return New("InventTableModule", "ItemId", "IT", "ModuleType", 1, "Price", 2.5); }
+    static string Lot() { return New("PurchLine", "InventTransId", "LOT", "PurchId", "PO1", "ItemId", "IT7"); }
 
     static readonly string[] ReportForm = { "Txt1", "taxi", "Txt2", "visit", "CustAccount", "", "VendAccount", "V01", "TrvReportDate", "2024-05-01",
         "company", Co, "BankName", "ICBC", "BankAccount", "6222", "OATitle", "trip" };
@@ -140,13 +146,6 @@ public class AxJobsTests
     static readonly string[] LineForm = { "Dimension", "", "LineNumber", "1", "ExpType", "1", "PayMethod", "Cash", "TransDate", "2024-05-02",
         "ExchangeCode", "CNY", "AmountCurr", "12.5", "RealAmountCurr", "10", "AdditionalInformation", "", "Notes", "n", "company", Co,
         "DateFrom", "2024-05-03", "DateTo", "2024-05-04", "Location", "Wuhan" };
-
-    static string ExpenseReport()
-    {
-        string exp = Key("EXP");
-        Put("TrvExpTable", "ExpNumber", exp, "Dimension[2]", "CC" + exp);
-        return exp;
-    }
 
     [Fact]
     public void TrvExpTrans_adds_the_line_with_the_account_of_its_cost_type()
@@ -232,13 +231,6 @@ public class AxJobsTests
         Assert.Equal("35", Ok("Gethon_SafetyStockTable_Qty", "company", Co, "ItemId", item, "wMSLocationId", "B1", "InventLocationId", "W1", "year", "2024", "month", "4"));
     }
 
-    static string PricedItem()
-    {
-        string item = Key("IT");
-        Put("InventTableModule", "ItemId", item, "ModuleType", 1, "Price", 2.5);
-        return item;
-    }
-
     static readonly string[] ReqLineForm = { "PurchQty", "4", "InventLocationId", "W1", "wMSLocationId", "B1", "IWS_PurchNotes", "urgent",
         "Hon_DesignRemark", "", "lineNum", "1", "company", Co, "dimension", "" };
 
@@ -246,13 +238,6 @@ public class AxJobsTests
     public void GetPurchReqLine_gives_the_amount_at_the_purchase_price()
     {
         Assert.Equal(10m, decimal.Parse(Ok("GetPurchReqLine", With(ReqLineForm, "ItemId", PricedItem()))));
-    }
-
-    static string Requisition()
-    {
-        string req = Key("PR");
-        Put("PurchReqTable", "PurchReqId", req, "Dimension[2]", "CC" + req);
-        return req;
     }
 
     [Fact]
@@ -319,13 +304,6 @@ public class AxJobsTests
     static readonly string[] SmtForm = { "m_transDate", "2024-05-01", "m_smtUSer", "u1", "company", Co, "m_itemId", "IT1", "m_qty", "5",
         "m_inventBatchId", "BT1" };
 
-    static string Put1(string table, string field, string prefix)
-    {
-        string key = Key(prefix);
-        Put(table, field, key);
-        return key;
-    }
-
     [Fact]
     public void Hon_CheckProdSMTChangeTable_needs_a_known_vendor_and_a_new_SMT_order()
     {
@@ -348,7 +326,7 @@ public class AxJobsTests
     [Fact]
     public void Hon_CheckProdSMTChangeTrans_needs_the_transfer_and_the_production_order()
     {
-        string id = Put1("Hon_ProdSMTChangeTable", "ProdSMTChangeId", "SMT"), prod = Put1("ProdTable", "ProdId", "P");
+        string id = New("Hon_ProdSMTChangeTable", "ProdSMTChangeId", "SMT"), prod = New("ProdTable", "ProdId", "P");
         Assert.Equal("", Ok("Hon_CheckProdSMTChangeTrans", With(SmtForm, "m_ProdSMTChangeId", id, "m_prodId", prod)));
         Assert.Contains("P-none", Ok("Hon_CheckProdSMTChangeTrans", With(SmtForm, "m_ProdSMTChangeId", id, "m_prodId", "P-none")));
     }
@@ -356,7 +334,7 @@ public class AxJobsTests
     [Fact]
     public void Hon_CheckProdSMTChangeTrans2_needs_both_production_orders_and_the_vendor()
     {
-        string org = Put1("ProdTable", "ProdId", "P"), prod = Put1("ProdTable", "ProdId", "P"), vend = Put1("VendTable", "AccountNum", "V");
+        string org = New("ProdTable", "ProdId", "P"), prod = New("ProdTable", "ProdId", "P"), vend = New("VendTable", "AccountNum", "V");
         Assert.Equal("", Ok("Hon_CheckProdSMTChangeTrans2", With(SmtForm, "m_OrgprodId", org, "m_vendId", vend, "m_prodId", prod)));
     }
 
@@ -372,7 +350,7 @@ public class AxJobsTests
     [Fact]
     public void Hon_deleteProdSMTChangeTable_deletes_the_transfer_and_its_lines()
     {
-        string id = Put1("Hon_ProdSMTChangeTable", "ProdSMTChangeId", "SMT");
+        string id = New("Hon_ProdSMTChangeTable", "ProdSMTChangeId", "SMT");
         Put("Hon_ProdSMTChangeTrans", "ProdSMTChangeId", id);
         Assert.Equal("true", Ok("Hon_deleteProdSMTChangeTable", "m_ProdSMTChangeId", id, "company", Co));
         Assert.Empty(Rows("Hon_ProdSMTChangeTable", "ProdSMTChangeId", id));
@@ -398,13 +376,6 @@ public class AxJobsTests
     }
 
     // ---- quality orders of the receiving system ----
-    static string Lot()
-    {
-        string lot = Key("LOT");
-        Put("PurchLine", "InventTransId", lot, "PurchId", "PO1", "ItemId", "IT7");
-        return lot;
-    }
-
     static readonly string[] QualityForm = { "transdate", "2024-05-01", "Qty", "3", "vendBatch", "VB1", "company", Co, "IWS_QualityOrderId", "QO1", "name", "n1" };
 
     [Fact]
@@ -458,7 +429,7 @@ public class AxJobsTests
 
     // ---- inventory journals ----
     static readonly string[] JournalForm = { "company", Co, "ItemId", "IT1", "vendId", "V01", "Qty", "6", "transdate", "2024-05-01", "vendBatch", "VB1",
-        "m_wMSLocationId", "B7", "num", "1", "VendAccount", "V02", "TransDate", "2024-05-01", "VendLotNo", "L1" };
+        "m_wMSLocationId", "B7", "num", "1", "VendAccount", "V02", "VendLotNo", "L1" }; // transdate also fills TransDate (names compare without case)
 
     static string Journal(bool withLine)
     {
@@ -567,7 +538,7 @@ public class AxJobsTests
     [Fact]
     public void Hon_ProdRouteJournalCreateNew_journals_a_known_production_order()
     {
-        string prod = Put1("ProdTable", "ProdId", "P");
+        string prod = New("ProdTable", "ProdId", "P");
         string[] form = { "company", Co, "OprNum", "10", "wi_qty", "8", "wi_bdqty", "1", "DateWIP", "2024-05-01", "OprId", "SMT", "wi_list", "W1" };
         Assert.Equal("true", Ok("Hon_ProdRouteJournalCreateNew", With(form, "ProdId", prod)));
         Assert.Equal("8", Get(Row("Hon_ProdRouteJournal", "ProdId", prod), "Qty"));
@@ -587,7 +558,7 @@ public class AxJobsTests
     [Fact]
     public void CreatePriceDiscAdmTrans_adds_a_price_to_the_journal()
     {
-        string num = Put1("PriceDiscAdmTable", "JournalNum", "PD");
+        string num = New("PriceDiscAdmTable", "JournalNum", "PD");
         Assert.Equal("", Ok("CreatePriceDiscAdmTrans", "company", Co, "PriceDiscJournalNum", num, "PriceType", "0", "AccountNum", "V01",
             "ItemId", "IT1", "Price", "3.2", "InventSizeId", "V1"));
         Assert.Equal("3.2", Get(Row("PriceDiscAdmTrans", "JournalNum", num), "Price"));
