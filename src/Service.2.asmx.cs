@@ -165,7 +165,7 @@ public partial class Service : System.Web.Services.WebService
             #endregion
             #region <<接口_费控平台OA系统出差下发>>
             //接口上传
-            string url = string.Format("https://xlz.easyfees.cn/fcopen/fcoutapi/FCAPPLY_OUTAPI_TripModify");
+            string url = System.Configuration.ConfigurationManager.AppSettings["TripModifyUrl"] ?? "https://xlz.easyfees.cn/fcopen/fcoutapi/FCAPPLY_OUTAPI_TripModify";
             string responeJson = "";
             JObject responeJobj = new JObject();
             string encryptText = JsonConvert.SerializeObject(ReqObj);
@@ -482,7 +482,7 @@ public partial class Service : System.Web.Services.WebService
             jsonObj.Add("approvalUserName", dt1.Rows[0]["fd_name"].ToString());
             jArray.Add(jsonObj);
             //正式环境URL
-            string url = string.Format("https://asset-api.corp.example/giftRecord/getApprovalProgressFromOa");
+            string url = System.Configuration.ConfigurationManager.AppSettings["AssetApprovalProgressUrl"] ?? "https://asset-api.corp.example/giftRecord/getApprovalProgressFromOa";
             string json = "";
             JObject jObj = new JObject();
             //转换为字符串

@@ -83,7 +83,7 @@ public partial class Service : System.Web.Services.WebService
             jo.Add("approvalId", approvalId);
             jo.Add("approvalType", approvalType);
             ja.Add(jo);
-            string url2 = string.Format(@"https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus");
+            string url2 = System.Configuration.ConfigurationManager.AppSettings["CostCenterStatusUrl"] ?? "https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus";
             string result2 = "";
             JObject jsonResult3 = new JObject();
             string jsonTask2 = JsonConvert.SerializeObject(ja);

@@ -448,7 +448,7 @@ public partial class Service : System.Web.Services.WebService
             parameters.Add("docCreator", doc);
             parameters.Add("fdId", fdId);
             parameters.Add("flowParam", flowParam);
-            string url = @"https://oa.alrivio.com/api/km-review/kmReviewRestService/approveProcess";
+            string url = System.Configuration.ConfigurationManager.AppSettings["OAApproveProcessUrl"] ?? "https://oa.alrivio.com/api/km-review/kmReviewRestService/approveProcess";
 
             Dictionary<string, string> cookies = new Dictionary<string, string>();
             cookies.Add("user", "OA1");
