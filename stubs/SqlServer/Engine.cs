@@ -1,0 +1,721 @@
+// Runs T-SQL batches, stored procedures and scalar functions for one connection of the SQL Server stand-in, on the
+// catalog's SQLite file. Plain statements are rewritten by TSql.cs and run by SQLite; the rest is run here.
+//
+// The subset it accepts (for the procedures and functions written in db/):
+//   CREATE PROCEDURE|PROC name [(] @p type [= default] [OUTPUT|OUT], ... [)] AS <statements>
+//   CREATE FUNCTION name (@p type [= default], ...) RETURNS type AS BEGIN <statements> RETURN expr END   (scalar only;
+//     callable as dbo.name(...) or name(...) inside any statement)
+//   ALTER PROCEDURE/FUNCTION (replaces), DROP PROCEDURE/FUNCTION; each CREATE is a batch of its own (end it with GO)
+//   statements: DECLARE @a type [= expr], @b type ...;  SET @x = expr | (SELECT ...);  SET @x += expr;
+//     SELECT @x = expr, @y = expr [FROM ... WHERE ...] (the last row wins; no row leaves them as they were);
+//     IF cond stmt [ELSE stmt], cond may use EXISTS(...), NOT, AND, OR, IS NULL;  WHILE cond stmt, BREAK, CONTINUE;
+//     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  RAISERROR('msg', 16, 1);
+//     THROW n, 'msg', 1;  BEGIN TRAN / COMMIT / ROLLBACK;  PRINT (ignored);  SET NOCOUNT ON|OFF (other SET options ignored);
+//     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
+//   Statements need no ';' between them. Not accepted: cursors, table variables and #temp tables across
+//   statements of a procedure, TRY/CATCH, dynamic SQL (EXEC('...')), table-valued functions.
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+
+public class Variable
+{
+    public string Type;
+    public object Value;
+    public Variable(string type, object value) { Type = type; Value = Functions.Convert(type, value); }
+}
+
+public class ResultSet
+{
+    public List<string> Names = new();
+    public List<string> Types = new();
+    public List<object[]> Rows = new();
+}
+
+/// <summary>An argument of a procedure call: by name or by position.</summary>
+public class Arg
+{
+    public string Name;
+    public string Type;
+    public object Value;
+    public bool Output;
+    public bool Default;
+}
+
+public class Engine : IRewriteContext
+{
+    class Frame
+    {
+        public Dictionary<string, Variable> Vars = new(StringComparer.OrdinalIgnoreCase);
+        public object Return;
+        public bool Returned, Break, Continue;
+    }
+
+    class Stmt
+    {
+        public string Kind;
+        public List<Tok> Toks;
+        public Stmt Then, Else;
+        public List<Stmt> Body;
+        public string Text;
+    }
+
+    static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "select", "insert", "update", "delete", "declare", "set", "if", "else", "while", "begin", "end", "return", "exec", "execute",
+        "create", "alter", "drop", "truncate", "print", "raiserror", "throw", "commit", "rollback", "save", "break", "continue", "with", "merge", "use"
+    };
+
+    public readonly SqliteConnection Db;
+    readonly Catalogs catalogs;
+    public string Catalog { get; }
+    public int TranCount { get; private set; }
+    public long RowCount { get; private set; }
+    public bool NoCount;
+    /// <summary>What the request has produced so far: ResultSet or a row count (long).</summary>
+    public List<object> Outputs = new();
+    Frame frame = new();
+    HashSet<string> textColumns;
+    readonly HashSet<string> attached = new(StringComparer.OrdinalIgnoreCase);
+
+    public Engine(Catalogs catalogs, string catalog, string path)
+    {
+        this.catalogs = catalogs;
+        Catalog = catalog;
+        Db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, DefaultTimeout = 60, Pooling = false }.ToString());
+        Db.Open();
+        Raw("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000; CREATE TABLE IF NOT EXISTS __modules(name TEXT PRIMARY KEY COLLATE NOCASE, kind TEXT, body TEXT)");
+        Functions.Register(Db);
+        using var cmd = Command("SELECT name FROM __modules WHERE kind = 'function'");
+        using var r = cmd.ExecuteReader();
+        while (r.Read()) RegisterFunction(r.GetString(0));
+    }
+
+    // ---- requests ----
+
+    /// <summary>Runs a batch; parameters (sp_executesql) are its variables.</summary>
+    public void RunBatch(string text, IEnumerable<Arg> parameters = null)
+    {
+        var saved = frame;
+        frame = new Frame();
+        try
+        {
+            foreach (var p in parameters ?? Enumerable.Empty<Arg>())
+            {
+                if (p.Default) throw new TsqlError(8178, $"The parameterized query expects the parameter '{p.Name}', which was not supplied.");
+                frame.Vars[p.Name] = new Variable(p.Type, p.Value);
+            }
+            Run(Parse(Lexer.Tokenize(text), text));
+            foreach (var p in parameters?.Where(p => p.Output) ?? Enumerable.Empty<Arg>()) p.Value = frame.Vars[p.Name].Value;
+        }
+        finally { frame = saved; }
+    }
+
+    /// <summary>Calls a stored procedure; returns its return status and sets the values of its OUTPUT arguments.</summary>
+    public int CallProc(string name, List<Arg> args)
+    {
+        var (kind, text) = Module(name);
+        if (kind != "procedure") throw new TsqlError(2812, $"Could not find stored procedure '{name}'.");
+        var t = Lexer.Tokenize(text);
+        int p = 2;
+        string procName = Name(t, ref p);
+        if (p < t.Count && t[p].Op("(")) p++;
+        var declared = Params(t, ref p, "as");
+        var f = new Frame();
+        for (int i = 0; i < declared.Count; i++)
+        {
+            var (pname, ptype, pdefault, output) = declared[i];
+            var arg = args.FirstOrDefault(a => a.Name != null && a.Name.Equals(pname, StringComparison.OrdinalIgnoreCase))
+                ?? (i < args.Count && args[i].Name == null ? args[i] : null);
+            if (arg == null || arg.Default)
+            {
+                if (pdefault == null && !(arg != null && arg.Output))
+                    throw new TsqlError(201, $"Procedure or function '{procName}' expects parameter '{pname}', which was not supplied.");
+                f.Vars[pname] = new Variable(ptype, pdefault == null ? null : Eval(pdefault));
+            }
+            else f.Vars[pname] = new Variable(ptype, arg.Value);
+        }
+        foreach (var a in args.Where(a => a.Name != null && !declared.Any(d => d.Name.Equals(a.Name, StringComparison.OrdinalIgnoreCase))))
+            throw new TsqlError(8145, $"{a.Name} is not a parameter for procedure {procName}.");
+        var saved = frame;
+        frame = f;
+        try { Run(Parse(t.GetRange(p, t.Count - p), text)); }
+        finally { frame = saved; }
+        foreach (var a in args.Where(a => a.Output))
+        {
+            var d = a.Name != null ? declared.FirstOrDefault(x => x.Name.Equals(a.Name, StringComparison.OrdinalIgnoreCase)) : declared[args.IndexOf(a)];
+            if (d.Name != null && f.Vars.TryGetValue(d.Name, out var v)) a.Value = v.Value;
+        }
+        return f.Return == null ? 0 : (int)System.Convert.ToInt64(f.Return, CultureInfo.InvariantCulture);
+    }
+
+    public void Begin()
+    {
+        if (TranCount++ == 0) Raw("BEGIN IMMEDIATE");
+    }
+
+    public void Commit()
+    {
+        if (TranCount == 0) throw new TsqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+        if (--TranCount == 0) Raw("COMMIT");
+    }
+
+    public void Rollback()
+    {
+        if (TranCount == 0) throw new TsqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+        TranCount = 0;
+        Raw("ROLLBACK");
+    }
+
+    // ---- parsing ----
+
+    List<Stmt> Parse(List<Tok> t, string text)
+    {
+        var list = new List<Stmt>();
+        int p = 0;
+        while (p < t.Count)
+        {
+            var s = ParseOne(t, ref p, text);
+            if (s != null) list.Add(s);
+        }
+        return list;
+    }
+
+    static TsqlError Syntax(List<Tok> t, int p) =>
+        new(102, p < t.Count ? $"Incorrect syntax near '{t[p].Text}'." : "Incorrect syntax near the end of the batch.", 15);
+
+    Stmt ParseOne(List<Tok> t, ref int p, string text)
+    {
+        if (p >= t.Count) throw Syntax(t, p);
+        var x = t[p];
+        if (x.Op(";")) { p++; return null; }
+        if (x.Kind != K.Word) throw Syntax(t, p);
+        Tok next = p + 1 < t.Count ? t[p + 1] : null;
+        int e;
+        switch (x.Lower)
+        {
+            case "begin":
+                if (next != null && next.IsAny("tran", "transaction"))
+                {
+                    p += 2;
+                    if (p < t.Count && (t[p].Kind == K.Var || (t[p].Kind == K.Word && !Starts.Contains(t[p].Text)))) p++;
+                    return new Stmt { Kind = "begintran" };
+                }
+                p++;
+                var body = new List<Stmt>();
+                while (p < t.Count && !t[p].Is("end"))
+                {
+                    var s = ParseOne(t, ref p, text);
+                    if (s != null) body.Add(s);
+                }
+                if (p >= t.Count) throw Syntax(t, p);
+                p++;
+                return new Stmt { Kind = "block", Body = body };
+            case "if":
+            case "while":
+                e = End(t, p + 1, "expr");
+                var cond = t.GetRange(p + 1, e - p - 1);
+                p = e;
+                while (p < t.Count && t[p].Op(";")) p++;
+                var st = new Stmt { Kind = x.Lower, Toks = cond, Then = ParseOne(t, ref p, text) ?? new Stmt { Kind = "nop" } };
+                while (x.Is("if") && p < t.Count && t[p].Op(";") && p + 1 < t.Count && t[p + 1].Is("else")) p++;
+                if (x.Is("if") && p < t.Count && t[p].Is("else"))
+                {
+                    p++;
+                    st.Else = ParseOne(t, ref p, text);
+                }
+                return st;
+            case "else":
+            case "end":
+                throw Syntax(t, p);
+            case "break":
+            case "continue":
+                p++;
+                return new Stmt { Kind = x.Lower };
+            case "set" when next != null && next.Kind == K.Var:
+                e = End(t, p + 3, "expr");
+                var set = new Stmt { Kind = "set", Toks = t.GetRange(p + 1, e - p - 1) };
+                p = e;
+                return set;
+            case "set":
+                e = End(t, p + 1, "expr");
+                var option = new Stmt { Kind = "option", Toks = t.GetRange(p + 1, e - p - 1) };
+                p = e;
+                return option;
+            case "declare":
+            case "print":
+            case "exec":
+            case "execute":
+            case "raiserror":
+            case "throw":
+                e = End(t, p + 1, "expr");
+                var stmt = new Stmt { Kind = x.Lower == "execute" ? "exec" : x.Lower, Toks = t.GetRange(p + 1, e - p - 1) };
+                p = e;
+                return stmt;
+            case "return":
+                p++;
+                if (p >= t.Count || t[p].Op(";") || (t[p].Kind == K.Word && Starts.Contains(t[p].Text))) return new Stmt { Kind = "return", Toks = new List<Tok>() };
+                e = End(t, p, "expr");
+                var ret = new Stmt { Kind = "return", Toks = t.GetRange(p, e - p) };
+                p = e;
+                return ret;
+            case "commit":
+            case "rollback":
+            case "save":
+                p++;
+                if (p < t.Count && t[p].IsAny("tran", "transaction", "work")) p++;
+                if (p < t.Count && (t[p].Kind == K.Var || (t[p].Kind == K.Word && !Starts.Contains(t[p].Text)))) p++;
+                return new Stmt { Kind = x.Lower };
+            case "create" when next != null && next.IsAny("procedure", "proc", "function", "view", "trigger"):
+            case "alter" when next != null && next.IsAny("procedure", "proc", "function", "view", "trigger"):
+                var module = new Stmt { Kind = next.IsAny("view") ? "plain" : "module", Toks = t.GetRange(p, t.Count - p), Text = text.Substring(x.Pos) };
+                p = t.Count;
+                return module;
+            case "drop" when next != null && next.IsAny("procedure", "proc", "function"):
+                e = End(t, p + 1, "expr");
+                var drop = new Stmt { Kind = "dropmodule", Toks = t.GetRange(p + 2, e - p - 2) };
+                p = e;
+                return drop;
+            case "use":
+                throw new TsqlError(40508, "USE statement is not supported to switch between databases. Use a new connection to connect to a different database.");
+            default:
+                e = End(t, p + 1, x.Lower);
+                var plain = new Stmt { Kind = "plain", Toks = t.GetRange(p, e - p) };
+                p = e;
+                return plain;
+        }
+    }
+
+    static bool IsStart(List<Tok> t, int i)
+    {
+        if (t[i].Kind != K.Word || !Starts.Contains(t[i].Text)) return false;
+        if (t[i].Is("with")) return i + 2 < t.Count && t[i + 1].IsName && (t[i + 2].Is("as") || t[i + 2].Op("("));
+        return true;
+    }
+
+    /// <summary>Where the statement of this kind that goes on at start ends: at the next statement at depth 0.</summary>
+    static int End(List<Tok> t, int start, string kind)
+    {
+        int depth = 0, cases = 0;
+        bool sawSet = false, sawBody = false, sawMain = false;
+        for (int i = start; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Op("(")) { depth++; continue; }
+            if (x.Op(")")) { depth--; continue; }
+            if (depth > 0) continue;
+            if (x.Op(";")) return i;
+            if (x.Is("case")) { cases++; continue; }
+            if (x.Is("end") && cases > 0) { cases--; continue; }
+            if (cases > 0 || !IsStart(t, i)) { if (x.Is("values")) sawBody = true; continue; }
+            var prev = i > 0 ? t[i - 1] : null;
+            if (x.Is("select") && prev != null && prev.IsAny("union", "all", "except", "intersect")) continue;
+            if (kind == "with" && !sawMain && x.IsAny("select", "insert", "update", "delete")) { sawMain = true; kind = x.Lower; continue; }
+            if (kind == "insert" && !sawBody && x.IsAny("select", "exec", "execute", "with")) { sawBody = true; continue; }
+            if (kind == "update" && !sawSet && x.Is("set")) { sawSet = true; continue; }
+            return i;
+        }
+        return t.Count;
+    }
+
+    static string Name(List<Tok> t, ref int p)
+    {
+        string name = t[p++].Text;
+        while (p + 1 < t.Count && t[p].Op(".")) { name = t[p + 1].Text; p += 2; }
+        return name;
+    }
+
+    /// <summary>Parameter declarations of a procedure or function, up to the word stop (AS) or ')' .</summary>
+    static List<(string Name, string Type, List<Tok> Default, bool Output)> Params(List<Tok> t, ref int p, string stop)
+    {
+        var list = new List<(string, string, List<Tok>, bool)>();
+        while (p < t.Count && t[p].Kind == K.Var)
+        {
+            string name = t[p++].Text;
+            if (t[p].Is("as")) p++;
+            string type = Type(t, ref p);
+            List<Tok> def = null;
+            bool output = false;
+            if (p < t.Count && t[p].Op("="))
+            {
+                int s = ++p;
+                while (p < t.Count && !t[p].Op(",") && !t[p].Op(")") && !t[p].IsAny(stop, "output", "out", "readonly")) p++;
+                def = t.GetRange(s, p - s);
+            }
+            while (p < t.Count && t[p].IsAny("output", "out", "readonly")) { output |= !t[p].Is("readonly"); p++; }
+            list.Add((name, type, def, output));
+            if (p < t.Count && t[p].Op(",")) p++;
+        }
+        if (p < t.Count && t[p].Op(")")) p++;
+        while (p < t.Count && !t[p].Is(stop)) p++;   // WITH options, RETURNS ...
+        p++;
+        return list;
+    }
+
+    static string Type(List<Tok> t, ref int p)
+    {
+        string type = t[p++].Text;
+        if (p < t.Count && t[p].Op("("))
+        {
+            int c = Lexer.Close(t, p);
+            type += "(" + string.Join("", t.GetRange(p + 1, c - p - 1).Select(x => x.Text)) + ")";
+            p = c + 1;
+        }
+        return type.ToLowerInvariant();
+    }
+
+    // ---- running ----
+
+    void Run(List<Stmt> list)
+    {
+        foreach (var s in list)
+        {
+            Run(s);
+            if (frame.Returned || frame.Break || frame.Continue) return;
+        }
+    }
+
+    void Run(Stmt s)
+    {
+        switch (s.Kind)
+        {
+            case "nop": break;
+            case "block": Run(s.Body); break;
+            case "if":
+                if (Truth(s.Toks)) Run(s.Then);
+                else if (s.Else != null) Run(s.Else);
+                break;
+            case "while":
+                for (int guard = 0; Truth(s.Toks); guard++)
+                {
+                    if (guard > 1000000) throw new TsqlError(50000, "WHILE ran too long.");
+                    Run(s.Then);
+                    frame.Continue = false;
+                    if (frame.Break) { frame.Break = false; break; }
+                    if (frame.Returned) break;
+                }
+                break;
+            case "break": frame.Break = true; break;
+            case "continue": frame.Continue = true; break;
+            case "declare": Declare(s.Toks); break;
+            case "set":
+                var v = Lookup(s.Toks[0].Text);
+                var expr = s.Toks.GetRange(2, s.Toks.Count - 2);
+                if (s.Toks[1].Text.Length == 2)   // += -= *= /=
+                {
+                    expr.Insert(0, new Tok(K.Op, "("));
+                    expr.InsertRange(0, new[] { s.Toks[0], new Tok(K.Op, s.Toks[1].Text.Substring(0, 1)) });
+                    expr.Add(new Tok(K.Op, ")"));
+                }
+                else if (!s.Toks[1].Op("=")) throw Syntax(s.Toks, 1);
+                v.Value = Functions.Convert(v.Type, Eval(expr));
+                break;
+            case "option":
+                if (s.Toks.Count > 1 && s.Toks[0].Is("nocount")) NoCount = s.Toks[1].Is("on");
+                break;
+            case "print": break;
+            case "return":
+                frame.Return = s.Toks.Count > 0 ? Eval(s.Toks) : null;
+                frame.Returned = true;
+                break;
+            case "exec": Exec(s.Toks); break;
+            case "raiserror":
+            case "throw":
+                var parts = Split(s.Toks[0].Op("(") ? s.Toks.GetRange(1, Lexer.Close(s.Toks, 0) - 1) : s.Toks);
+                if (s.Kind == "throw") throw new TsqlError((int)System.Convert.ToInt64(Eval(parts[0])), Functions.Text(Eval(parts[1])));
+                throw new TsqlError(50000, Functions.Text(Eval(parts[0])), (byte)(parts.Count > 1 ? System.Convert.ToInt64(Eval(parts[1])) : 16));
+            case "begintran": Begin(); break;
+            case "commit": Commit(); break;
+            case "rollback": Rollback(); break;
+            case "save": break;
+            case "module": SaveModule(s); break;
+            case "dropmodule":
+                foreach (var part in Split(s.Toks))
+                {
+                    int q = 0;
+                    Raw("DELETE FROM __modules WHERE name = @name", ("@name", Name(part, ref q)));
+                }
+                break;
+            default: Plain(s.Toks); break;
+        }
+    }
+
+    void Declare(List<Tok> t)
+    {
+        int p = 0;
+        while (p < t.Count)
+        {
+            if (t[p].Kind != K.Var) throw Syntax(t, p);
+            string name = t[p++].Text;
+            if (p < t.Count && t[p].Is("as")) p++;
+            if (p < t.Count && t[p].Is("table")) throw new TsqlError(50000, "Table variables are not supported by the stand-in.");
+            string type = Type(t, ref p);
+            object value = null;
+            if (p < t.Count && t[p].Op("="))
+            {
+                int s = ++p;
+                p = Comma(t, p);
+                value = Eval(t.GetRange(s, p - s));
+            }
+            frame.Vars[name] = new Variable(type, value);
+            if (p < t.Count && t[p].Op(",")) p++;
+        }
+    }
+
+    static int Comma(List<Tok> t, int p)
+    {
+        for (int depth = 0; p < t.Count; p++)
+        {
+            if (t[p].Op("(")) depth++;
+            else if (t[p].Op(")")) depth--;
+            else if (depth == 0 && t[p].Op(",")) break;
+        }
+        return p;
+    }
+
+    static List<List<Tok>> Split(List<Tok> t)
+    {
+        var parts = new List<List<Tok>>();
+        for (int p = 0; p <= t.Count;)
+        {
+            int e = Comma(t, p);
+            if (e > p) parts.Add(t.GetRange(p, e - p));
+            p = e + 1;
+        }
+        return parts;
+    }
+
+    Variable Lookup(string name) =>
+        frame.Vars.TryGetValue(name, out var v) ? v : throw new TsqlError(137, $"Must declare the scalar variable \"{name}\".", 15);
+
+    /// <summary>EXEC [@rc =] name [@p =] value [OUTPUT], ...</summary>
+    void Exec(List<Tok> t)
+    {
+        int p = 0;
+        string status = null;
+        if (t.Count > 2 && t[0].Kind == K.Var && t[1].Op("=")) { status = t[0].Text; p = 2; }
+        string name = Name(t, ref p);
+        var args = new List<Arg>();
+        var targets = new Dictionary<Arg, string>();
+        foreach (var part in Split(t.GetRange(p, t.Count - p)))
+        {
+            var arg = new Arg();
+            int q = 0;
+            if (part.Count > 2 && part[0].Kind == K.Var && part[1].Op("=")) { arg.Name = part[0].Text; q = 2; }
+            int end = part.Count;
+            if (part[end - 1].IsAny("output", "out")) { arg.Output = true; end--; }
+            var value = part.GetRange(q, end - q);
+            if (value.Count == 1 && value[0].Is("default")) arg.Default = true;
+            else arg.Value = Eval(value);
+            if (arg.Output && value.Count == 1 && value[0].Kind == K.Var) targets[arg] = value[0].Text;
+            args.Add(arg);
+        }
+        int rc = CallProc(name, args);
+        foreach (var (arg, target) in targets) Lookup(target).Value = Functions.Convert(Lookup(target).Type, arg.Value);
+        if (status != null) Lookup(status).Value = (long)rc;
+    }
+
+    void SaveModule(Stmt s)
+    {
+        var t = s.Toks;
+        int p = 2;
+        string name = Name(t, ref p);
+        string kind = t[1].IsAny("function") ? "function" : t[1].IsAny("trigger") ? "trigger" : "procedure";
+        Raw("INSERT OR REPLACE INTO __modules(name, kind, body) VALUES(@name, @kind, @body)", ("@name", name), ("@kind", kind), ("@body", s.Text));
+        if (kind == "function") RegisterFunction(name);
+    }
+
+    (string Kind, string Text) Module(string name)
+    {
+        int p = 0;
+        var t = Lexer.Tokenize(name);
+        name = Name(t, ref p);
+        using var cmd = Command("SELECT kind, body FROM __modules WHERE name = @name");
+        cmd.Parameters.AddWithValue("@name", name);
+        using var r = cmd.ExecuteReader();
+        return r.Read() ? (r.GetString(0), r.GetString(1)) : (null, null);
+    }
+
+    void RegisterFunction(string name) => Db.CreateFunction(name, (object[] a) => CallFunction(name, a));
+
+    object CallFunction(string name, object[] values)
+    {
+        var (_, text) = Module(name);
+        var t = Lexer.Tokenize(text);
+        int p = 2;
+        Name(t, ref p);
+        if (p < t.Count && t[p].Op("(")) p++;
+        var declared = Params(t, ref p, "returns");
+        string returns = Type(t, ref p);
+        while (p < t.Count && !t[p].Is("as")) p++;
+        var f = new Frame();
+        for (int i = 0; i < declared.Count; i++)
+            f.Vars[declared[i].Name] = new Variable(declared[i].Type, i < values.Length ? values[i] : null);
+        var saved = frame;
+        var savedOutputs = Outputs;
+        frame = f;
+        Outputs = new List<object>();
+        try { Run(Parse(t.GetRange(p + 1, t.Count - p - 1), text)); }
+        finally { frame = saved; Outputs = savedOutputs; }
+        return Functions.Convert(returns, f.Return);
+    }
+
+    // ---- statements run by SQLite ----
+
+    bool Truth(List<Tok> cond)
+    {
+        var t = Lexer.Tokenize("select case when");
+        t.AddRange(cond);
+        t.AddRange(Lexer.Tokenize("then 1 else 0 end"));
+        return System.Convert.ToInt64(Scalar(t)) == 1;
+    }
+
+    object Eval(List<Tok> expr)
+    {
+        if (expr.Count == 1 && expr[0].Kind == K.Var && frame.Vars.TryGetValue(expr[0].Text, out var v)) return v.Value;
+        var t = new List<Tok> { new Tok(K.Word, "select") };
+        t.AddRange(expr);
+        return Scalar(t);
+    }
+
+    object Scalar(List<Tok> t)
+    {
+        using var cmd = Command(Rewrite.ToSqlite(t, this));
+        return Value(Try(() => cmd.ExecuteScalar()));
+    }
+
+    static object Value(object v) => v is DBNull ? null : v;
+
+    void Plain(List<Tok> t)
+    {
+        if (t[0].Is("select") && Assigns(t, out int first)) { SelectAssign(t, first); return; }
+        using var cmd = Command(Rewrite.ToSqlite(t, this));
+        using var r = Try(() => cmd.ExecuteReader());
+        if (r.FieldCount > 0)
+        {
+            var rs = new ResultSet();
+            for (int i = 0; i < r.FieldCount; i++) rs.Names.Add(r.GetName(i));
+            while (Try(() => r.Read()))
+            {
+                var row = new object[r.FieldCount];
+                for (int i = 0; i < row.Length; i++) row[i] = Value(r.GetValue(i));
+                rs.Rows.Add(row);
+                if (rs.Types.Count == 0)
+                    for (int i = 0; i < r.FieldCount; i++) rs.Types.Add(Try(() => r.GetDataTypeName(i)));
+            }
+            RowCount = rs.Rows.Count;
+            Outputs.Add(rs);
+        }
+        else if (t[0].IsAny("insert", "update", "delete", "with", "merge"))
+        {
+            RowCount = Math.Max(0, r.RecordsAffected);
+            Outputs.Add(RowCount);
+        }
+        if (t[0].IsAny("create", "alter", "drop")) textColumns = null;
+    }
+
+    /// <summary>SELECT [TOP n] @a = expr, ... : the index of the first item when it assigns a variable.</summary>
+    static bool Assigns(List<Tok> t, out int first)
+    {
+        first = 1;
+        if (first < t.Count && t[first].IsAny("distinct", "all")) first++;
+        if (first < t.Count && t[first].Is("top")) first += t[first + 1].Op("(") ? Lexer.Close(t, first + 1) - first + 1 : 2;
+        return first + 1 < t.Count && t[first].Kind == K.Var && t[first + 1].Op("=");
+    }
+
+    void SelectAssign(List<Tok> t, int first)
+    {
+        var q = t.GetRange(0, first);
+        var targets = new List<string>();
+        int p = first;
+        while (true)
+        {
+            targets.Add(t[p].Text);
+            int e = p + 2, depth = 0;
+            for (; e < t.Count; e++)
+            {
+                if (t[e].Op("(")) depth++;
+                else if (t[e].Op(")")) depth--;
+                else if (depth == 0 && (t[e].Op(",") || t[e].IsAny("from", "where", "group", "order", "having", "union"))) break;
+            }
+            q.AddRange(t.GetRange(p + 2, e - p - 2));
+            if (e < t.Count && t[e].Op(",") && e + 2 < t.Count && t[e + 1].Kind == K.Var && t[e + 2].Op("="))
+            {
+                q.Add(t[e]);
+                p = e + 1;
+                continue;
+            }
+            q.AddRange(t.GetRange(e, t.Count - e));
+            break;
+        }
+        using var cmd = Command(Rewrite.ToSqlite(q, this));
+        using var r = Try(() => cmd.ExecuteReader());
+        long n = 0;
+        while (Try(() => r.Read()))
+        {
+            n++;
+            for (int i = 0; i < targets.Count; i++)
+            {
+                var v = Lookup(targets[i]);
+                v.Value = Functions.Convert(v.Type, Value(r.GetValue(i)));
+            }
+        }
+        RowCount = n;
+    }
+
+    SqliteCommand Command(string sql)
+    {
+        var cmd = Db.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (name, v) in frame.Vars)
+            if (sql.Contains(name.ToLowerInvariant(), StringComparison.Ordinal)) cmd.Parameters.AddWithValue(name.ToLowerInvariant(), v.Value ?? DBNull.Value);
+        return cmd;
+    }
+
+    void Raw(string sql, params (string, object)[] parameters)
+    {
+        using var cmd = Db.CreateCommand();
+        cmd.CommandText = sql;
+        foreach (var (n, v) in parameters) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
+        Try(() => cmd.ExecuteNonQuery());
+    }
+
+    /// <summary>Runs a SQLite call, giving its errors SQL Server's numbers and words where the code may read them.</summary>
+    static T Try<T>(Func<T> call)
+    {
+        try { return call(); }
+        catch (SqliteException e)
+        {
+            string m = e.Message.Replace("SQLite Error " + e.SqliteErrorCode + ": ", "").Trim('\'', ' ', '.');
+            if (m.StartsWith("no such table: ")) throw new TsqlError(208, $"Invalid object name '{m.Substring(15)}'.");
+            if (m.StartsWith("no such column: ")) throw new TsqlError(207, $"Invalid column name '{m.Substring(16).Split('.').Last()}'.");
+            if (m.StartsWith("UNIQUE constraint failed")) throw new TsqlError(2627, $"Violation of PRIMARY KEY or UNIQUE constraint. Cannot insert duplicate key ({m.Substring(26)}).", 14);
+            if (m.StartsWith("NOT NULL constraint failed: ")) throw new TsqlError(515, $"Cannot insert the value NULL into column '{m.Substring(28).Split('.').Last()}'; column does not allow nulls. INSERT fails.");
+            if (m.Contains("syntax error")) throw new TsqlError(102, "Incorrect syntax: " + m, 15);
+            throw new TsqlError(50000, m);
+        }
+    }
+
+    // ---- IRewriteContext ----
+
+    public string VariableType(string name) => frame.Vars.TryGetValue(name, out var v) ? v.Type ?? "sql_variant" : null;
+
+    public bool IsTextColumn(string name)
+    {
+        if (textColumns == null)
+        {
+            textColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var numeric = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using var cmd = Command("SELECT p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')");
+            using var r = cmd.ExecuteReader();
+            while (r.Read()) (Rewrite.IsTextType(r.GetString(1)) ? textColumns : numeric).Add(r.GetString(0));
+            textColumns.ExceptWith(numeric);
+        }
+        return textColumns.Contains(name);
+    }
+
+    public void Attach(string catalog)
+    {
+        if (!attached.Add(catalog)) return;
+        Raw($"ATTACH DATABASE @path AS \"{catalog.ToLowerInvariant()}\"", ("@path", catalogs.PathOf(catalog)));
+    }
+}

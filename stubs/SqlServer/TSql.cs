@@ -1,0 +1,562 @@
+// T-SQL text for the SQL Server stand-in: the tokenizer, and the rewrite of one plain statement (SELECT, INSERT, UPDATE,
+// DELETE, WITH, CREATE TABLE/INDEX, DROP, ALTER, TRUNCATE) into SQLite's dialect. Only what the project's statements need:
+//   table hints (nolock) / WITH (nolock), OPTION (..)   removed
+//   [dbo]. / dbo. ; Other.dbo.T ; OPENROWSET(.., Other.dbo.T)   schema dropped; another catalog is ATTACHed as Other
+//   N'..'                                           '..'
+//   ISNULL( LEFT( RIGHT( GETDATE() SCOPE_IDENTITY() @@IDENTITY @@ROWCOUNT @@TRANCOUNT   ifnull, tsql_left, tsql_right, ...
+//   DATEADD/DATEDIFF/DATEPART(day, ..)              the date part becomes a string: dateadd('day', ..)
+//   CONVERT(type, x [, style]) and CAST(x AS type)  tsql_convert('type', x [, style])   (Functions.cs)
+//   SELECT [DISTINCT] TOP n / TOP (n)               LIMIT n at the end of that SELECT
+//   INSERT t(..) / DELETE t                         INSERT INTO / DELETE FROM
+//   'alias' = expr, alias = expr (select list); AS 'alias'   expr AS "alias"
+//   a + b where an operand is a string               a || b (string literals, text columns, string variables and functions)
+//   FROM @var                                        refused as SQL Server does: Must declare the table variable
+//   CREATE TABLE: IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT, text columns COLLATE NOCASE, (max) -> (-1),
+//                 CLUSTERED / ON [PRIMARY] / WITH (..) dropped
+// To add a rewrite: add a pass to Rewrite.ToSqlite (each pass edits the token list in place), or register a function
+// with a T-SQL name in Functions.cs when SQLite can simply call it.
+using System.Globalization;
+using System.Text;
+
+public enum K { Word, Quoted, Str, Num, Var, Op, Blob, Raw }
+
+public class Tok
+{
+    public K Kind;
+    public string Text;
+    public int Pos;
+    public Tok(K kind, string text, int pos = -1) { Kind = kind; Text = text; Pos = pos; }
+    public bool Is(string word) => (Kind == K.Word) && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
+    public bool IsAny(params string[] words) => Kind == K.Word && words.Any(w => string.Equals(Text, w, StringComparison.OrdinalIgnoreCase));
+    public bool Op(string op) => Kind == K.Op && Text == op;
+    public bool IsName => Kind == K.Word || Kind == K.Quoted;
+    public string Lower => Text.ToLowerInvariant();
+
+    public string Sql()
+    {
+        switch (Kind)
+        {
+            case K.Quoted: return "\"" + Text.Replace("\"", "\"\"") + "\"";
+            case K.Str: return "'" + Text.Replace("'", "''") + "'";
+            case K.Blob: return "X'" + Text + "'";
+            case K.Var: return Text.ToLowerInvariant();
+            case K.Word: return Text.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$') ? Text : "\"" + Text + "\"";
+            default: return Text;
+        }
+    }
+    public override string ToString() => Sql();
+}
+
+public class TsqlError : Exception
+{
+    public int Number;
+    public byte Class;
+    public TsqlError(int number, string message, byte cls = 16) : base(message) { Number = number; Class = cls; }
+}
+
+public static class Lexer
+{
+    static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>", "+=", "-=", "*=", "/=", "||" };
+
+    public static List<Tok> Tokenize(string s)
+    {
+        var list = new List<Tok>();
+        int i = 0;
+        while (i < s.Length)
+        {
+            char c = s[i];
+            int start = i;
+            if (char.IsWhiteSpace(c)) { i++; continue; }
+            if (c == '-' && At(s, i + 1) == '-') { while (i < s.Length && s[i] != '\n') i++; continue; }
+            if (c == '/' && At(s, i + 1) == '*')
+            {
+                int depth = 0;
+                do
+                {
+                    if (s[i] == '/' && At(s, i + 1) == '*') { depth++; i += 2; }
+                    else if (s[i] == '*' && At(s, i + 1) == '/') { depth--; i += 2; }
+                    else i++;
+                } while (depth > 0 && i < s.Length);
+                continue;
+            }
+            if ((c == 'N' || c == 'n') && At(s, i + 1) == '\'') { i++; c = '\''; }
+            if (c == '\'') { list.Add(new Tok(K.Str, Quoted(s, ref i, '\'', '\''), start)); continue; }
+            if (c == '[') { list.Add(new Tok(K.Quoted, Quoted(s, ref i, '[', ']'), start)); continue; }
+            if (c == '"') { list.Add(new Tok(K.Quoted, Quoted(s, ref i, '"', '"'), start)); continue; }
+            if (c == '0' && (At(s, i + 1) == 'x' || At(s, i + 1) == 'X'))
+            {
+                i += 2;
+                while (i < s.Length && Uri.IsHexDigit(s[i])) i++;
+                list.Add(new Tok(K.Blob, s.Substring(start + 2, i - start - 2), start));
+                continue;
+            }
+            if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(s, i + 1))))
+            {
+                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
+                if (i < s.Length && (s[i] == 'e' || s[i] == 'E') && (char.IsDigit(At(s, i + 1)) || ((At(s, i + 1) == '-' || At(s, i + 1) == '+') && char.IsDigit(At(s, i + 2)))))
+                {
+                    i += 2;
+                    while (i < s.Length && char.IsDigit(s[i])) i++;
+                }
+                list.Add(new Tok(K.Num, s.Substring(start, i - start), start));
+                continue;
+            }
+            if (c == '@')
+            {
+                i++;
+                while (i < s.Length && (IsWordChar(s[i]) || s[i] == '@')) i++;
+                list.Add(new Tok(K.Var, s.Substring(start, i - start), start));
+                continue;
+            }
+            if (IsWordChar(c))
+            {
+                while (i < s.Length && IsWordChar(s[i])) i++;
+                list.Add(new Tok(K.Word, s.Substring(start, i - start), start));
+                continue;
+            }
+            string two = i + 1 < s.Length ? s.Substring(i, 2) : "";
+            if (Ops2.Contains(two)) { list.Add(new Tok(K.Op, two, start)); i += 2; continue; }
+            list.Add(new Tok(K.Op, c.ToString(), start));
+            i++;
+        }
+        return list;
+    }
+
+    static char At(string s, int i) => i < s.Length ? s[i] : '\0';
+    static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '$';
+
+    static string Quoted(string s, ref int i, char open, char close)
+    {
+        var sb = new StringBuilder();
+        i++;
+        while (i < s.Length)
+        {
+            if (s[i] == close)
+            {
+                if (At(s, i + 1) == close) { sb.Append(close); i += 2; continue; }
+                i++;
+                return sb.ToString();
+            }
+            sb.Append(s[i++]);
+        }
+        throw new TsqlError(105, "Unclosed quotation mark after the character string '" + sb + "'.", 15);
+    }
+
+    /// <summary>Renders tokens as SQLite text.</summary>
+    public static string Render(IEnumerable<Tok> toks)
+    {
+        var sb = new StringBuilder();
+        Tok prev = null;
+        foreach (var t in toks)
+        {
+            if (prev != null && !prev.Op(".") && !t.Op(".")) sb.Append(' ');
+            sb.Append(t.Sql());
+            prev = t;
+        }
+        return sb.ToString();
+    }
+
+    /// <summary>Index of the parenthesis closing the one at open.</summary>
+    public static int Close(List<Tok> t, int open)
+    {
+        int depth = 0;
+        for (int i = open; i < t.Count; i++)
+        {
+            if (t[i].Op("(")) depth++;
+            else if (t[i].Op(")") && --depth == 0) return i;
+        }
+        throw new TsqlError(102, "Incorrect syntax near '('.", 15);
+    }
+
+    /// <summary>Index of the parenthesis opening the one at close.</summary>
+    public static int Open(List<Tok> t, int close)
+    {
+        int depth = 0;
+        for (int i = close; i >= 0; i--)
+        {
+            if (t[i].Op(")")) depth++;
+            else if (t[i].Op("(") && --depth == 0) return i;
+        }
+        throw new TsqlError(102, "Incorrect syntax near ')'.", 15);
+    }
+}
+
+/// <summary>What the rewrite needs to know of its surroundings.</summary>
+public interface IRewriteContext
+{
+    string Catalog { get; }
+    bool IsTextColumn(string name);
+    /// <summary>The declared type of a variable, or null when it is not declared.</summary>
+    string VariableType(string name);
+    long RowCount { get; }
+    int TranCount { get; }
+    void Attach(string catalog);
+}
+
+public static class Rewrite
+{
+    static readonly HashSet<string> Hints = new(StringComparer.OrdinalIgnoreCase)
+        { "nolock", "readuncommitted", "readcommitted", "rowlock", "updlock", "holdlock", "readpast", "tablock", "tablockx", "xlock", "nowait", "paglock", "serializable", "repeatableread" };
+    static readonly HashSet<string> ItemStops = new(StringComparer.OrdinalIgnoreCase)
+        { "from", "into", "where", "group", "order", "having", "union", "except", "intersect", "limit", "option" };
+    static readonly HashSet<string> StringFunctions = new(StringComparer.OrdinalIgnoreCase)
+        { "tsql_left", "tsql_right", "substring", "substr", "ltrim", "rtrim", "trim", "upper", "lower", "replace", "replicate", "space", "stuff", "concat", "newid", "strftime", "char", "nchar", "quotename", "format" };
+    static readonly Dictionary<string, string> Renamed = new(StringComparer.OrdinalIgnoreCase)
+        { ["isnull"] = "ifnull", ["left"] = "tsql_left", ["right"] = "tsql_right", ["scope_identity"] = "last_insert_rowid", ["ident_current"] = "last_insert_rowid" };
+    static readonly HashSet<string> DatePartFunctions = new(StringComparer.OrdinalIgnoreCase) { "dateadd", "datediff", "datepart", "datename" };
+
+    public static string Now => "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
+
+    /// <summary>Rewrites one plain statement; returns SQLite text.</summary>
+    public static string ToSqlite(List<Tok> input, IRewriteContext ctx)
+    {
+        var t = new List<Tok>(input);
+        RemoveHints(t);
+        OpenRowset(t);
+        Schemas(t, ctx);
+        Functions(t, ctx);
+        Top(t);
+        if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(K.Word, "into"));
+        if (t.Count > 1 && t[0].Is("delete") && !t[1].Is("from")) t.Insert(1, new Tok(K.Word, "from"));
+        if (t.Count > 1 && t[0].Is("truncate") && t[1].Is("table")) { t[0] = new Tok(K.Word, "delete"); t[1] = new Tok(K.Word, "from"); }
+        if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) CreateTable(t);
+        if (t.Count > 1 && t[0].Is("create")) t.RemoveAll(x => x.IsAny("clustered", "nonclustered"));
+        Aliases(t);
+        Plus(t, ctx);
+        Variables(t, ctx);
+        return Lexer.Render(t);
+    }
+
+    static void RemoveHints(List<Tok> t)
+    {
+        int option = t.FindLastIndex(x => x.Is("option"));
+        if (option > 0 && option + 1 < t.Count && t[option + 1].Op("(")) t.RemoveRange(option, Lexer.Close(t, option + 1) - option + 1);
+        for (int i = 1; i + 2 < t.Count; i++)
+        {
+            if (!t[i].Op("(") || !(t[i + 1].Kind == K.Word && Hints.Contains(t[i + 1].Text))) continue;
+            if (!(t[i - 1].IsName)) continue;
+            int close = Lexer.Close(t, i);
+            int from = t[i - 1].Is("with") ? i - 1 : i;
+            t.RemoveRange(from, close - from + 1);
+            i = from - 1;
+        }
+    }
+
+    static void OpenRowset(List<Tok> t)
+    {
+        for (int i = 0; i + 1 < t.Count; i++)
+        {
+            if (!t[i].Is("openrowset") || !t[i + 1].Op("(")) continue;
+            int close = Lexer.Close(t, i + 1), lastComma = i + 1, depth = 0;
+            for (int j = i + 1; j < close; j++)
+            {
+                if (t[j].Op("(")) depth++;
+                else if (t[j].Op(")")) depth--;
+                else if (depth == 1 && t[j].Op(",")) lastComma = j;
+            }
+            var table = t.GetRange(lastComma + 1, close - lastComma - 1);
+            t.RemoveRange(i, close - i + 1);
+            t.InsertRange(i, table);
+        }
+    }
+
+    static void Schemas(List<Tok> t, IRewriteContext ctx)
+    {
+        for (int i = 0; i + 1 < t.Count; i++)
+        {
+            if (!(t[i].IsName && t[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 1].Op("."))) continue;
+            t.RemoveRange(i, 2);
+            if (i >= 2 && t[i - 1].Op(".") && t[i - 2].IsName && (i < 3 || !t[i - 3].Op(".")))
+            {
+                string catalog = t[i - 2].Text;
+                if (catalog.Equals(ctx.Catalog, StringComparison.OrdinalIgnoreCase)) { t.RemoveRange(i - 2, 2); i -= 2; }
+                else { ctx.Attach(catalog); t[i - 2] = new Tok(K.Quoted, catalog.ToLowerInvariant()); }
+            }
+            i--;
+        }
+    }
+
+    static void Functions(List<Tok> t, IRewriteContext ctx)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Kind == K.Var && x.Text.StartsWith("@@"))
+            {
+                switch (x.Lower)
+                {
+                    case "@@identity": t[i] = new Tok(K.Raw, "last_insert_rowid()"); break;
+                    case "@@rowcount": t[i] = new Tok(K.Num, ctx.RowCount.ToString()); break;
+                    case "@@trancount": t[i] = new Tok(K.Num, ctx.TranCount.ToString()); break;
+                    case "@@error": t[i] = new Tok(K.Num, "0"); break;
+                    case "@@version": t[i] = new Tok(K.Str, "Microsoft SQL Server (stand-in on SQLite)"); break;
+                }
+                continue;
+            }
+            if (x.Kind != K.Word || i + 1 >= t.Count || !t[i + 1].Op("(")) continue;
+            if (i > 0 && t[i - 1].Op(".")) continue;
+            if (Renamed.TryGetValue(x.Text, out var name)) t[i] = new Tok(K.Word, name);
+            else if ((x.Is("getdate") || x.Is("sysdatetime")) && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, Now); }
+            else if (x.Is("getutcdate") && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, "strftime('%Y-%m-%d %H:%M:%f','now')"); }
+            else if (DatePartFunctions.Contains(x.Text) && i + 2 < t.Count && t[i + 2].Kind == K.Word) t[i + 2] = new Tok(K.Str, t[i + 2].Lower);
+            else if (x.Is("convert"))
+            {
+                int close = Lexer.Close(t, i + 1), comma = Comma(t, i + 2, close);
+                string type = Lexer.Render(t.GetRange(i + 2, comma - i - 2));
+                t.RemoveRange(i + 2, comma - i - 2);
+                t.Insert(i + 2, new Tok(K.Str, type));
+                t[i] = new Tok(K.Word, "tsql_convert");
+            }
+            else if (x.Is("cast"))
+            {
+                int close = Lexer.Close(t, i + 1), depth = 0, asAt = -1;
+                for (int j = i + 2; j < close; j++)
+                {
+                    if (t[j].Op("(")) depth++;
+                    else if (t[j].Op(")")) depth--;
+                    else if (depth == 0 && t[j].Is("as")) asAt = j;
+                }
+                if (asAt < 0) continue;
+                string type = Lexer.Render(t.GetRange(asAt + 1, close - asAt - 1));
+                t.RemoveRange(asAt, close - asAt);
+                t.InsertRange(i + 2, new[] { new Tok(K.Str, type), new Tok(K.Op, ",") });
+                t[i] = new Tok(K.Word, "tsql_convert");
+            }
+        }
+    }
+
+    /// <summary>The first comma at depth 0 in [from, end), or end.</summary>
+    static int Comma(List<Tok> t, int from, int end)
+    {
+        int depth = 0;
+        for (int j = from; j < end; j++)
+        {
+            if (t[j].Op("(")) depth++;
+            else if (t[j].Op(")")) depth--;
+            else if (depth == 0 && t[j].Op(",")) return j;
+        }
+        return end;
+    }
+
+    static void Top(List<Tok> t)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            if (!t[i].Is("select")) continue;
+            int p = i + 1;
+            if (p < t.Count && t[p].IsAny("distinct", "all")) p++;
+            if (p >= t.Count || !t[p].Is("top")) continue;
+            List<Tok> n;
+            int end;
+            if (t[p + 1].Op("(")) { end = Lexer.Close(t, p + 1); n = t.GetRange(p + 2, end - p - 2); }
+            else { end = p + 1; n = new List<Tok> { t[p + 1] }; }
+            if (end + 1 < t.Count && t[end + 1].Is("percent")) end++;
+            if (end + 2 < t.Count && t[end + 1].Is("with") && t[end + 2].Is("ties")) end += 2;
+            t.RemoveRange(p, end - p + 1);
+            int depth = 0, at = t.Count;
+            for (int j = i + 1; j < t.Count; j++)
+            {
+                if (t[j].Op("(")) depth++;
+                else if (t[j].Op(")") && --depth < 0) { at = j; break; }
+            }
+            t.Insert(at, new Tok(K.Word, "limit"));
+            t.InsertRange(at + 1, n);
+        }
+    }
+
+    static void Aliases(List<Tok> t)
+    {
+        for (int i = 0; i + 1 < t.Count; i++)
+            if (t[i].Is("as") && t[i + 1].Kind == K.Str) t[i + 1] = new Tok(K.Quoted, t[i + 1].Text);
+        for (int i = 0; i < t.Count; i++)
+        {
+            if (!t[i].Is("select")) continue;
+            int p = i + 1;
+            if (p < t.Count && t[p].IsAny("distinct", "all")) p++;
+            while (p < t.Count)
+            {
+                int end = p, depth = 0;
+                for (; end < t.Count; end++)
+                {
+                    if (t[end].Op("(")) depth++;
+                    else if (t[end].Op(")")) { if (--depth < 0) break; }
+                    else if (depth == 0 && (t[end].Op(",") || (t[end].Kind == K.Word && ItemStops.Contains(t[end].Text)))) break;
+                }
+                if (end - p >= 3 && (t[p].Kind == K.Str || t[p].IsName) && t[p + 1].Op("="))
+                {
+                    var alias = new Tok(K.Quoted, t[p].Text);
+                    t.Insert(end, new Tok(K.Word, "as"));
+                    t.Insert(end + 1, alias);
+                    t.RemoveRange(p, 2);
+                }
+                if (end >= t.Count || !t[end].Op(",")) break;
+                p = end + 1;
+            }
+        }
+    }
+
+    static void Plus(List<Tok> t, IRewriteContext ctx)
+    {
+        var plus = Enumerable.Range(0, t.Count).Where(i => t[i].Op("+")).ToList();
+        if (plus.Count == 0) return;
+        var text = new HashSet<int>();
+        for (int round = 0; round < 3; round++)
+            foreach (int i in plus)
+            {
+                if (text.Contains(i)) continue;
+                if ((i > 0 && IsString(t, OperandBefore(t, i), i - 1, ctx, text)) || (i + 1 < t.Count && IsString(t, i + 1, OperandAfter(t, i), ctx, text)))
+                    text.Add(i);
+            }
+        // a chain a + b + c at one depth is all text when one of its + is
+        foreach (int i in plus.Where(text.Contains).ToList())
+            foreach (int dir in new[] { -1, 1 })
+                for (int j = i + dir, depth = 0; j >= 0 && j < t.Count; j += dir)
+                {
+                    if (t[j].Op(dir > 0 ? "(" : ")")) depth++;
+                    else if (t[j].Op(dir > 0 ? ")" : "(")) { if (--depth < 0) break; }
+                    else if (depth == 0 && t[j].Op("+")) text.Add(j);
+                    else if (depth == 0 && (t[j].Kind == K.Op && t[j].Text != "." && t[j].Text != "||" || t[j].IsAny("and", "or", "when", "then", "else", "end", "select", "from", "where", "as", "like", "in", "set", "values", "on", "is"))) break;
+                }
+        foreach (int i in text) t[i] = new Tok(K.Op, "||");
+    }
+
+    static int OperandBefore(List<Tok> t, int plus)
+    {
+        int j = plus - 1;
+        if (t[j].Op(")")) { j = Lexer.Open(t, j); if (j > 0 && t[j - 1].Kind == K.Word) j--; return j; }
+        while (j >= 2 && t[j - 1].Op(".") && t[j - 2].IsName) j -= 2;
+        return j;
+    }
+
+    static int OperandAfter(List<Tok> t, int plus)
+    {
+        int j = plus + 1;
+        if (j >= t.Count) return j;
+        if (t[j].Kind == K.Word && j + 1 < t.Count && t[j + 1].Op("(")) return Lexer.Close(t, j + 1);
+        if (t[j].Op("(")) return Lexer.Close(t, j);
+        while (j + 2 < t.Count && t[j + 1].Op(".") && t[j + 2].IsName) j += 2;
+        return j;
+    }
+
+    static bool IsString(List<Tok> t, int from, int to, IRewriteContext ctx, HashSet<int> text)
+    {
+        if (from < 0 || to >= t.Count || from > to) return false;
+        var first = t[from];
+        if (from == to || (first.IsName && !t[from + 1].Op("(")))
+        {
+            var last = t[to];
+            return last.Kind switch
+            {
+                K.Str => true,
+                K.Var => IsTextType(ctx.VariableType(last.Text)),
+                K.Word or K.Quoted => ctx.IsTextColumn(last.Text),
+                K.Raw => last.Text.StartsWith("strftime"),
+                _ => false
+            };
+        }
+        if (first.Kind == K.Word)
+        {
+            if (first.Is("tsql_convert")) return t[from + 2].Kind == K.Str && IsTextType(t[from + 2].Text);
+            if (first.IsAny("ifnull", "coalesce", "max", "min")) return IsString(t, from + 2, Comma(t, from + 2, to) - 1, ctx, text);
+            return StringFunctions.Contains(first.Text);
+        }
+        if (first.Op("("))
+        {
+            for (int j = from + 1; j < to; j++) if (text.Contains(j) || t[j].Op("||")) return true;
+            return IsString(t, from + 1, to - 1, ctx, text);
+        }
+        return false;
+    }
+
+    public static bool IsTextType(string type) => type != null && (type.Contains("char", StringComparison.OrdinalIgnoreCase) || type.Contains("text", StringComparison.OrdinalIgnoreCase));
+
+    static void Variables(List<Tok> t, IRewriteContext ctx)
+    {
+        for (int i = 0; i < t.Count; i++)
+        {
+            if (t[i].Kind != K.Var) continue;
+            if (i > 0 && t[i - 1].IsAny("from", "join", "into", "update"))
+                throw new TsqlError(1087, $"Must declare the table variable \"{t[i].Text}\".", 15);
+            if (ctx.VariableType(t[i].Text) == null)
+                throw new TsqlError(137, $"Must declare the scalar variable \"{t[i].Text}\".", 15);
+        }
+    }
+
+    /// <summary>CREATE TABLE in SQLite's terms (see the top of this file).</summary>
+    static void CreateTable(List<Tok> t)
+    {
+        int open = t.FindIndex(x => x.Op("("));
+        if (open < 0) return;
+        int close = Lexer.Close(t, open);
+        if (t[2].Kind == K.Word && t[2].Text.StartsWith("#")) t.Insert(1, new Tok(K.Word, "temp"));
+        if (t[1].Is("temp")) { open++; close++; }
+        var defs = new List<List<Tok>>();
+        for (int p = open + 1; p < close;)
+        {
+            int end = Comma(t, p, close);
+            defs.Add(t.GetRange(p, end - p));
+            p = end + 1;
+        }
+        string identity = null;
+        var output = new List<List<Tok>>();
+        foreach (var d in defs)
+        {
+            d.RemoveAll(x => x.IsAny("clustered", "nonclustered", "rowguidcol", "sparse"));
+            for (int j = 0; j + 1 < d.Count; j++)
+                if (d[j].Is("with") && d[j + 1].Op("(")) d.RemoveRange(j, Lexer.Close(d, j + 1) - j + 1);
+            for (int j = 0; j + 1 < d.Count; j++)
+                if (d[j].Is("on") && d[j + 1].IsName && !d[j + 1].Is("delete") && !d[j + 1].Is("update")) d.RemoveRange(j, 2);
+            if (d[0].IsAny("constraint", "primary", "unique", "foreign", "check", "index"))
+            {
+                output.Add(d);
+                continue;
+            }
+            int k = 1;
+            var type = new List<Tok>();
+            if (k < d.Count && d[k].IsName) type.Add(d[k++]);
+            if (k < d.Count && d[k].Op("("))
+            {
+                int c = Lexer.Close(d, k);
+                type.AddRange(d.GetRange(k, c - k + 1).Select(x => x.Is("max") ? new Tok(K.Num, "-1") : x));
+                k = c + 1;
+            }
+            var rest = d.GetRange(k, d.Count - k);
+            int id = rest.FindIndex(x => x.Is("identity"));
+            var col = new List<Tok> { d[0] };
+            if (id >= 0)
+            {
+                identity = d[0].Text;
+                int len = id + 1 < rest.Count && rest[id + 1].Op("(") ? Lexer.Close(rest, id + 1) - id + 1 : 1;
+                rest.RemoveRange(id, len);
+                for (int j = 0; j + 1 < rest.Count; j++)
+                    if (rest[j].Is("primary") && rest[j + 1].Is("key")) rest.RemoveRange(j, 2);
+                rest.RemoveAll(x => x.IsAny("asc", "desc"));
+                col.AddRange(Lexer.Tokenize("INTEGER PRIMARY KEY AUTOINCREMENT"));
+            }
+            else col.AddRange(type);
+            int collate = rest.FindIndex(x => x.Is("collate"));
+            if (collate >= 0) rest.RemoveRange(collate, 2);
+            col.AddRange(rest);
+            if (id < 0 && IsTextType(Lexer.Render(type))) col.AddRange(Lexer.Tokenize("COLLATE NOCASE"));
+            output.Add(col);
+        }
+        if (identity != null)
+            foreach (var d in output)
+            {
+                int pk = d.FindIndex(x => x.Is("primary"));
+                if (pk < 0 || d[0].Text == identity) continue;
+                var cols = d.Skip(pk).Where(x => x.IsName && !x.IsAny("primary", "key", "asc", "desc")).ToList();
+                if (cols.Count == 1 && cols[0].Text.Equals(identity, StringComparison.OrdinalIgnoreCase)) d.Clear();
+                else { d[pk] = new Tok(K.Word, "unique"); d.RemoveAt(pk + 1); }
+            }
+        var body = new List<Tok>();
+        foreach (var d in output.Where(d => d.Count > 0))
+        {
+            if (body.Count > 0) body.Add(new Tok(K.Op, ","));
+            body.AddRange(d);
+        }
+        t.RemoveRange(open + 1, t.Count - open - 1);
+        t.AddRange(body);
+        t.Add(new Tok(K.Op, ")"));
+    }
+}
