@@ -75,6 +75,7 @@ public class Engine : IRewriteContext
     public List<object> Outputs = new();
     Frame frame = new();
     HashSet<string> textColumns;
+    readonly Dictionary<string, string> declaredTypes = new(StringComparer.OrdinalIgnoreCase);
     readonly HashSet<string> attached = new(StringComparer.OrdinalIgnoreCase);
 
     public Engine(Catalogs catalogs, string catalog, string path)
@@ -593,14 +594,21 @@ public class Engine : IRewriteContext
         if (r.FieldCount > 0)
         {
             var rs = new ResultSet();
-            for (int i = 0; i < r.FieldCount; i++) rs.Names.Add(r.GetName(i));
+            var schema = r.GetSchemaTable();
+            for (int i = 0; i < r.FieldCount; i++)
+            {
+                rs.Names.Add(r.GetName(i));
+                var column = schema.Rows[i];
+                string type = column["BaseTableName"] is string table ? DeclaredType(column["BaseSchemaName"] as string, table, (string)column["BaseColumnName"]) : null;
+                try { type ??= r.GetDataTypeName(i); }   // the type of the first value
+                catch (InvalidOperationException) { }
+                rs.Types.Add(type);
+            }
             while (Try(() => r.Read()))
             {
                 var row = new object[r.FieldCount];
                 for (int i = 0; i < row.Length; i++) row[i] = Value(r.GetValue(i));
                 rs.Rows.Add(row);
-                if (rs.Types.Count == 0)
-                    for (int i = 0; i < r.FieldCount; i++) rs.Types.Add(Try(() => r.GetDataTypeName(i)));
             }
             RowCount = rs.Rows.Count;
             Outputs.Add(rs);
@@ -610,7 +618,23 @@ public class Engine : IRewriteContext
             RowCount = Math.Max(0, r.RecordsAffected);
             Outputs.Add(RowCount);
         }
-        if (t[0].IsAny("create", "alter", "drop")) textColumns = null;
+        if (t[0].IsAny("create", "alter", "drop"))
+        {
+            textColumns = null;
+            declaredTypes.Clear();
+        }
+    }
+
+    /// <summary>A column's type as its CREATE TABLE declares it, e.g. decimal(18,4).</summary>
+    string DeclaredType(string schema, string table, string column)
+    {
+        string key = $"{schema}.{table}.{column}";
+        if (declaredTypes.TryGetValue(key, out var type)) return type;
+        using var cmd = Command("SELECT type FROM pragma_table_info(@table, @schema) WHERE name = @column");
+        cmd.Parameters.AddWithValue("@table", table);
+        cmd.Parameters.AddWithValue("@schema", schema ?? "main");
+        cmd.Parameters.AddWithValue("@column", column);
+        return declaredTypes[key] = cmd.ExecuteScalar() as string;
     }
 
     /// <summary>SELECT [TOP n] @a = expr, ... : the index of the first item when it assigns a variable.</summary>
