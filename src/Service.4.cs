@@ -70,7 +70,7 @@ public partial class Service : System.Web.Services.WebService
                 JObject newdata = (JObject)re["data"];
 
                 int int_total = 0;
-                if (int.TryParse(newdata["total"].ToString(), out int_total))
+                if (int.TryParse(newdata["total"].ToString(), out int_total) && int_total > 0) // with no rows there is no qcAdj column to select (as in getMEShonqc12h_SAP)
                 {
                     DataTable table = (DataTable)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(newdata["rows"]), typeof(DataTable));
 
