@@ -14,7 +14,8 @@ using Xunit;
 public static class Api
 {
     public const string Url = "http://127.0.0.1:18000/Service.asmx/";
-    public static readonly string Run = Path.Combine(Path.GetDirectoryName(typeof(Api).Assembly.Location), "../../../../run");
+    // CodeBase, not Location: the runner runs a shadow copy of the assembly from /tmp.
+    public static readonly string Run = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Api).Assembly.CodeBase).LocalPath), "../../../../run");
 
     /// <summary>POSTs form fields to a web method; returns the status code and the body.</summary>
     public static (int status, string body) Call(string method, params string[] nameValues)
