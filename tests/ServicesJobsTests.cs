@@ -306,4 +306,95 @@ public class ServicesJobsTests
         Assert.Equal("S01 2 E1001", $"{grant["sealId"]} {grant["applyCount"]} {grant["applyerUserName"]}");
         Assert.StartsWith("NG,", Api.Text(Api.Call("sealAuthorize", "title", title, "sealId", "", "applyerUserName", "E1001", "applyCount", "2").body));
     }
+
+    static void Material(string matnr, string werks, string maktx, string zdpgl = "", string lvorm = "", string mmsta = "") =>
+        Api.Sql("EKP", "INSERT INTO sap_Material (MATNR, WERKS, MAKTX, ZGGXH, ZDPGL, LVORM, MMSTA) VALUES (@m, @w, @t, '10x20', @z, @l, @s)",
+                "@m", matnr, "@w", werks, "@t", maktx, "@z", zdpgl, "@l", lvorm, "@s", mmsta);
+
+    [Fact]
+    public void searchMaterial_finds_the_materials_matching_every_field_given()
+    {
+        var matnr = Unique("M");
+        Material(matnr, "1010", "螺丝 M3");
+        Material(matnr, "1020", "螺丝 M3");
+        var answer = Form("searchMaterial", "searchParams", JsonConvert.SerializeObject(new { MATNR = matnr, WERKS = "1010", ZGGXH = " " }));
+        Assert.Equal(1, (int)answer["count"]);
+        Assert.Equal("1010 螺丝 M3", $"{answer["data"][0]["WERKS"]} {answer["data"][0]["MAKTX"]}");
+    }
+
+    [Fact]
+    public void GetZDPGL_refuses_materials_managed_as_single_items()
+    {
+        string a = Unique("M"), b = Unique("M");
+        Material(a, "1010", "A");
+        Material(b, "1010", "B", zdpgl: "Y");
+        Assert.Equal("", (string)Form("GetZDPGL", "MATNR", JsonConvert.SerializeObject(new[] { a }))["msg"]);
+        Assert.Equal("WH11不能导入单品管理的物品", (string)Form("GetZDPGL", "MATNR", JsonConvert.SerializeObject(new[] { a, b }))["msg"]);
+        Assert.Equal("未找到对应物料", (string)Form("GetZDPGL", "MATNR", JsonConvert.SerializeObject(new[] { Unique("M") }))["msg"]);
+    }
+
+    [Fact]
+    public void GetLVORM_names_the_deleted_and_frozen_materials_of_each_plant()
+    {
+        string a = Unique("M"), b = Unique("M");
+        Material(a, "1010", "A", lvorm: "X");
+        Material(a, "1020", "A");
+        Material(b, "1020", "B", mmsta: "99");
+        var answer = Form("GetLVORM", "WERKS", JsonConvert.SerializeObject(new[] { "1010", "1020", "1020" }), "MATNR", JsonConvert.SerializeObject(new[] { a, a, b }));
+        Assert.Equal($"1010 {a}已经删除，1020 {b}已经冻结，", (string)answer["msg"]);
+    }
+
+    [Fact]
+    public void updateSAPYDH_signs_the_waybill_in_SAP_and_logs_it()
+    {
+        string waybill = Unique("YD"), openid = Unique("o");
+        var answer = Form("updateSAPYDH", "ZYDH", waybill, "name", "张三", "company", "hxdz", "openid", openid, "RFC", "ZSDFU_OA_09");
+        Assert.Equal(200, (int)answer["code"]);
+        Assert.Equal("S", (string)answer["data"]["ES_RET"]["CODE"]);
+        Assert.Equal(waybill, (string)LastBody(Sap, "/800/OA/ZINVOICE")["IT_DATA"]["item"][0]["ZYDH"]);
+        var log = Api.Sql("HXDZAPP", "SELECT ZYDH, name, company FROM KDLog WHERE openid = @o", "@o", openid);
+        Assert.Equal(waybill + " 张三 hxdz", string.Join(" ", log.Rows[0].ItemArray));
+    }
+
+    [Fact]
+    public void Honqm15_GetData_sums_the_stock_MES_holds_for_the_equipment()
+    {
+        var dev = Unique("5D");
+        Rows("mes.honqm15", new { devNo = dev, mtArea = "A1", mtQty = 3 }, new { devNo = dev, mtArea = "A2", mtQty = 4 }, new { devNo = "X" + dev, mtQty = 100 });
+        var answer = Post("Honqm15_GetData", new { Program = "MES", IsFormal = "Y", devNo = dev });
+        Assert.Equal("200 7", $"{answer["code"]} {answer["qty"]}");
+        Assert.Equal(dev, (string)LastBody("mes.example", "/landezo/honqm15/getDataD1.ws")["devNo"]);
+    }
+
+    [Fact]
+    public void XYLMESORSAP_asks_MES_for_numbers_starting_with_5_and_SAP_for_the_others()
+    {
+        var dev = Unique("5D");
+        Rows("mes.honqm15", new { devNo = dev, mtQty = 2 }, new { devNo = dev, mtQty = 5 });
+        Assert.Equal(7, (int)Post("XYLMESORSAP", new { Program = "MES", IsFormal = "Y", devNo = dev })["ET_DATA"]["item"][0]["SLABS"]);
+        var matnr = Unique("M");
+        Rows("sap.MARD", new { MATNR = matnr, WERKS = "1010", LGORT = "L01", SLABS = 12 }, new { MATNR = matnr, WERKS = "1020", LGORT = "L09", SLABS = 1 });
+        var item = Post("XYLMESORSAP", new { Program = "SAP", IsFormal = "Y", devFno = matnr, WERKS = "1010" })["ET_DATA"]["item"].Single();
+        Assert.Equal("12 L01", $"{item["SLABS"]} {item["LGORT"]}");
+        Assert.Equal(matnr, (string)LastBody(Sap, "/800/OA/INVENTORYQUERY")["devFno"]);
+    }
+
+    [Fact]
+    public void Honqm13_SaveData_sends_the_rows_with_their_check_results_defaulted()
+    {
+        var no = Unique("MRO");
+        var answer = Post("Honqm13_SaveData", new { Program = "MES", IsFormal = "Y", data = new[] { new { qmNo = no, qmStatus = "", qmTstatus = "1" } } });
+        Assert.Equal(200, (int)answer["code"]);
+        var row = LastBody("mes.example", "/landezo/honqm13/saveQm13.ws")["data"][0];
+        Assert.Equal(no + " 0 1", $"{row["qmNo"]} {row["qmStatus"]} {row["qmTstatus"]}");
+    }
+
+    [Fact]
+    public void AssetsChange_answers_the_code_and_message_SAP_gave()
+    {
+        var asset = Unique("A");
+        var answer = Api.Text(Api.Call("AssetsChange", "BUKRS", "1000", "ANLN1", asset, "ANLN2", "0", "KOSTL", "C1", "ORD43", "", "ZGLDW", "", "ZZCLB", "", "KFZKZ", "").body);
+        Assert.Equal($"S:资产 {asset}-0 已修改", answer);
+        Assert.Equal("C1", (string)LastBody(Sap, "/800/OA/ASSETSCHANGE")["IS_DATA"]["KOSTL"]);
+    }
 }
