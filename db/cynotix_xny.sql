@@ -1,0 +1,2 @@
+-- HR catalog cynotix_xny: the tables, procedures and functions every HR catalog shares
+:r hr.sql
