@@ -453,7 +453,7 @@ public partial class Service : System.Web.Services.WebService
             maxDate = DateTime.Now.AddMonths(-1).ToString("yyyy/MM");
         }
         DateTime curDateTime = DateTime.Parse(waged_mon.Insert(4, "/") + "/01");
-        if (DateTime.Parse(maxDate + "/01") > curDateTime)
+        if (DateTime.Parse(maxDate + "/01") < curDateTime)
         {
             waged_mon = maxDate.Replace("/","");
         }

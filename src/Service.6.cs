@@ -241,7 +241,7 @@ public partial class Service : System.Web.Services.WebService
 		                                               HT_CODE =  @HT_CODE ;
                                                        UPDATE H_HT_1 SET ht_enabled = 0 , ht_new_flag = 0 where HT_CODE =  @HT_CODE ;", oa_number, startDate, endDate, sys_user, item["HT_CODE"].ToString().Trim());
                     db = new Database();
-                    db.Type = "0";
+                    db.Type = ywtype;
                     SqlParameter[] prams2 ={ db.MakeInParam("@OA_number",SqlDbType.NVarChar, 50,oa_number),
                                              db.MakeInParam("@startDate",SqlDbType.NVarChar, 50,startDate),
                                              db.MakeInParam("@endDate",SqlDbType.NVarChar, 50,endDate),
