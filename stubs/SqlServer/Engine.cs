@@ -86,7 +86,7 @@ public class Engine : IRewriteContext
         Db.Open();
         Raw("PRAGMA journal_mode=WAL; PRAGMA busy_timeout=30000; CREATE TABLE IF NOT EXISTS __modules(name TEXT PRIMARY KEY COLLATE NOCASE, kind TEXT, body TEXT)");
         Functions.Register(Db);
-        using var cmd = Command("SELECT name FROM __modules WHERE kind = 'function'");
+        using var cmd = Own("SELECT name FROM __modules WHERE kind = 'function'");
         using var r = cmd.ExecuteReader();
         while (r.Read()) RegisterFunction(r.GetString(0));
     }
@@ -530,8 +530,7 @@ public class Engine : IRewriteContext
         int p = 0;
         var t = Lexer.Tokenize(name);
         name = Name(t, ref p);
-        using var cmd = Command("SELECT kind, body FROM __modules WHERE name = @name");
-        cmd.Parameters.AddWithValue("@name", name);
+        using var cmd = Own("SELECT kind, body FROM __modules WHERE name = @name", ("@name", name));
         using var r = cmd.ExecuteReader();
         return r.Read() ? (r.GetString(0), r.GetString(1)) : (null, null);
     }
@@ -630,10 +629,7 @@ public class Engine : IRewriteContext
     {
         string key = $"{schema}.{table}.{column}";
         if (declaredTypes.TryGetValue(key, out var type)) return type;
-        using var cmd = Command("SELECT type FROM pragma_table_info(@table, @schema) WHERE name = @column");
-        cmd.Parameters.AddWithValue("@table", table);
-        cmd.Parameters.AddWithValue("@schema", schema ?? "main");
-        cmd.Parameters.AddWithValue("@column", column);
+        using var cmd = Own("SELECT type FROM pragma_table_info(@table, @schema) WHERE name = @column", ("@table", table), ("@schema", schema ?? "main"), ("@column", column));
         return declaredTypes[key] = cmd.ExecuteScalar() as string;
     }
 
@@ -686,20 +682,28 @@ public class Engine : IRewriteContext
         RowCount = n;
     }
 
+    /// <summary>A command with the variables of the frame that its text names as parameters.</summary>
     SqliteCommand Command(string sql)
     {
-        var cmd = Db.CreateCommand();
-        cmd.CommandText = sql;
+        if (Environment.GetEnvironmentVariable("SQLSERVER_TRACE") != null) Console.WriteLine($"[{Catalog}] {sql}");
+        var cmd = Own(sql);
         foreach (var (name, v) in frame.Vars)
             if (sql.Contains(name.ToLowerInvariant(), StringComparison.Ordinal)) cmd.Parameters.AddWithValue(name.ToLowerInvariant(), v.Value ?? DBNull.Value);
         return cmd;
     }
 
-    void Raw(string sql, params (string, object)[] parameters)
+    /// <summary>A command of the stand-in's own, with the given parameters.</summary>
+    SqliteCommand Own(string sql, params (string, object)[] parameters)
     {
-        using var cmd = Db.CreateCommand();
+        var cmd = Db.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (n, v) in parameters) cmd.Parameters.AddWithValue(n, v ?? DBNull.Value);
+        return cmd;
+    }
+
+    void Raw(string sql, params (string, object)[] parameters)
+    {
+        using var cmd = Own(sql, parameters);
         Try(() => cmd.ExecuteNonQuery());
     }
 
@@ -729,7 +733,7 @@ public class Engine : IRewriteContext
         {
             textColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var numeric = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            using var cmd = Command("SELECT p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')");
+            using var cmd = Own("SELECT p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')");
             using var r = cmd.ExecuteReader();
             while (r.Read()) (Rewrite.IsTextType(r.GetString(1)) ? textColumns : numeric).Add(r.GetString(0));
             textColumns.ExceptWith(numeric);
