@@ -21,6 +21,8 @@ public class OaJobsTests
         return credentials;
     }
 
+    static readonly Random Rng = new Random();
+
     static string NewKey() => Guid.NewGuid().ToString("N").Substring(0, 10);
 
     static void Ekp(string sql, params object[] nameValues) => Api.Sql("EKP", sql, nameValues);
@@ -204,7 +206,7 @@ public class OaJobsTests
     [Fact]
     public void GetOAFieldInfo_answers_the_address_and_field_mappings_of_a_form()
     {
-        int formId = new Random().Next(100000, int.MaxValue);
+        int formId = Rng.Next(100000, int.MaxValue);
         Ekp("INSERT INTO FormAddress (FormID, ApiAddress, TestNode) VALUES (@f, 'http://mes.example/api', 'N2')", "@f", formId);
         Ekp("INSERT INTO OutFieldToOaField (FormID, Type, OutFieldId, OutFieldPid, OaFieldId, OaFieldSort) VALUES (@f, 1, 'qty', '', 'fd_qty', 2), (@f, 1, 'item', '', 'fd_item', 1), (@f, 2, 'no', '', 'fd_no', 1)",
             "@f", formId);
@@ -220,7 +222,7 @@ public class OaJobsTests
     /// <summary>An HR employee (catalog cynotix_xhc) with a phone on file; the emp_id has no company prefix.</summary>
     static string AddEmployee(string phone)
     {
-        string empId = "OA" + new Random().Next(10000000, 99999999);
+        string empId = "OA" + Rng.Next(10000000, 99999999);
         Api.Sql("cynotix_xhc", "INSERT INTO h_emp_mstr (emp_id, emp_name, emp_addrter) VALUES (@id, '李四', @phone)", "@id", empId, "@phone", phone);
         return empId;
     }
@@ -231,7 +233,7 @@ public class OaJobsTests
     [Fact]
     public void GetVerificationCode_texts_a_code_to_the_phone_on_file_once_a_minute()
     {
-        string phone = "139" + new Random().Next(10000000, 99999999);
+        string phone = "139" + Rng.Next(10000000, 99999999);
         string empId = AddEmployee(phone);
 
         var wrongPhone = Call("getVerificationCode", "emp_id", empId, "phone", "13000000000");
@@ -251,7 +253,7 @@ public class OaJobsTests
     [Fact]
     public void MatchVerificationCode_resets_the_OA_password_once_per_code()
     {
-        string phone = "138" + new Random().Next(10000000, 99999999);
+        string phone = "138" + Rng.Next(10000000, 99999999);
         string empId = AddEmployee(phone);
         Ekp("INSERT INTO sys_org_person (fd_id, fd_login_name, fd_password) VALUES (@id, @login, 'old')", "@id", "p" + empId, "@login", empId);
         Call("getVerificationCode", "emp_id", empId, "phone", phone);
