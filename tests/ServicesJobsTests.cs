@@ -32,8 +32,12 @@ public class ServicesJobsTests
     /// <summary>Posts a raw JSON body to a method that reads it itself; its JSON answer.</summary>
     static JObject Post(string method, object body) => JObject.Parse(Api.Send(method, JsonConvert.SerializeObject(body)).body);
 
-    /// <summary>Posts form fields to a method that returns a string of JSON.</summary>
-    static JObject Form(string method, params string[] nameValues) => JObject.Parse(Api.Text(Api.Call(method, nameValues).body));
+    /// <summary>Posts form fields; the JSON answer, whether the method returns it as a string or writes it itself.</summary>
+    static JObject Form(string method, params string[] nameValues)
+    {
+        var body = Api.Call(method, nameValues).body;
+        return JObject.Parse(body.StartsWith("<") ? Api.Text(body) : body);
+    }
 
     [Fact]
     public void ACCOUNTVOUCHERS_posts_the_voucher_lines_and_answers_the_SAP_document_number()
@@ -180,11 +184,11 @@ public class ServicesJobsTests
         Rows("sap.TCURR", new { FCURR = currency, TCURR = "CNY", UKURS = "7.1", GDATU = "20200101" },
                           new { FCURR = currency, TCURR = "CNY", UKURS = "7.25", GDATU = "20250101" },
                           new { FCURR = "X" + currency, TCURR = "CNY", UKURS = "1.5", GDATU = "20250101" });
-        var answer = JObject.Parse(Api.Call("GetSAPHL", "FROM_CURR", currency).body);
+        var answer = Form("GetSAPHL", "FROM_CURR", currency);
         Assert.Equal(200, (int)answer["code"]);
         Assert.Equal("7.25", (string)answer["data"]["EXCH_RATE"]);
         Assert.Equal(currency, (string)LastBody(Sap, "/800/OA/ZRATE")["FROM_CURR"]);
-        answer = JObject.Parse(Api.Call("GetSAPHL", "FROM_CURR", "Y" + currency).body);
+        answer = Form("GetSAPHL", "FROM_CURR", "Y" + currency);
         Assert.Equal(400, (int)answer["code"]);
     }
 
@@ -214,7 +218,7 @@ public class ServicesJobsTests
     public void SUPPLIERMAINTENANCE_answers_what_SAP_answered()
     {
         var name = Unique("供应商");
-        var answer = JObject.Parse(Api.Call("SUPPLIERMAINTENANCE", "Json", JsonConvert.SerializeObject(new { IS_DATA = new { NAME1 = name, BUKRS = "1000" } })).body);
+        var answer = Form("SUPPLIERMAINTENANCE", "Json", JsonConvert.SerializeObject(new { IS_DATA = new { NAME1 = name, BUKRS = "1000" } }));
         Assert.Equal("S", (string)answer["ES_RET"]["CODE"]);
         Assert.Contains(name, (string)answer["ES_RET"]["MSG"]);
         Assert.Equal(name, (string)LastBody(Sap, "/800/OA/SUPPLIERMAINTENANCE")["IS_DATA"]["NAME1"]);
