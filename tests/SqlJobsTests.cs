@@ -83,7 +83,7 @@ public class SqlJobsTests
     }
 
     [Fact]
-    public void AcceptSRM_gives_the_item_its_cheapest_accepted_quote_and_closes_the_inquiry()
+    public void AcceptSRM_gives_the_item_its_cheapest_accepted_quote_and_closes_the_inquiry_which_then_takes_no_more()
     {
         int hid = NewId("cynotix_MES", $"insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values('Q{Key}', '1')");
         Api.Sql("cynotix_MES", "insert into ZSDT_SALEPRI_ITEM(HID, RID, WLH, errmsg) values(@h, 1, @w, 'send') insert into ZSDT_SALEPRI_RECORD(HID, RID, WLH) values(@h, 1, @w)", "@h", hid, "@w", "M" + Key);
@@ -95,10 +95,12 @@ public class SqlJobsTests
         Assert.Equal("V2 11.2500 品牌 ok", string.Join(" ", item.ItemArray));
         Assert.Equal(2, Api.Sql("cynotix_MES", "select * from ZSDT_SALEPRI_SRM where HID = @h", "@h", hid).Rows.Count);
         Assert.Equal("3", Api.Sql("cynotix_MES", "select BJStatus from ZSDT_SALEPRI_HEAD where ID = @h", "@h", hid).Rows[0][0]);
+        var again = Post("acceptSRM", "data=" + HttpUtility.UrlEncode(data), Credential());
+        Assert.StartsWith("当前报价已完成", (string)again["msg"]);
     }
 
     [Fact]
-    public void AcceptGYS_stores_the_supplier_quote_details_on_its_SRM_row()
+    public void AcceptGYS_stores_the_supplier_quote_details_on_its_SRM_row_until_purchasing_has_approved_it()
     {
         int hid = NewId("cynotix_MES", $"insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values('Q{Key}', '1')");
         Api.Sql("cynotix_MES", "insert into ZSDT_SALEPRI_SRM(HID, RID, WLH, ZLIFNR, STATUS) values(@h, 1, @w, 'V3', 1)", "@h", hid, "@w", "G" + Key);
@@ -107,6 +109,10 @@ public class SqlJobsTests
         Assert.Equal(200, (int)answer["code"]);
         var row = Api.Sql("cynotix_MES", "select STATUS, NETPR_LC, feedback from ZSDT_SALEPRI_SRM where HID = @h", "@h", hid).Rows[0];
         Assert.Equal("2 9.8 可供货", string.Join(" ", row.ItemArray));
+
+        Api.Sql("cynotix_MES", "update ZSDT_SALEPRI_SRM set STATUS = 9 where HID = @h", "@h", hid);
+        var approved = Post("acceptGYS", "data=" + HttpUtility.UrlEncode(data), Credential());
+        Assert.StartsWith("[\"第0行采购已经审核不允许再传\"]", (string)approved["msg"]);
     }
 
     [Fact]

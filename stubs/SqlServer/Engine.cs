@@ -12,8 +12,10 @@
 //     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  RAISERROR('msg', 16, 1);
 //     THROW n, 'msg', 1;  BEGIN TRAN / COMMIT / ROLLBACK;  PRINT (ignored);  SET NOCOUNT ON|OFF (other SET options ignored);
 //     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
-//   Statements need no ';' between them. Not accepted: cursors, table variables and #temp tables across
-//   statements of a procedure, TRY/CATCH, dynamic SQL (EXEC('...')), table-valued functions.
+//   Statements need no ';' between them. Not accepted: cursors, table variables, #temp tables, SELECT ... INTO,
+//   UPDATE/DELETE with a FROM clause of joins (write UPDATE t SET c = (SELECT ...) WHERE ...), TRY/CATCH,
+//   dynamic SQL (EXEC('...')), table-valued functions.
+// SQLSERVER_TRACE=1 in the environment prints each statement as SQLite gets it.
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 
@@ -598,10 +600,8 @@ public class Engine : IRewriteContext
             {
                 rs.Names.Add(r.GetName(i));
                 var column = schema.Rows[i];
-                string type = column["BaseTableName"] is string table ? DeclaredType(column["BaseSchemaName"] as string, table, (string)column["BaseColumnName"]) : null;
-                try { type ??= r.GetDataTypeName(i); }   // the type of the first value
-                catch (InvalidOperationException) { }
-                rs.Types.Add(type);
+                // an expression has no declared type: its values tell (WireType.For)
+                rs.Types.Add(column["BaseTableName"] is string table ? DeclaredType(column["BaseSchemaName"] as string, table, (string)column["BaseColumnName"]) : null);
             }
             while (Try(() => r.Read()))
             {
@@ -718,6 +718,7 @@ public class Engine : IRewriteContext
             if (m.StartsWith("no such column: ")) throw new TsqlError(207, $"Invalid column name '{m.Substring(16).Split('.').Last()}'.");
             if (m.StartsWith("UNIQUE constraint failed")) throw new TsqlError(2627, $"Violation of PRIMARY KEY or UNIQUE constraint. Cannot insert duplicate key ({m.Substring(26)}).", 14);
             if (m.StartsWith("NOT NULL constraint failed: ")) throw new TsqlError(515, $"Cannot insert the value NULL into column '{m.Substring(28).Split('.').Last()}'; column does not allow nulls. INSERT fails.");
+            if (m.StartsWith("no such function: ")) throw new TsqlError(4121, $"Cannot find either column \"dbo\" or the user-defined function or aggregate \"dbo.{m.Substring(18)}\", or the name is ambiguous.");
             if (m.Contains("syntax error")) throw new TsqlError(102, "Incorrect syntax: " + m, 15);
             throw new TsqlError(50000, m);
         }

@@ -457,7 +457,10 @@ public static class Rewrite
         if (first.Kind == K.Word)
         {
             if (first.Is("tsql_convert")) return t[from + 2].Kind == K.Str && IsTextType(t[from + 2].Text);
-            if (first.IsAny("ifnull", "coalesce", "max", "min")) return IsString(t, from + 2, Comma(t, from + 2, to) - 1, ctx, text);
+            if (first.IsAny("ifnull", "coalesce", "max", "min"))
+                for (int a = from + 2; a < to; a = Comma(t, a, to) + 1)
+                    if (IsString(t, a, Comma(t, a, to) - 1, ctx, text)) return true;
+            if (first.IsAny("ifnull", "coalesce", "max", "min")) return false;
             return StringFunctions.Contains(first.Text);
         }
         if (first.Op("("))
