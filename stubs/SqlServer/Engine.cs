@@ -33,6 +33,9 @@ public class ResultSet
     public List<object[]> Rows = new();
 }
 
+/// <summary>A change of the transaction, with its ENVCHANGE type.</summary>
+public enum Tran { Begin = 8, Commit = 9, Rollback = 10 }
+
 /// <summary>An argument of a procedure call: by name or by position.</summary>
 public class Arg
 {
@@ -73,7 +76,7 @@ public class Engine : IRewriteContext
     public int TranCount { get; private set; }
     public long RowCount { get; private set; }
     public bool NoCount;
-    /// <summary>What the request has produced so far: ResultSet or a row count (long).</summary>
+    /// <summary>What the request has produced so far: ResultSet, a row count (long) or Tran.</summary>
     public List<object> Outputs = new();
     Frame frame = new();
     HashSet<string> textColumns;
@@ -151,15 +154,20 @@ public class Engine : IRewriteContext
         return f.Return == null ? 0 : (int)System.Convert.ToInt64(f.Return, CultureInfo.InvariantCulture);
     }
 
+    // A transaction that begins or ends is told to the client (Tran in Outputs), as SQL Server does.
     public void Begin()
     {
-        if (TranCount++ == 0) Raw("BEGIN IMMEDIATE");
+        if (TranCount++ > 0) return;
+        Raw("BEGIN IMMEDIATE");
+        Outputs.Add(Tran.Begin);
     }
 
     public void Commit()
     {
         if (TranCount == 0) throw new TsqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-        if (--TranCount == 0) Raw("COMMIT");
+        if (--TranCount > 0) return;
+        Raw("COMMIT");
+        Outputs.Add(Tran.Commit);
     }
 
     public void Rollback()
@@ -167,6 +175,7 @@ public class Engine : IRewriteContext
         if (TranCount == 0) throw new TsqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
         TranCount = 0;
         Raw("ROLLBACK");
+        Outputs.Add(Tran.Rollback);
     }
 
     // ---- parsing ----

@@ -334,6 +334,7 @@ public class TdsSession
                 Results(w, rs);
                 w.Done(done, Tds.MORE | Tds.COUNT, rs.Rows.Count);
             }
+            else if (o is Tran change) Transaction(w, change);
             else w.Done(done, (ushort)(Tds.MORE | (engine.NoCount ? 0 : Tds.COUNT)), (long)o);
         }
         if (error != null)
@@ -442,36 +443,31 @@ public class TdsSession
     void TransactionManager(byte[] d)
     {
         int p = Headers(d);
-        int request = BitConverter.ToUInt16(d, p);
+        int request = BitConverter.ToUInt16(d, p), flags = p + 3 + d[p + 2] * 2;
         var w = new Writer();
-        try
+        var error = Produce(w, Tds.DONE, () =>
         {
-            switch (request)
-            {
-                case 5: engine.Begin(); Began(w); break;
-                case 7:
-                case 8:
-                    if (request == 7) engine.Commit(); else engine.Rollback();
-                    w.U8(0xE3); w.U16(1 + 1 + 1 + 8); w.U8((byte)(request == 7 ? 9 : 10)); w.U8(0); w.U8(8); w.U64((ulong)transaction);
-                    int nameLength = d[p + 2];
-                    if ((d[p + 3 + nameLength * 2] & 1) != 0) { engine.Begin(); Began(w); }   // commit/rollback and begin again
-                    break;
-                default: throw new TsqlError(50000, "Transaction manager request " + request + " is not supported.");
-            }
-            w.Done(Tds.DONE, 0, 0);
-        }
-        catch (TsqlError e)
-        {
-            Error(w, e);
-            w.Done(Tds.DONE, Tds.ERROR, 0);
-        }
+            if (request == 5) engine.Begin();
+            else if (request == 7) engine.Commit();
+            else if (request == 8) engine.Rollback();
+            else throw new TsqlError(50000, "Transaction manager request " + request + " is not supported.");
+            if (request != 5 && flags < d.Length && (d[flags] & 1) != 0) engine.Begin();   // and begin a new one
+        });
+        w.Done(Tds.DONE, error != null ? Tds.ERROR : (ushort)0, 0);
         Send(w);
     }
 
-    void Began(Writer w)
+    /// <summary>ENVCHANGE of a transaction begun (its new descriptor) or ended (the old one).</summary>
+    void Transaction(Writer w, Tran change)
     {
-        transaction++;
-        w.U8(0xE3); w.U16(1 + 1 + 8 + 1); w.U8(8); w.U8(8); w.U64((ulong)transaction); w.U8(0);
+        if (change == Tran.Begin) transaction++;
+        w.U8(0xE3);
+        w.U16(1 + 1 + 8 + 1);
+        w.U8((byte)change);
+        if (change != Tran.Begin) w.U8(0);
+        w.U8(8);
+        w.U64((ulong)transaction);
+        if (change == Tran.Begin) w.U8(0);
     }
 }
 
