@@ -62,7 +62,7 @@ public static class Functions
         return null;
     }
 
-    static DateTime DateOf(object v, string type = "datetime") =>
+    static DateTime DateOf(object v) =>
         Date(v) ?? throw new TsqlError(241, "Conversion failed when converting date and/or time from character string.");
 
     static object Part(string part, object d)
