@@ -219,10 +219,11 @@ public static class Rewrite
         if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(K.Word, "into"));
         if (t.Count > 1 && t[0].Is("delete") && !t[1].Is("from")) t.Insert(1, new Tok(K.Word, "from"));
         if (t.Count > 1 && t[0].Is("truncate") && t[1].Is("table")) { t[0] = new Tok(K.Word, "delete"); t[1] = new Tok(K.Word, "from"); }
-        if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) CreateTable(t);
+        if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) { CreateTable(t); Dates.Triggers(t); }
         if (t.Count > 1 && t[0].Is("create")) t.RemoveAll(x => x.IsAny("clustered", "nonclustered"));
         Aliases(t);
         Plus(t, ctx);
+        Dates.Compare(t, ctx);
         Variables(t, ctx);
         return Lexer.Render(t);
     }
