@@ -9,12 +9,12 @@
 //   statements: DECLARE @a type [= expr], @b type ...;  SET @x = expr | (SELECT ...);  SET @x += expr;
 //     SELECT @x = expr, @y = expr [FROM ... WHERE ...] (the last row wins; no row leaves them as they were);
 //     IF cond stmt [ELSE stmt], cond may use EXISTS(...), NOT, AND, OR, IS NULL;  WHILE cond stmt, BREAK, CONTINUE;
-//     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  RAISERROR('msg', 16, 1);
+//     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  EXEC (string expr);  RAISERROR('msg', 16, 1);
 //     THROW n, 'msg', 1;  BEGIN TRAN / COMMIT / ROLLBACK;  PRINT (ignored);  SET NOCOUNT ON|OFF (other SET options ignored);
 //     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
 //   Statements need no ';' between them. Not accepted: cursors, table variables, #temp tables, SELECT ... INTO,
-//   UPDATE/DELETE with a FROM clause of joins (write UPDATE t SET c = (SELECT ...) WHERE ...), TRY/CATCH,
-//   dynamic SQL (EXEC('...')), table-valued functions.
+//   DELETE with a FROM clause of joins (UPDATE alias SET .. FROM .. JOIN: UpdateFrom.cs), TRY/CATCH,
+//   table-valued functions.
 // SQLSERVER_TRACE=1 in the environment prints each statement as SQLite gets it.
 using System.Globalization;
 using Microsoft.Data.Sqlite;
@@ -502,6 +502,7 @@ public class Engine : IRewriteContext
     /// <summary>EXEC [@rc =] name [@p =] value [OUTPUT], ...</summary>
     void Exec(List<Tok> t)
     {
+        if (t.Count > 0 && t[0].Op("(")) { RunBatch(Functions.Text(Eval(t.GetRange(1, Lexer.Close(t, 0) - 1)))); return; }
         int p = 0;
         string status = null;
         if (t.Count > 2 && t[0].Kind == K.Var && t[1].Op("=")) { status = t[0].Text; p = 2; }

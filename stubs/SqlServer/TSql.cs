@@ -223,6 +223,7 @@ public static class Rewrite
         if (t.Count > 1 && t[0].Is("create")) t.RemoveAll(x => x.IsAny("clustered", "nonclustered"));
         Aliases(t);
         Plus(t, ctx);
+        UpdateFrom.Rewrite(t);
         Dates.Compare(t, ctx);
         Variables(t, ctx);
         return Lexer.Render(t);
