@@ -465,6 +465,14 @@ public static class Rewrite
             if (first.IsAny("ifnull", "coalesce", "max", "min")) return false;
             return StringFunctions.Contains(first.Text);
         }
+        if (first.Op("(") && t[from + 1].Is("select"))
+        {
+            // a subquery is text when the first item of its select list is
+            int end = from + 2;
+            for (int depth = 0; end < to && !(depth == 0 && (t[end].Op(",") || t[end].IsAny("from", "as"))); end++)
+                depth += t[end].Op("(") ? 1 : t[end].Op(")") ? -1 : 0;
+            return IsString(t, from + 2, end - 1, ctx, text);
+        }
         if (first.Op("("))
         {
             for (int j = from + 1; j < to; j++) if (text.Contains(j) || t[j].Op("||")) return true;

@@ -402,7 +402,7 @@ public class TdsSession
         {
             var a = new RpcParam();
             int n = d[p++];
-            a.Name = n == 0 ? null : Encoding.Unicode.GetString(d, p, n * 2);
+            a.Name = n == 0 ? null : Encoding.Unicode.GetString(d, p, n * 2).TrimEnd();   // SqlClient sends "@emp_level " as written; SQL Server matches it
             p += n * 2;
             a.Status = d[p++];
             a.Output = (a.Status & 1) != 0;
