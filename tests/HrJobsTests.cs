@@ -60,9 +60,16 @@ public class HrJobsTests
         Assert.Equal("emp_level", Cell("cynotix_xhc", "select emp_level from h_emp_mstr where emp_id = @id", "@id", id));
 
         Assert.Equal("true", Form("h_in", "emplid", id, "addrter", phone));
+    }
+
+    [Fact]
+    public void h_in_refuses_a_wrong_phone_and_an_employee_who_has_left()
+    {
+        string id = Emp("cynotix_xhc");
         Assert.Equal("false", Form("h_in", "emplid", id, "addrter", "13000000000"));
+        Assert.Equal("true", Form("h_in", "emplid", id, "addrter", Phone(id)));
         Api.Sql("cynotix_xhc", "update h_emp_mstr set emp_state = 3 where emp_id = @id", "@id", id);
-        Assert.Equal("false", Form("h_in", "emplid", id, "addrter", phone));
+        Assert.Equal("false", Form("h_in", "emplid", id, "addrter", Phone(id)));
     }
 
     [Fact]
@@ -179,11 +186,20 @@ public class HrJobsTests
         string code = Regex.Match(sms, @"content=[^&]*?(\d{6})").Groups[1].Value;
         Assert.Equal(code, Cell("cynotix_xhc", "select emp_VerificationCode from h_emp_password where emp_id = @id", "@id", id));
 
-        string wrong = code == "111111" ? "222222" : "111111";
-        Assert.StartsWith("验证码错误", (string)JObject.Parse(Form("VerificationCodeMatch", "emp_id", id, "code", wrong, "pwdMD5", pass))["msg"]);
         Assert.Equal("修改成功", (string)JObject.Parse(Form("VerificationCodeMatch", "emp_id", id, "code", code, "pwdMD5", pass))["msg"]);
         Assert.Equal(pass, (string)FormJson("h_emp_password_select", "emp_id", id)["emp_pass"]);
         Assert.StartsWith("已有密码", (string)JObject.Parse(Form("register", "emp_id", id))["msg"]);
+    }
+
+    [Fact]
+    public void VerificationCodeMatch_refuses_a_wrong_code_and_an_unknown_number()
+    {
+        string id = Emp("hx_hhgd");
+        Api.Sql("hx_hhgd", "update h_emp_password set emp_VerificationCode = '135790' where emp_id = @id", "@id", id);
+        string Match(string emp, string code) => (string)JObject.Parse(Form("VerificationCodeMatch", "emp_id", emp, "code", code, "pwdMD5", "x"))["msg"];
+        Assert.Equal("验证码错误请检查输入内容", Match("HH" + id, "246800"));
+        Assert.Equal("未找到对应人员,请核对工号请检查输入内容", Match("HH" + NewId(), "135790"));
+        Assert.Equal("", Cell("hx_hhgd", "select emp_pass from h_emp_password where emp_id = @id", "@id", id));
     }
 
     [Fact]
@@ -346,12 +362,13 @@ public class HrJobsTests
     {
         string lead = Emp("cynotix_xhc"), member = Emp("cynotix_xhc"), other = Emp("cynotix_xhc");
         Api.Sql("Performance", "insert into JXGZZB values (@g)", "@g", "P" + member);
+        Api.Sql("EKP", "insert into sys_org_element (fd_id, fd_org_type, fd_no, fd_is_available, fd_is_business) values (@fd, 8, @no, 1, 1)", "@fd", "FD" + member, "@no", member);
         Api.Sql("cynotix_xhc", @"update h_emp_mstr set emp_superid = @lead, emp_category = '03' where emp_id in (@member, @other);
             insert into h_duty_category_ration_set values (@member, '03', @g);
             insert into h_duty_category_ration_set values (@other, '03', 'X1')", "@lead", lead, "@member", member, "@other", other, "@g", "P" + member);
         var r = Post("Get_EmpMstr", new { Company = "1010", emp_id = lead, IsParent = "Y" });
         Assert.True((bool)r["IsSuccess"], (string)r["msg"]);
-        Assert.Equal(new[] { member }, r["DataArray"].Select(t => (string)t["emp_id"]).ToArray());
+        Assert.Equal(new[] { member + "FD" + member }, r["DataArray"].Select(t => (string)t["emp_id"] + t["fd_id"]).ToArray());
         Assert.Equal("信息中心", (string)r["Data"]["cc_desc"]);
         var self = Post("Get_EmpMstr", new { Company = "1010", emp_id = other });
         Assert.Equal(other, (string)self["Data"]["emp_id"]);
@@ -443,6 +460,15 @@ public class HrJobsTests
     }
 
     [Fact]
+    public void Get_MonthHours_counts_from_the_cut_off_day_after_the_date()
+    {
+        string id = Emp("jmhy_hr");
+        foreach (var day in new[] { "2031-03-20", "2031-03-22", "2031-04-19", "2031-04-21" })
+            Api.Sql("jmhy_hr", "insert into h_leave_mstr (emp_id, leas_id, leam_begdate, leam_enddate, leam_hour) values (@id, 6, @b, @e, 2)", "@id", id, "@b", day + " 08:00", "@e", day + " 10:00");
+        Assert.Equal(4, Num(Post("Get_MonthHours", new { Company = "1020", emp_id = id, start_date = "2031-03-25", leam_type = "6" })["LeamHours"]));
+    }
+
+    [Fact]
     public void OvertimeApplication_writes_overtime_that_does_not_overlap()
     {
         string id = Emp("cynotix_xhc");
@@ -464,10 +490,11 @@ public class HrJobsTests
         string id = Emp("cynotix_xhc"), temp = Emp("cynotix_xhc", "临时工");
         Contract("cynotix_xhc", id);
         Contract("cynotix_xhc", temp);
+        Api.Sql("EKP", "insert into sys_org_element (fd_id, fd_org_type, fd_no) values (@fd, 8, @no)", "@fd", "FD" + id, "@no", id);
         var r = JObject.Parse(Api.Call("GetHT_DQ", "Json", "{\"startDate\":\"2031-03-01\",\"endDate\":\"2031-04-30\",\"emp_id\":\"\"}").body);
         Assert.True((bool)r["IsSuccess"], (string)r["Msg"]);
         var row = r["Data"].Single(t => (string)t["emp_id"] == id);
-        Assert.Equal(new[] { "2028-04-01~2031-03-31", "2031-04-01" }, new[] { (string)row["emp_con"], (string)row["start_con"] });
+        Assert.Equal(new[] { "2028-04-01~2031-03-31", "2031-04-01", "FD" + id }, new[] { (string)row["emp_con"], (string)row["start_con"], (string)row["fd_id"] });
         Assert.DoesNotContain(r["Data"], t => (string)t["emp_id"] == temp);
     }
 
