@@ -634,7 +634,7 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception("未找到对应人员,请核对工号");
             }
             DataRow dr = dt.Rows[0];
-            if (dr["emp_VerificationCode"].ToString().Replace(" ", "") == code)
+            if (dr["emp_VerificationCode"] != DBNull.Value && dr["emp_VerificationCode"].ToString().Replace(" ", "") == code)
             {
                 string sql2 = "update h_emp_password set emp_pass = @pwdMD5 ,emp_VerificationCodeDate = null,emp_VerificationCode = null  where emp_id = @emp_id ";
                 try

@@ -628,7 +628,7 @@ public partial class Service : System.Web.Services.WebService {
                     }
                     emp_id = emp_id.Replace("XNY", "NY");
                     int reselenum = -1;
-                    if (!leam_status.Equals("1")) {
+                    if (!leam_status.Equals(1)) {
                         #region Insert
                         System.Data.SqlClient.SqlParameter[] Param = new System.Data.SqlClient.SqlParameter[10] { Database.MakeInParam("@emp_id", System.Data.SqlDbType.NVarChar, 10, emp_id), Database.MakeInParam("@leam_begdate",  System.Data.SqlDbType.NVarChar,30,beg), Database.MakeInParam("@leam_enddate",  System.Data.SqlDbType.NVarChar,30,end),Database.MakeInParam("@leam_day",  System.Data.SqlDbType.Decimal,10,leam_day),
             Database.MakeInParam("@leam_hour",  System.Data.SqlDbType.Decimal,10,leam_hour),Database.MakeInParam("@leam_user",  System.Data.SqlDbType.NVarChar,20,leam_user),Database.MakeInParam("@leas_id",  System.Data.SqlDbType.Int,4,leas_id),Database.MakeOutParam("@msg",  System.Data.SqlDbType.NVarChar, 500),

@@ -192,11 +192,12 @@ public class HrJobsTests
     }
 
     [Fact]
-    public void VerificationCodeMatch_refuses_a_wrong_code_and_an_unknown_number()
+    public void VerificationCodeMatch_refuses_a_wrong_or_no_code_and_an_unknown_number()
     {
         string id = Emp("hx_hhgd");
-        Api.Sql("hx_hhgd", "update h_emp_password set emp_VerificationCode = '135790' where emp_id = @id", "@id", id);
         string Match(string emp, string code) => (string)JObject.Parse(Form("VerificationCodeMatch", "emp_id", emp, "code", code, "pwdMD5", "x"))["msg"];
+        Assert.Equal("验证码错误请检查输入内容", Match("HH" + id, ""));
+        Api.Sql("hx_hhgd", "update h_emp_password set emp_VerificationCode = '135790' where emp_id = @id", "@id", id);
         Assert.Equal("验证码错误请检查输入内容", Match("HH" + id, "246800"));
         Assert.Equal("未找到对应人员,请核对工号请检查输入内容", Match("HH" + NewId(), "135790"));
         Assert.Equal("", Cell("hx_hhgd", "select emp_pass from h_emp_password where emp_id = @id", "@id", id));
@@ -445,15 +446,16 @@ public class HrJobsTests
     // ---- Yiwei applications ----
 
     [Fact]
-    public void LeaveApplication_writes_a_leave_that_Get_MonthHours_counts_in_its_month()
+    public void LeaveApplication_writes_a_leave_once_and_Get_MonthHours_counts_it_in_its_month()
     {
         string id = Emp("cynotix_xhc");
-        object Leave(string day) => new { Company = "1010", Data = new[] { new { emp_id = id, leam_begdate = day, leam_begtime = "08:00", leam_enddate = day, leam_endtime = "17:00", leam_day = 1, leam_hour = 8, leam_user = "OA", leas_id = 1, isTen = 0 } } };
+        object Leave(string day, int resule = 0) => new { Company = "1010", Data = new[] { new { emp_id = id, leam_begdate = day, leam_begtime = "08:00", leam_enddate = day, leam_endtime = "17:00", leam_day = 1, leam_hour = 8, leam_user = "OA", leas_id = 1, isTen = 0, resule } } };
         var r = Post("LeaveApplication", Leave("2031-03-05"));
         Assert.Equal(new[] { "True", "1" }, new[] { (string)r["IsSuccess"], (string)r["resule"] });
         Assert.Equal(1, (int)Post("LeaveApplication", Leave("2031-04-02"))["resule"]);
         var again = Post("LeaveApplication", Leave("2031-03-05"));
         Assert.Equal(new[] { "False", "0", "该时段已有请假" }, new[] { (string)again["IsSuccess"], (string)again["resule"], (string)again["msg"] });
+        Assert.Equal(1, (int)Post("LeaveApplication", Leave("2031-03-05", 1))["resule"]);
 
         Assert.Equal(8, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "1" })["LeamHours"]));
         Assert.Equal(0, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "8" })["LeamHours"]));
