@@ -12,8 +12,10 @@
 //     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  RAISERROR('msg', 16, 1);
 //     THROW n, 'msg', 1;  BEGIN TRAN / COMMIT / ROLLBACK;  PRINT (ignored);  SET NOCOUNT ON|OFF (other SET options ignored);
 //     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
-//   Statements need no ';' between them. Not accepted: cursors, table variables and #temp tables across
-//   statements of a procedure, TRY/CATCH, dynamic SQL (EXEC('...')), table-valued functions.
+//   Statements need no ';' between them. Not accepted: cursors, table variables, #temp tables, SELECT ... INTO,
+//   UPDATE/DELETE with a FROM clause of joins (write UPDATE t SET c = (SELECT ...) WHERE ...), TRY/CATCH,
+//   dynamic SQL (EXEC('...')), table-valued functions.
+// SQLSERVER_TRACE=1 in the environment prints each statement as SQLite gets it.
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 
@@ -30,6 +32,9 @@ public class ResultSet
     public List<string> Types = new();
     public List<object[]> Rows = new();
 }
+
+/// <summary>A change of the transaction, with its ENVCHANGE type.</summary>
+public enum Tran { Begin = 8, Commit = 9, Rollback = 10 }
 
 /// <summary>An argument of a procedure call: by name or by position.</summary>
 public class Arg
@@ -71,7 +76,7 @@ public class Engine : IRewriteContext
     public int TranCount { get; private set; }
     public long RowCount { get; private set; }
     public bool NoCount;
-    /// <summary>What the request has produced so far: ResultSet or a row count (long).</summary>
+    /// <summary>What the request has produced so far: ResultSet, a row count (long) or Tran.</summary>
     public List<object> Outputs = new();
     Frame frame = new();
     HashSet<string> textColumns;
@@ -149,15 +154,20 @@ public class Engine : IRewriteContext
         return f.Return == null ? 0 : (int)System.Convert.ToInt64(f.Return, CultureInfo.InvariantCulture);
     }
 
+    // A transaction that begins or ends is told to the client (Tran in Outputs), as SQL Server does.
     public void Begin()
     {
-        if (TranCount++ == 0) Raw("BEGIN IMMEDIATE");
+        if (TranCount++ > 0) return;
+        Raw("BEGIN IMMEDIATE");
+        Outputs.Add(Tran.Begin);
     }
 
     public void Commit()
     {
         if (TranCount == 0) throw new TsqlError(3902, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-        if (--TranCount == 0) Raw("COMMIT");
+        if (--TranCount > 0) return;
+        Raw("COMMIT");
+        Outputs.Add(Tran.Commit);
     }
 
     public void Rollback()
@@ -165,6 +175,7 @@ public class Engine : IRewriteContext
         if (TranCount == 0) throw new TsqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
         TranCount = 0;
         Raw("ROLLBACK");
+        Outputs.Add(Tran.Rollback);
     }
 
     // ---- parsing ----
@@ -598,10 +609,8 @@ public class Engine : IRewriteContext
             {
                 rs.Names.Add(r.GetName(i));
                 var column = schema.Rows[i];
-                string type = column["BaseTableName"] is string table ? DeclaredType(column["BaseSchemaName"] as string, table, (string)column["BaseColumnName"]) : null;
-                try { type ??= r.GetDataTypeName(i); }   // the type of the first value
-                catch (InvalidOperationException) { }
-                rs.Types.Add(type);
+                // an expression has no declared type: its values tell (WireType.For)
+                rs.Types.Add(column["BaseTableName"] is string table ? DeclaredType(column["BaseSchemaName"] as string, table, (string)column["BaseColumnName"]) : null);
             }
             while (Try(() => r.Read()))
             {
@@ -718,6 +727,7 @@ public class Engine : IRewriteContext
             if (m.StartsWith("no such column: ")) throw new TsqlError(207, $"Invalid column name '{m.Substring(16).Split('.').Last()}'.");
             if (m.StartsWith("UNIQUE constraint failed")) throw new TsqlError(2627, $"Violation of PRIMARY KEY or UNIQUE constraint. Cannot insert duplicate key ({m.Substring(26)}).", 14);
             if (m.StartsWith("NOT NULL constraint failed: ")) throw new TsqlError(515, $"Cannot insert the value NULL into column '{m.Substring(28).Split('.').Last()}'; column does not allow nulls. INSERT fails.");
+            if (m.StartsWith("no such function: ")) throw new TsqlError(4121, $"Cannot find either column \"dbo\" or the user-defined function or aggregate \"dbo.{m.Substring(18)}\", or the name is ambiguous.");
             if (m.Contains("syntax error")) throw new TsqlError(102, "Incorrect syntax: " + m, 15);
             throw new TsqlError(50000, m);
         }
