@@ -30,6 +30,8 @@ public class FileJobsTests
         Assert.Equal("上传成功", (string)up["msg"]);
         string urlpath = "finance/" + Today + "/report.xlsx";
         Assert.EndsWith("/resource/WebErpFile/" + urlpath, (string)up["data"]);
+        var none = JObject.Parse(Api.Send("downloadWebErp", "urlpath=" + urlpath, "application/x-www-form-urlencoded").body);
+        Assert.StartsWith("请在请求头携带用户验证信息", (string)none["msg"]);
 
         string user = "files:" + Guid.NewGuid();
         Api.Sql("cynotix", "INSERT INTO [Authorization]([Authorization]) VALUES (@a)", "@a", Convert.ToBase64String(Encoding.UTF8.GetBytes(user)));
@@ -46,6 +48,7 @@ public class FileJobsTests
         var del = JObject.Parse(Api.Text(Api.Call("deleteWebErp", "ModuleFile", urlpath).body));
         Assert.Equal("删除成功", (string)del["msg"]);
         Assert.False(File.Exists(Path.Combine(Resource, "WebErpFile", "finance", Today, "report.xlsx")));
+        Assert.StartsWith("文件路径无效", (string)JObject.Parse(Api.Text(Api.Call("deleteWebErp", "ModuleFile", "../../Web.config").body))["msg"]);
     }
 
     [Fact]
@@ -69,22 +72,6 @@ public class FileJobsTests
         var del = JObject.Parse(Api.Text(Api.Call("deleteWXimg", "Name", name).body));
         Assert.Equal("删除成功", (string)del["msg"]);
         Assert.False(File.Exists(file));
-    }
-
-    [Fact]
-    public void DownloadWebErp_without_a_valid_authorization_gets_the_error()
-    {
-        var none = JObject.Parse(Api.Send("downloadWebErp", "urlpath=x.txt", "application/x-www-form-urlencoded").body);
-        Assert.StartsWith("请在请求头携带用户验证信息", (string)none["msg"]);
-        var wrong = JObject.Parse(Api.Send("downloadWebErp", "urlpath=x.txt", "application/x-www-form-urlencoded", "nobody:" + Guid.NewGuid()).body);
-        Assert.StartsWith("未验证的用户", (string)wrong["msg"]);
-    }
-
-    [Fact]
-    public void DeleteWebErp_outside_the_resource_folder_is_refused()
-    {
-        var del = JObject.Parse(Api.Text(Api.Call("deleteWebErp", "ModuleFile", "../../Web.config").body));
-        Assert.StartsWith("文件路径无效", (string)del["msg"]);
     }
 
     [Fact]

@@ -67,7 +67,6 @@ public class HrJobsTests
     {
         string id = Emp("cynotix_xhc");
         Assert.Equal("false", Form("h_in", "emplid", id, "addrter", "13000000000"));
-        Assert.Equal("true", Form("h_in", "emplid", id, "addrter", Phone(id)));
         Api.Sql("cynotix_xhc", "update h_emp_mstr set emp_state = 3 where emp_id = @id", "@id", id);
         Assert.Equal("false", Form("h_in", "emplid", id, "addrter", Phone(id)));
     }

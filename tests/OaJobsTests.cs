@@ -309,17 +309,11 @@ public class OaJobsTests
         var missing = Budget(company, "K0", "K9", 5, 5, "[{\"FdBelnr\":\"6602\",\"Month\":3,\"jine\":\"40\"}]");
         Assert.False((bool)missing["IsSuccess"]);
         Assert.Equal("没有该预算行", (string)missing["msg"]);
-    }
 
-    [Fact]
-    public void Set_Insert_EkpBudgeTable_moves_an_amount_from_one_cost_centre_to_another()
-    {
-        string company = "C" + NewKey();
+        // another index moves an amount from one cost centre to another
         Budget(company, "K0", "K1", 1, 0, "[{\"FdBelnr\":\"6601\",\"Month\":3,\"jine\":\"100\"}]");
-
-        var moved = Budget(company, "K1", "K2", 3, 3, "[{\"FdBelnr\":\"6601\",\"Month\":3,\"jine\":\"30\"}]");
-
-        Assert.True((bool)moved["IsSuccess"], (string)moved["msg"]);
+        var other = Budget(company, "K1", "K2", 3, 3, "[{\"FdBelnr\":\"6601\",\"Month\":3,\"jine\":\"30\"}]");
+        Assert.True((bool)other["IsSuccess"], (string)other["msg"]);
         Assert.Equal(70m, Amount(company, "K1", "6601", "march"));
         Assert.Equal(30m, Amount(company, "K2", "6601", "march"));
     }
