@@ -70,7 +70,7 @@ public partial class Service : System.Web.Services.WebService
                 JObject newdata = (JObject)re["data"];
 
                 int int_total = 0;
-                if (int.TryParse(newdata["total"].ToString(), out int_total) && int_total > 0) // with no rows there is no qcAdj column to select (as in getMEShonqc12h_SAP)
+                if (int.TryParse(newdata["total"].ToString(), out int_total) && int_total > 0) // 没有数据时 rows 为空，没有 qcAdj 列可查（同 getMEShonqc12h_SAP）
                 {
                     DataTable table = (DataTable)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(newdata["rows"]), typeof(DataTable));
 

@@ -108,34 +108,17 @@ public static class Program
             int i = h.IndexOf(':');
             if (i > 0) req.Headers[h[..i].Trim()] = h[(i + 1)..].Trim();
         }
-        var target = parts[1];
-        var uri = target.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? new Uri(target) : new Uri("http://" + req.Headers.GetValueOrDefault("Host", "localhost") + target);
+        var uri = new Uri(parts[1]);   // as a proxy gets it: the full URL
         req.Host = uri.Host;
         req.Path = Uri.UnescapeDataString(uri.AbsolutePath);
         req.Query = uri.Query.TrimStart('?');
         req.ContentType = req.Headers.GetValueOrDefault("Content-Type", "");
-        var body = new MemoryStream();
         if (req.Headers.TryGetValue("Content-Length", out var len))
         {
-            var buf = new byte[int.Parse(len)];
+            req.Body = new byte[int.Parse(len)];
             int read = 0;
-            while (read < buf.Length) { int n = s.Read(buf, read, buf.Length - read); if (n <= 0) break; read += n; }
-            body.Write(buf, 0, read);
+            while (read < req.Body.Length) { int n = s.Read(req.Body, read, req.Body.Length - read); if (n <= 0) break; read += n; }
         }
-        else if (req.Headers.GetValueOrDefault("Transfer-Encoding", "").Contains("chunked", StringComparison.OrdinalIgnoreCase))
-        {
-            int size;
-            while ((size = Convert.ToInt32(ReadLine(s).Split(';')[0].Trim(), 16)) > 0)
-            {
-                var buf = new byte[size];
-                int read = 0;
-                while (read < size) { int n = s.Read(buf, read, size - read); if (n <= 0) break; read += n; }
-                body.Write(buf, 0, read);
-                ReadLine(s);
-            }
-            ReadLine(s);
-        }
-        req.Body = body.ToArray();
         return req;
     }
 

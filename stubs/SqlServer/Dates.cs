@@ -26,7 +26,6 @@ public static class Dates
     /// <summary>CREATE TABLE (rewritten): appends the triggers that convert what is written into its datetime columns.</summary>
     public static void Triggers(List<Tok> t)
     {
-        if (t[1].Is("temp")) return;
         string table = t[2].Text.Replace("\"", "\"\"");
         int open = t.FindIndex(x => x.Op("(")), close = Lexer.Close(t, open), depth = 0;
         for (int p = open + 1; p < close; p++)

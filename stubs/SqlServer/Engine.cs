@@ -1,20 +1,17 @@
 // Runs T-SQL batches, stored procedures and scalar functions for one connection of the SQL Server stand-in, on the
 // catalog's SQLite file. Plain statements are rewritten by TSql.cs and run by SQLite; the rest is run here.
 //
-// The subset it accepts (for the procedures and functions written in db/):
-//   CREATE PROCEDURE|PROC name [(] @p type [= default] [OUTPUT|OUT], ... [)] AS <statements>
+// The subset it accepts (what the procedures and functions written in db/ use):
+//   CREATE PROCEDURE name [(] @p type [= default] [OUTPUT], ... [)] AS <statements>
 //   CREATE FUNCTION name (@p type [= default], ...) RETURNS type AS BEGIN <statements> RETURN expr END   (scalar only;
-//     callable as dbo.name(...) or name(...) inside any statement)
-//   ALTER PROCEDURE/FUNCTION (replaces), DROP PROCEDURE/FUNCTION; each CREATE is a batch of its own (end it with GO)
-//   statements: DECLARE @a type [= expr], @b type ...;  SET @x = expr | (SELECT ...);  SET @x += expr;
-//     SELECT @x = expr, @y = expr [FROM ... WHERE ...] (the last row wins; no row leaves them as they were);
-//     IF cond stmt [ELSE stmt], cond may use EXISTS(...), NOT, AND, OR, IS NULL;  WHILE cond stmt, BREAK, CONTINUE;
-//     BEGIN ... END;  RETURN [n];  EXEC[UTE] [@rc =] name [@p =] value [OUTPUT], ...;  EXEC (string expr);  RAISERROR('msg', 16, 1);
-//     THROW n, 'msg', 1;  BEGIN TRAN / COMMIT / ROLLBACK;  PRINT (ignored);  SET NOCOUNT ON|OFF (other SET options ignored);
+//     callable as dbo.name(...) or name(...) inside any statement); each CREATE is a batch of its own (end it with GO)
+//   statements: SET @x = expr | (SELECT ...);  IF cond stmt [ELSE stmt], cond may use EXISTS(...), NOT, AND, OR, IS NULL;
+//     BEGIN ... END;  RETURN [expr];  EXEC[UTE] (string expr);  SET NOCOUNT ON|OFF (other SET options ignored);
 //     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
-//   Statements need no ';' between them. Not accepted: cursors, table variables, #temp tables, SELECT ... INTO,
-//   DELETE with a FROM clause of joins (UPDATE alias SET .. FROM .. JOIN: UpdateFrom.cs), TRY/CATCH,
-//   table-valued functions.
+//   Statements need no ';' between them. Not accepted: DECLARE, WHILE, calls of other procedures, transaction
+//   statements (SqlClient's transactions come as Transaction Manager requests), RAISERROR/THROW, cursors, table
+//   variables, #temp tables, SELECT ... INTO, SELECT @x = ..., DELETE with a FROM clause of joins (UPDATE alias SET ..
+//   FROM .. JOIN: UpdateFrom.cs), TRY/CATCH, table-valued functions.
 // SQLSERVER_TRACE=1 in the environment prints each statement as SQLite gets it.
 using System.Globalization;
 using Microsoft.Data.Sqlite;
@@ -52,7 +49,7 @@ public class Engine : IRewriteContext
     {
         public Dictionary<string, Variable> Vars = new(StringComparer.OrdinalIgnoreCase);
         public object Return;
-        public bool Returned, Break, Continue;
+        public bool Returned;
     }
 
     class Stmt
@@ -66,15 +63,13 @@ public class Engine : IRewriteContext
 
     static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
     {
-        "select", "insert", "update", "delete", "declare", "set", "if", "else", "while", "begin", "end", "return", "exec", "execute",
-        "create", "alter", "drop", "truncate", "print", "raiserror", "throw", "commit", "rollback", "save", "break", "continue", "with", "merge", "use"
+        "select", "insert", "update", "delete", "set", "if", "else", "begin", "end", "return", "exec", "execute", "create", "with"
     };
 
     public readonly SqliteConnection Db;
     readonly Catalogs catalogs;
     public string Catalog { get; }
     public int TranCount { get; private set; }
-    public long RowCount { get; private set; }
     public bool NoCount;
     /// <summary>What the request has produced so far: ResultSet, a row count (long) or Tran.</summary>
     public List<object> Outputs = new();
@@ -206,12 +201,6 @@ public class Engine : IRewriteContext
         switch (x.Lower)
         {
             case "begin":
-                if (next != null && next.IsAny("tran", "transaction"))
-                {
-                    p += 2;
-                    if (p < t.Count && (t[p].Kind == K.Var || (t[p].Kind == K.Word && !Starts.Contains(t[p].Text)))) p++;
-                    return new Stmt { Kind = "begintran" };
-                }
                 p++;
                 var body = new List<Stmt>();
                 while (p < t.Count && !t[p].Is("end"))
@@ -223,14 +212,13 @@ public class Engine : IRewriteContext
                 p++;
                 return new Stmt { Kind = "block", Body = body };
             case "if":
-            case "while":
                 e = End(t, p + 1, "expr");
                 var cond = t.GetRange(p + 1, e - p - 1);
                 p = e;
                 while (p < t.Count && t[p].Op(";")) p++;
-                var st = new Stmt { Kind = x.Lower, Toks = cond, Then = ParseOne(t, ref p, text) ?? new Stmt { Kind = "nop" } };
-                while (x.Is("if") && p < t.Count && t[p].Op(";") && p + 1 < t.Count && t[p + 1].Is("else")) p++;
-                if (x.Is("if") && p < t.Count && t[p].Is("else"))
+                var st = new Stmt { Kind = "if", Toks = cond, Then = ParseOne(t, ref p, text) ?? new Stmt { Kind = "nop" } };
+                while (p < t.Count && t[p].Op(";") && p + 1 < t.Count && t[p + 1].Is("else")) p++;
+                if (p < t.Count && t[p].Is("else"))
                 {
                     p++;
                     st.Else = ParseOne(t, ref p, text);
@@ -239,10 +227,6 @@ public class Engine : IRewriteContext
             case "else":
             case "end":
                 throw Syntax(t, p);
-            case "break":
-            case "continue":
-                p++;
-                return new Stmt { Kind = x.Lower };
             case "set" when next != null && next.Kind == K.Var:
                 e = End(t, p + 3, "expr");
                 var set = new Stmt { Kind = "set", Toks = t.GetRange(p + 1, e - p - 1) };
@@ -253,14 +237,10 @@ public class Engine : IRewriteContext
                 var option = new Stmt { Kind = "option", Toks = t.GetRange(p + 1, e - p - 1) };
                 p = e;
                 return option;
-            case "declare":
-            case "print":
             case "exec":
             case "execute":
-            case "raiserror":
-            case "throw":
                 e = End(t, p + 1, "expr");
-                var stmt = new Stmt { Kind = x.Lower == "execute" ? "exec" : x.Lower, Toks = t.GetRange(p + 1, e - p - 1) };
+                var stmt = new Stmt { Kind = "exec", Toks = t.GetRange(p + 1, e - p - 1) };
                 p = e;
                 return stmt;
             case "return":
@@ -270,25 +250,10 @@ public class Engine : IRewriteContext
                 var ret = new Stmt { Kind = "return", Toks = t.GetRange(p, e - p) };
                 p = e;
                 return ret;
-            case "commit":
-            case "rollback":
-            case "save":
-                p++;
-                if (p < t.Count && t[p].IsAny("tran", "transaction", "work")) p++;
-                if (p < t.Count && (t[p].Kind == K.Var || (t[p].Kind == K.Word && !Starts.Contains(t[p].Text)))) p++;
-                return new Stmt { Kind = x.Lower };
-            case "create" when next != null && next.IsAny("procedure", "proc", "function", "view", "trigger"):
-            case "alter" when next != null && next.IsAny("procedure", "proc", "function", "view", "trigger"):
-                var module = new Stmt { Kind = next.IsAny("view") ? "plain" : "module", Toks = t.GetRange(p, t.Count - p), Text = text.Substring(x.Pos) };
+            case "create" when next != null && next.IsAny("procedure", "function"):
+                var module = new Stmt { Kind = "module", Toks = t.GetRange(p, t.Count - p), Text = text.Substring(x.Pos) };
                 p = t.Count;
                 return module;
-            case "drop" when next != null && next.IsAny("procedure", "proc", "function"):
-                e = End(t, p + 1, "expr");
-                var drop = new Stmt { Kind = "dropmodule", Toks = t.GetRange(p + 2, e - p - 2) };
-                p = e;
-                return drop;
-            case "use":
-                throw new TsqlError(40508, "USE statement is not supported to switch between databases. Use a new connection to connect to a different database.");
             default:
                 e = End(t, p + 1, x.Lower);
                 var plain = new Stmt { Kind = "plain", Toks = t.GetRange(p, e - p) };
@@ -350,10 +315,10 @@ public class Engine : IRewriteContext
             if (p < t.Count && t[p].Op("="))
             {
                 int s = ++p;
-                while (p < t.Count && !t[p].Op(",") && !t[p].Op(")") && !t[p].IsAny(stop, "output", "out", "readonly")) p++;
+                while (p < t.Count && !t[p].Op(",") && !t[p].Op(")") && !t[p].IsAny(stop, "output", "out")) p++;
                 def = t.GetRange(s, p - s);
             }
-            while (p < t.Count && t[p].IsAny("output", "out", "readonly")) { output |= !t[p].Is("readonly"); p++; }
+            while (p < t.Count && t[p].IsAny("output", "out")) { output = true; p++; }
             list.Add((name, type, def, output));
             if (p < t.Count && t[p].Op(",")) p++;
         }
@@ -382,7 +347,7 @@ public class Engine : IRewriteContext
         foreach (var s in list)
         {
             Run(s);
-            if (frame.Returned || frame.Break || frame.Continue) return;
+            if (frame.Returned) return;
         }
     }
 
@@ -396,143 +361,33 @@ public class Engine : IRewriteContext
                 if (Truth(s.Toks)) Run(s.Then);
                 else if (s.Else != null) Run(s.Else);
                 break;
-            case "while":
-                for (int guard = 0; Truth(s.Toks); guard++)
-                {
-                    if (guard > 1000000) throw new TsqlError(50000, "WHILE ran too long.");
-                    Run(s.Then);
-                    frame.Continue = false;
-                    if (frame.Break) { frame.Break = false; break; }
-                    if (frame.Returned) break;
-                }
-                break;
-            case "break": frame.Break = true; break;
-            case "continue": frame.Continue = true; break;
-            case "declare": Declare(s.Toks); break;
             case "set":
                 var v = Lookup(s.Toks[0].Text);
-                var expr = s.Toks.GetRange(2, s.Toks.Count - 2);
-                if (s.Toks[1].Text.Length == 2)   // += -= *= /=
-                {
-                    expr.Insert(0, new Tok(K.Op, "("));
-                    expr.InsertRange(0, new[] { s.Toks[0], new Tok(K.Op, s.Toks[1].Text.Substring(0, 1)) });
-                    expr.Add(new Tok(K.Op, ")"));
-                }
-                else if (!s.Toks[1].Op("=")) throw Syntax(s.Toks, 1);
-                v.Value = Functions.Convert(v.Type, Eval(expr));
+                if (!s.Toks[1].Op("=")) throw Syntax(s.Toks, 1);
+                v.Value = Functions.Convert(v.Type, Eval(s.Toks.GetRange(2, s.Toks.Count - 2)));
                 break;
             case "option":
                 if (s.Toks.Count > 1 && s.Toks[0].Is("nocount")) NoCount = s.Toks[1].Is("on");
                 break;
-            case "print": break;
             case "return":
                 frame.Return = s.Toks.Count > 0 ? Eval(s.Toks) : null;
                 frame.Returned = true;
                 break;
-            case "exec": Exec(s.Toks); break;
-            case "raiserror":
-            case "throw":
-                var parts = Split(s.Toks[0].Op("(") ? s.Toks.GetRange(1, Lexer.Close(s.Toks, 0) - 1) : s.Toks);
-                if (s.Kind == "throw") throw new TsqlError((int)System.Convert.ToInt64(Eval(parts[0])), Functions.Text(Eval(parts[1])));
-                throw new TsqlError(50000, Functions.Text(Eval(parts[0])), (byte)(parts.Count > 1 ? System.Convert.ToInt64(Eval(parts[1])) : 16));
-            case "begintran": Begin(); break;
-            case "commit": Commit(); break;
-            case "rollback": Rollback(); break;
-            case "save": break;
+            case "exec": RunBatch(Functions.Text(Eval(s.Toks.GetRange(1, Lexer.Close(s.Toks, 0) - 1)))); break;   // EXEC (string)
             case "module": SaveModule(s); break;
-            case "dropmodule":
-                foreach (var part in Split(s.Toks))
-                {
-                    int q = 0;
-                    Raw("DELETE FROM __modules WHERE name = @name", ("@name", Name(part, ref q)));
-                }
-                break;
             default: Plain(s.Toks); break;
         }
     }
 
-    void Declare(List<Tok> t)
-    {
-        int p = 0;
-        while (p < t.Count)
-        {
-            if (t[p].Kind != K.Var) throw Syntax(t, p);
-            string name = t[p++].Text;
-            if (p < t.Count && t[p].Is("as")) p++;
-            if (p < t.Count && t[p].Is("table")) throw new TsqlError(50000, "Table variables are not supported by the stand-in.");
-            string type = Type(t, ref p);
-            object value = null;
-            if (p < t.Count && t[p].Op("="))
-            {
-                int s = ++p;
-                p = Comma(t, p);
-                value = Eval(t.GetRange(s, p - s));
-            }
-            frame.Vars[name] = new Variable(type, value);
-            if (p < t.Count && t[p].Op(",")) p++;
-        }
-    }
-
-    static int Comma(List<Tok> t, int p)
-    {
-        for (int depth = 0; p < t.Count; p++)
-        {
-            if (t[p].Op("(")) depth++;
-            else if (t[p].Op(")")) depth--;
-            else if (depth == 0 && t[p].Op(",")) break;
-        }
-        return p;
-    }
-
-    static List<List<Tok>> Split(List<Tok> t)
-    {
-        var parts = new List<List<Tok>>();
-        for (int p = 0; p <= t.Count;)
-        {
-            int e = Comma(t, p);
-            if (e > p) parts.Add(t.GetRange(p, e - p));
-            p = e + 1;
-        }
-        return parts;
-    }
-
     Variable Lookup(string name) =>
         frame.Vars.TryGetValue(name, out var v) ? v : throw new TsqlError(137, $"Must declare the scalar variable \"{name}\".", 15);
-
-    /// <summary>EXEC [@rc =] name [@p =] value [OUTPUT], ...</summary>
-    void Exec(List<Tok> t)
-    {
-        if (t.Count > 0 && t[0].Op("(")) { RunBatch(Functions.Text(Eval(t.GetRange(1, Lexer.Close(t, 0) - 1)))); return; }
-        int p = 0;
-        string status = null;
-        if (t.Count > 2 && t[0].Kind == K.Var && t[1].Op("=")) { status = t[0].Text; p = 2; }
-        string name = Name(t, ref p);
-        var args = new List<Arg>();
-        var targets = new Dictionary<Arg, string>();
-        foreach (var part in Split(t.GetRange(p, t.Count - p)))
-        {
-            var arg = new Arg();
-            int q = 0;
-            if (part.Count > 2 && part[0].Kind == K.Var && part[1].Op("=")) { arg.Name = part[0].Text; q = 2; }
-            int end = part.Count;
-            if (part[end - 1].IsAny("output", "out")) { arg.Output = true; end--; }
-            var value = part.GetRange(q, end - q);
-            if (value.Count == 1 && value[0].Is("default")) arg.Default = true;
-            else arg.Value = Eval(value);
-            if (arg.Output && value.Count == 1 && value[0].Kind == K.Var) targets[arg] = value[0].Text;
-            args.Add(arg);
-        }
-        int rc = CallProc(name, args);
-        foreach (var (arg, target) in targets) Lookup(target).Value = Functions.Convert(Lookup(target).Type, arg.Value);
-        if (status != null) Lookup(status).Value = (long)rc;
-    }
 
     void SaveModule(Stmt s)
     {
         var t = s.Toks;
         int p = 2;
         string name = Name(t, ref p);
-        string kind = t[1].IsAny("function") ? "function" : t[1].IsAny("trigger") ? "trigger" : "procedure";
+        string kind = t[1].IsAny("function") ? "function" : "procedure";
         Raw("INSERT OR REPLACE INTO __modules(name, kind, body) VALUES(@name, @kind, @body)", ("@name", name), ("@kind", kind), ("@body", s.Text));
         if (kind == "function") RegisterFunction(name);
     }
@@ -599,7 +454,6 @@ public class Engine : IRewriteContext
 
     void Plain(List<Tok> t)
     {
-        if (t[0].Is("select") && Assigns(t, out int first)) { SelectAssign(t, first); return; }
         using var cmd = Command(Rewrite.ToSqlite(t, this));
         using var r = Try(() => cmd.ExecuteReader());
         if (r.FieldCount > 0)
@@ -619,15 +473,11 @@ public class Engine : IRewriteContext
                 for (int i = 0; i < row.Length; i++) row[i] = Value(r.GetValue(i));
                 rs.Rows.Add(row);
             }
-            RowCount = rs.Rows.Count;
             Outputs.Add(rs);
         }
-        else if (t[0].IsAny("insert", "update", "delete", "with", "merge"))
-        {
-            RowCount = Math.Max(0, r.RecordsAffected);
-            Outputs.Add(RowCount);
-        }
-        if (t[0].IsAny("create", "alter", "drop"))
+        else if (t[0].IsAny("insert", "update", "delete", "with"))
+            Outputs.Add((long)Math.Max(0, r.RecordsAffected));
+        if (t[0].Is("create"))
         {
             textColumns = null;
             declaredTypes.Clear();
@@ -641,55 +491,6 @@ public class Engine : IRewriteContext
         if (declaredTypes.TryGetValue(key, out var type)) return type;
         using var cmd = Own("SELECT type FROM pragma_table_info(@table, @schema) WHERE name = @column", ("@table", table), ("@schema", schema ?? "main"), ("@column", column));
         return declaredTypes[key] = cmd.ExecuteScalar() as string;
-    }
-
-    /// <summary>SELECT [TOP n] @a = expr, ... : the index of the first item when it assigns a variable.</summary>
-    static bool Assigns(List<Tok> t, out int first)
-    {
-        first = 1;
-        if (first < t.Count && t[first].IsAny("distinct", "all")) first++;
-        if (first < t.Count && t[first].Is("top")) first += t[first + 1].Op("(") ? Lexer.Close(t, first + 1) - first + 1 : 2;
-        return first + 1 < t.Count && t[first].Kind == K.Var && t[first + 1].Op("=");
-    }
-
-    void SelectAssign(List<Tok> t, int first)
-    {
-        var q = t.GetRange(0, first);
-        var targets = new List<string>();
-        int p = first;
-        while (true)
-        {
-            targets.Add(t[p].Text);
-            int e = p + 2, depth = 0;
-            for (; e < t.Count; e++)
-            {
-                if (t[e].Op("(")) depth++;
-                else if (t[e].Op(")")) depth--;
-                else if (depth == 0 && (t[e].Op(",") || t[e].IsAny("from", "where", "group", "order", "having", "union"))) break;
-            }
-            q.AddRange(t.GetRange(p + 2, e - p - 2));
-            if (e < t.Count && t[e].Op(",") && e + 2 < t.Count && t[e + 1].Kind == K.Var && t[e + 2].Op("="))
-            {
-                q.Add(t[e]);
-                p = e + 1;
-                continue;
-            }
-            q.AddRange(t.GetRange(e, t.Count - e));
-            break;
-        }
-        using var cmd = Command(Rewrite.ToSqlite(q, this));
-        using var r = Try(() => cmd.ExecuteReader());
-        long n = 0;
-        while (Try(() => r.Read()))
-        {
-            n++;
-            for (int i = 0; i < targets.Count; i++)
-            {
-                var v = Lookup(targets[i]);
-                v.Value = Functions.Convert(v.Type, Value(r.GetValue(i)));
-            }
-        }
-        RowCount = n;
     }
 
     /// <summary>A command with the variables of the frame that its text names as parameters.</summary>

@@ -13,30 +13,13 @@ public static class Functions
     public static void Register(SqliteConnection db)
     {
         db.CreateFunction("tsql_convert", (object[] a) => Convert((string)a[0], a[1], a.Length > 2 ? a[2] : null));
-        db.CreateFunction("getdate", () => DateTime.Now.ToString(DateFormat, Inv));
         db.CreateFunction("len", (object s) => s == null ? null : (object)(long)Text(s).TrimEnd(' ').Length);
-        db.CreateFunction("datalength", (object s) => s == null ? null : (object)(long)(s is byte[] b ? b.Length : Text(s).Length));
         db.CreateFunction("tsql_left", (object s, object n) => s == null || n == null ? null : Text(s).Substring(0, Math.Min(Text(s).Length, Math.Max(0, Int(n)))));
         db.CreateFunction("tsql_right", (object s, object n) => s == null || n == null ? null : Text(s).Substring(Math.Max(0, Text(s).Length - Math.Max(0, Int(n)))));
-        db.CreateFunction("charindex", (object[] a) => a[0] == null || a[1] == null ? null : (object)(long)(Text(a[1]).IndexOf(Text(a[0]), Math.Max(0, a.Length > 2 ? Int(a[2]) - 1 : 0), StringComparison.OrdinalIgnoreCase) + 1));
-        db.CreateFunction("replicate", (object s, object n) => s == null || n == null ? null : string.Concat(Enumerable.Repeat(Text(s), Math.Max(0, Int(n)))));
-        db.CreateFunction("space", (object n) => n == null ? null : new string(' ', Math.Max(0, Int(n))));
-        db.CreateFunction("stuff", (object s, object start, object len, object with) =>
-        {
-            if (s == null || start == null || len == null) return null;
-            string x = Text(s);
-            int i = Int(start) - 1, n = Math.Min(Int(len), x.Length - i);
-            return i < 0 || i > x.Length ? null : x.Remove(i, n).Insert(i, Text(with ?? ""));
-        });
-        db.CreateFunction("newid", () => Guid.NewGuid().ToString().ToUpperInvariant());
         db.CreateFunction("ceiling", (object x) => x == null ? null : (object)Math.Ceiling(System.Convert.ToDouble(x, Inv)));
-        db.CreateFunction("floor", (object x) => x == null ? null : (object)Math.Floor(System.Convert.ToDouble(x, Inv)));
-        db.CreateFunction("isnumeric", (object x) => x != null && double.TryParse(Text(x), NumberStyles.Any, Inv, out _) ? 1L : 0L);
-        db.CreateFunction("year", (object d) => Part("year", d));
-        db.CreateFunction("month", (object d) => Part("month", d));
-        db.CreateFunction("day", (object d) => Part("day", d));
-        db.CreateFunction("datepart", (object p, object d) => Part(Text(p), d));
-        db.CreateFunction("datename", (object p, object d) => Part(Text(p), d)?.ToString());
+        db.CreateFunction("year", (object d) => d == null ? null : (object)(long)DateOf(d).Year);
+        db.CreateFunction("month", (object d) => d == null ? null : (object)(long)DateOf(d).Month);
+        db.CreateFunction("day", (object d) => d == null ? null : (object)(long)DateOf(d).Day);
         db.CreateFunction("dateadd", (object p, object n, object d) => DateAdd(Text(p), n, d));
         db.CreateFunction("datediff", (object p, object a, object b) => DateDiff(Text(p), a, b));
     }
@@ -65,59 +48,18 @@ public static class Functions
     static DateTime DateOf(object v) =>
         Date(v) ?? throw new TsqlError(241, "Conversion failed when converting date and/or time from character string.");
 
-    static object Part(string part, object d)
-    {
-        if (d == null) return null;
-        var x = DateOf(d);
-        return (long)(Unit(part) switch
-        {
-            "year" => x.Year,
-            "quarter" => (x.Month + 2) / 3,
-            "month" => x.Month,
-            "dayofyear" => x.DayOfYear,
-            "day" => x.Day,
-            "week" => (x.DayOfYear + (int)new DateTime(x.Year, 1, 1).DayOfWeek - 1) / 7 + 1,
-            "weekday" => (int)x.DayOfWeek + 1,
-            "hour" => x.Hour,
-            "minute" => x.Minute,
-            "second" => x.Second,
-            "millisecond" => x.Millisecond,
-            _ => throw new TsqlError(155, $"'{part}' is not a recognized datepart option.", 15)
-        });
-    }
-
-    static string Unit(string part) => part.ToLowerInvariant() switch
-    {
-        "yy" or "yyyy" or "year" => "year",
-        "qq" or "q" or "quarter" => "quarter",
-        "mm" or "m" or "month" => "month",
-        "dy" or "y" or "dayofyear" => "dayofyear",
-        "dd" or "d" or "day" => "day",
-        "wk" or "ww" or "week" => "week",
-        "dw" or "w" or "weekday" => "weekday",
-        "hh" or "hour" => "hour",
-        "mi" or "n" or "minute" => "minute",
-        "ss" or "s" or "second" => "second",
-        "ms" or "millisecond" => "millisecond",
-        var p => p
-    };
-
     static object DateAdd(string part, object n, object d)
     {
         if (n == null || d == null) return null;
         var x = DateOf(d);
         int k = Int(n);
-        x = Unit(part) switch
+        x = part switch
         {
             "year" => x.AddYears(k),
-            "quarter" => x.AddMonths(3 * k),
             "month" => x.AddMonths(k),
-            "dayofyear" or "day" or "weekday" => x.AddDays(k),
-            "week" => x.AddDays(7 * k),
+            "day" => x.AddDays(k),
             "hour" => x.AddHours(k),
             "minute" => x.AddMinutes(k),
-            "second" => x.AddSeconds(k),
-            "millisecond" => x.AddMilliseconds(k),
             _ => throw new TsqlError(155, $"'{part}' is not a recognized dateadd option.", 15)
         };
         return x.ToString(DateFormat, Inv);
@@ -128,30 +70,21 @@ public static class Functions
     {
         if (a == null || b == null) return null;
         DateTime x = DateOf(a), y = DateOf(b);
-        return Unit(part) switch
+        return part switch
         {
             "year" => (long)(y.Year - x.Year),
-            "quarter" => (long)((y.Year - x.Year) * 4 + (y.Month + 2) / 3 - (x.Month + 2) / 3),
             "month" => (long)((y.Year - x.Year) * 12 + y.Month - x.Month),
-            "dayofyear" or "day" or "weekday" => (long)(y.Date - x.Date).TotalDays,
-            "week" => (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).TotalDays / 7),
+            "day" => (long)(y.Date - x.Date).TotalDays,
             "hour" => (long)(Trunc(y, TimeSpan.TicksPerHour) - Trunc(x, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour,
             "minute" => (long)(Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
-            "second" => (long)(Trunc(y, TimeSpan.TicksPerSecond) - Trunc(x, TimeSpan.TicksPerSecond)) / TimeSpan.TicksPerSecond,
-            "millisecond" => (long)(y - x).TotalMilliseconds,
             _ => throw new TsqlError(155, $"'{part}' is not a recognized datediff option.", 15)
         };
     }
 
     static long Trunc(DateTime d, long unit) => d.Ticks / unit * unit;
 
-    static readonly Dictionary<int, string> Styles = new()
-    {
-        [0] = "MMM d yyyy h:mmtt", [100] = "MMM d yyyy h:mmtt", [1] = "MM/dd/yy", [101] = "MM/dd/yyyy", [2] = "yy.MM.dd", [102] = "yyyy.MM.dd",
-        [3] = "dd/MM/yy", [103] = "dd/MM/yyyy", [8] = "HH:mm:ss", [108] = "HH:mm:ss", [11] = "yy/MM/dd", [111] = "yyyy/MM/dd",
-        [12] = "yyMMdd", [112] = "yyyyMMdd", [14] = "HH:mm:ss:fff", [114] = "HH:mm:ss:fff", [20] = "yyyy-MM-dd HH:mm:ss", [120] = "yyyy-MM-dd HH:mm:ss",
-        [21] = "yyyy-MM-dd HH:mm:ss.fff", [121] = "yyyy-MM-dd HH:mm:ss.fff", [23] = "yyyy-MM-dd", [24] = "HH:mm:ss", [126] = "yyyy-MM-ddTHH:mm:ss.fff", [127] = "yyyy-MM-ddTHH:mm:ss.fff"
-    };
+    /// <summary>The styles of CONVERT(varchar, date, style) that the code uses.</summary>
+    static readonly Dictionary<int, string> Styles = new() { [11] = "yy/MM/dd", [23] = "yyyy-MM-dd", [108] = "HH:mm:ss", [120] = "yyyy-MM-dd HH:mm:ss" };
 
     /// <summary>CONVERT(type, value, style) and CAST(value AS type): also how variables and parameters take their type.</summary>
     public static object Convert(string type, object v, object style = null)
@@ -172,16 +105,15 @@ public static class Functions
                 else if (v is double db) n = (long)Math.Truncate(db);
                 else if (!long.TryParse(Text(v).Trim(), NumberStyles.AllowLeadingSign, Inv, out n))
                 {
-                    if (name == "bit" && bool.TryParse(Text(v).Trim(), out bool b)) return b ? 1L : 0L;
                     throw new TsqlError(245, $"Conversion failed when converting the {(v is byte[] ? "varbinary" : "varchar")} value '{Text(v)}' to data type {name}.");
                 }
                 return name == "bit" ? (n != 0 ? 1L : 0L) : n;
-            case "decimal": case "numeric": case "money": case "smallmoney": case "float": case "real":
+            case "decimal": case "numeric": case "float": case "real":
                 double x;
                 if (v is long || v is double) x = System.Convert.ToDouble(v, Inv);
                 else if (!double.TryParse(Text(v).Trim(), NumberStyles.Float, Inv, out x))
                     throw new TsqlError(8114, $"Error converting data type varchar to {name}.");
-                int scale = name.EndsWith("money") ? 4 : name.StartsWith("dec") || name == "numeric" ? (args.Length > 1 ? args[1] : 0) : -1;
+                int scale = name.StartsWith("dec") || name == "numeric" ? (args.Length > 1 ? args[1] : 0) : -1;
                 return scale >= 0 ? Math.Round(x, scale, MidpointRounding.AwayFromZero) : x;
             case "datetime": case "smalldatetime": case "datetime2": case "date":
                 var date = DateOf(v);

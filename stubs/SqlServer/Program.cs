@@ -50,10 +50,12 @@ public class Catalogs
         return file.Value;
     }
 
-    /// <summary>Makes every catalog the db folder names ahead of its first use (a login may allow one second).</summary>
+    /// <summary>Makes every catalog the db folder names ahead of its first use (a login may allow one second); not from
+    /// a file that another includes (hr.sql; ekp is then made at its first login).</summary>
     public void MakeAll()
     {
-        foreach (var name in Directory.GetFiles(db, "*.sql").Select(f => Path.GetFileName(f).Split('.')[0]).Distinct(StringComparer.OrdinalIgnoreCase))
+        var included = Directory.GetFiles(db, "*.sql").SelectMany(f => Regex.Matches(File.ReadAllText(f), @"^[ \t]*:r[ \t]+(\S+)\.sql", RegexOptions.Multiline | RegexOptions.IgnoreCase)).Select(m => m.Groups[1].Value);
+        foreach (var name in Directory.GetFiles(db, "*.sql").Select(f => Path.GetFileName(f).Split('.')[0]).Except(included, StringComparer.OrdinalIgnoreCase))
         {
             try { PathOf(name); }
             catch (Exception e) { Console.Error.WriteLine($"catalog {name}: {e.Message}"); }

@@ -1,24 +1,23 @@
 // T-SQL text for the SQL Server stand-in: the tokenizer, and the rewrite of one plain statement (SELECT, INSERT, UPDATE,
-// DELETE, WITH, CREATE TABLE/INDEX, DROP, ALTER, TRUNCATE) into SQLite's dialect. Only what the project's statements need:
-//   table hints (nolock) / WITH (nolock), OPTION (..)   removed
+// DELETE, WITH, CREATE TABLE) into SQLite's dialect. Only what the project's statements need:
+//   table hint (nolock), OPTION (..)                removed
 //   [dbo]. / dbo. ; Other.dbo.T ; OPENROWSET(.., Other.dbo.T)   schema dropped; another catalog is ATTACHed as Other
 //   N'..'                                           '..'
-//   ISNULL( LEFT( RIGHT( GETDATE() SCOPE_IDENTITY() @@IDENTITY @@ROWCOUNT @@TRANCOUNT   ifnull, tsql_left, tsql_right, ...
-//   DATEADD/DATEDIFF/DATEPART(day, ..)              the date part becomes a string: dateadd('day', ..)
+//   ISNULL( LEFT( RIGHT( GETDATE() SCOPE_IDENTITY()  ifnull, tsql_left, tsql_right, ...
+//   DATEADD/DATEDIFF(day, ..)                       the date part becomes a string: dateadd('day', ..)
 //   CONVERT(type, x [, style]) and CAST(x AS type)  tsql_convert('type', x [, style])   (Functions.cs)
-//   SELECT [DISTINCT] TOP n / TOP (n)               LIMIT n at the end of that SELECT
+//   SELECT [DISTINCT] TOP n                         LIMIT n at the end of that SELECT
 //   INSERT t(..) / DELETE t                         INSERT INTO / DELETE FROM
 //   'alias' = expr, alias = expr (select list); AS 'alias'   expr AS "alias"
 //   a + b where an operand is a string               a || b (string literals, text columns, string variables and functions)
 //   FROM @var                                        refused as SQL Server does: Must declare the table variable
-//   CREATE TABLE: IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT, text columns COLLATE NOCASE, (max) -> (-1),
-//                 CLUSTERED / ON [PRIMARY] / WITH (..) dropped
+//   CREATE TABLE: IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT, text columns COLLATE NOCASE
 // To add a rewrite: add a pass to Rewrite.ToSqlite (each pass edits the token list in place), or register a function
 // with a T-SQL name in Functions.cs when SQLite can simply call it.
 using System.Globalization;
 using System.Text;
 
-public enum K { Word, Quoted, Str, Num, Var, Op, Blob, Raw }
+public enum K { Word, Quoted, Str, Num, Var, Op, Raw }
 
 public class Tok
 {
@@ -38,7 +37,6 @@ public class Tok
         {
             case K.Quoted: return "\"" + Text.Replace("\"", "\"\"") + "\"";
             case K.Str: return "'" + Text.Replace("'", "''") + "'";
-            case K.Blob: return "X'" + Text + "'";
             case K.Var: return Text.ToLowerInvariant();
             case K.Word: return Text.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$') ? Text : "\"" + Text + "\"";
             default: return Text;
@@ -56,7 +54,7 @@ public class TsqlError : Exception
 
 public static class Lexer
 {
-    static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>", "+=", "-=", "*=", "/=", "||" };
+    static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>", "||" };
 
     public static List<Tok> Tokenize(string s)
     {
@@ -68,36 +66,12 @@ public static class Lexer
             int start = i;
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && At(s, i + 1) == '-') { while (i < s.Length && s[i] != '\n') i++; continue; }
-            if (c == '/' && At(s, i + 1) == '*')
-            {
-                int depth = 0;
-                do
-                {
-                    if (s[i] == '/' && At(s, i + 1) == '*') { depth++; i += 2; }
-                    else if (s[i] == '*' && At(s, i + 1) == '/') { depth--; i += 2; }
-                    else i++;
-                } while (depth > 0 && i < s.Length);
-                continue;
-            }
             if ((c == 'N' || c == 'n') && At(s, i + 1) == '\'') { i++; c = '\''; }
             if (c == '\'') { list.Add(new Tok(K.Str, Quoted(s, ref i, '\'', '\''), start)); continue; }
             if (c == '[') { list.Add(new Tok(K.Quoted, Quoted(s, ref i, '[', ']'), start)); continue; }
-            if (c == '"') { list.Add(new Tok(K.Quoted, Quoted(s, ref i, '"', '"'), start)); continue; }
-            if (c == '0' && (At(s, i + 1) == 'x' || At(s, i + 1) == 'X'))
-            {
-                i += 2;
-                while (i < s.Length && Uri.IsHexDigit(s[i])) i++;
-                list.Add(new Tok(K.Blob, s.Substring(start + 2, i - start - 2), start));
-                continue;
-            }
             if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(s, i + 1))))
             {
                 while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                if (i < s.Length && (s[i] == 'e' || s[i] == 'E') && (char.IsDigit(At(s, i + 1)) || ((At(s, i + 1) == '-' || At(s, i + 1) == '+') && char.IsDigit(At(s, i + 2)))))
-                {
-                    i += 2;
-                    while (i < s.Length && char.IsDigit(s[i])) i++;
-                }
                 list.Add(new Tok(K.Num, s.Substring(start, i - start), start));
                 continue;
             }
@@ -188,22 +162,18 @@ public interface IRewriteContext
     bool IsTextColumn(string name);
     /// <summary>The declared type of a variable, or null when it is not declared.</summary>
     string VariableType(string name);
-    long RowCount { get; }
-    int TranCount { get; }
     void Attach(string catalog);
 }
 
 public static class Rewrite
 {
-    static readonly HashSet<string> Hints = new(StringComparer.OrdinalIgnoreCase)
-        { "nolock", "readuncommitted", "readcommitted", "rowlock", "updlock", "holdlock", "readpast", "tablock", "tablockx", "xlock", "nowait", "paglock", "serializable", "repeatableread" };
     static readonly HashSet<string> ItemStops = new(StringComparer.OrdinalIgnoreCase)
         { "from", "into", "where", "group", "order", "having", "union", "except", "intersect", "limit", "option" };
     static readonly HashSet<string> StringFunctions = new(StringComparer.OrdinalIgnoreCase)
-        { "tsql_left", "tsql_right", "substring", "substr", "ltrim", "rtrim", "trim", "upper", "lower", "replace", "replicate", "space", "stuff", "concat", "newid", "strftime", "char", "nchar", "quotename", "format" };
+        { "tsql_left", "tsql_right", "substring", "substr", "ltrim", "rtrim", "trim", "upper", "lower", "replace", "concat", "strftime", "char", "nchar", "quotename", "format" };
     static readonly Dictionary<string, string> Renamed = new(StringComparer.OrdinalIgnoreCase)
-        { ["isnull"] = "ifnull", ["left"] = "tsql_left", ["right"] = "tsql_right", ["scope_identity"] = "last_insert_rowid", ["ident_current"] = "last_insert_rowid" };
-    static readonly HashSet<string> DatePartFunctions = new(StringComparer.OrdinalIgnoreCase) { "dateadd", "datediff", "datepart", "datename" };
+        { ["isnull"] = "ifnull", ["left"] = "tsql_left", ["right"] = "tsql_right", ["scope_identity"] = "last_insert_rowid" };
+    static readonly HashSet<string> DatePartFunctions = new(StringComparer.OrdinalIgnoreCase) { "dateadd", "datediff" };
 
     public static string Now => "strftime('%Y-%m-%d %H:%M:%f','now','localtime')";
 
@@ -214,13 +184,11 @@ public static class Rewrite
         RemoveHints(t);
         OpenRowset(t);
         Schemas(t, ctx);
-        Functions(t, ctx);
+        Functions(t);
         Top(t);
         if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(K.Word, "into"));
         if (t.Count > 1 && t[0].Is("delete") && !t[1].Is("from")) t.Insert(1, new Tok(K.Word, "from"));
-        if (t.Count > 1 && t[0].Is("truncate") && t[1].Is("table")) { t[0] = new Tok(K.Word, "delete"); t[1] = new Tok(K.Word, "from"); }
         if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) { CreateTable(t); Dates.Triggers(t); }
-        if (t.Count > 1 && t[0].Is("create")) t.RemoveAll(x => x.IsAny("clustered", "nonclustered"));
         Aliases(t);
         Plus(t, ctx);
         UpdateFrom.Rewrite(t);
@@ -235,12 +203,9 @@ public static class Rewrite
         if (option > 0 && option + 1 < t.Count && t[option + 1].Op("(")) t.RemoveRange(option, Lexer.Close(t, option + 1) - option + 1);
         for (int i = 1; i + 2 < t.Count; i++)
         {
-            if (!t[i].Op("(") || !(t[i + 1].Kind == K.Word && Hints.Contains(t[i + 1].Text))) continue;
-            if (!(t[i - 1].IsName)) continue;
-            int close = Lexer.Close(t, i);
-            int from = t[i - 1].Is("with") ? i - 1 : i;
-            t.RemoveRange(from, close - from + 1);
-            i = from - 1;
+            if (!t[i].Op("(") || !t[i + 1].Is("nolock") || !t[i - 1].IsName) continue;
+            t.RemoveRange(i, Lexer.Close(t, i) - i + 1);
+            i--;
         }
     }
 
@@ -278,28 +243,15 @@ public static class Rewrite
         }
     }
 
-    static void Functions(List<Tok> t, IRewriteContext ctx)
+    static void Functions(List<Tok> t)
     {
         for (int i = 0; i < t.Count; i++)
         {
             var x = t[i];
-            if (x.Kind == K.Var && x.Text.StartsWith("@@"))
-            {
-                switch (x.Lower)
-                {
-                    case "@@identity": t[i] = new Tok(K.Raw, "last_insert_rowid()"); break;
-                    case "@@rowcount": t[i] = new Tok(K.Num, ctx.RowCount.ToString()); break;
-                    case "@@trancount": t[i] = new Tok(K.Num, ctx.TranCount.ToString()); break;
-                    case "@@error": t[i] = new Tok(K.Num, "0"); break;
-                    case "@@version": t[i] = new Tok(K.Str, "Microsoft SQL Server (stand-in on SQLite)"); break;
-                }
-                continue;
-            }
             if (x.Kind != K.Word || i + 1 >= t.Count || !t[i + 1].Op("(")) continue;
             if (i > 0 && t[i - 1].Op(".")) continue;
             if (Renamed.TryGetValue(x.Text, out var name)) t[i] = new Tok(K.Word, name);
-            else if ((x.Is("getdate") || x.Is("sysdatetime")) && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, Now); }
-            else if (x.Is("getutcdate") && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, "strftime('%Y-%m-%d %H:%M:%f','now')"); }
+            else if (x.Is("getdate") && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, Now); }
             else if (DatePartFunctions.Contains(x.Text) && i + 2 < t.Count && t[i + 2].Kind == K.Word) t[i + 2] = new Tok(K.Str, t[i + 2].Lower);
             else if (x.Is("convert"))
             {
@@ -348,13 +300,8 @@ public static class Rewrite
             int p = i + 1;
             if (p < t.Count && t[p].IsAny("distinct", "all")) p++;
             if (p >= t.Count || !t[p].Is("top")) continue;
-            List<Tok> n;
-            int end;
-            if (t[p + 1].Op("(")) { end = Lexer.Close(t, p + 1); n = t.GetRange(p + 2, end - p - 2); }
-            else { end = p + 1; n = new List<Tok> { t[p + 1] }; }
-            if (end + 1 < t.Count && t[end + 1].Is("percent")) end++;
-            if (end + 2 < t.Count && t[end + 1].Is("with") && t[end + 2].Is("ties")) end += 2;
-            t.RemoveRange(p, end - p + 1);
+            var n = t[p + 1];
+            t.RemoveRange(p, 2);
             int depth = 0, at = t.Count;
             for (int j = i + 1; j < t.Count; j++)
             {
@@ -362,7 +309,7 @@ public static class Rewrite
                 else if (t[j].Op(")") && --depth < 0) { at = j; break; }
             }
             t.Insert(at, new Tok(K.Word, "limit"));
-            t.InsertRange(at + 1, n);
+            t.Insert(at + 1, n);
         }
     }
 
@@ -501,8 +448,6 @@ public static class Rewrite
         int open = t.FindIndex(x => x.Op("("));
         if (open < 0) return;
         int close = Lexer.Close(t, open);
-        if (t[2].Kind == K.Word && t[2].Text.StartsWith("#")) t.Insert(1, new Tok(K.Word, "temp"));
-        if (t[1].Is("temp")) { open++; close++; }
         var defs = new List<List<Tok>>();
         for (int p = open + 1; p < close;)
         {
@@ -510,16 +455,10 @@ public static class Rewrite
             defs.Add(t.GetRange(p, end - p));
             p = end + 1;
         }
-        string identity = null;
         var output = new List<List<Tok>>();
         foreach (var d in defs)
         {
-            d.RemoveAll(x => x.IsAny("clustered", "nonclustered", "rowguidcol", "sparse"));
-            for (int j = 0; j + 1 < d.Count; j++)
-                if (d[j].Is("with") && d[j + 1].Op("(")) d.RemoveRange(j, Lexer.Close(d, j + 1) - j + 1);
-            for (int j = 0; j + 1 < d.Count; j++)
-                if (d[j].Is("on") && d[j + 1].IsName && !d[j + 1].Is("delete") && !d[j + 1].Is("update")) d.RemoveRange(j, 2);
-            if (d[0].IsAny("constraint", "primary", "unique", "foreign", "check", "index"))
+            if (d[0].Is("primary"))
             {
                 output.Add(d);
                 continue;
@@ -530,7 +469,7 @@ public static class Rewrite
             if (k < d.Count && d[k].Op("("))
             {
                 int c = Lexer.Close(d, k);
-                type.AddRange(d.GetRange(k, c - k + 1).Select(x => x.Is("max") ? new Tok(K.Num, "-1") : x));
+                type.AddRange(d.GetRange(k, c - k + 1));
                 k = c + 1;
             }
             var rest = d.GetRange(k, d.Count - k);
@@ -538,32 +477,19 @@ public static class Rewrite
             var col = new List<Tok> { d[0] };
             if (id >= 0)
             {
-                identity = d[0].Text;
                 int len = id + 1 < rest.Count && rest[id + 1].Op("(") ? Lexer.Close(rest, id + 1) - id + 1 : 1;
                 rest.RemoveRange(id, len);
                 for (int j = 0; j + 1 < rest.Count; j++)
                     if (rest[j].Is("primary") && rest[j + 1].Is("key")) rest.RemoveRange(j, 2);
-                rest.RemoveAll(x => x.IsAny("asc", "desc"));
                 col.AddRange(Lexer.Tokenize("INTEGER PRIMARY KEY AUTOINCREMENT"));
             }
             else col.AddRange(type);
-            int collate = rest.FindIndex(x => x.Is("collate"));
-            if (collate >= 0) rest.RemoveRange(collate, 2);
             col.AddRange(rest);
             if (id < 0 && IsTextType(Lexer.Render(type))) col.AddRange(Lexer.Tokenize("COLLATE NOCASE"));
             output.Add(col);
         }
-        if (identity != null)
-            foreach (var d in output)
-            {
-                int pk = d.FindIndex(x => x.Is("primary"));
-                if (pk < 0 || d[0].Text == identity) continue;
-                var cols = d.Skip(pk).Where(x => x.IsName && !x.IsAny("primary", "key", "asc", "desc")).ToList();
-                if (cols.Count == 1 && cols[0].Text.Equals(identity, StringComparison.OrdinalIgnoreCase)) d.Clear();
-                else { d[pk] = new Tok(K.Word, "unique"); d.RemoveAt(pk + 1); }
-            }
         var body = new List<Tok>();
-        foreach (var d in output.Where(d => d.Count > 0))
+        foreach (var d in output)
         {
             if (body.Count > 0) body.Add(new Tok(K.Op, ","));
             body.AddRange(d);

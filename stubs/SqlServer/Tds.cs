@@ -27,13 +27,11 @@ public class WireType
         int[] args = d.Contains('(') ? d.Substring(d.IndexOf('(') + 1).TrimEnd(')').Split(',').Select(a => int.TryParse(a, out int n) ? n : 0).ToArray() : new int[0];
         WireType w;
         if (name == "bit") w = new WireType { Code = 0x68, Len = 1 };
-        else if (name.Contains("int")) w = new WireType { Code = 0x26, Len = name == "bigint" ? 8 : name == "smallint" ? 2 : name == "tinyint" ? 1 : 4 };
-        else if (name == "decimal" || name == "numeric") w = new WireType { Code = 0x6A, Prec = (byte)(args.Length > 0 && args[0] > 0 ? args[0] : 18), Scale = (byte)(args.Length > 1 ? args[1] : 0) };
-        else if (name.EndsWith("money")) w = new WireType { Code = 0x6A, Prec = 19, Scale = 4 };
-        else if (name == "float" || name == "real" || name == "double") w = new WireType { Code = 0x6D, Len = 8 };
-        else if (name.StartsWith("date") || name == "smalldatetime") w = new WireType { Code = 0x6F, Len = 8 };
-        else if (name.Contains("char") || name.Contains("text") || name == "xml" || name == "uniqueidentifier" || name == "sysname") w = Text();
-        else if (name.Contains("binary") || name == "image" || name == "blob") w = new WireType { Code = 0xA5 };
+        else if (name.Contains("int")) w = new WireType { Code = 0x26, Len = 4 };
+        else if (name == "decimal") w = new WireType { Code = 0x6A, Prec = (byte)(args.Length > 0 && args[0] > 0 ? args[0] : 18), Scale = (byte)(args.Length > 1 ? args[1] : 0) };
+        else if (name == "datetime") w = new WireType { Code = 0x6F, Len = 8 };
+        else if (name.Contains("char") || name == "text") w = Text();
+        else if (name == "image") w = new WireType { Code = 0xA5 };
         else if (vs.Count > 0 && vs.All(v => v is long)) w = new WireType { Code = 0x26, Len = 4 };
         else if (vs.Count > 0 && vs.All(v => v is long || v is double)) w = new WireType { Code = 0x6D, Len = 8 };
         else if (vs.Count > 0 && vs.All(v => v is byte[])) w = new WireType { Code = 0xA5 };
@@ -266,7 +264,6 @@ public class TdsSession
         uint version = BitConverter.ToUInt32(d, 4);
         int requested = (int)BitConverter.ToUInt32(d, 8);
         string database = LoginString(d, 68);
-        if (database == "") database = "master";
         var w = new Writer();
         try
         {
@@ -442,8 +439,7 @@ public class TdsSession
 
     void TransactionManager(byte[] d)
     {
-        int p = Headers(d);
-        int request = BitConverter.ToUInt16(d, p), flags = p + 3 + d[p + 2] * 2;
+        int request = BitConverter.ToUInt16(d, Headers(d));
         var w = new Writer();
         var error = Produce(w, Tds.DONE, () =>
         {
@@ -451,7 +447,6 @@ public class TdsSession
             else if (request == 7) engine.Commit();
             else if (request == 8) engine.Rollback();
             else throw new TsqlError(50000, "Transaction manager request " + request + " is not supported.");
-            if (request != 5 && flags < d.Length && (d[flags] & 1) != 0) engine.Begin();   // and begin a new one
         });
         w.Done(Tds.DONE, error != null ? Tds.ERROR : (ushort)0, 0);
         Send(w);
@@ -481,13 +476,6 @@ static class ParamReader
         byte type = d[p++];
         switch (type)
         {
-            case 0x30: return ("tinyint", (long)d[p++]);
-            case 0x34: p += 2; return ("smallint", (long)BitConverter.ToInt16(d, p - 2));
-            case 0x38: p += 4; return ("int", (long)BitConverter.ToInt32(d, p - 4));
-            case 0x7F: p += 8; return ("bigint", BitConverter.ToInt64(d, p - 8));
-            case 0x32: return ("bit", (long)(d[p++] != 0 ? 1 : 0));
-            case 0x3E: p += 8; return ("float", BitConverter.ToDouble(d, p - 8));
-            case 0x3D: p += 8; return ("datetime", DateTime8(d, p - 8));
             case 0x26:
             {
                 int max = d[p++], len = d[p++];
@@ -496,29 +484,7 @@ static class ParamReader
                 p += len;
                 return (name, len == 0 ? null : v);
             }
-            case 0x68:
-            {
-                p++;
-                int len = d[p++];
-                p += len;
-                return ("bit", len == 0 ? null : (long)(d[p - 1] != 0 ? 1 : 0));
-            }
-            case 0x6D:
-            {
-                p++;
-                int len = d[p++];
-                p += len;
-                return ("float", len == 0 ? null : len == 4 ? BitConverter.ToSingle(d, p - 4) : BitConverter.ToDouble(d, p - 8));
-            }
-            case 0x6E:
-            {
-                p++;
-                int len = d[p++];
-                p += len;
-                long raw = len == 4 ? BitConverter.ToInt32(d, p - 4) : len == 8 ? ((long)BitConverter.ToInt32(d, p - 8) << 32) | BitConverter.ToUInt32(d, p - 4) : 0;
-                return ("money", len == 0 ? null : raw / 10000.0);
-            }
-            case 0x6A: case 0x6C: case 0x37: case 0x3F:
+            case 0x6A: case 0x6C:
             {
                 p++;
                 byte prec = d[p++], scale = d[p++];
@@ -535,65 +501,28 @@ static class ParamReader
                 p++;
                 int len = d[p++];
                 p += len;
-                if (len == 0) return ("datetime", null);
-                if (len == 8) return ("datetime", DateTime8(d, p - 8));
-                return ("smalldatetime", new DateTime(1900, 1, 1).AddDays(BitConverter.ToUInt16(d, p - 4)).AddMinutes(BitConverter.ToUInt16(d, p - 2)).ToString(Functions.DateFormat, Inv));
+                return ("datetime", len == 0 ? null : DateTime8(d, p - 8));
             }
-            case 0x28:
-            {
-                int len = d[p++];
-                p += len;
-                return ("date", len == 0 ? null : Date3(d, p - 3).ToString("yyyy-MM-dd", Inv));
-            }
-            case 0x29: case 0x2A: case 0x2B:
-            {
-                int scale = d[p++], len = d[p++];
-                if (len == 0) return (type == 0x29 ? "time" : "datetime2", null);
-                int timeLen = scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-                ulong units = 0;
-                for (int i = 0; i < timeLen; i++) units |= (ulong)d[p + i] << (8 * i);
-                var time = TimeSpan.FromTicks((long)(units * Math.Pow(10, 7 - scale)));
-                DateTime date = type == 0x29 ? DateTime.MinValue : Date3(d, p + timeLen);
-                if (type == 0x2B) date = (date + time).AddMinutes(BitConverter.ToInt16(d, p + timeLen + 3)).ToLocalTime() - time;
-                p += len;
-                return type == 0x29 ? ("time", time.ToString(@"hh\:mm\:ss\.fff", Inv)) : ("datetime2", (date + time).ToString(Functions.DateFormat, Inv));
-            }
-            case 0x24:
-            {
-                p++;
-                int len = d[p++];
-                p += len;
-                return ("uniqueidentifier", len == 0 ? null : new Guid(d.AsSpan(p - 16, 16)).ToString().ToUpperInvariant());
-            }
-            case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
+            case 0xA7: case 0xAF: case 0xE7:
             {
                 int max = BitConverter.ToUInt16(d, p);
                 p += 2;
-                bool unicode = type == 0xE7 || type == 0xEF, binary = type == 0xA5 || type == 0xAD;
-                Encoding encoding = Encoding.Unicode;
-                if (!binary) { if (!unicode) encoding = CodePage(d, p); p += 5; }
+                bool unicode = type == 0xE7;
+                Encoding encoding = unicode ? Encoding.Unicode : CodePage(d, p);
+                p += 5;
                 byte[] bytes = max == 0xFFFF ? Plp(d, ref p) : Short(d, ref p);
-                string name = (type == 0xA7 ? "varchar" : type == 0xAF ? "char" : type == 0xE7 ? "nvarchar" : type == 0xEF ? "nchar" : type == 0xA5 ? "varbinary" : "binary")
-                    + (max == 0xFFFF ? "(max)" : $"({(unicode ? max / 2 : max)})");
-                return (name, bytes == null ? null : binary ? bytes : encoding.GetString(bytes));
+                string name = (type == 0xA7 ? "varchar" : type == 0xAF ? "char" : "nvarchar") + (max == 0xFFFF ? "(max)" : $"({(unicode ? max / 2 : max)})");
+                return (name, bytes == null ? null : encoding.GetString(bytes));
             }
-            case 0x22: case 0x23: case 0x63:
+            case 0x22: case 0x63:   // image; ntext (a statement of sp_executesql over 4000 characters)
             {
-                p += 4;
-                Encoding encoding = type == 0x63 ? Encoding.Unicode : type == 0x23 ? CodePage(d, p) : null;
-                if (type != 0x22) p += 5;
+                p += type == 0x22 ? 4 : 9;   // the length, and for ntext the collation
                 int len = BitConverter.ToInt32(d, p);
                 p += 4;
-                if (len < 0) return (type == 0x22 ? "image" : type == 0x23 ? "text" : "ntext", null);
+                if (len < 0) return (type == 0x22 ? "image" : "ntext", null);
                 var bytes = d.AsSpan(p, len).ToArray();
                 p += len;
-                return type == 0x22 ? ("image", bytes) : (type == 0x23 ? "text" : "ntext", encoding.GetString(bytes));
-            }
-            case 0xF1:
-            {
-                if (d[p++] != 0) throw new TsqlError(50000, "Typed XML parameters are not supported.");
-                var bytes = Plp(d, ref p);
-                return ("xml", bytes == null ? null : Encoding.Unicode.GetString(bytes));
+                return type == 0x22 ? ("image", bytes) : ("ntext", Encoding.Unicode.GetString(bytes));
             }
             default:
                 throw new TsqlError(50000, $"Parameter type 0x{type:X2} is not supported by the stand-in.");
@@ -602,8 +531,6 @@ static class ParamReader
 
     static string DateTime8(byte[] d, int p) =>
         new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(d, p)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, p + 4) / 0.3)).ToString(Functions.DateFormat, Inv);
-
-    static DateTime Date3(byte[] d, int p) => DateTime.MinValue.AddDays(d[p] | d[p + 1] << 8 | d[p + 2] << 16);
 
     static Encoding CodePage(byte[] d, int p)
     {
