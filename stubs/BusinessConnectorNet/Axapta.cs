@@ -1,8 +1,8 @@
 // Stand-in for the Dynamics AX Business Connector (Microsoft.Dynamics.BusinessConnectorNet): AX is an ERP host
 // program and is not rebuilt. Only the members that AXhelp calls. A company's tables are one JSON file,
 // <AxDataFolder>/<company>.json (table -> list of records, field -> value; an array field is kept under its
-// indexed name, e.g. "Dimension[2]"), read at LogonAs and written on commit. Table and field names compare
-// without case, as in AX. The X++ table methods that the code calls are in XppMethods.cs.
+// indexed name, e.g. "Dimension[2]"), shared by the sessions of that company, read at LogonAs when it has changed and
+// written on each change (on commit inside a transaction). Table and field names compare without case, as in AX. The X++ table methods that the code calls are in XppMethods.cs.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -18,24 +18,48 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 {
     public class Axapta
     {
-        static readonly object FileLock = new object();
+        /// <summary>A company's tables: one state that every session logged on to it works on, each read and write under
+        /// its lock; Text is its file as last read or written.</summary>
+        class Company
+        {
+            public JObject Data = new JObject();
+            public string Text;
+        }
+
+        static readonly Dictionary<string, Company> Companies = new Dictionary<string, Company>(StringComparer.OrdinalIgnoreCase);
         string file;
+        Company company;
         int tts;
         bool dirty;
-        JObject data;
+        JObject before;
 
+        /// <summary>Logs on to the company; its tables are read again when their file was changed since (a run or a
+        /// test puts data in).</summary>
         public void LogonAs(string user, string domain, NetworkCredential credential, string company, string language, string objectServer, string configuration)
         {
-            file = Path.Combine(ConfigurationManager.AppSettings["AxDataFolder"] ?? "ax", company.ToLowerInvariant() + ".json");
-            try { Load(); }
-            catch { file = null; throw; }
+            string path = Path.Combine(ConfigurationManager.AppSettings["AxDataFolder"] ?? "ax", company.ToLowerInvariant() + ".json");
+            Company c;
+            lock (Companies)
+                if (!Companies.TryGetValue(path, out c)) Companies[path] = c = new Company();
+            lock (c)
+            {
+                string text = File.Exists(path) ? File.ReadAllText(path, Encoding.UTF8) : null;
+                if (text != c.Text)
+                {
+                    c.Data = text == null ? new JObject() : JObject.Parse(text);
+                    c.Text = text;
+                }
+            }
+            file = path;
+            this.company = c;
         }
 
         public bool Logoff()
         {
+            if (tts > 0) TTSAbort();
             bool was = file != null;
             file = null;
-            data = null;
+            company = null;
             return was;
         }
 
@@ -45,24 +69,48 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             return new AxaptaRecord(this, recordName);
         }
 
-        public void TTSBegin() { tts++; }
-        public void TTSCommit() { if (tts > 0 && --tts == 0) Save(); }
-        public void TTSAbort() { Load(); }
-
-        void Load()
+        /// <summary>A transaction holds the company's lock until it ends; an abort puts back the tables as they were at
+        /// its start.</summary>
+        public void TTSBegin()
         {
-            lock (FileLock) data = File.Exists(file) ? JObject.Parse(File.ReadAllText(file, Encoding.UTF8)) : new JObject();
+            if (tts++ > 0) return;
+            System.Threading.Monitor.Enter(company);
+            before = (JObject)company.Data.DeepClone();
+        }
+
+        public void TTSCommit()
+        {
+            if (tts == 0 || --tts > 0) return;
+            Save();
+            End();
+        }
+
+        public void TTSAbort()
+        {
+            if (tts == 0) return;
+            company.Data = before;
             tts = 0;
             dirty = false;
+            End();
         }
+
+        void End()
+        {
+            before = null;
+            System.Threading.Monitor.Exit(company);
+        }
+
+        /// <summary>The lock of the company's tables.</summary>
+        internal object Lock { get { return company; } }
 
         void Save()
         {
             if (!dirty) return;
-            lock (FileLock)
+            lock (company)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
-                File.WriteAllText(file, data.ToString());
+                company.Text = company.Data.ToString();
+                File.WriteAllText(file, company.Text);
             }
             dirty = false;
         }
@@ -76,8 +124,8 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         internal JArray Table(string name)
         {
-            var p = data.Property(name, StringComparison.OrdinalIgnoreCase);
-            if (p == null) data.Add(p = new JProperty(name, new JArray()));
+            var p = company.Data.Property(name, StringComparison.OrdinalIgnoreCase);
+            if (p == null) company.Data.Add(p = new JProperty(name, new JArray()));
             return (JArray)p.Value;
         }
 
@@ -85,7 +133,7 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
         internal List<JObject> Where(string table, params object[] fieldValues)
         {
             return Table(table).OfType<JObject>().Where(r =>
-                Enumerable.Range(0, fieldValues.Length / 2).All(i => Same(Field(r, (string)fieldValues[2 * i]), fieldValues[2 * i + 1]))).ToList();
+                Enumerable.Range(0, fieldValues.Length / 2).All(i => Same(r.GetValue((string)fieldValues[2 * i], StringComparison.OrdinalIgnoreCase) as JValue, fieldValues[2 * i + 1]))).ToList();
         }
 
         internal JObject Find(string table, params object[] fieldValues) { return Where(table, fieldValues).FirstOrDefault(); }
@@ -139,12 +187,12 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         internal static decimal Number(object value) { return Text(value) == "" ? 0 : Convert.ToDecimal(value, CultureInfo.InvariantCulture); }
 
-        /// <summary>Equal as numbers when both are numbers, else as text without case.</summary>
-        static bool Same(object a, object b)
+        /// <summary>Equal as numbers where the table keeps a number, else as text without case (a string field).</summary>
+        static bool Same(JValue kept, object asked)
         {
-            const NumberStyles n = NumberStyles.Number;
-            return decimal.TryParse(Text(a), n, CultureInfo.InvariantCulture, out var x) && decimal.TryParse(Text(b), n, CultureInfo.InvariantCulture, out var y)
-                ? x == y : string.Equals(Text(a), Text(b), StringComparison.OrdinalIgnoreCase);
+            if (kept != null && (kept.Type == JTokenType.Integer || kept.Type == JTokenType.Float))
+                return decimal.TryParse(Text(asked), NumberStyles.Number, CultureInfo.InvariantCulture, out var y) && Number(kept.Value) == y;
+            return string.Equals(Text(kept?.Value), Text(asked), StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -170,7 +218,10 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             Table = table;
         }
 
-        public object Call(string methodName, params object[] paramList) { return XppMethods.Call(ax, this, methodName, paramList ?? new object[0]); }
+        public object Call(string methodName, params object[] paramList)
+        {
+            lock (ax.Lock) return XppMethods.Call(ax, this, methodName, paramList ?? new object[0]);
+        }
 
         public void Clear()
         {
@@ -186,17 +237,23 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
         public void Insert()
         {
             var key = KeyOf().SelectMany(f => new[] { f, get_Field(f) }).ToArray();
-            if (key.Length > 0 && ax.Find(Table, key) != null)
-                throw new InvalidOperationException($"Cannot create a record in {Table}. The record already exists.");
-            ax.Table(Table).Add(buffer.DeepClone());
-            ax.Written();
+            lock (ax.Lock)
+            {
+                if (key.Length > 0 && ax.Find(Table, key) != null)
+                    throw new InvalidOperationException($"Cannot create a record in {Table}. The record already exists.");
+                ax.Table(Table).Add(buffer.DeepClone());
+                ax.Written();
+            }
         }
 
         public void Update()
         {
             if (selected == null) throw new InvalidOperationException($"Cannot edit a record in {Table}. The record has never been selected.");
-            foreach (var p in buffer.Properties()) Axapta.SetField(selected, p.Name, p.Value);
-            ax.Written();
+            lock (ax.Lock)
+            {
+                foreach (var p in buffer.Properties()) Axapta.SetField(selected, p.Name, p.Value);
+                ax.Written();
+            }
         }
 
         /// <summary>Runs the selects that AXhelp.Update writes: select forupdate * from %1 where %1.F == 'v' &amp;&amp; %1.G == n ...</summary>
@@ -212,7 +269,7 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
                 where.Add(m.Groups["f"].Captures[i].Value);
                 where.Add(v.StartsWith("'") ? Regex.Replace(v.Substring(1, v.Length - 2), @"\\(.)", "$1") : v);
             }
-            selected = ax.Find(Table, where.ToArray());
+            lock (ax.Lock) selected = ax.Find(Table, where.ToArray());
             buffer = selected == null ? new JObject() : (JObject)selected.DeepClone();
         }
 

@@ -47,11 +47,11 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             ["LedgerTable.checkDimensionB"] = (ax, r, a) =>
                 ax.Find("LedgerTable", "AccountNum", a[0]) != null && ax.Find("Dimensions", "DimensionCode", 1, "Num", a[1]) != null,
 
-            // Purchase requisitions
+            // Purchase requisitions (an X++ real comes back as a double)
             ["PurchReqTable.TrvNum"] = (ax, r, a) => ax.Next("PurchReqTable", "PR"),
-            ["PurchReqLine.GetSafetyStockTableNew1"] = (ax, r, a) => Number(Field(ax.Find("Hon_SafetyStockTable",
+            ["PurchReqLine.GetSafetyStockTableNew1"] = (ax, r, a) => (double)Number(Field(ax.Find("Hon_SafetyStockTable",
                 "ItemId", a[0], "wMSLocationId", a[1], "InventLocationId", a[2], "Year", a[3], "Month", a[4]), "Qty")),
-            ["PurchReqLine.GetPurchReqLine_Price"] = (ax, r, a) => PurchPrice(ax, a[0]) * Number(a[1]),
+            ["PurchReqLine.GetPurchReqLine_Price"] = (ax, r, a) => (double)(PurchPrice(ax, a[0]) * Number(a[1])),
             ["PurchReqLine.updateStatus"] = (ax, r, a) => Void(() => ax.Set(ax.Where("PurchReqLine", "PurchReqId", a[0]), "Status", 8)),
             ["PurchReqLine.initFromPurchReqTable_A"] = (ax, r, a) => Fill(r, "PurchReqId", a[0],
                 "Requisitioner", Field(ax.Find("PurchReqTable", "PurchReqId", a[0]), "Requisitioner"),
