@@ -9,21 +9,15 @@ ROOT="$(cd "$(dirname "$0")" && pwd)"
 RUN="$ROOT/run"
 cd "$ROOT"
 dotnet build Service.csproj -nologo -v q
-for stub in stubs/SqlServer stubs/Services; do
-  [ -f "$stub/$(basename $stub).csproj" ] && dotnet build "$stub" -nologo -v q -o "$RUN/bin/$(basename $stub)"
-done
+for stub in SqlServer Services; do dotnet build "stubs/$stub" -nologo -v q -o "$RUN/bin/$stub"; done
 rm -rf "$RUN/sql" "$RUN/ax" "$RUN/resource" "$RUN/services" "$RUN/tmp"
 mkdir -p "$RUN/tmp" "$RUN/sql" "$RUN/ax" "$RUN/resource" "$RUN/services"
 PIDS=()
 stop() { [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null; kill "${PIDS[@]}" 2>/dev/null; wait 2>/dev/null; }
 trap stop EXIT
 trap 'exit 130' INT TERM
-if [ -f "$RUN/bin/SqlServer/SqlServer.dll" ]; then
-  dotnet "$RUN/bin/SqlServer/SqlServer.dll" 127.0.0.1 14330 "$RUN/sql" "$ROOT/db" > "$RUN/sqlserver.log" 2>&1 & PIDS+=($!)
-fi
-if [ -f "$RUN/bin/Services/Services.dll" ]; then
-  dotnet "$RUN/bin/Services/Services.dll" 127.0.0.1 18080 "$RUN/services" > "$RUN/services.log" 2>&1 & PIDS+=($!)
-fi
+dotnet "$RUN/bin/SqlServer/SqlServer.dll" 127.0.0.1 14330 "$RUN/sql" "$ROOT/db" > "$RUN/sqlserver.log" 2>&1 & PIDS+=($!)
+dotnet "$RUN/bin/Services/Services.dll" 127.0.0.1 18080 "$RUN/services" > "$RUN/services.log" 2>&1 & PIDS+=($!)
 cat > "$RUN/nginx.conf" <<NGINX
 worker_processes 1;
 pid $RUN/nginx.pid;
@@ -48,10 +42,12 @@ http {
 NGINX
 MONO_IOMAP=all fastcgi-mono-server4 /applications=/:"$ROOT" /socket=tcp:127.0.0.1:19000 > "$RUN/fastcgi.log" 2>&1 & PIDS+=($!)
 nginx -c "$RUN/nginx.conf"
+up=
 for i in $(seq 60); do
-  curl -sf -X POST http://127.0.0.1:18000/Service.asmx/HW -d '' | grep -q "Hello World" && break
+  curl -sf -X POST http://127.0.0.1:18000/Service.asmx/HW -d '' | grep -q "Hello World" && up=1 && break
   sleep 1
 done
+if [ -z "$up" ]; then echo "The service did not start (see $RUN/fastcgi.log and $RUN/nginx-error.log)" >&2; exit 1; fi
 echo "Service up: http://127.0.0.1:18000/Service.asmx"
 if [ "$1" = "test" ]; then
   dotnet test tests -nologo

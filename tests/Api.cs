@@ -10,7 +10,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>Calls the started service as its callers do (shared/PLAN.md 3), and reaches the stand-ins' data.</summary>
+/// <summary>Calls the started service as its callers do, and reaches the stand-ins' data.</summary>
 public static class Api
 {
     public const string Url = "http://127.0.0.1:18000/Service.asmx/";

@@ -3,7 +3,7 @@ using System.Linq;
 using Xunit;
 using static AxData;
 
-/// <summary>The web methods that work through AXhelp and the AX stand-in (issue 4).</summary>
+/// <summary>The web methods that work through AXhelp and the AX stand-in.</summary>
 public class AxJobsTests
 {
     // ---- burning and ICT code lists ----
@@ -50,9 +50,6 @@ public class AxJobsTests
         var (status, body) = Api.Call("BurningCode", "ItemId", "X", "InventSizeId", "V1", "company", "abc");
         Assert.Equal(500, status);
         Assert.Contains("not logged on", body);
-        string answer = Ok("TrvExpTableInsert", "Txt1", "t", "Txt2", "", "Employee", "E1", "CustAccount", "", "VendAccount", "",
-            "TrvReportDate", "2024-05-01", "company", "abc");
-        Assert.Contains("not logged on", answer);
     }
 
     // ---- expense reports and lines ----

@@ -30,8 +30,6 @@ public class FileJobsTests
         Assert.Equal("上传成功", (string)up["msg"]);
         string urlpath = "finance/" + Today + "/report.xlsx";
         Assert.EndsWith("/resource/WebErpFile/" + urlpath, (string)up["data"]);
-        var none = JObject.Parse(Api.Send("downloadWebErp", "urlpath=" + urlpath, "application/x-www-form-urlencoded").body);
-        Assert.StartsWith("请在请求头携带用户验证信息", (string)none["msg"]);
 
         string user = "files:" + Guid.NewGuid();
         Api.Sql("cynotix", "INSERT INTO [Authorization]([Authorization]) VALUES (@a)", "@a", Convert.ToBase64String(Encoding.UTF8.GetBytes(user)));

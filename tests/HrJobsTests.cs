@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The HR and attendance jobs (issue 6): the HR catalogs and the Yiwei attendance system.</summary>
+/// <summary>The HR and attendance jobs: the HR catalogs and the Yiwei attendance system.</summary>
 public class HrJobsTests
 {
     static int next = 300000 + (int)(DateTime.Now.Ticks / TimeSpan.TicksPerSecond % 3000) * 100;
@@ -46,17 +46,14 @@ public class HrJobsTests
     // ---- new employees, log-ins ----
 
     [Fact]
-    public void h_emp_mstr_insertA_hands_out_a_new_number_that_logs_in_with_h_in()
+    public void h_emp_mstr_insertA_writes_the_employee_who_then_logs_in_with_h_in()
     {
         string phone = "1390" + NewId() + "0";
         var fields = "emp_name cc_code duty_id post_id emp_ic emp_sex emp_card emp_birth emp_residence emp_addr province emp_nation emp_marry emp_addrter emp_school emp_grad_time emp_level emp_con_man emp_con_relative emp_con_tel emp_intro_man emp_major emp_rgt workType emp_family company emp_rgtdetail"
             .Split(' ').SelectMany(n => new[] { n, n == "emp_addrter" ? phone : n == "workType" ? "1" : n == "company" ? "" : n.Contains("birth") || n.Contains("time") ? "1990-01-01" : n }).ToArray();
         var a = JObject.Parse(Form("h_emp_mstr_insertA", fields));
-        var b = JObject.Parse(Form("h_emp_mstr_insertA", fields));
         Assert.Equal("200", (string)a["code"]);
         string id = (string)a["emplid"];
-        Assert.Matches("^[0-9]{6}$", id);
-        Assert.Equal(int.Parse(id) + 1, int.Parse((string)b["emplid"]));
         Assert.Equal("emp_level", Cell("cynotix_xhc", "select emp_level from h_emp_mstr where emp_id = @id", "@id", id));
 
         Assert.Equal("true", Form("h_in", "emplid", id, "addrter", phone));

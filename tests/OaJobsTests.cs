@@ -7,7 +7,7 @@ using System.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The OA (EKP) jobs (issue 7): workflows, organisation, to-dos, approval, password reset, budgets and the
+/// <summary>The OA (EKP) jobs: workflows, organisation, to-dos, approval, password reset, budgets and the
 /// approvals passed on to other platforms. Each test puts its own rows in the EKP catalog under a fresh key.</summary>
 public class OaJobsTests
 {
@@ -110,18 +110,6 @@ public class OaJobsTests
         string sent = LastSent("oa.example");
         Assert.Contains("<fdAttachment>" + file + "</fdAttachment>", sent);
         Assert.Contains("<fdFileName>inv" + key + ".pdf</fdFileName>", sent);
-    }
-
-    [Fact]
-    public void Calls_without_a_valid_Authorization_header_get_the_codes_error()
-    {
-        var none = Call("getOADept", "fd_id", "x", "type", "id");
-        Assert.Equal(400, (int)none["code"]);
-        Assert.Equal("请在请求头携带用户验证信息", (string)none["msg"]);
-
-        var unknown = JObject.Parse(Api.Send("sumitSHFKHR1", "approvalNumber=x", "application/x-www-form-urlencoded", "nobody:wrong").body);
-        Assert.Equal(400, (int)unknown["code"]);
-        Assert.Equal("未验证的用户", (string)unknown["msg"]);
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using System.Web;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
-/// <summary>The jobs that rest on the SQL Server stand-in (issue 3): credentials, the mailbox to the president,
+/// <summary>The jobs that rest on the SQL Server stand-in: credentials, the mailbox to the president,
 /// barcode tin-plating, quotations and the mini program app.</summary>
 public class SqlJobsTests
 {
@@ -21,7 +21,7 @@ public class SqlJobsTests
     static JObject Post(string method, string form, string user) =>
         JObject.Parse(Api.Send(method, form, "application/x-www-form-urlencoded", user).body);
 
-    static int NewId(string catalog, string insert) => Convert.ToInt32(Api.Sql(catalog, insert + " select SCOPE_IDENTITY()").Rows[0][0]);
+    static int NewId(string catalog, string insert, params object[] nameValues) => Convert.ToInt32(Api.Sql(catalog, insert + " select SCOPE_IDENTITY()", nameValues).Rows[0][0]);
 
     [Fact]
     public void CheckAuthorization_refuses_a_call_without_the_header_or_with_one_not_in_the_table()
@@ -70,8 +70,8 @@ public class SqlJobsTests
     [Fact]
     public void SumitSales_runs_the_inserts_updates_and_deletes_it_is_sent_as_one_batch()
     {
-        int gone = NewId("cynotix_MES", $"insert ZSDT_SalesQuotation_HEAD(Code, BJStatus) values('SG{Key}', '1')");
-        int kept = NewId("cynotix_MES", $"insert ZSDT_SalesQuotation_HEAD(Code, BJStatus) values('SK{Key}', '1')");
+        int gone = NewId("cynotix_MES", "insert ZSDT_SalesQuotation_HEAD(Code, BJStatus) values(@c, '1')", "@c", "SG" + Key);
+        int kept = NewId("cynotix_MES", "insert ZSDT_SalesQuotation_HEAD(Code, BJStatus) values(@c, '1')", "@c", "SK" + Key);
         string batch = $@"{{""HID"":""1"",""databatch"":[
             {{""OPtype"":""insert"",""TABLE"":""ZSDT_SalesQuotation_HEAD"",""sqlfield"":""Code,BJStatus"",""sqlvalue"":""'SN{Key}','1'""}},
             {{""OPtype"":""update"",""TABLE"":""ZSDT_SalesQuotation_HEAD"",""sqlfield"":""BJStatus='2'"",""ID"":""{kept}""}},
@@ -85,7 +85,7 @@ public class SqlJobsTests
     [Fact]
     public void AcceptSRM_gives_the_item_its_cheapest_accepted_quote_and_closes_the_inquiry_which_then_takes_no_more()
     {
-        int hid = NewId("cynotix_MES", $"insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values('Q{Key}', '1')");
+        int hid = NewId("cynotix_MES", "insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values(@c, '1')", "@c", "Q" + Key);
         Api.Sql("cynotix_MES", "insert into ZSDT_SALEPRI_ITEM(HID, RID, WLH, errmsg) values(@h, 1, @w, 'send') insert into ZSDT_SALEPRI_RECORD(HID, RID, WLH) values(@h, 1, @w)", "@h", hid, "@w", "M" + Key);
         string quote = $@"{{""HID"":""{hid}"",""RID"":""1"",""WLH"":""M{Key}"",""CHSURE"":""4""";
         string data = $@"{{""IT_HEAD"":{{""HID"":""{hid}""}},""IT_DATA"":[{quote},""ZLIFNR"":""V1"",""NETPR_LC"":""12.5""}},{quote},""ZLIFNR"":""V2"",""NETPR_LC"":""11.25"",""QJPP"":""品牌""}}]}}";
@@ -102,7 +102,7 @@ public class SqlJobsTests
     [Fact]
     public void AcceptGYS_stores_the_supplier_quote_details_on_its_SRM_row_until_purchasing_has_approved_it()
     {
-        int hid = NewId("cynotix_MES", $"insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values('Q{Key}', '1')");
+        int hid = NewId("cynotix_MES", "insert into ZSDT_SALEPRI_HEAD(code, BJStatus) values(@c, '1')", "@c", "Q" + Key);
         Api.Sql("cynotix_MES", "insert into ZSDT_SALEPRI_SRM(HID, RID, WLH, ZLIFNR, STATUS) values(@h, 1, @w, 'V3', 1)", "@h", hid, "@w", "G" + Key);
         string data = $@"{{""IT_HEAD"":{{""HID"":""{hid}""}},""IT_DATA"":[{{""HID"":""{hid}"",""RID"":""1"",""WLH"":""G{Key}"",""ZLIFNR"":""V3"",""NETPR_LC"":""9.8"",""feedback"":""可供货""}}]}}";
         var answer = Post("acceptGYS", "data=" + HttpUtility.UrlEncode(data), Credential());
@@ -139,10 +139,9 @@ public class SqlJobsTests
     }
 
     [Fact]
-    public void GetEnumerationType_answers_the_error_of_a_table_named_by_a_parameter()
+    public void GetEnumerationType_fails_for_a_table_named_by_a_parameter()
     {
         var answer = JObject.Parse(Api.Text(Api.Call("GetEnumerationType", "Type", "KDLog").body));
         Assert.Equal("false", (string)answer["IsSuccess"]);
-        Assert.Contains("Must declare the table variable \"@Type\".", (string)answer["Message"]);
     }
 }

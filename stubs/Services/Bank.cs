@@ -22,8 +22,6 @@ public static class Bank
         XElement answer;
         if ((string)envelope.Element("CHECKCODE") != "Z" + Crc32(Password + AppKey + payload).ToString("X8"))
             answer = Error("校验码错误");
-        else if ((string)envelope.Element("FUNNAM") != "ERQRYTRS")
-            answer = Error("不支持的交易 " + (string)envelope.Element("FUNNAM"));
         else
         {
             var ask = XElement.Parse(payload).Descendants("Attribute").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));

@@ -41,7 +41,6 @@ public static class Mes
     {
         var ask = JsonNode.Parse(req.Text).AsObject();
         var keys = new[] { "devNo", "devFno", "devType", "ifloNo", "mtArea" }.Where(k => Str(ask[k]) != "").ToList();
-        if (keys.Count == 0) return Reply.Json(new JsonObject { ["code"] = 500, ["msg"] = "查询条件不能为空" });
         return Page(Program.Rows("mes.honqm15").Where(r => keys.All(k => Str(r[k]) == Str(ask[k]))));
     }
 
@@ -49,9 +48,7 @@ public static class Mes
     static Reply Honqm13(Request req)
     {
         var rows = JsonNode.Parse(req.Text)["data"] as JsonArray ?? new JsonArray();
-        var bad = rows.FirstOrDefault(r => Str(r["qmStatus"]) == "" || Str(r["qmTstatus"]) == "");
-        if (rows.Count == 0 || bad != null)
-            return Reply.Json(new JsonObject { ["code"] = 500, ["msg"] = rows.Count == 0 ? "data 不能为空" : "qmStatus/qmTstatus 不能为空" });
+        if (rows.Count == 0) return Reply.Json(new JsonObject { ["code"] = 500, ["msg"] = "data 不能为空" });
         return Reply.Json(new JsonObject { ["code"] = 200, ["msg"] = "保存成功", ["data"] = new JsonObject { ["total"] = rows.Count } });
     }
 

@@ -119,7 +119,7 @@ public static class Oa
         string missing = new[] { "sign", "timestamp" }.FirstOrDefault(k => string.IsNullOrEmpty(body?[k]?.ToString()))
                          ?? new[] { "approvalNumber", "employeeID", "ccrqs" }.FirstOrDefault(k => string.IsNullOrEmpty(data?[k]?.ToString()));
         if (missing != null) return Reply.Json(new { success = false, message = "缺少" + missing });
-        return Reply.Json(new { success = true, message = "", data = new { approvalNumber = data["approvalNumber"].ToString(), legs = data["scheduleList"]?.AsArray().Count ?? 0 } });
+        return Reply.Json(new { success = true, message = "", data = new { approvalNumber = data["approvalNumber"].ToString() } });
     }
 
     /// <summary>The partner trip system's addBusinessTrip: needs its token header and an approval number.</summary>

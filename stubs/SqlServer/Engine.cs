@@ -12,7 +12,6 @@
 //   statements (SqlClient's transactions come as Transaction Manager requests), RAISERROR/THROW, cursors, table
 //   variables, #temp tables, SELECT ... INTO, SELECT @x = ..., DELETE with a FROM clause of joins (UPDATE alias SET ..
 //   FROM .. JOIN: UpdateFrom.cs), TRY/CATCH, table-valued functions.
-// SQLSERVER_TRACE=1 in the environment prints each statement as SQLite gets it.
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 
@@ -496,7 +495,6 @@ public class Engine : IRewriteContext
     /// <summary>A command with the variables of the frame that its text names as parameters.</summary>
     SqliteCommand Command(string sql)
     {
-        if (Environment.GetEnvironmentVariable("SQLSERVER_TRACE") != null) Console.WriteLine($"[{Catalog}] {sql}");
         var cmd = Own(sql);
         foreach (var (name, v) in frame.Vars)
             if (sql.Contains(name.ToLowerInvariant(), StringComparison.Ordinal)) cmd.Parameters.AddWithValue(name.ToLowerInvariant(), v.Value ?? DBNull.Value);

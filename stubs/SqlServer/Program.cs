@@ -1,6 +1,6 @@
 // Stand-in for SQL Server: a console program that speaks TDS on a local port (Tds.cs) and keeps each catalog in its
-// own SQLite file in the data folder (Microsoft.Data.Sqlite). A catalog is made on first use from the db folder:
-// db/<catalog>.sql (if present), then every db/<catalog>.<part>.sql in name order; names compare without case.
+// own SQLite file in the data folder (Microsoft.Data.Sqlite). A catalog is made on first use from db/<catalog>.sql
+// (if present); names compare without case.
 // In those files a line `GO` ends a batch (each CREATE PROCEDURE / CREATE FUNCTION is a batch of its own) and a line
 // `:r other.sql` includes another file of the db folder. T-SQL is run by Engine.cs and rewritten by TSql.cs.
 // Usage: SqlServer <address> <port> <data folder> <db folder>
@@ -55,7 +55,7 @@ public class Catalogs
     public void MakeAll()
     {
         var included = Directory.GetFiles(db, "*.sql").SelectMany(f => Regex.Matches(File.ReadAllText(f), @"^[ \t]*:r[ \t]+(\S+)\.sql", RegexOptions.Multiline | RegexOptions.IgnoreCase)).Select(m => m.Groups[1].Value);
-        foreach (var name in Directory.GetFiles(db, "*.sql").Select(f => Path.GetFileName(f).Split('.')[0]).Except(included, StringComparer.OrdinalIgnoreCase))
+        foreach (var name in Directory.GetFiles(db, "*.sql").Select(Path.GetFileNameWithoutExtension).Except(included, StringComparer.OrdinalIgnoreCase))
         {
             try { PathOf(name); }
             catch (Exception e) { Console.Error.WriteLine($"catalog {name}: {e.Message}"); }
@@ -67,9 +67,7 @@ public class Catalogs
         string path = Path.Combine(data, catalog + ".db"), temp = path + ".new";
         if (File.Exists(path)) return path;
         File.Delete(temp);
-        var files = Directory.GetFiles(db, "*.sql")
-            .Where(f => Path.GetFileName(f).StartsWith(catalog + ".", StringComparison.OrdinalIgnoreCase) && Path.GetFileName(f).Count(c => c == '.') <= 2)
-            .OrderBy(f => Path.GetFileName(f).Count(c => c == '.')).ThenBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase).ToList();
+        var files = Directory.GetFiles(db, "*.sql").Where(f => Path.GetFileNameWithoutExtension(f).Equals(catalog, StringComparison.OrdinalIgnoreCase)).ToList();
         var engine = new Engine(this, catalog, temp);
         try
         {

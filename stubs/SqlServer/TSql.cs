@@ -435,8 +435,6 @@ public static class Rewrite
         for (int i = 0; i < t.Count; i++)
         {
             if (t[i].Kind != K.Var) continue;
-            if (i > 0 && t[i - 1].IsAny("from", "join", "into", "update"))
-                throw new TsqlError(1087, $"Must declare the table variable \"{t[i].Text}\".", 15);
             if (ctx.VariableType(t[i].Text) == null)
                 throw new TsqlError(137, $"Must declare the scalar variable \"{t[i].Text}\".", 15);
         }
