@@ -26,18 +26,17 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             public string Text;
         }
 
-        static readonly Dictionary<string, Company> Companies = new Dictionary<string, Company>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<string, Company> Companies = new Dictionary<string, Company>();
         string file;
         Company company;
-        int tts;
-        bool dirty;
+        /// <summary>The tables as they were when the open transaction began; null outside one.</summary>
         JObject before;
 
         /// <summary>Logs on to the company; its tables are read again when their file was changed since (a run or a
         /// test puts data in).</summary>
         public void LogonAs(string user, string domain, NetworkCredential credential, string company, string language, string objectServer, string configuration)
         {
-            string path = Path.Combine(ConfigurationManager.AppSettings["AxDataFolder"] ?? "ax", company.ToLowerInvariant() + ".json");
+            string path = Path.Combine(ConfigurationManager.AppSettings["AxDataFolder"], company.ToLowerInvariant() + ".json");
             Company c;
             lock (Companies)
                 if (!Companies.TryGetValue(path, out c)) Companies[path] = c = new Company();
@@ -56,11 +55,10 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         public bool Logoff()
         {
-            if (tts > 0) TTSAbort();
-            bool was = file != null;
+            if (before != null) TTSAbort();
             file = null;
             company = null;
-            return was;
+            return true;
         }
 
         public AxaptaRecord CreateAxaptaRecord(string recordName)
@@ -73,24 +71,19 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
         /// its start.</summary>
         public void TTSBegin()
         {
-            if (tts++ > 0) return;
             System.Threading.Monitor.Enter(company);
             before = (JObject)company.Data.DeepClone();
         }
 
         public void TTSCommit()
         {
-            if (tts == 0 || --tts > 0) return;
-            Save();
             End();
+            Save();
         }
 
         public void TTSAbort()
         {
-            if (tts == 0) return;
             company.Data = before;
-            tts = 0;
-            dirty = false;
             End();
         }
 
@@ -105,21 +98,17 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         void Save()
         {
-            if (!dirty) return;
             lock (company)
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
                 company.Text = company.Data.ToString();
                 File.WriteAllText(file, company.Text);
             }
-            dirty = false;
         }
 
-        /// <summary>Marks the tables changed: written now outside a transaction, at TTSCommit inside one.</summary>
+        /// <summary>The tables were changed: written now outside a transaction, at TTSCommit inside one.</summary>
         internal void Written()
         {
-            dirty = true;
-            if (tts == 0) Save();
+            if (before == null) Save();
         }
 
         internal JArray Table(string name)
@@ -183,7 +172,7 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             else p.Value = token;
         }
 
-        internal static string Text(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture) ?? ""; }
+        internal static string Text(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture); }
 
         internal static decimal Number(object value) { return Text(value) == "" ? 0 : Convert.ToDecimal(value, CultureInfo.InvariantCulture); }
 
@@ -220,7 +209,7 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         public object Call(string methodName, params object[] paramList)
         {
-            lock (ax.Lock) return XppMethods.Call(ax, this, methodName, paramList ?? new object[0]);
+            lock (ax.Lock) return XppMethods.Call(ax, this, methodName, paramList);
         }
 
         public void Clear()
@@ -232,14 +221,14 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
         /// <summary>The stand-in's tables have no default values.</summary>
         public void InitValue() { }
 
-        public bool ValidateWrite() { return KeyOf().All(f => Axapta.Text(get_Field(f)) != ""); }
+        public bool ValidateWrite() { return Keys[Table].All(f => Axapta.Text(get_Field(f)) != ""); }
 
         public void Insert()
         {
-            var key = KeyOf().SelectMany(f => new[] { f, get_Field(f) }).ToArray();
+            var key = Keys[Table].SelectMany(f => new[] { f, get_Field(f) }).ToArray();
             lock (ax.Lock)
             {
-                if (key.Length > 0 && ax.Find(Table, key) != null)
+                if (ax.Find(Table, key) != null)
                     throw new InvalidOperationException($"Cannot create a record in {Table}. The record already exists.");
                 ax.Table(Table).Add(buffer.DeepClone());
                 ax.Written();
@@ -248,7 +237,6 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
 
         public void Update()
         {
-            if (selected == null) throw new InvalidOperationException($"Cannot edit a record in {Table}. The record has never been selected.");
             lock (ax.Lock)
             {
                 foreach (var p in buffer.Properties()) Axapta.SetField(selected, p.Name, p.Value);
@@ -256,20 +244,11 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
             }
         }
 
-        /// <summary>Runs the selects that AXhelp.Update writes: select forupdate * from %1 where %1.F == 'v' &amp;&amp; %1.G == n ...</summary>
+        /// <summary>Runs the select that AXhelp.Update writes for one key: select forupdate * from %1 where %1.F == 'v'.</summary>
         public void ExecuteStmt(string statement)
         {
-            const string cond = @"%1\.(?<f>\w+(?:\[\d+\])?) == (?<v>'(?:[^'\\]|\\.)*'|[^\s']+)";
-            var m = Regex.Match(statement, $@"^select forupdate \* from %1 where {cond}(?: && {cond})*$");
-            if (!m.Success) throw new InvalidOperationException("Syntax error in the statement: " + statement);
-            var where = new List<object>();
-            for (int i = 0; i < m.Groups["f"].Captures.Count; i++)
-            {
-                string v = m.Groups["v"].Captures[i].Value;
-                where.Add(m.Groups["f"].Captures[i].Value);
-                where.Add(v.StartsWith("'") ? Regex.Replace(v.Substring(1, v.Length - 2), @"\\(.)", "$1") : v);
-            }
-            lock (ax.Lock) selected = ax.Find(Table, where.ToArray());
+            var m = Regex.Match(statement, @"^select forupdate \* from %1 where %1\.(\w+) == '((?:[^'\\]|\\.)*)'$");
+            lock (ax.Lock) selected = ax.Find(Table, m.Groups[1].Value, Regex.Replace(m.Groups[2].Value, @"\\(.)", "$1"));
             buffer = selected == null ? new JObject() : (JObject)selected.DeepClone();
         }
 
@@ -280,7 +259,5 @@ namespace Microsoft.Dynamics.BusinessConnectorNet
         public void set_Field(string fieldName, object value) { Axapta.SetField(buffer, fieldName, value); }
 
         public void Dispose() { }
-
-        string[] KeyOf() { return Keys.TryGetValue(Table, out var k) ? k : new string[0]; }
     }
 }

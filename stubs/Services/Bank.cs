@@ -25,7 +25,7 @@ public static class Bank
         else
         {
             var ask = XElement.Parse(payload).Descendants("Attribute").ToDictionary(a => (string)a.Attribute("key"), a => (string)a.Attribute("value"));
-            string from = ask.GetValueOrDefault("BGNDAT", ""), to = ask.GetValueOrDefault("ENDDAT", "");
+            string from = ask["BGNDAT"], to = ask["ENDDAT"];
             var rows = Program.Rows("bank.transactions").Where(r => r["BNKTIM"]?.ToString() is { Length: >= 10 } t
                                                                      && string.CompareOrdinal(t[..10], from) >= 0 && string.CompareOrdinal(t[..10], to) <= 0);
             answer = new XElement("elXmlIniPlus", new XElement("Section", new XAttribute("SectionName", "ERQRYTRSZ"),

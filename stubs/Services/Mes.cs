@@ -22,11 +22,11 @@ public static class Mes
     static string Str(JsonNode node) => node?.ToString() ?? "";
     static JsonArray Array(IEnumerable<JsonObject> rows) => new(rows.Select(r => (JsonNode)r).ToArray());
 
-    /// <summary>The Landezo/QC12 answer: {"code":200,"msg":..,"data":{"total":n,"rows":[...]}}.</summary>
+    /// <summary>The Landezo/QC12 answer: {"data":{"total":n,"rows":[...]}}.</summary>
     static Reply Page(IEnumerable<JsonObject> rows)
     {
         var list = Array(rows);
-        return Reply.Json(new JsonObject { ["code"] = 200, ["msg"] = "success", ["data"] = new JsonObject { ["total"] = list.Count, ["rows"] = list } });
+        return Reply.Json(new JsonObject { ["data"] = new JsonObject { ["total"] = list.Count, ["rows"] = list } });
     }
 
     /// <summary>The inspection rows of a supplier, asked by its code or its name.</summary>
@@ -65,22 +65,21 @@ public static class Mes
     }
 
     /// <summary>The work-order rows matching the whereClause of the form field dataJson, as an ASMX string holding
-    /// {"IsSuccess":..,"ErrorMsg":..,"Data":[...]}.</summary>
+    /// {"IsSuccess":true,"Data":[...]}.</summary>
     static Reply Pr01(Request req)
     {
         var form = req.Text.Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? WebUtility.UrlDecode(p[1]) : "");
-        var clause = Str(JsonNode.Parse(form.GetValueOrDefault("dataJson", "[]")).AsArray().LastOrDefault()?["whereClause"]);
-        var where = JsonNode.Parse(clause == "" ? "{}" : clause).AsObject();
+        var where = JsonNode.Parse(Str(JsonNode.Parse(form["dataJson"]).AsArray().Last()["whereClause"])).AsObject();
         var rows = Program.Rows("mes.pr01h").Where(r => where.All(c => Str(r[c.Key]) == Str(c.Value)));
         // The JSON writer escapes <, > and &, so the text needs no XML escaping.
-        var json = new JsonObject { ["IsSuccess"] = true, ["ErrorMsg"] = "", ["Data"] = Array(rows) }.ToJsonString();
+        var json = new JsonObject { ["IsSuccess"] = true, ["Data"] = Array(rows) }.ToJsonString();
         return Reply.Text("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<string xmlns=\"http://tempuri.org/\">" + json + "</string>", "text/xml; charset=utf-8");
     }
 
-    /// <summary>The barcodes of a run card: {"status":0,"data":{"snoList":[...]}}.</summary>
+    /// <summary>The barcodes of a run card: {"data":{"snoList":[...]}}.</summary>
     static Reply Sno(Request req)
     {
         var rcno = Str(JsonNode.Parse(req.Text)["data"]?["rcno"]);
-        return Reply.Json(new JsonObject { ["status"] = 0, ["msg"] = "", ["data"] = new JsonObject { ["snoList"] = Array(Program.Rows("mes.sno").Where(r => Str(r["rcno"]) == rcno)) } });
+        return Reply.Json(new JsonObject { ["data"] = new JsonObject { ["snoList"] = Array(Program.Rows("mes.sno").Where(r => Str(r["rcno"]) == rcno)) } });
     }
 }

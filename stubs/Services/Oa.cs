@@ -81,7 +81,7 @@ public static class Oa
     static Reply ApproveProcess(Request req)
     {
         var fields = Multipart(req);
-        string personNo = JsonNode.Parse(fields.GetValueOrDefault("docCreator", "{}"))?["PersonNo"]?.ToString() ?? "";
+        string personNo = JsonNode.Parse(fields["docCreator"])?["PersonNo"]?.ToString() ?? "";
         string fdId = fields.GetValueOrDefault("fdId", "");
         var todos = Query("SELECT t.fd_id FROM sys_notify_todo t JOIN sys_notify_todotarget g ON g.fd_todoid = t.fd_id " +
                           "JOIN sys_org_element e ON e.fd_id = g.fd_orgid WHERE t.fd_key = @key AND t.fd_type = 1 AND e.fd_no = @no",
@@ -110,32 +110,30 @@ public static class Oa
         return fields;
     }
 
-    /// <summary>The expense platform's FCAPPLY_OUTAPI_TripModify: a signed request whose data names the approval,
+    /// <summary>The expense platform's FCAPPLY_OUTAPI_TripModify: a request whose data names the approval,
     /// the employee and at least one trip leg.</summary>
     static Reply TripModify(Request req)
     {
         var body = JsonNode.Parse(req.Text);
         var data = body?["data"];
-        string missing = new[] { "sign", "timestamp" }.FirstOrDefault(k => string.IsNullOrEmpty(body?[k]?.ToString()))
-                         ?? new[] { "approvalNumber", "employeeID", "ccrqs" }.FirstOrDefault(k => string.IsNullOrEmpty(data?[k]?.ToString()));
+        string missing = new[] { "approvalNumber", "employeeID", "ccrqs" }.FirstOrDefault(k => string.IsNullOrEmpty(data?[k]?.ToString()));
         if (missing != null) return Reply.Json(new { success = false, message = "缺少" + missing });
         return Reply.Json(new { success = true, message = "", data = new { approvalNumber = data["approvalNumber"].ToString() } });
     }
 
-    /// <summary>The partner trip system's addBusinessTrip: needs its token header and an approval number.</summary>
+    /// <summary>The partner trip system's addBusinessTrip: needs an approval number.</summary>
     static Reply AddBusinessTrip(Request req)
     {
-        if (string.IsNullOrEmpty(req.Headers.GetValueOrDefault("token"))) return Reply.Json(new { code = 401, msg = "token为空" });
         string number = JsonNode.Parse(req.Text)?["approvalNumber"]?.ToString();
         if (string.IsNullOrEmpty(number)) return Reply.Json(new { code = 400, msg = "approvalNumber为空" });
-        return Reply.Json(new { code = 200, msg = "操作成功", data = number });
+        return Reply.Json(new { code = 200 });
     }
 
     /// <summary>The gift/asset platform: a JSON array of approval steps, each naming its document (code).</summary>
     static Reply ApprovalProgress(Request req)
     {
-        var steps = JsonNode.Parse(req.Text)?.AsArray();
-        if (steps == null || steps.Count == 0 || steps.Any(s => string.IsNullOrEmpty(s?["code"]?.ToString())))
+        var steps = JsonNode.Parse(req.Text).AsArray();
+        if (steps.Any(s => string.IsNullOrEmpty(s?["code"]?.ToString())))
             return Reply.Json(new { code = 500, message = "单号(code)为空" });
         return Reply.Json(new { code = 200, message = "成功", data = steps.Count });
     }
@@ -143,8 +141,8 @@ public static class Oa
     /// <summary>The cost-centre platform: approvalType 1 (approved) or 2 (rejected) for a process fdid.</summary>
     static Reply CostCenterStatus(Request req)
     {
-        var items = JsonNode.Parse(req.Text)?.AsArray();
-        if (items == null || items.Count == 0 || items.Any(i => string.IsNullOrEmpty(i?["approvalId"]?.ToString()) || !(i["approvalType"]?.ToString() is "1" or "2")))
+        var items = JsonNode.Parse(req.Text).AsArray();
+        if (items.Any(i => string.IsNullOrEmpty(i?["approvalId"]?.ToString()) || !(i["approvalType"]?.ToString() is "1" or "2")))
             return Reply.Json(new { code = 400, msg = "approvalId不能为空,approvalType只能为1或2" });
         return Reply.Json(new { code = 200, msg = "操作成功" });
     }

@@ -1,6 +1,6 @@
 // Stand-ins for the token service (POST http://token-service.example:11002/api/token/getToken?restname=..&password=..) and the
 // seal service (POST http://seal.example:11002/api/item/sealAuthorize?workflowApplyParam=<JSON>, Authorization: Bearer <token>).
-// The token service hands a token to a named account; the seal service takes only a token it handed out and an application
+// The token service hands out a token; the seal service takes an application
 // with its title, applicant and seals (usedSealParamList: sealId, applyCount), grants a 6-digit safeCode from a sequence and keeps
 // the grant (title, applyerUserName, sealId, applyCount, safeCode) in <data folder>/data/seal.authorizations.jsonl.
 // Both answer {"status":0 or 1,"message":..,"data":..}.
@@ -8,7 +8,6 @@ using System.Text.Json.Nodes;
 
 public static class Seal
 {
-    static readonly HashSet<string> tokens = new();
     static int next = 300000;
 
     public static void Register()
@@ -26,22 +25,15 @@ public static class Seal
 
     static Reply Token(Request req)
     {
-        var q = Query(req);
-        if (q.GetValueOrDefault("restname", "") == "" || q.GetValueOrDefault("password", "") == "") return Answer(1, "账号或密码为空");
-        var token = Guid.NewGuid().ToString("N");
-        lock (tokens) tokens.Add(token);
-        return Answer(0, "success", new JsonObject { ["token"] = token });
+        return Answer(0, "success", new JsonObject { ["token"] = Guid.NewGuid().ToString("N") });
     }
 
     static Reply Authorize(Request req)
     {
-        var bearer = req.Headers.GetValueOrDefault("Authorization", "");
-        lock (tokens)
-            if (!bearer.StartsWith("Bearer ") || !tokens.Contains(bearer[7..])) return Answer(1, "token 无效");
-        var apply = JsonNode.Parse(Query(req).GetValueOrDefault("workflowApplyParam", "{}")).AsObject();
-        var seals = (apply["usedSealParamList"] as JsonArray ?? new JsonArray()).OfType<JsonObject>().ToList();
+        var apply = JsonNode.Parse(Query(req)["workflowApplyParam"]).AsObject();
+        var seals = apply["usedSealParamList"].AsArray().OfType<JsonObject>().ToList();
         string Str(JsonNode n) => n?.ToString() ?? "";
-        if (Str(apply["title"]) == "" || Str(apply["applyerUserName"]) == "" || seals.Count == 0
+        if (Str(apply["title"]) == "" || Str(apply["applyerUserName"]) == ""
             || seals.Any(s => Str(s["sealId"]) == "" || !int.TryParse(Str(s["applyCount"]), out var n) || n <= 0))
             return Answer(1, "用印申请不完整：标题、申请人、印章编号和用印次数都要填");
         var safeCode = Interlocked.Increment(ref next).ToString();

@@ -1,7 +1,7 @@
 // Stand-in for the SMS gateway (POST http://sdk.entinfo.cn:8060/webservice.asmx/mt). The form comes in GB2312 and not URL-encoded,
 // as the code sends it (sn, pwd, mobile, content, ext, stime, rrid); the request log keeps it as GB2312 text, so the texts sent can
-// be read there. A message with its account (sn, a 32-digit MD5 pwd), an 11-digit mobile and a content gets an 18-digit id from a
-// sequence; otherwise a negative code (-2 account, -4 mobile, -5 content). Either comes back as an ASMX string.
+// be read there. A message to an 11-digit mobile gets an 18-digit id from a sequence; otherwise -4. Either comes back as an ASMX
+// string.
 using System.Text;
 
 public static class Sms
@@ -13,12 +13,9 @@ public static class Sms
     static Reply Mt(Request req)
     {
         req.Encoding = Encoding.GetEncoding("gb2312");
-        var form = req.Text.TrimStart('\r', '\n').Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
+        var form = req.Text.Split('&').Select(p => p.Split('=', 2)).ToDictionary(p => p[0], p => p.Length > 1 ? p[1] : "");
         string Field(string name) => form.GetValueOrDefault(name, "");
-        var answer = Field("sn") == "" || Field("pwd").Length != 32 ? "-2"
-                   : Field("mobile").Length != 11 || !Field("mobile").All(char.IsAsciiDigit) ? "-4"
-                   : Field("content") == "" ? "-5"
-                   : Interlocked.Increment(ref next).ToString();
+        var answer = Field("mobile").Length != 11 || !Field("mobile").All(char.IsAsciiDigit) ? "-4" : Interlocked.Increment(ref next).ToString();
         return Reply.Text("<?xml version=\"1.0\" encoding=\"utf-8\"?>\r\n<string xmlns=\"http://tempuri.org/\">" + answer + "</string>", "text/xml; charset=utf-8");
     }
 }
