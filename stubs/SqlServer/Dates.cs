@@ -2,7 +2,7 @@
 // column ('2031-03-10', '2031-03-10 08:00', '03/10/2031 08:00:00') becomes that time, and text compared with a datetime
 // column is converted to a datetime first. Here a datetime column holds the text 'yyyy-MM-dd HH:mm:ss.fff'
 // (Functions.DateFormat), which compares in time order:
-//   CREATE TABLE   each datetime/date column gets triggers that convert what an INSERT or UPDATE writes into it
+//   CREATE TABLE   each datetime column gets triggers that convert what an INSERT or UPDATE writes into it
 //   a comparison (=, <>, !=, <, >, <=, >=, BETWEEN) of a datetime column with anything but another datetime column
 //                  converts that other side: tsql_convert('datetime', ..)
 using Microsoft.Data.Sqlite;
@@ -15,13 +15,9 @@ public static class Dates
         "and", "or", "not", "when", "then", "else", "where", "on", "having", "from", "join", "inner", "left", "right", "full", "cross",
         "group", "order", "union", "select", "set", "between", "is", "in", "like", "exists", "as", "limit", "values"
     };
-    static readonly Dictionary<SqliteConnection, (long version, Dictionary<string, string> types)> cache = new();
+    static readonly Dictionary<SqliteConnection, (long version, HashSet<string> names)> cache = new();
 
-    static string DateType(string type)
-    {
-        string t = type?.ToLowerInvariant().Split('(')[0].Trim();
-        return t == "datetime" || t == "smalldatetime" || t == "datetime2" || t == "date" ? t : null;
-    }
+    static bool IsDate(string type) => "datetime".Equals(type, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>CREATE TABLE (rewritten): appends the triggers that convert what is written into its datetime columns.</summary>
     public static void Triggers(List<Tok> t)
@@ -32,9 +28,9 @@ public static class Dates
         {
             if (t[p].Op("(")) depth++;
             else if (t[p].Op(")")) depth--;
-            else if (depth == 0 && (t[p - 1].Op(",") || p == open + 1) && t[p].IsName && p + 1 < close && DateType(t[p + 1].Text) is string type)
+            else if (depth == 0 && (t[p - 1].Op(",") || p == open + 1) && t[p].IsName && p + 1 < close && IsDate(t[p + 1].Text))
             {
-                string col = t[p].Text.Replace("\"", "\"\""), to = $"tsql_convert('{type}', new.\"{col}\")";
+                string col = t[p].Text.Replace("\"", "\"\""), to = $"tsql_convert('datetime', new.\"{col}\")";
                 foreach (var (when, name) in new[] { ("INSERT", "i"), ($"UPDATE OF \"{col}\"", "u") })
                     t.Add(new Tok(K.Raw, $"; CREATE TRIGGER \"{table}_{col}_{name}\" AFTER {when} ON \"{table}\" WHEN new.\"{col}\" IS NOT {to} " +
                                          $"BEGIN UPDATE \"{table}\" SET \"{col}\" = {to} WHERE rowid = new.rowid; END"));
@@ -42,61 +38,55 @@ public static class Dates
         }
     }
 
-    /// <summary>The datetime columns of the catalog (name to type), as long as its schema is unchanged.</summary>
-    static Dictionary<string, string> Columns(SqliteConnection db)
+    /// <summary>The datetime columns of the catalog, as long as its schema is unchanged.</summary>
+    static HashSet<string> Columns(SqliteConnection db)
     {
         using var version = db.CreateCommand();
         version.CommandText = "PRAGMA schema_version";
         long v = (long)version.ExecuteScalar();
         lock (cache)
-            if (cache.TryGetValue(db, out var c) && c.version == v) return c.types;
-        var types = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            if (cache.TryGetValue(db, out var c) && c.version == v) return c.names;
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var other = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         using var cmd = db.CreateCommand();
         cmd.CommandText = "SELECT p.name, p.type FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view')";
         using (var r = cmd.ExecuteReader())
             while (r.Read())
-                if (DateType(r.GetString(1)) is string type) types[r.GetString(0)] = type;
-                else other.Add(r.GetString(0));
-        foreach (var name in other) types.Remove(name);
-        lock (cache) cache[db] = (v, types);
-        return types;
+                (IsDate(r.GetString(1)) ? names : other).Add(r.GetString(0));
+        names.ExceptWith(other);
+        lock (cache) cache[db] = (v, names);
+        return names;
     }
 
     /// <summary>Converts the side of a comparison that a datetime column is compared with.</summary>
     public static void Compare(List<Tok> t, IRewriteContext ctx)
     {
-        if (!(ctx is Engine engine)) return;
-        var columns = Columns(engine.Db);
+        var columns = Columns(((Engine)ctx).Db);
         if (columns.Count == 0) return;
         for (int i = 1; i < t.Count - 1; i++)
         {
             bool between = t[i].Is("between");
             if (!between && !(t[i].Kind == K.Op && Comparisons.Contains(t[i].Text))) continue;
             int ls = Start(t, i - 1), re = End(t, i + 1);
-            string left = Column(t, ls, i - 1, columns), right = Column(t, i + 1, re, columns);
-            bool wrapLeft;
+            bool left = Column(t, ls, i - 1, columns), right = Column(t, i + 1, re, columns);
             if (between)
             {
                 int hs = re + 2, he = End(t, hs);
-                if (left == null || he < hs || !t[re + 1].Is("and")) continue;
-                if (Column(t, hs, he, columns) == null) Wrap(t, hs, he);
-                if (right == null) Wrap(t, i + 1, re);
-                wrapLeft = left == "date";
+                if (!left || he < hs || !t[re + 1].Is("and")) continue;
+                if (!Column(t, hs, he, columns)) Wrap(t, hs, he);
+                if (!right) Wrap(t, i + 1, re);
             }
-            else if ((left == null) != (right == null))
+            else if (left != right)
             {
-                if (right == "date" || right == null) Wrap(t, i + 1, re);
-                wrapLeft = left == "date" || left == null;
+                if (!right) Wrap(t, i + 1, re);
+                else { Wrap(t, ls, i - 1); i += 5; }
             }
-            else continue;
-            if (wrapLeft) { Wrap(t, ls, i - 1); i += 5; }
         }
     }
 
-    /// <summary>The type of the datetime column that tokens from..to are (a name, alias.name), or null.</summary>
-    static string Column(List<Tok> t, int from, int to, Dictionary<string, string> columns) =>
-        to >= from && t[to].IsName && (to == from || (to == from + 2 && t[from].IsName && t[from + 1].Op("."))) && columns.TryGetValue(t[to].Text, out var type) ? type : null;
+    /// <summary>Whether tokens from..to are a datetime column (a name, alias.name).</summary>
+    static bool Column(List<Tok> t, int from, int to, HashSet<string> columns) =>
+        to >= from && t[to].IsName && (to == from || (to == from + 2 && t[from].IsName && t[from + 1].Op("."))) && columns.Contains(t[to].Text);
 
     static bool IsEnd(Tok x) => x.Op(",") || x.Op(";") || (x.Kind == K.Op && Comparisons.Contains(x.Text)) || (x.Kind == K.Word && Ends.Contains(x.Text));
 

@@ -2,11 +2,11 @@
 // catalog's SQLite file. Plain statements are rewritten by TSql.cs and run by SQLite; the rest is run here.
 //
 // The subset it accepts (what the procedures and functions written in db/ use):
-//   CREATE PROCEDURE name [(] @p type [= default] [OUTPUT], ... [)] AS <statements>
-//   CREATE FUNCTION name (@p type [= default], ...) RETURNS type AS BEGIN <statements> RETURN expr END   (scalar only;
+//   CREATE PROCEDURE name @p type [OUTPUT], ... AS <statements>
+//   CREATE FUNCTION name (@p type, ...) RETURNS type AS BEGIN <statements> RETURN expr END   (scalar only;
 //     callable as dbo.name(...) or name(...) inside any statement); each CREATE is a batch of its own (end it with GO)
 //   statements: SET @x = expr | (SELECT ...);  IF cond stmt [ELSE stmt], cond may use EXISTS(...), NOT, AND, OR, IS NULL;
-//     BEGIN ... END;  RETURN [expr];  EXEC[UTE] (string expr);  SET NOCOUNT ON|OFF (other SET options ignored);
+//     BEGIN ... END;  RETURN expr;  EXEC (string expr);  SET NOCOUNT ON|OFF (other SET options ignored);
 //     SELECT / INSERT / UPDATE / DELETE / WITH (CTE) using @variables, as TSql.cs rewrites them
 //   Statements need no ';' between them. Not accepted: DECLARE, WHILE, calls of other procedures, transaction
 //   statements (SqlClient's transactions come as Transaction Manager requests), RAISERROR/THROW, cursors, table
@@ -62,7 +62,7 @@ public class Engine : IRewriteContext
 
     static readonly HashSet<string> Starts = new(StringComparer.OrdinalIgnoreCase)
     {
-        "select", "insert", "update", "delete", "set", "if", "else", "begin", "end", "return", "exec", "execute", "create", "with"
+        "select", "insert", "update", "delete", "set", "if", "else", "begin", "end", "return", "exec", "create", "with"
     };
 
     public readonly SqliteConnection Db;
@@ -105,47 +105,35 @@ public class Engine : IRewriteContext
                 frame.Vars[p.Name] = new Variable(p.Type, p.Value);
             }
             Run(Parse(Lexer.Tokenize(text), text));
-            foreach (var p in parameters?.Where(p => p.Output) ?? Enumerable.Empty<Arg>()) p.Value = frame.Vars[p.Name].Value;
         }
         finally { frame = saved; }
     }
 
-    /// <summary>Calls a stored procedure; returns its return status and sets the values of its OUTPUT arguments.</summary>
-    public int CallProc(string name, List<Arg> args)
+    /// <summary>Calls a stored procedure; sets the values of its OUTPUT arguments.</summary>
+    public void CallProc(string name, List<Arg> args)
     {
         var (kind, text) = Module(name);
         if (kind != "procedure") throw new TsqlError(2812, $"Could not find stored procedure '{name}'.");
         var t = Lexer.Tokenize(text);
         int p = 2;
         string procName = Name(t, ref p);
-        if (p < t.Count && t[p].Op("(")) p++;
-        var declared = Params(t, ref p, "as");
+        var declared = Params(t, ref p);
         var f = new Frame();
         for (int i = 0; i < declared.Count; i++)
         {
-            var (pname, ptype, pdefault, output) = declared[i];
-            var arg = args.FirstOrDefault(a => a.Name != null && a.Name.Equals(pname, StringComparison.OrdinalIgnoreCase))
-                ?? (i < args.Count && args[i].Name == null ? args[i] : null);
-            if (arg == null || arg.Default)
-            {
-                if (pdefault == null && !(arg != null && arg.Output))
-                    throw new TsqlError(201, $"Procedure or function '{procName}' expects parameter '{pname}', which was not supplied.");
-                f.Vars[pname] = new Variable(ptype, pdefault == null ? null : Eval(pdefault));
-            }
-            else f.Vars[pname] = new Variable(ptype, arg.Value);
+            var (pname, ptype) = declared[i];
+            var arg = args.FirstOrDefault(a => a.Name.Equals(pname, StringComparison.OrdinalIgnoreCase));
+            if ((arg == null || arg.Default) && !(arg != null && arg.Output))
+                throw new TsqlError(201, $"Procedure or function '{procName}' expects parameter '{pname}', which was not supplied.");
+            f.Vars[pname] = new Variable(ptype, arg.Default ? null : arg.Value);
         }
-        foreach (var a in args.Where(a => a.Name != null && !declared.Any(d => d.Name.Equals(a.Name, StringComparison.OrdinalIgnoreCase))))
+        foreach (var a in args.Where(a => !declared.Any(d => d.Name.Equals(a.Name, StringComparison.OrdinalIgnoreCase))))
             throw new TsqlError(8145, $"{a.Name} is not a parameter for procedure {procName}.");
         var saved = frame;
         frame = f;
         try { Run(Parse(t.GetRange(p, t.Count - p), text)); }
         finally { frame = saved; }
-        foreach (var a in args.Where(a => a.Output))
-        {
-            var d = a.Name != null ? declared.FirstOrDefault(x => x.Name.Equals(a.Name, StringComparison.OrdinalIgnoreCase)) : declared[args.IndexOf(a)];
-            if (d.Name != null && f.Vars.TryGetValue(d.Name, out var v)) a.Value = v.Value;
-        }
-        return f.Return == null ? 0 : (int)System.Convert.ToInt64(f.Return, CultureInfo.InvariantCulture);
+        foreach (var a in args.Where(a => a.Output)) a.Value = f.Vars[a.Name].Value;
     }
 
     // A transaction that begins or ends is told to the client (Tran in Outputs), as SQL Server does.
@@ -214,9 +202,7 @@ public class Engine : IRewriteContext
                 e = End(t, p + 1, "expr");
                 var cond = t.GetRange(p + 1, e - p - 1);
                 p = e;
-                while (p < t.Count && t[p].Op(";")) p++;
-                var st = new Stmt { Kind = "if", Toks = cond, Then = ParseOne(t, ref p, text) ?? new Stmt { Kind = "nop" } };
-                while (p < t.Count && t[p].Op(";") && p + 1 < t.Count && t[p + 1].Is("else")) p++;
+                var st = new Stmt { Kind = "if", Toks = cond, Then = ParseOne(t, ref p, text) };
                 if (p < t.Count && t[p].Is("else"))
                 {
                     p++;
@@ -237,14 +223,12 @@ public class Engine : IRewriteContext
                 p = e;
                 return option;
             case "exec":
-            case "execute":
                 e = End(t, p + 1, "expr");
                 var stmt = new Stmt { Kind = "exec", Toks = t.GetRange(p + 1, e - p - 1) };
                 p = e;
                 return stmt;
             case "return":
                 p++;
-                if (p >= t.Count || t[p].Op(";") || (t[p].Kind == K.Word && Starts.Contains(t[p].Text))) return new Stmt { Kind = "return", Toks = new List<Tok>() };
                 e = End(t, p, "expr");
                 var ret = new Stmt { Kind = "return", Toks = t.GetRange(p, e - p) };
                 p = e;
@@ -264,7 +248,7 @@ public class Engine : IRewriteContext
     static bool IsStart(List<Tok> t, int i)
     {
         if (t[i].Kind != K.Word || !Starts.Contains(t[i].Text)) return false;
-        if (t[i].Is("with")) return i + 2 < t.Count && t[i + 1].IsName && (t[i + 2].Is("as") || t[i + 2].Op("("));
+        if (t[i].Is("with")) return i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("as");
         return true;
     }
 
@@ -284,9 +268,9 @@ public class Engine : IRewriteContext
             if (x.Is("end") && cases > 0) { cases--; continue; }
             if (cases > 0 || !IsStart(t, i)) { if (x.Is("values")) sawBody = true; continue; }
             var prev = i > 0 ? t[i - 1] : null;
-            if (x.Is("select") && prev != null && prev.IsAny("union", "all", "except", "intersect")) continue;
+            if (x.Is("select") && prev != null && prev.IsAny("union", "all")) continue;
             if (kind == "with" && !sawMain && x.IsAny("select", "insert", "update", "delete")) { sawMain = true; kind = x.Lower; continue; }
-            if (kind == "insert" && !sawBody && x.IsAny("select", "exec", "execute", "with")) { sawBody = true; continue; }
+            if (kind == "insert" && !sawBody && x.Is("select")) { sawBody = true; continue; }
             if (kind == "update" && !sawSet && x.Is("set")) { sawSet = true; continue; }
             return i;
         }
@@ -300,29 +284,18 @@ public class Engine : IRewriteContext
         return name;
     }
 
-    /// <summary>Parameter declarations of a procedure or function, up to the word stop (AS) or ')' .</summary>
-    static List<(string Name, string Type, List<Tok> Default, bool Output)> Params(List<Tok> t, ref int p, string stop)
+    /// <summary>Parameter declarations of a procedure or function, up to the word (AS, RETURNS) that follows them.</summary>
+    static List<(string Name, string Type)> Params(List<Tok> t, ref int p)
     {
-        var list = new List<(string, string, List<Tok>, bool)>();
+        var list = new List<(string, string)>();
         while (p < t.Count && t[p].Kind == K.Var)
         {
             string name = t[p++].Text;
-            if (t[p].Is("as")) p++;
-            string type = Type(t, ref p);
-            List<Tok> def = null;
-            bool output = false;
-            if (p < t.Count && t[p].Op("="))
-            {
-                int s = ++p;
-                while (p < t.Count && !t[p].Op(",") && !t[p].Op(")") && !t[p].IsAny(stop, "output", "out")) p++;
-                def = t.GetRange(s, p - s);
-            }
-            while (p < t.Count && t[p].IsAny("output", "out")) { output = true; p++; }
-            list.Add((name, type, def, output));
-            if (p < t.Count && t[p].Op(",")) p++;
+            list.Add((name, Type(t, ref p)));
+            if (t[p].Is("output")) p++;
+            if (t[p].Op(",")) p++;
         }
-        if (p < t.Count && t[p].Op(")")) p++;
-        while (p < t.Count && !t[p].Is(stop)) p++;   // WITH options, RETURNS ...
+        if (t[p].Op(")")) p++;
         p++;
         return list;
     }
@@ -354,7 +327,6 @@ public class Engine : IRewriteContext
     {
         switch (s.Kind)
         {
-            case "nop": break;
             case "block": Run(s.Body); break;
             case "if":
                 if (Truth(s.Toks)) Run(s.Then);
@@ -410,7 +382,7 @@ public class Engine : IRewriteContext
         int p = 2;
         Name(t, ref p);
         if (p < t.Count && t[p].Op("(")) p++;
-        var declared = Params(t, ref p, "returns");
+        var declared = Params(t, ref p);
         string returns = Type(t, ref p);
         while (p < t.Count && !t[p].Is("as")) p++;
         var f = new Frame();
@@ -474,7 +446,7 @@ public class Engine : IRewriteContext
             }
             Outputs.Add(rs);
         }
-        else if (t[0].IsAny("insert", "update", "delete", "with"))
+        else if (t[0].IsAny("insert", "update", "delete"))
             Outputs.Add((long)Math.Max(0, r.RecordsAffected));
         if (t[0].Is("create"))
         {
@@ -535,7 +507,7 @@ public class Engine : IRewriteContext
 
     // ---- IRewriteContext ----
 
-    public string VariableType(string name) => frame.Vars.TryGetValue(name, out var v) ? v.Type ?? "sql_variant" : null;
+    public string VariableType(string name) => frame.Vars.TryGetValue(name, out var v) ? v.Type : null;
 
     public bool IsTextColumn(string name)
     {

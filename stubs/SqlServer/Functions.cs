@@ -74,8 +74,6 @@ public static class Functions
         {
             "year" => (long)(y.Year - x.Year),
             "month" => (long)((y.Year - x.Year) * 12 + y.Month - x.Month),
-            "day" => (long)(y.Date - x.Date).TotalDays,
-            "hour" => (long)(Trunc(y, TimeSpan.TicksPerHour) - Trunc(x, TimeSpan.TicksPerHour)) / TimeSpan.TicksPerHour,
             "minute" => (long)(Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute)) / TimeSpan.TicksPerMinute,
             _ => throw new TsqlError(155, $"'{part}' is not a recognized datediff option.", 15)
         };
@@ -95,11 +93,11 @@ public static class Functions
         int[] args = t.Contains('(') ? t.Substring(t.IndexOf('(') + 1).TrimEnd(')').Split(',').Select(a => int.TryParse(a, out int n) ? n : -1).ToArray() : new int[0];
         switch (name)
         {
-            case "char": case "varchar": case "nchar": case "nvarchar": case "text": case "ntext": case "sysname": case "uniqueidentifier":
+            case "char": case "varchar": case "nvarchar":
                 string s = style != null && !(v is long || v is double) && Date(v) is DateTime d && Styles.TryGetValue(Int(style), out var f) ? d.ToString(f, Inv) : Text(v);
                 int max = args.Length > 0 ? args[0] : name.EndsWith("char") ? 30 : -1;
                 return max > 0 && s.Length > max ? s.Substring(0, max) : s;
-            case "int": case "bigint": case "smallint": case "tinyint": case "bit":
+            case "int":
                 long n;
                 if (v is long l) n = l;
                 else if (v is double db) n = (long)Math.Truncate(db);
@@ -107,19 +105,17 @@ public static class Functions
                 {
                     throw new TsqlError(245, $"Conversion failed when converting the {(v is byte[] ? "varbinary" : "varchar")} value '{Text(v)}' to data type {name}.");
                 }
-                return name == "bit" ? (n != 0 ? 1L : 0L) : n;
-            case "decimal": case "numeric": case "float": case "real":
+                return n;
+            case "decimal": case "float":
                 double x;
                 if (v is long || v is double) x = System.Convert.ToDouble(v, Inv);
                 else if (!double.TryParse(Text(v).Trim(), NumberStyles.Float, Inv, out x))
                     throw new TsqlError(8114, $"Error converting data type varchar to {name}.");
-                int scale = name.StartsWith("dec") || name == "numeric" ? (args.Length > 1 ? args[1] : 0) : -1;
+                int scale = name == "decimal" ? (args.Length > 1 ? args[1] : 0) : -1;
                 return scale >= 0 ? Math.Round(x, scale, MidpointRounding.AwayFromZero) : x;
-            case "datetime": case "smalldatetime": case "datetime2": case "date":
+            case "datetime": case "date":
                 var date = DateOf(v);
                 return name == "date" ? date.ToString("yyyy-MM-dd", Inv) : date.ToString(DateFormat, Inv);
-            case "binary": case "varbinary": case "image":
-                return v is string str ? System.Text.Encoding.Unicode.GetBytes(str) : v;
             default:
                 return v;
         }

@@ -6,11 +6,10 @@
 //   ISNULL( LEFT( RIGHT( GETDATE() SCOPE_IDENTITY()  ifnull, tsql_left, tsql_right, ...
 //   DATEADD/DATEDIFF(day, ..)                       the date part becomes a string: dateadd('day', ..)
 //   CONVERT(type, x [, style]) and CAST(x AS type)  tsql_convert('type', x [, style])   (Functions.cs)
-//   SELECT [DISTINCT] TOP n                         LIMIT n at the end of that SELECT
-//   INSERT t(..) / DELETE t                         INSERT INTO / DELETE FROM
-//   'alias' = expr, alias = expr (select list); AS 'alias'   expr AS "alias"
+//   SELECT TOP n                                    LIMIT n at the end of the statement
+//   INSERT t(..)                                    INSERT INTO
+//   'alias' = expr (select list); AS 'alias'        expr AS "alias"
 //   a + b where an operand is a string               a || b (string literals, text columns, string variables and functions)
-//   FROM @var                                        refused as SQL Server does: Must declare the table variable
 //   CREATE TABLE: IDENTITY -> INTEGER PRIMARY KEY AUTOINCREMENT, text columns COLLATE NOCASE
 // To add a rewrite: add a pass to Rewrite.ToSqlite (each pass edits the token list in place), or register a function
 // with a T-SQL name in Functions.cs when SQLite can simply call it.
@@ -38,11 +37,9 @@ public class Tok
             case K.Quoted: return "\"" + Text.Replace("\"", "\"\"") + "\"";
             case K.Str: return "'" + Text.Replace("'", "''") + "'";
             case K.Var: return Text.ToLowerInvariant();
-            case K.Word: return Text.All(c => char.IsLetterOrDigit(c) || c == '_' || c == '$') ? Text : "\"" + Text + "\"";
             default: return Text;
         }
     }
-    public override string ToString() => Sql();
 }
 
 public class TsqlError : Exception
@@ -54,7 +51,7 @@ public class TsqlError : Exception
 
 public static class Lexer
 {
-    static readonly string[] Ops2 = { "<=", ">=", "<>", "!=", "!<", "!>", "||" };
+    static readonly string[] Ops2 = { "<=", ">=", "<>" };
 
     public static List<Tok> Tokenize(string s)
     {
@@ -97,7 +94,7 @@ public static class Lexer
     }
 
     static char At(string s, int i) => i < s.Length ? s[i] : '\0';
-    static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '$';
+    static bool IsWordChar(char c) => char.IsLetterOrDigit(c) || c == '_' || c == '$';
 
     static string Quoted(string s, ref int i, char open, char close)
     {
@@ -158,7 +155,6 @@ public static class Lexer
 /// <summary>What the rewrite needs to know of its surroundings.</summary>
 public interface IRewriteContext
 {
-    string Catalog { get; }
     bool IsTextColumn(string name);
     /// <summary>The declared type of a variable, or null when it is not declared.</summary>
     string VariableType(string name);
@@ -170,7 +166,7 @@ public static class Rewrite
     static readonly HashSet<string> ItemStops = new(StringComparer.OrdinalIgnoreCase)
         { "from", "into", "where", "group", "order", "having", "union", "except", "intersect", "limit", "option" };
     static readonly HashSet<string> StringFunctions = new(StringComparer.OrdinalIgnoreCase)
-        { "tsql_left", "tsql_right", "substring", "substr", "ltrim", "rtrim", "trim", "upper", "lower", "replace", "concat", "strftime", "char", "nchar", "quotename", "format" };
+        { "tsql_left", "tsql_right", "rtrim", "replace" };
     static readonly Dictionary<string, string> Renamed = new(StringComparer.OrdinalIgnoreCase)
         { ["isnull"] = "ifnull", ["left"] = "tsql_left", ["right"] = "tsql_right", ["scope_identity"] = "last_insert_rowid" };
     static readonly HashSet<string> DatePartFunctions = new(StringComparer.OrdinalIgnoreCase) { "dateadd", "datediff" };
@@ -187,7 +183,6 @@ public static class Rewrite
         Functions(t);
         Top(t);
         if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(K.Word, "into"));
-        if (t.Count > 1 && t[0].Is("delete") && !t[1].Is("from")) t.Insert(1, new Tok(K.Word, "from"));
         if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) { CreateTable(t); Dates.Triggers(t); }
         Aliases(t);
         Plus(t, ctx);
@@ -233,11 +228,10 @@ public static class Rewrite
         {
             if (!(t[i].IsName && t[i].Text.Equals("dbo", StringComparison.OrdinalIgnoreCase) && t[i + 1].Op("."))) continue;
             t.RemoveRange(i, 2);
-            if (i >= 2 && t[i - 1].Op(".") && t[i - 2].IsName && (i < 3 || !t[i - 3].Op(".")))
+            if (i >= 2 && t[i - 1].Op(".") && t[i - 2].IsName)
             {
-                string catalog = t[i - 2].Text;
-                if (catalog.Equals(ctx.Catalog, StringComparison.OrdinalIgnoreCase)) { t.RemoveRange(i - 2, 2); i -= 2; }
-                else { ctx.Attach(catalog); t[i - 2] = new Tok(K.Quoted, catalog.ToLowerInvariant()); }
+                ctx.Attach(t[i - 2].Text);
+                t[i - 2] = new Tok(K.Quoted, t[i - 2].Lower);
             }
             i--;
         }
@@ -270,7 +264,6 @@ public static class Rewrite
                     else if (t[j].Op(")")) depth--;
                     else if (depth == 0 && t[j].Is("as")) asAt = j;
                 }
-                if (asAt < 0) continue;
                 string type = Lexer.Render(t.GetRange(asAt + 1, close - asAt - 1));
                 t.RemoveRange(asAt, close - asAt);
                 t.InsertRange(i + 2, new[] { new Tok(K.Str, type), new Tok(K.Op, ",") });
@@ -297,19 +290,11 @@ public static class Rewrite
         for (int i = 0; i < t.Count; i++)
         {
             if (!t[i].Is("select")) continue;
-            int p = i + 1;
-            if (p < t.Count && t[p].IsAny("distinct", "all")) p++;
-            if (p >= t.Count || !t[p].Is("top")) continue;
-            var n = t[p + 1];
-            t.RemoveRange(p, 2);
-            int depth = 0, at = t.Count;
-            for (int j = i + 1; j < t.Count; j++)
-            {
-                if (t[j].Op("(")) depth++;
-                else if (t[j].Op(")") && --depth < 0) { at = j; break; }
-            }
-            t.Insert(at, new Tok(K.Word, "limit"));
-            t.Insert(at + 1, n);
+            if (i + 1 >= t.Count || !t[i + 1].Is("top")) continue;
+            var n = t[i + 2];
+            t.RemoveRange(i + 1, 2);
+            t.Add(new Tok(K.Word, "limit"));
+            t.Add(n);
         }
     }
 
@@ -321,7 +306,6 @@ public static class Rewrite
         {
             if (!t[i].Is("select")) continue;
             int p = i + 1;
-            if (p < t.Count && t[p].IsAny("distinct", "all")) p++;
             while (p < t.Count)
             {
                 int end = p, depth = 0;
@@ -331,7 +315,7 @@ public static class Rewrite
                     else if (t[end].Op(")")) { if (--depth < 0) break; }
                     else if (depth == 0 && (t[end].Op(",") || (t[end].Kind == K.Word && ItemStops.Contains(t[end].Text)))) break;
                 }
-                if (end - p >= 3 && (t[p].Kind == K.Str || t[p].IsName) && t[p + 1].Op("="))
+                if (end - p >= 3 && t[p].Kind == K.Str && t[p + 1].Op("="))
                 {
                     var alias = new Tok(K.Quoted, t[p].Text);
                     t.Insert(end, new Tok(K.Word, "as"));
@@ -399,7 +383,6 @@ public static class Rewrite
                 K.Str => true,
                 K.Var => IsTextType(ctx.VariableType(last.Text)),
                 K.Word or K.Quoted => ctx.IsTextColumn(last.Text),
-                K.Raw => last.Text.StartsWith("strftime"),
                 _ => false
             };
         }
@@ -444,7 +427,6 @@ public static class Rewrite
     static void CreateTable(List<Tok> t)
     {
         int open = t.FindIndex(x => x.Op("("));
-        if (open < 0) return;
         int close = Lexer.Close(t, open);
         var defs = new List<List<Tok>>();
         for (int p = open + 1; p < close;)
@@ -475,7 +457,7 @@ public static class Rewrite
             var col = new List<Tok> { d[0] };
             if (id >= 0)
             {
-                int len = id + 1 < rest.Count && rest[id + 1].Op("(") ? Lexer.Close(rest, id + 1) - id + 1 : 1;
+                int len = Lexer.Close(rest, id + 1) - id + 1;
                 rest.RemoveRange(id, len);
                 for (int j = 0; j + 1 < rest.Count; j++)
                     if (rest[j].Is("primary") && rest[j + 1].Is("key")) rest.RemoveRange(j, 2);

@@ -133,12 +133,6 @@ public class Writer
     public void Done(byte token, ushort status, long count) { U8(token); U16(status); U16(0); U64((ulong)count); }
 }
 
-/// <summary>A parameter of an RPC request.</summary>
-class RpcParam : Arg
-{
-    public byte Status;
-}
-
 public class Tds
 {
     // Chinese_PRC_CI_AS: LCID 0x0804, ignore case, kana and width; sort id 0. VarChar parameters come in code page 936.
@@ -381,13 +375,8 @@ public class TdsSession
         int p = Headers(d);
         int nameLength = BitConverter.ToUInt16(d, p);
         p += 2;
-        string name;
-        if (nameLength == 0xFFFF)
-        {
-            int id = BitConverter.ToUInt16(d, p);
-            p += 2;
-            name = id == 10 ? "sp_executesql" : "#" + id;
-        }
+        string name = "sp_executesql";   // a procedure id (SqlClient's: 10, sp_executesql)
+        if (nameLength == 0xFFFF) p += 2;
         else
         {
             name = Encoding.Unicode.GetString(d, p, nameLength * 2);
@@ -397,30 +386,27 @@ public class TdsSession
         var args = new List<Arg>();
         while (p < d.Length && d[p] != 0x80 && d[p] != 0xFF)
         {
-            var a = new RpcParam();
+            var a = new Arg();
             int n = d[p++];
-            a.Name = n == 0 ? null : Encoding.Unicode.GetString(d, p, n * 2).TrimEnd();   // SqlClient sends "@emp_level " as written; SQL Server matches it
+            a.Name = Encoding.Unicode.GetString(d, p, n * 2).TrimEnd();   // SqlClient sends "@emp_level " as written; SQL Server matches it
             p += n * 2;
-            a.Status = d[p++];
-            a.Output = (a.Status & 1) != 0;
-            a.Default = (a.Status & 2) != 0;
+            byte status = d[p++];
+            a.Output = (status & 1) != 0;
+            a.Default = (status & 2) != 0;
             (a.Type, a.Value) = ParamReader.Read(d, ref p);
             args.Add(a);
         }
         var w = new Writer();
-        int status = 0;
-        bool executesql = name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase);
-        var outputs = executesql ? args.Skip(2).Where(a => a.Output).ToList() : args.Where(a => a.Output).ToList();
         var error = Produce(w, Tds.DONEINPROC, () =>
         {
-            if (executesql) engine.RunBatch(Functions.Text(args[0].Value), args.Skip(2).ToList());
-            else status = engine.CallProc(name, args);
+            if (name.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase)) engine.RunBatch(Functions.Text(args[0].Value), args.Skip(2).ToList());
+            else engine.CallProc(name, args);
         });
         if (error == null)
         {
             w.U8(0x79);
-            w.U32((uint)status);
-            foreach (var a in outputs)
+            w.U32(0);
+            foreach (var a in args.Where(a => a.Output))
             {
                 w.U8(0xAC);
                 w.U16((ushort)args.IndexOf(a));
@@ -445,8 +431,7 @@ public class TdsSession
         {
             if (request == 5) engine.Begin();
             else if (request == 7) engine.Commit();
-            else if (request == 8) engine.Rollback();
-            else throw new TsqlError(50000, "Transaction manager request " + request + " is not supported.");
+            else engine.Rollback();   // 8
         });
         w.Done(Tds.DONE, error != null ? Tds.ERROR : (ushort)0, 0);
         Send(w);
@@ -476,15 +461,14 @@ static class ParamReader
         byte type = d[p++];
         switch (type)
         {
-            case 0x26:
+            case 0x26:   // int
             {
-                int max = d[p++], len = d[p++];
-                string name = max == 1 ? "tinyint" : max == 2 ? "smallint" : max == 8 ? "bigint" : "int";
-                long v = len == 1 ? d[p] : len == 2 ? BitConverter.ToInt16(d, p) : len == 4 ? BitConverter.ToInt32(d, p) : len == 8 ? BitConverter.ToInt64(d, p) : 0;
+                p++;
+                int len = d[p++];
                 p += len;
-                return (name, len == 0 ? null : v);
+                return ("int", len == 0 ? null : (long)BitConverter.ToInt32(d, p - 4));
             }
-            case 0x6A: case 0x6C:
+            case 0x6C:
             {
                 p++;
                 byte prec = d[p++], scale = d[p++];
@@ -508,7 +492,7 @@ static class ParamReader
                 int max = BitConverter.ToUInt16(d, p);
                 p += 2;
                 bool unicode = type == 0xE7;
-                Encoding encoding = unicode ? Encoding.Unicode : CodePage(d, p);
+                Encoding encoding = unicode ? Encoding.Unicode : Encoding.GetEncoding(936);   // the collation the server announced
                 p += 5;
                 byte[] bytes = max == 0xFFFF ? Plp(d, ref p) : Short(d, ref p);
                 string name = (type == 0xA7 ? "varchar" : type == 0xAF ? "char" : "nvarchar") + (max == 0xFFFF ? "(max)" : $"({(unicode ? max / 2 : max)})");
@@ -531,13 +515,6 @@ static class ParamReader
 
     static string DateTime8(byte[] d, int p) =>
         new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(d, p)).AddMilliseconds(Math.Round(BitConverter.ToUInt32(d, p + 4) / 0.3)).ToString(Functions.DateFormat, Inv);
-
-    static Encoding CodePage(byte[] d, int p)
-    {
-        int lcid = BitConverter.ToInt32(d, p) & 0xFFFFF;
-        int page = lcid switch { 0x0804 or 0x1004 => 936, 0x0404 or 0x0C04 => 950, 0x0411 => 932, 0x0412 => 949, _ => 1252 };
-        return Encoding.GetEncoding(page);
-    }
 
     static byte[] Short(byte[] d, ref int p)
     {
