@@ -2,7 +2,8 @@
 // program and is not rebuilt. Only the members that AXhelp calls. A company's tables are one JSON file,
 // <AxDataFolder>/<company>.json (table -> list of records, field -> value; an array field is kept under its
 // indexed name, e.g. "Dimension[2]"), shared by the sessions of that company, read at LogonAs when it has changed and
-// written on each change (on commit inside a transaction). Table and field names compare without case, as in AX. The X++ table methods that the code calls are in XppMethods.cs.
+// written on each change (on commit inside a transaction). Table and field names compare without case, as in AX.
+// The X++ table methods that the code calls are in XppMethods.cs.
 using System;
 using System.Collections.Generic;
 using System.Configuration;

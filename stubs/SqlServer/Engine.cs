@@ -12,7 +12,6 @@
 //   statements (SqlClient's transactions come as Transaction Manager requests), RAISERROR/THROW, cursors, table
 //   variables, #temp tables, SELECT ... INTO, SELECT @x = ..., DELETE with a FROM clause of joins (UPDATE alias SET ..
 //   FROM .. JOIN: UpdateFrom.cs), TRY/CATCH, table-valued functions.
-using System.Globalization;
 using Microsoft.Data.Sqlite;
 
 public class Variable
@@ -119,9 +118,8 @@ public class Engine : IRewriteContext
         string procName = Name(t, ref p);
         var declared = Params(t, ref p);
         var f = new Frame();
-        for (int i = 0; i < declared.Count; i++)
+        foreach (var (pname, ptype) in declared)
         {
-            var (pname, ptype) = declared[i];
             var arg = args.FirstOrDefault(a => a.Name.Equals(pname, StringComparison.OrdinalIgnoreCase));
             if ((arg == null || arg.Default) && !(arg != null && arg.Output))
                 throw new TsqlError(201, $"Procedure or function '{procName}' expects parameter '{pname}', which was not supplied.");
