@@ -558,9 +558,9 @@ public partial class Service : System.Web.Services.WebService
             string filename = HttpContext.Current.Request.Form["Name"];
             string module = HttpContext.Current.Request.Form["Module"];   //模块名
             #region 格式验证
-            string pattern = @"^.+\.(exe|dll|bat|sh|php|asp|py)+$";  //禁止的文件类型
+            string pattern = @"^.+\.(png|jpg|jpeg|doc|docx|pdf|xls|xlsx|7z|ppt|pptx|rar|zip|txt|xml|eml)$";  //允许的文件类型
             Regex reg = new Regex(pattern, RegexOptions.IgnoreCase);
-            if (reg.IsMatch(filename))
+            if (!reg.IsMatch(filename))
             {
                 throw new Exception("不允许上传的文件类型");
             }
@@ -678,6 +678,7 @@ public partial class Service : System.Web.Services.WebService
         try
         {
 
+            checkAuthorization();
             string fullpatch = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
             File.Delete(fullpatch);
             result<object> re = new result<object>();

@@ -43,18 +43,23 @@ public class FileJobsTests
             Assert.Equal("application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", resp.Content.Headers.ContentType.MediaType);
         }
 
-        var del = JObject.Parse(Api.Text(Api.Call("deleteWebErp", "ModuleFile", urlpath).body));
-        Assert.Equal("删除成功", (string)del["msg"]);
+        Func<string, string, JObject> delete = (file, auth) => JObject.Parse(Api.Text(Api.Send("deleteWebErp", "ModuleFile=" + Uri.EscapeDataString(file), "application/x-www-form-urlencoded", auth).body));
+        Assert.Equal(400, (int)delete(urlpath, null)["code"]);
+        Assert.True(File.Exists(Path.Combine(Resource, "WebErpFile", "finance", Today, "report.xlsx")));
+        Assert.Equal("删除成功", (string)delete(urlpath, user)["msg"]);
         Assert.False(File.Exists(Path.Combine(Resource, "WebErpFile", "finance", Today, "report.xlsx")));
-        Assert.StartsWith("文件路径无效", (string)JObject.Parse(Api.Text(Api.Call("deleteWebErp", "ModuleFile", "../../Web.config").body))["msg"]);
+        Assert.StartsWith("文件路径无效", (string)delete("../../Web.config", user)["msg"]);
     }
 
     [Fact]
-    public void UploadWebErp_refuses_a_program_and_keeps_nothing()
+    public void UploadWebErp_refuses_a_program_or_page_and_keeps_nothing()
     {
-        var up = Upload("uploadWebErp", new byte[] { 1 }, "Name", "tool.EXE", "Module", "it");
-        Assert.Equal(400, (int)up["code"]);
-        Assert.StartsWith("不允许上传的文件类型", (string)up["msg"]);
+        foreach (string name in new[] { "tool.EXE", "page.aspx" })
+        {
+            var up = Upload("uploadWebErp", new byte[] { 1 }, "Name", name, "Module", "it");
+            Assert.Equal(400, (int)up["code"]);
+            Assert.StartsWith("不允许上传的文件类型", (string)up["msg"]);
+        }
         Assert.False(Directory.Exists(Path.Combine(Resource, "WebErpFile", "it")));
     }
 
