@@ -251,7 +251,7 @@ public partial class Service : System.Web.Services.WebService
             string WhereString = " org.fd_id IS NULL ";//分发空部门，任何人都可以查看
             if (dept != null && dept != "")
             {
-                string[] depts = dept.Split(new string[] { "','" }, StringSplitOptions.None);
+                string[] depts = dept.Replace("'", "").Split(',');
                 string deptWhere = "";
                 for (int iDept = 0; iDept < depts.Length; iDept++)
                 {

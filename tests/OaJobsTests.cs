@@ -140,6 +140,10 @@ public class OaJobsTests
 
         Assert.Equal(200, (int)answer["code"]);
         Assert.Equal(new[] { "mine" + key, "open" + key }, answer["data"].Select(r => (string)r["fd_id"]).OrderBy(s => s));
+        // several departments: comma separated, or the quoted list getOADept answers
+        foreach (string depts in new[] { "none" + key + ",dept" + key, "'none" + key + "','dept" + key + "'" })
+            Assert.Equal(new[] { "mine" + key, "open" + key },
+                         CallAuthorized("getKnowledgeList", "fd_parent_id", "root" + key, "dept", depts)["data"].Select(r => (string)r["fd_id"]).OrderBy(s => s));
     }
 
     [Fact]
