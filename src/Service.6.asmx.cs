@@ -64,6 +64,22 @@ public partial class Service : System.Web.Services.WebService
             {
                 throw (new Exception("没有传入公司"));
             }
+            if (Parms.ContainsKey("index"))
+            {
+                index = Convert.ToDouble(Parms["index"].ToString());
+            }
+            else
+            {
+                throw (new Exception("没有传入是否新增"));
+            }
+			if (Parms.ContainsKey("FdKostlNew"))
+			{
+				FdKostlNew = Parms["FdKostlNew"].ToString();
+			}
+			else
+			{
+				throw (new Exception("没有传入转入成本中心"));
+			}
 			if(index != 5){
 				if (Parms.ContainsKey("FdKostl"))
 				{
@@ -72,14 +88,6 @@ public partial class Service : System.Web.Services.WebService
 				else
 				{
 					throw (new Exception("没有传入转出成本中心"));
-				}
-				if (Parms.ContainsKey("FdKostlNew"))
-				{
-					FdKostlNew = Parms["FdKostlNew"].ToString();
-				}
-				else
-				{
-					throw (new Exception("没有传入转入成本中心"));
 				}
 				if (Parms.ContainsKey("FdBelnr"))
 				{
@@ -97,14 +105,6 @@ public partial class Service : System.Web.Services.WebService
             else
             {
                 throw (new Exception("没有传入申请日期"));
-            }
-            if (Parms.ContainsKey("index"))
-            {
-                index = Convert.ToDouble(Parms["index"].ToString());
-            }
-            else
-            {
-                throw (new Exception("没有传入是否新增"));
             }
             if (Parms.ContainsKey("jine"))
             {
@@ -140,6 +140,7 @@ public partial class Service : System.Web.Services.WebService
 										{
 											 FdBelnr = jo["FdBelnr"].ToString();
 										}
+										Month = Convert.ToDateTime(FdGjahr).Month;
 										if (jo.Property("Month") != null)
 										{
 											 Month = Convert.ToInt32(jo["Month"].ToString());
@@ -194,22 +195,20 @@ public partial class Service : System.Web.Services.WebService
 				MonthTable = Convert.ToDateTime(FdGjahr).Month;
 			}
 				sql = @"update ekp_budget_table set   
-						fd_amount_january = fd_amount_january - case "+MonthTable+@" when 1 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_february = fd_amount_february - case "+MonthTable+@" when 2 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_march = fd_amount_march - case "+MonthTable+@" when 3 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_april = fd_amount_april - case "+MonthTable+@" when 4 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_may = fd_amount_may - case "+MonthTable+@" when 5 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_june = fd_amount_june - case "+MonthTable+@" when 6 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_july = fd_amount_july - case "+MonthTable+@" when 7 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_august = fd_amount_august - case "+MonthTable+@" when 8 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_september = fd_amount_september - case "+MonthTable+@" when 9 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_october = fd_amount_october - case "+MonthTable+@" when 10 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_november = fd_amount_november - case "+MonthTable+@" when 11 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end,    
-						fd_amount_december = fd_amount_december - case "+MonthTable+@" when 12 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal) else 0.0 end    
-						where fd_kostl ='"+EscapeSqlLiteral(FdKostl)+@"' and fd_belnr = '"+EscapeSqlLiteral(FdBelnr)+@"' and fd_gjahr = YEAR(CAST('"+EscapeSqlLiteral(FdGjahr)+@"' AS DATETIME)) ;";
+						fd_amount_january = fd_amount_january - case "+MonthTable+@" when 1 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_february = fd_amount_february - case "+MonthTable+@" when 2 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_march = fd_amount_march - case "+MonthTable+@" when 3 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_april = fd_amount_april - case "+MonthTable+@" when 4 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_may = fd_amount_may - case "+MonthTable+@" when 5 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_june = fd_amount_june - case "+MonthTable+@" when 6 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_july = fd_amount_july - case "+MonthTable+@" when 7 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_august = fd_amount_august - case "+MonthTable+@" when 8 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_september = fd_amount_september - case "+MonthTable+@" when 9 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_october = fd_amount_october - case "+MonthTable+@" when 10 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_november = fd_amount_november - case "+MonthTable+@" when 11 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_december = fd_amount_december - case "+MonthTable+@" when 12 then CAST( '"+EscapeSqlLiteral(jine)+@"' AS decimal(18,2)) else 0.0 end    
+						where fd_company = @fd_company and fd_kostl ='"+EscapeSqlLiteral(FdKostl)+@"' and fd_belnr = '"+EscapeSqlLiteral(FdBelnr)+@"' and fd_gjahr = YEAR(CAST('"+EscapeSqlLiteral(FdGjahr)+@"' AS DATETIME)) ;";
 			}
-			if(database.RunSql(sql))
-			{
 				for(int i = 0; i<jsonArr.Count; i++){
 										JObject jo = (JObject)jsonArr[i];
                                          FdBelnr = "";
@@ -217,6 +216,7 @@ public partial class Service : System.Web.Services.WebService
 										{
 											 FdBelnr = jo["FdBelnr"].ToString();
 										}
+										Month = 0;
 										if (jo.Property("Month") != null)
 										{
 											 Month = Convert.ToInt32(jo["Month"].ToString());
@@ -226,9 +226,7 @@ public partial class Service : System.Web.Services.WebService
 										{
 											 jineNew = jo["jine"].ToString();
 										}
-									 Database database1 = new Database();
-                                    database1.Type = "11";
-									sqlDetail = @"INSERT INTO [dbo].[ekp_budget_table]
+									sqlDetail += @"INSERT INTO [dbo].[ekp_budget_table]
                                     ([fd_company],
                                     [fd_kostl],
                                     [fd_belnr],
@@ -243,38 +241,27 @@ public partial class Service : System.Web.Services.WebService
                                     and [fd_kostl] = '" + EscapeSqlLiteral(FdKostlNew) + @"'
                                     and [fd_belnr] = '" + EscapeSqlLiteral(FdBelnr) + @"'
                                     and [fd_gjahr] = YEAR(CAST('" + EscapeSqlLiteral(FdGjahr) + @"' AS DATETIME))) ;";
-									if(!database1.RunSql(sqlDetail))
-									{
-										throw new Exception("SQL执行失败，" + sql + "--" + sqlDetail);
-									}
-									Database d = new Database();
-									d.Type = "11";
 									if(Month == 0)
 									{
 										Month = Convert.ToDateTime(FdGjahr).Month;
 									}
-									sqlDetail = @"update ekp_budget_table set   
-						fd_amount_january = fd_amount_january + case "+Month+@" when 1 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_february = fd_amount_february + case "+Month+@" when 2 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_march = fd_amount_march + case "+Month+@" when 3 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_april = fd_amount_april + case "+Month+@" when 4 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_may = fd_amount_may + case "+Month+@" when 5 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_june = fd_amount_june + case "+Month+@" when 6 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_july = fd_amount_july + case "+Month+@" when 7 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_august = fd_amount_august + case "+Month+@" when 8 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_september = fd_amount_september + case "+Month+@" when 9 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_october = fd_amount_october + case "+Month+@" when 10 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_november = fd_amount_november + case "+Month+@" when 11 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end,    
-						fd_amount_december = fd_amount_december + case "+Month+@" when 12 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal) else 0.0 end    
-						where fd_kostl = '" + EscapeSqlLiteral(FdKostlNew) + @"' and fd_belnr = '" + EscapeSqlLiteral(FdBelnr) + @"' and fd_gjahr = YEAR(CAST('"+EscapeSqlLiteral(FdGjahr)+@"' AS DATETIME)) ;";
-									if(!d.RunSql(sqlDetail))
-									{
-										throw new Exception("SQL执行失败，" + sql + "--" + sqlDetail);
-									}
+									sqlDetail += @"update ekp_budget_table set   
+						fd_amount_january = fd_amount_january + case "+Month+@" when 1 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_february = fd_amount_february + case "+Month+@" when 2 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_march = fd_amount_march + case "+Month+@" when 3 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_april = fd_amount_april + case "+Month+@" when 4 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_may = fd_amount_may + case "+Month+@" when 5 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_june = fd_amount_june + case "+Month+@" when 6 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_july = fd_amount_july + case "+Month+@" when 7 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_august = fd_amount_august + case "+Month+@" when 8 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_september = fd_amount_september + case "+Month+@" when 9 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_october = fd_amount_october + case "+Month+@" when 10 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_november = fd_amount_november + case "+Month+@" when 11 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end,    
+						fd_amount_december = fd_amount_december + case "+Month+@" when 12 then CAST( '"+EscapeSqlLiteral(jineNew)+@"' AS decimal(18,2)) else 0.0 end    
+						where fd_company = @fd_company and fd_kostl = '" + EscapeSqlLiteral(FdKostlNew) + @"' and fd_belnr = '" + EscapeSqlLiteral(FdBelnr) + @"' and fd_gjahr = YEAR(CAST('"+EscapeSqlLiteral(FdGjahr)+@"' AS DATETIME)) ;";
 				}
-			}else{
-				throw new Exception("SQL执行失败，" + sql);
-			}
+			//转出与各明细的转入在同一事务中执行
+			database.RunSql(sql + sqlDetail, new SqlParameter[] { database.MakeInParam("@fd_company", SqlDbType.NVarChar, 50, Company) }, true);
 				
 			}
         }

@@ -276,9 +276,9 @@ public class OaJobsTests
         Assert.Equal("RESET_INIT_PASSWORD", person["fd_init_password"]);
     }
 
-    static JObject Budget(string company, string kostl, string kostlNew, int index, int month, string lines) =>
+    static JObject Budget(string company, string kostl, string kostlNew, int index, int month, string lines, string jine = "30") =>
         JObject.Parse(Api.Send("Set_Insert_EkpBudgeTable",
-            $"{{\"Company\":\"{company}\",\"FdKostl\":\"{kostl}\",\"FdKostlNew\":\"{kostlNew}\",\"FdBelnr\":\"6601\",\"FdGjahr\":\"2024-03-15\",\"index\":{index},\"jine\":\"30\",\"Month\":{month},\"Array\":{lines}}}").body);
+            $"{{\"Company\":\"{company}\",\"FdKostl\":\"{kostl}\",\"FdKostlNew\":\"{kostlNew}\",\"FdBelnr\":\"6601\",\"FdGjahr\":\"2024-03-15\",\"index\":{index},\"jine\":\"{jine}\",\"Month\":{month},\"Array\":{lines}}}").body);
 
     static decimal Amount(string company, string kostl, string belnr, string month) =>
         Convert.ToDecimal(EkpValue($"SELECT fd_amount_{month} FROM ekp_budget_table WHERE fd_company = @c AND fd_kostl = @k AND fd_belnr = @b AND fd_gjahr = 2024",
@@ -308,6 +308,34 @@ public class OaJobsTests
         Assert.True((bool)other["IsSuccess"], (string)other["msg"]);
         Assert.Equal(70m, Amount(company, "K1", "6601", "march"));
         Assert.Equal(30m, Amount(company, "K2", "6601", "march"));
+    }
+
+    [Fact]
+    public void Set_Insert_EkpBudgeTable_books_cents_to_the_items_month_of_its_own_company_all_or_nothing()
+    {
+        string a = "C" + NewKey(), b = "C" + NewKey();
+        Assert.True((bool)Budget(a, "K0", "K1", 1, 0, "[{\"FdBelnr\":\"6601\",\"Month\":4,\"jine\":\"100\"},{\"FdBelnr\":\"6602\",\"jine\":\"50.25\"}]")["IsSuccess"]);
+        Assert.True((bool)Budget(b, "K0", "K1", 1, 0, "[{\"FdBelnr\":\"6601\",\"Month\":3,\"jine\":\"100\"}]")["IsSuccess"]);
+        Assert.Equal(50.25m, Amount(a, "K1", "6602", "march"));   // an item without month: the date's month
+        Assert.Equal(0m, Amount(a, "K1", "6601", "march"));
+
+        var moved = Budget(a, "K1", "K2", 3, 4, "[{\"FdBelnr\":\"6601\",\"Month\":4,\"jine\":\"30.5\"}]", "30.5");
+        Assert.True((bool)moved["IsSuccess"], (string)moved["msg"]);
+        Assert.Equal(69.5m, Amount(a, "K1", "6601", "april"));
+        Assert.Equal(30.5m, Amount(a, "K2", "6601", "april"));
+        Assert.Equal(0m, Amount(b, "K1", "6601", "april"));
+
+        var failed = Budget(a, "K1", "K2", 3, 4, "[{\"FdBelnr\":\"6601\",\"Month\":4,\"jine\":\"10\"},{\"FdBelnr\":\"6601\",\"Month\":4,\"jine\":\"1,000\"}]", "10");
+        Assert.False((bool)failed["IsSuccess"]);
+        Assert.Equal(69.5m, Amount(a, "K1", "6601", "april"));
+        Assert.Equal(30.5m, Amount(a, "K2", "6601", "april"));
+
+        // moving between months needs neither the outgoing cost centre nor the account
+        var months = JObject.Parse(Api.Send("Set_Insert_EkpBudgeTable",
+            $"{{\"Company\":\"{a}\",\"FdKostlNew\":\"K1\",\"FdGjahr\":\"2024-03-15\",\"index\":5,\"Month\":5,\"Array\":[{{\"FdBelnr\":\"6602\",\"jine\":\"20\"}}]}}").body);
+        Assert.True((bool)months["IsSuccess"], (string)months["msg"]);
+        Assert.Equal(30.25m, Amount(a, "K1", "6602", "march"));
+        Assert.Equal(20m, Amount(a, "K1", "6602", "may"));
     }
 
     [Fact]
