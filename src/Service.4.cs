@@ -105,7 +105,7 @@ public partial class Service : System.Web.Services.WebService
                     dr["OK"] = ok.Length;
                     dr["NG"] = ng.Length;
                     dr["OKNG"] = ok.Length + ng.Length;
-                    dr["HGL"] = ((ok.Length) / ((double)ok.Length + ng.Length) * 100).ToString("0.00");
+                    dr["HGL"] = (ok.Length + ng.Length == 0 ? 0 : (ok.Length) / ((double)ok.Length + ng.Length) * 100).ToString("0.00");
 
                     qc12h.Rows.Add(dr);
                 }
@@ -224,7 +224,7 @@ public partial class Service : System.Web.Services.WebService
                         dr["OK"] = ok.Length;
                         dr["NG"] = ng.Length;
                         dr["OKNG"] = ok.Length + ng.Length;
-                        dr["HGL"] = ((ok.Length) / ((double)ok.Length + ng.Length) * 100).ToString("0.00");
+                        dr["HGL"] = (ok.Length + ng.Length == 0 ? 0 : (ok.Length) / ((double)ok.Length + ng.Length) * 100).ToString("0.00");
 
                         qc12h.Rows.Add(dr);
                     }
@@ -326,29 +326,31 @@ public partial class Service : System.Web.Services.WebService
         {
             string sql = "";
             string res = "";
+            List<SqlParameter> prams = new List<SqlParameter>();
             // 操作类型 OPtype  update delete insert
             // 表名     TABLE
             // 主键  ID
-            // sqlfield 字段名
+            // sqlfield 字段名（update 时为 字段=值,字段=值）
             // sqlvalue 字段值
+            // 表名、字段名按标识符加 []，各值（'文本'、数字、NULL）都作为参数传入
 
             foreach (Dictionary<string, object> item in databatch)
             {
                 switch (item["OPtype"].ToString())
                 {
                     case "insert":
-                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", item["sqlfield"].ToString(), item["sqlvalue"].ToString(), item["TABLE"].ToString());
+                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", string.Join(",", item["sqlfield"].ToString().Split(',').Select(SqlName)), string.Join(",", SqlList(item["sqlvalue"].ToString()).Select(v => SqlValue(v, prams))), SqlName(item["TABLE"].ToString()));
                         break;
                     case "update":
-                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", item["sqlfield"].ToString(), item["TABLE"].ToString(), item["ID"].ToString());
+                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", string.Join(",", SqlList(item["sqlfield"].ToString()).Select(f => SqlName(f.Substring(0, f.IndexOf('='))) + " = " + SqlValue(f.Substring(f.IndexOf('=') + 1), prams))), SqlName(item["TABLE"].ToString()), SqlValue(item["ID"].ToString(), prams));
                         break;
                     case "delete":
-                        sql += string.Format("delete from {0} where  ID  in ({1}) ", item["TABLE"].ToString(), item["list"].ToString());
+                        sql += string.Format("delete from {0} where  ID  in ({1}) ", SqlName(item["TABLE"].ToString()), string.Join(",", SqlList(item["list"].ToString()).Select(v => SqlValue(v, prams))));
                         break;
                 }
             }
 
-            autoSql.RunSql(sql, ref res);
+            autoSql.RunSql(sql, ref res, prams.ToArray());
             autoSql.Close();
 
             if (Regex.Match(res, "操作失败").Success)
@@ -567,5 +569,33 @@ public partial class Service : System.Web.Services.WebService
     {
         string text = EscapeSqlText(token);
         return Regex.IsMatch(text, @"^-?\d+$") ? text : "'" + text + "'";
+    }
+
+    /// <summary>
+    /// 表名或字段名按标识符加 []（可带架构，如 dbo.表名）
+    /// </summary>
+    private static string SqlName(string name)
+    {
+        return string.Join(".", name.Split('.').Select(part => "[" + part.Trim().Trim('[', ']').Replace("]", "]]") + "]"));
+    }
+
+    /// <summary>
+    /// 按引号外的逗号拆开：'a,b',1 拆成 'a,b' 和 1
+    /// </summary>
+    private static string[] SqlList(string list)
+    {
+        return Regex.Split(list, ",(?=(?:[^']*'[^']*')*[^']*$)");
+    }
+
+    /// <summary>
+    /// 一个 SQL 常量（'文本'、N'文本'、数字、NULL）加为参数，返回参数名
+    /// </summary>
+    private static string SqlValue(string literal, List<SqlParameter> prams)
+    {
+        literal = literal.Trim();
+        Match quoted = Regex.Match(literal, "^[Nn]?'(.*)'$", RegexOptions.Singleline);
+        object value = quoted.Success ? quoted.Groups[1].Value.Replace("''", "'") : literal.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? (object)DBNull.Value : literal;
+        prams.Add(new SqlParameter("@p" + prams.Count, value));
+        return prams[prams.Count - 1].ParameterName;
     }
 }
