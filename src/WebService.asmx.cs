@@ -80,11 +80,11 @@ public partial class Service : System.Web.Services.WebService
 
                     if (j < table.Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + table.Rows[i][j].ToString() + "\",");
+                        JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + Newtonsoft.Json.JsonConvert.ToString(table.Rows[i][j].ToString()) + ",");
                     }
                     else if (j == table.Columns.Count - 1)
                     {
-                        JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + "\"" + table.Rows[i][j].ToString() + "\"");
+                        JsonString.Append("\"" + table.Columns[j].ColumnName.ToString() + "\":" + Newtonsoft.Json.JsonConvert.ToString(table.Rows[i][j].ToString()));
                     }
 
                 }
@@ -316,7 +316,7 @@ public partial class Service : System.Web.Services.WebService
         }
         catch (Exception ex)
         {
-            return "";
+            return "NG"; // 同写入、回复：失败回 NG，空串表示没有数据
         }
 
     }

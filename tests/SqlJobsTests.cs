@@ -37,10 +37,11 @@ public class SqlJobsTests
     public void A_message_to_the_president_is_found_by_keyword_and_date_and_answered()
     {
         string emp = "E" + Key, today = DateTime.Now.ToString("yyyy-MM-dd"), yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd");
-        Assert.Equal("OK", Api.Text(Api.Call("InsertGM_email", "empid", emp, "department", "研发部", "name", "张" + Key, "job", "工程师", "email_content", "建议增加班车").body));
+        Assert.Equal("OK", Api.Text(Api.Call("InsertGM_email", "empid", emp, "department", "研发部", "name", "张" + Key, "job", "工程师", "email_content", "建议增加\"班车\"").body));
         var found = JArray.Parse(Api.Text(Api.Call("GetGM_email", "empid", "张" + Key, "name", "", "startTime", today, "Endtime", today).body));
         Assert.Equal(emp, (string)found[0]["工号"]);
         Assert.Equal("研发部", (string)found[0]["部门"]);
+        Assert.Equal("建议增加\"班车\"", (string)found[0]["内容"]);
         Assert.Equal("", Api.Text(Api.Call("GetGM_email", "empid", emp, "name", "", "startTime", yesterday, "Endtime", yesterday).body));
 
         Assert.Equal("OK", Api.Text(Api.Call("UpdateGM_email", "ID", (string)found[0]["ID"], "reply", "已收到").body));
@@ -139,9 +140,11 @@ public class SqlJobsTests
     }
 
     [Fact]
-    public void GetEnumerationType_fails_for_a_table_named_by_a_parameter()
+    public void GetEnumerationType_answers_the_rows_of_the_table_named()
     {
-        var answer = JObject.Parse(Api.Text(Api.Call("GetEnumerationType", "Type", "KDLog").body));
-        Assert.Equal("false", (string)answer["IsSuccess"]);
+        Api.Sql("HXDZAPP", "insert into SysMenu(MenuCode, MenuName) values(@m, '枚举')", "@m", "T" + Key);
+        var answer = JObject.Parse(Api.Text(Api.Call("GetEnumerationType", "Type", "SysMenu").body));
+        Assert.Equal("true", (string)answer["IsSuccess"]);
+        Assert.Contains("T" + Key, answer["Type"].Select(r => (string)r["MenuCode"]));
     }
 }
