@@ -202,6 +202,8 @@ public partial class Service : System.Web.Services.WebService
             for (int i = 0; i < Ret_JArray.Count; i++)
             {
                 JObject ret1 = (JObject)Ret_JArray[i];
+                //每行的值都从空开始，不沿用上一行的
+                Infnr = Code = Msg = Zsjly = Zsydj = Zlydj = Werks = Matnr = Lifnr = Esokz = Datab = Datbi = Erdat = Wglif = Kschl = Meins = Aplfz = Mwskz = Ekgrp = Waers = Netpr = Peinh = Kmein = Meprf = Minbm = LoevmKo = Zflag = Cuser = Cdate = Ctime = Norbm = "";
                 if (ret1.Property("Infnr") != null) { Infnr = ret1["Infnr"].ToString(); }
                 //返回值
                 { if (ret1.Property("Code") != null) { Code = ret1["Code"].ToString(); }; }
@@ -440,7 +442,8 @@ public partial class Service : System.Web.Services.WebService
             for (int i = 0; i < Ret_JArray.Count; i++)
             {
                 JObject ret1 = (JObject)Ret_JArray[i];
-                //输入值
+                //输入值（每行从空开始，不沿用上一行的）
+                MATNR = ZDTMES = LGORT = PDSL = ZWMSPC = MAKTX = MATKL = WGBEZ = ZPCGK = LGOBE = ZYYSL = ZCYSL = "";
                 { if (ret1.Property("MATNR") != null) { MATNR = ret1["MATNR"].ToString(); }; }
                 { if (ret1.Property("ZDTMES") != null) { ZDTMES = ret1["ZDTMES"].ToString(); }; }
                 { if (ret1.Property("LGORT") != null) { LGORT = ret1["LGORT"].ToString(); }; }

@@ -283,7 +283,7 @@ public partial class Service : System.Web.Services.WebService
         string sParms = "";
 
         string Warn = "";
-        string IsSuccess = "";
+        string IsSuccess = "S";
         int i = 0;
         List<JObject> JResultList = new List<JObject>();
         Dictionary<string, object> dicOb = new Dictionary<string, object>();
@@ -520,6 +520,15 @@ public partial class Service : System.Web.Services.WebService
             }
             dicOb.Add("SapResultJson", strResultJson);
             JObject joResult = (JObject)JsonConvert.DeserializeObject(strResultJson);
+            if (joResult["ES_RET"]["CODE"].ToString().Equals("E"))
+            {
+                throw new Exception("SAP返回的信息:" + joResult["ES_RET"]["MSG"]);
+            }
+            if (joResult["ES_RET"]["CODE"].ToString().Equals("S"))
+            {
+                IsSuccess = "S";
+                Msg = "";
+            }
 
             //IT_DATA  item EKORG  LIFNR WERKS MATNR DATBI ESOKZ 
             //ZSQJG 

@@ -222,8 +222,6 @@ public partial class Service : System.Web.Services.WebService
 
 
                 }
-                db.Close();
-                db.Dispose();
             }
             else
             {
@@ -249,6 +247,11 @@ public partial class Service : System.Web.Services.WebService
             reture_obj.data = reture_temp;
             reture_obj.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
             ret = JsonConvert.SerializeObject(reture_obj);
+        }
+        finally
+        {
+            db.Close();
+            db.Dispose();
         }
         Context.Response.ContentEncoding = System.Text.Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
@@ -353,7 +356,7 @@ public partial class Service : System.Web.Services.WebService
     {
         string zhuangshangUrl = "http://sdk.entinfo.cn:8060/webservice.asmx/mt";
         string zhuangshangmd5PWD = GetMD5("YOUR_SMS_SN_AND_PASSWORD");
-        string str1 = "sn=" + "YOUR_SMS_SN" + "&pwd=" + zhuangshangmd5PWD + "&mobile=" + phone + "&content=" + msg + "&ext=&stime=&rrid=";
+        string str1 = "sn=" + "YOUR_SMS_SN" + "&pwd=" + zhuangshangmd5PWD + "&mobile=" + phone + "&content=" + HttpUtility.UrlEncode(msg, Encoding.GetEncoding("gb2312")) + "&ext=&stime=&rrid=";
         string result = webhttprespone.PostWebRequest(zhuangshangUrl, str1, Encoding.GetEncoding("gb2312"), new Dictionary<string, string>());
         if (Regex.IsMatch(result, @"\d{18}"))
         {
@@ -414,7 +417,10 @@ public partial class Service : System.Web.Services.WebService
                 body = "【示例公司】  " + body;
                 resule = resule + body;
                 //发送信息
-                SendMessage(phone, body);
+                if (SendMessage(phone, body) != "发送提交成功")
+                {
+                    IsSuccess = false;
+                }
             }
 
 
@@ -520,6 +526,11 @@ public partial class Service : System.Web.Services.WebService
         catch
         {
             VoucherHistory_GetNextID = "";
+        }
+        finally
+        {
+            db.Close();
+            db.Dispose();
         }
         return VoucherHistory_GetNextID;
     }

@@ -218,6 +218,7 @@ public partial class Service : System.Web.Services.WebService {
 
             r2.Add("item", item);
             lr.Add("ET_DATA", r2);
+            lr.Add("ES_RET", new Dictionary<string, object> { { "CODE", "E" }, { "MSG", r.Message } });
             returnJson = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
 
         }
@@ -289,10 +290,10 @@ public partial class Service : System.Web.Services.WebService {
             }
 
             foreach (Newtonsoft.Json.Linq.JObject r in Data) {
-                if (string.IsNullOrEmpty(r["qmStatus"].ToString())) {
+                if (string.IsNullOrEmpty(r["qmStatus"]?.ToString())) {
                     r["qmStatus"] = 0;
                 }
-                if (string.IsNullOrEmpty(r["qmTstatus"].ToString())) {
+                if (string.IsNullOrEmpty(r["qmTstatus"]?.ToString())) {
                     r["qmTstatus"] = 0;
                 }
             }

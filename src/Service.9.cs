@@ -424,7 +424,7 @@ public partial class Service : System.Web.Services.WebService
             SAPParmsDic.Add("IT_ITEM", ITITEM);//行项目
             SAPParmsDic.Add("IT_HEAD", ITHEAD);//抬头覆盖， item行只允许1条记录：行内数据为抬头数据的集合
             SAPParmsDic.Add("IS_REQ", Provider);//返回值抬头
-            SAPParmsDic.Add("I_TEST_RUN", "");//测试标志
+            SAPParmsDic.Add("I_TEST_RUN", I_TEST_RUN);//测试标志
             SAPParms = JsonConvert.SerializeObject(SAPParmsDic);
             string url = "";
             Returnobj.Add("SAPParms", SAPParms);
@@ -861,7 +861,7 @@ public partial class Service : System.Web.Services.WebService
             SAPParmsDic.Add("IT_ITEM", ITITEM);//行项目
             SAPParmsDic.Add("IT_HEAD", ITHEAD);//抬头覆盖， item行只允许1条记录：行内数据为抬头数据的集合
             SAPParmsDic.Add("IS_REQ", Provider);//返回值抬头
-            SAPParmsDic.Add("I_TEST_RUN", "");//测试标志
+            SAPParmsDic.Add("I_TEST_RUN", I_TEST_RUN);//测试标志
             SAPParms = JsonConvert.SerializeObject(SAPParmsDic);
             string url = "";
             Returnobj.Add("SAPParms", SAPParms);

@@ -90,6 +90,18 @@ public class ServicesJobsTests
     }
 
     [Fact]
+    public void ACCOUNTVOUCHERS_and_PP04_send_the_test_run_flag_and_a_test_run_posts_nothing()
+    {
+        var line = new { HKONT = "6601010000", SFJE = "50", DMBTR = "50", ZCKOSTL = "C1", JSKOSTL = "C2" };
+        foreach (var method in new[] { "ACCOUNTVOUCHERS", "ACCOUNTVOUCHERSPP04" })
+        {
+            var answer = Post(method, new { Fd_Number = Unique("T-"), I_TEST_RUN = "X", BUKRS = "1000", BLART = "SA", WRBTR = "50", MXB = new[] { line } });
+            Assert.Equal(" ", $"{answer["msg"]} {answer["FYPZ"]}");
+            Assert.Equal("X", (string)LastBody(Sap, "/OA/ACCOUNTVOUCHERS")["I_TEST_RUN"]);
+        }
+    }
+
+    [Fact]
     public void PURCHASEAPPLICATION_numbers_the_lines_and_goes_to_the_test_system_by_default()
     {
         var answer = Post("PURCHASEAPPLICATION", new { PostJson = new { IT_TAB1 = new { item = new object[] { new { MATNR = "M1" }, new { MATNR = "M2", ZOAXMH = "9" } } } } });
@@ -102,20 +114,20 @@ public class ServicesJobsTests
     public void PURCHASEINFORMATION_keeps_an_info_record_per_purchasing_organisation()
     {
         var matnr = Unique("M");
-        var answer = Post("PURCHASEINFORMATION", new { FdNumber = "PU6-1", Ekorg = "1000;2000", Is600 = "800", MXB = new[] { new { Matnr = matnr, Lifnr = "V9", Werks = "1010", Netpr = "1.2345", Waers = "CNY", Datab = "2030-01-02" } } });
+        var answer = Post("PURCHASEINFORMATION", new { FdNumber = "PU6-1", Ekorg = "1000;2000", Is600 = "800", MXB = new object[] { new { Matnr = matnr, Lifnr = "V9", Werks = "1010", Netpr = "1.2345", Waers = "CNY", Datab = "2030-01-02" }, new { Matnr = matnr + "B", Lifnr = "V9", Werks = "1010", Netpr = "2" } } });
         Assert.True((bool)answer["IsSuccess"], (string)answer["msg"]);
         Assert.NotEmpty((string)answer["EtReturn"]["item"][0]["INFNR"]);
-        // a price with more than two decimals is sent per 100 units
+        // a price with more than two decimals is sent per 100 units; a row takes nothing from the row before
         var sent = LastBody(Sap, "/800/OA/PURCHASEINFORMATION")["IT_TAB"]["item"].Select(i => $"{i["EKORG"]} {i["NETPR"]} {i["PEINH"]} {i["DATAB"]}");
-        Assert.Equal(new[] { "1000 123.45 100 20300102", "2000 123.45 100 20300102" }, sent);
+        Assert.Equal(new[] { "1000 123.45 100 20300102", "2000 123.45 100 20300102", "1000 2 1 ", "2000 2 1 " }, sent);
     }
 
     [Fact]
     public void ZPPT096_sends_the_count_lines_and_answers_their_differences()
     {
-        var answer = Post("ZPPT096", new { FdNumber = Unique("PP03-"), Is600 = "800", MXB = new[] { new { MATNR = "M1", LGORT = "L01", PDSL = "8", ZYYSL = "10" } } });
+        var answer = Post("ZPPT096", new { FdNumber = Unique("PP03-"), Is600 = "800", MXB = new object[] { new { MATNR = "M1", LGORT = "L01", PDSL = "8", ZYYSL = "10" }, new { MATNR = "M2", LGORT = "L01", PDSL = "5" } } });
         Assert.Equal("S", (string)answer["CODE"]);
-        Assert.Equal("-2", (string)answer["ItTab"]["item"][0]["ZCYSL"]);
+        Assert.Equal(new[] { "-2", "5" }, answer["ItTab"]["item"].Select(i => (string)i["ZCYSL"]));
         Assert.Equal("8", (string)LastBody(Sap, "/OA/ZPPT096")["LT_ITEM"]["item"][0]["PDSL"]);
     }
 
@@ -169,10 +181,13 @@ public class ServicesJobsTests
                          new { MATNR = matnr, LIFNR = "V1", EKORG = "2000", WERKS = "1010", NETPR = "12", PEINH = "1" });
         var item = new { EKORG = "1000;2000", LIFNR = "V1", WERKS = "1010", MATNR = matnr, DATBI = "", ESOKZ = "0", ZSQJG = "", ZZDJG = "" };
         var answer = Post("MATERIALPRICEQUERYNEW", new { Is600 = "800", SapParmsJson = new { IS_REQ = new { }, IT_DATA = new { item = new[] { item } } } });
-        Assert.Equal("", (string)answer["Msg"]);
+        Assert.Equal(" S", $"{answer["Msg"]} {answer["IsSuccess"]}");
         Assert.Equal("12", (string)answer["ZSQJG"]);
         Assert.Equal("11", (string)answer["ZZDJG"]);
         Assert.Equal(2, LastBody(Sap, "/800/OA/MATERIALPRICEQUERY")["IT_DATA"]["item"].Count());
+        // SAP refuses a line without its plant: an error, not zero prices
+        var refused = Post("MATERIALPRICEQUERYNEW", new { Is600 = "800", SapParmsJson = new { IS_REQ = new { }, IT_DATA = new { item = new[] { new { item.EKORG, item.LIFNR, WERKS = "", item.MATNR, item.DATBI, item.ESOKZ, item.ZSQJG, item.ZZDJG } } } } });
+        Assert.Equal("E", (string)refused["IsSuccess"]);
     }
 
     [Fact]
@@ -277,7 +292,7 @@ public class ServicesJobsTests
             emp_info = new[] { new { enp_name = "张三", phone = "13800000001", CH = plate, JX = "小车" }, new { enp_name = "李四", phone = "13800000002", CH = plate, JX = "货车" } },
         });
         Assert.True((bool)answer["IsSuccess"], (string)answer["resule"]);
-        var texts = Sent("sdk.entinfo.cn", "/webservice.asmx/mt").Select(r => (string)r["body"]).Where(b => b.Contains(plate)).ToArray();
+        var texts = Sent("sdk.entinfo.cn", "/webservice.asmx/mt").Select(r => System.Web.HttpUtility.UrlDecode((string)r["body"], System.Text.Encoding.GetEncoding("gb2312"))).Where(b => b.Contains(plate)).ToArray();
         Assert.Equal(2, texts.Length);
         Assert.Contains($"mobile=13800000001&content=【示例公司】  张三您好，您的车辆{plate}（小车）已登记&", texts[0]);
         Assert.Contains($"mobile=13800000002&content=【示例公司】  李四您好，您的车辆{plate}（货车）已登记&", texts[1]);

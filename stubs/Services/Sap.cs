@@ -87,7 +87,8 @@ public static class Sap
 
     static JsonObject Table(IEnumerable<JsonObject> rows) => new() { ["item"] = new JsonArray(rows.Select(r => (JsonNode)r).ToArray()) };
 
-    /// <summary>Posts an accounting document: head and lines complete, debits (S) equal to credits (H); answers its BELNR in ET_MSG.</summary>
+    /// <summary>Posts an accounting document: head and lines complete, debits (S) equal to credits (H); answers its BELNR in ET_MSG.
+    /// A test run (I_TEST_RUN not blank) makes the same checks and posts nothing: ET_MSG has no line.</summary>
     static JsonObject AccountVouchers(JsonObject body)
     {
         var head = Need(Items(body, "IT_HEAD")[0], "IT_HEAD ", "BUKRS", "BLART", "BUDAT", "GJAHR", "WAERS");
@@ -100,6 +101,12 @@ public static class Sap
             balance += Str(line["SHKZG"]) == "H" ? -Num(amount) : Num(amount);
         }
         if (balance != 0) throw new Error("凭证借贷不平衡，差额 " + Text(balance));
+        if (Str(body["I_TEST_RUN"]) != "")
+        {
+            var check = Ok(body, "凭证检查通过（测试运行，未过账）");
+            check["ET_MSG"] = Table(Array.Empty<JsonObject>());
+            return check;
+        }
         var belnr = Next("BELNR", 5100000001);
         var reply = Ok(body, "凭证 " + belnr + " 已过账", belnr);
         reply["ET_MSG"] = Table(new[] { new JsonObject { ["BUKRS"] = Str(head["BUKRS"]), ["BELNR"] = belnr, ["GJAHR"] = Str(head["GJAHR"]) } });
