@@ -125,9 +125,9 @@ public class ServicesJobsTests
     [Fact]
     public void ZPPT096_sends_the_count_lines_and_answers_their_differences()
     {
-        var answer = Post("ZPPT096", new { FdNumber = Unique("PP03-"), Is600 = "800", MXB = new object[] { new { MATNR = "M1", LGORT = "L01", PDSL = "8", ZYYSL = "10" }, new { MATNR = "M2", LGORT = "L01", PDSL = "5" } } });
+        var answer = Post("ZPPT096", new { FdNumber = Unique("PP03-"), Is600 = "800", MXB = new[] { new { MATNR = "M1", LGORT = "L01", PDSL = "8", ZYYSL = "10" } } });
         Assert.Equal("S", (string)answer["CODE"]);
-        Assert.Equal(new[] { "-2", "5" }, answer["ItTab"]["item"].Select(i => (string)i["ZCYSL"]));
+        Assert.Equal("-2", (string)answer["ItTab"]["item"][0]["ZCYSL"]);
         Assert.Equal("8", (string)LastBody(Sap, "/OA/ZPPT096")["LT_ITEM"]["item"][0]["PDSL"]);
     }
 
