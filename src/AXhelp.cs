@@ -13,6 +13,11 @@ using System.Security.Cryptography.X509Certificates;
 
 public class AXhelp
 {
+    /// <summary>
+    /// AX 服务账号 oa_user 的密码（Web.config appSettings 的 AxPassword）
+    /// </summary>
+    private static string Password { get { return System.Configuration.ConfigurationManager.AppSettings["AxPassword"]; } }
+
     public static object Call(string tableName, string callName,string Comapy)
     {
         return Call(Comapy, tableName, callName, null);
@@ -29,7 +34,7 @@ public class AXhelp
     {
         object iRetVal = null;
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             if (Comapy == "hxdz")
@@ -87,7 +92,7 @@ public class AXhelp
     {
         object iRetVal = null;
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
                 ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\TEST.axc");
@@ -124,7 +129,7 @@ public class AXhelp
     {
         bool isSucc = false;
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             if (company == "hxdz")
@@ -196,7 +201,7 @@ public class AXhelp
     {
         bool isSucc = false;
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             if (company == "hxdz")
@@ -281,7 +286,7 @@ public class AXhelp
     {
         bool isSucc = false;
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             if (company == "hxdz")
@@ -366,7 +371,7 @@ public class AXhelp
     public static string test()
     {
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             ax.LogonAs("oa_user", "corp.example", _creden, "hxhy", null, null,@"C:\HXHY.axc");
@@ -382,7 +387,7 @@ public class AXhelp
     public static string testHHGD()
     {
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             ax.LogonAs("oa_user", "corp.example", _creden, "hhgd", null, null, @"C:\HHGD.axc");
@@ -398,7 +403,7 @@ public class AXhelp
     public static string testJMHY()
     {
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             ax.LogonAs("oa_user", "corp.example", _creden, "jmhy", null, null, @"C:\JMHY.axc");
@@ -425,7 +430,7 @@ public class AXhelp
         bool isSucc = false;
 
         Axapta ax = new Axapta();
-        NetworkCredential _creden = new NetworkCredential("oa_user", "<password>", "corp.example");
+        NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
             if (company == "hxdz")
@@ -467,15 +472,15 @@ public class AXhelp
                 ax.TTSBegin();
                 if (pkey3 != null)
                 {
-                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}' && %1.{2} == {3} && %1.{4} == {5}", pkey1, EscapeValue(where1),pkey2,where2,pkey3,where3);
+                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}' && %1.{2} == {3} && %1.{4} == {5}", FieldName(pkey1), EscapeValue(where1), FieldName(pkey2), Literal(where2), FieldName(pkey3), Literal(where3));
                 }
                 else if (pkey2 != null)
                 {
-                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}' && %1.{2} == {3}", pkey1, EscapeValue(where1), pkey2, where2);
+                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}' && %1.{2} == {3}", FieldName(pkey1), EscapeValue(where1), FieldName(pkey2), Literal(where2));
                 }
                 else
                 {
-                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}'", pkey1, EscapeValue(where1));
+                    strSql = string.Format("select forupdate * from %1 where %1.{0} == '{1}'", FieldName(pkey1), EscapeValue(where1));
                 }
                 
                 rec.ExecuteStmt(strSql);
@@ -515,5 +520,27 @@ public class AXhelp
     {
         if (value == null) return null;
         return value.Replace("\\", "\\\\").Replace("'", "\\'");
+    }
+
+    /// <summary>
+    /// X++ 语句中的值：数字原样，其余加引号并转义
+    /// </summary>
+    private static string Literal(string value)
+    {
+        decimal number;
+        return decimal.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
+            System.Globalization.CultureInfo.InvariantCulture, out number) ? value : "'" + EscapeValue(value) + "'";
+    }
+
+    /// <summary>
+    /// X++ 语句中的字段名：只能是字段名（如 PurchReqId、Dimension[2]）
+    /// </summary>
+    private static string FieldName(string name)
+    {
+        if (!System.Text.RegularExpressions.Regex.IsMatch(name, @"^[A-Za-z_]\w*(\[\d+\])?$"))
+        {
+            throw new ArgumentException("字段名无效：" + name);
+        }
+        return name;
     }
 }
