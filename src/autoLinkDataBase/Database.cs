@@ -310,9 +310,9 @@ namespace autoLinkDataBase
             }
             catch
             {
-                // If Open or BeginTransaction itself fails, trans may be null or left over from an
-                // earlier call, and this Rollback runs against that value.
-                trans.Rollback();
+                // If Open or BeginTransaction itself fails, trans is null or left over (completed)
+                // from an earlier call, so only a transaction still open is rolled back.
+                if (trans != null && trans.Connection != null) trans.Rollback();
             }
             finally
             {
@@ -350,7 +350,7 @@ namespace autoLinkDataBase
             }
             catch (Exception ex)
             {
-                trans.Rollback();
+                if (trans != null && trans.Connection != null) trans.Rollback();
                 strMsg += "<br>执行" + strSql + "操作失败" + ex.Message;
             }
             finally
@@ -396,7 +396,7 @@ namespace autoLinkDataBase
             }
             catch (Exception ex)
             {
-                trans.Rollback();
+                if (trans != null && trans.Connection != null) trans.Rollback();
                 strMsg += "<br>执行" + strSql + "操作失败" + ex.Message;
             }
             finally
@@ -543,26 +543,35 @@ namespace autoLinkDataBase
             }
 
             // CommandType is set on both branches. Only the transaction binding depends on bTrans.
-            if (bTrans)//如果需要事务控制
+            try
             {
-                //得到事务对象:合理控制事务可以避免索取锁和系统锁进行的数据库访问时间过长
-                trans = conn.BeginTransaction();
-                //设置执行类型
-                cmd.CommandType = CommandType.StoredProcedure;
-                //设置事务
-                cmd.Transaction = trans;
-            }
-            else
-            {
-                //设置执行类型
-                cmd.CommandType = CommandType.StoredProcedure;
-            }
-            if (prams != null)//如果参数传了处理
-            {
-                foreach (SqlParameter parameter in prams)
+                if (bTrans)//如果需要事务控制
                 {
-                    cmd.Parameters.Add(parameter);
+                    //得到事务对象:合理控制事务可以避免索取锁和系统锁进行的数据库访问时间过长
+                    trans = conn.BeginTransaction();
+                    //设置执行类型
+                    cmd.CommandType = CommandType.StoredProcedure;
+                    //设置事务
+                    cmd.Transaction = trans;
                 }
+                else
+                {
+                    //设置执行类型
+                    cmd.CommandType = CommandType.StoredProcedure;
+                }
+                if (prams != null)//如果参数传了处理
+                {
+                    foreach (SqlParameter parameter in prams)
+                    {
+                        cmd.Parameters.Add(parameter);
+                    }
+                }
+            }
+            catch
+            {
+                // 失败时关闭已打开的连接（未提交的事务随之回滚）
+                Close();
+                throw;
             }
 
             return cmd;
@@ -587,26 +596,35 @@ namespace autoLinkDataBase
                 cmd.CommandTimeout = 6000;
             }
 
-            if (bTrans)//如果需要事务控制
+            try
             {
-                //得到事务对象:合理控制事务可以避免索取锁和系统锁进行的数据库访问时间过长
-                trans = conn.BeginTransaction();
-                //设置执行类型
-                cmd.CommandType = CommandType.Text;
-                //设置事务
-                cmd.Transaction = trans;
-            }
-            else
-            {
-                //设置执行类型
-                cmd.CommandType = CommandType.Text;
-            }
-            if (prams != null)//如果参数传了处理
-            {
-                foreach (SqlParameter parameter in prams)
+                if (bTrans)//如果需要事务控制
                 {
-                    cmd.Parameters.Add(parameter);
+                    //得到事务对象:合理控制事务可以避免索取锁和系统锁进行的数据库访问时间过长
+                    trans = conn.BeginTransaction();
+                    //设置执行类型
+                    cmd.CommandType = CommandType.Text;
+                    //设置事务
+                    cmd.Transaction = trans;
                 }
+                else
+                {
+                    //设置执行类型
+                    cmd.CommandType = CommandType.Text;
+                }
+                if (prams != null)//如果参数传了处理
+                {
+                    foreach (SqlParameter parameter in prams)
+                    {
+                        cmd.Parameters.Add(parameter);
+                    }
+                }
+            }
+            catch
+            {
+                // 失败时关闭已打开的连接（未提交的事务随之回滚）
+                Close();
+                throw;
             }
 
             return cmd;
