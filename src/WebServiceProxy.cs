@@ -100,11 +100,18 @@ public class WebServiceProxy
         {
             Stream iStream = response.GetResponseStream();
             XmlTextReader Reader = new XmlTextReader(iStream);
-            // With no resolver, external DTDs or entities named in the response are not fetched.
-            Reader.XmlResolver = null;
-            Reader.MoveToContent();
-            succ = Reader.ReadInnerXml();
-
+            try
+            {
+                // With no resolver, external DTDs or entities named in the response are not fetched.
+                Reader.XmlResolver = null;
+                Reader.MoveToContent();
+                succ = Reader.ReadInnerXml();
+            }
+            finally
+            {
+                Reader.Close();
+                response.Close();
+            }
         }
         return succ;
     }

@@ -134,8 +134,14 @@ public class Module
         {
             return "连接服务器失败:" + e.Message;
         }
-        stream.Write(arr, 0, arr.Length);
-        stream.Close();
+        try
+        {
+            stream.Write(arr, 0, arr.Length);
+        }
+        finally
+        {
+            stream.Close();
+        }
         HttpWebResponse rep;
         try
         {
@@ -144,6 +150,10 @@ public class Module
         catch (WebException we)
         {
             rep = we.Response as HttpWebResponse;
+            if (rep == null)
+            {
+                return "连接服务器失败:" + we.Message;
+            }
         }
         Stream receiveStream = rep.GetResponseStream();
         StreamReader sr = new StreamReader(receiveStream, Encoding.GetEncoding("GBK"));

@@ -264,9 +264,8 @@ public class webhttprespone
     /// <returns></returns>
     public static string PostWebRequest(string postUrl, string paramData, Encoding dataEncode)
     {
-        // Reads the static header and ContentType fields, so callers set them before the call.
-        // They are reset to defaults only on the success path; after an exception they carry over
-        // to the next call.
+        // Reads the header and ContentType of the calling thread, so callers set them before the
+        // call. They are reset to defaults when the call ends, whether it succeeded or not.
         string ret = string.Empty;
         try
         {
@@ -307,8 +306,11 @@ public class webhttprespone
             // apart by type.
             return ex.Message;
         }
-        header = new WebHeaderCollection();
-        ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
+        finally
+        {
+            header = new WebHeaderCollection();
+            ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
+        }
         return ret;
     }
     /// <summary>
@@ -462,10 +464,13 @@ public class webhttprespone
         return ret;
     }
     /// <summary>
-    /// These static fields are shared by every caller of the three-argument PostWebRequest.
+    /// The content type and headers of the three-argument PostWebRequest, one pair per thread, so
+    /// concurrent requests do not share them.
     /// </summary>
-    public static string ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
-    public static WebHeaderCollection header = new WebHeaderCollection();
+    [ThreadStatic] static string contentType;
+    [ThreadStatic] static WebHeaderCollection headers;
+    public static string ContentType { get { return contentType ?? "application/x-www-form-urlencoded;charset=UTF-8"; } set { contentType = value; } }
+    public static WebHeaderCollection header { get { return headers ?? (headers = new WebHeaderCollection()); } set { headers = value; } }
     /*静态方法获取文件mineType*/
     public static string getMineType(string filetype)
     {
@@ -645,12 +650,19 @@ public class webhttprespone
         {
             Stream iStream = response.GetResponseStream();
             XmlTextReader Reader = new XmlTextReader(iStream);
-            // With no resolver, external DTDs or entities referenced by the response are not
-            // fetched.
-            Reader.XmlResolver = null;
-            Reader.MoveToContent();
-            succ = Reader.ReadInnerXml();
-
+            try
+            {
+                // With no resolver, external DTDs or entities referenced by the response are not
+                // fetched.
+                Reader.XmlResolver = null;
+                Reader.MoveToContent();
+                succ = Reader.ReadInnerXml();
+            }
+            finally
+            {
+                Reader.Close();
+                response.Close();
+            }
         }
         return succ;
     }
@@ -741,10 +753,17 @@ public class webhttprespone
         {
             Stream iStream = response.GetResponseStream();
             XmlTextReader Reader = new XmlTextReader(iStream);
-            Reader.XmlResolver = null;
-            Reader.MoveToContent();
-            succ = Reader.ReadInnerXml();
-
+            try
+            {
+                Reader.XmlResolver = null;
+                Reader.MoveToContent();
+                succ = Reader.ReadInnerXml();
+            }
+            finally
+            {
+                Reader.Close();
+                response.Close();
+            }
         }
         return succ;
     }
