@@ -447,16 +447,17 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "MES领料单登记更新")]
     public string mesmr08hUpdate(string ShipOrder, string companyName)
     {
+        string backStr = "";
         try
         {
-            string backStr = (string)AXhelp.Call(companyName, "WMSOrderTrans", "mesmr08hUpdate", ShipOrder);
+            backStr = (string)AXhelp.Call(companyName, "WMSOrderTrans", "mesmr08hUpdate", ShipOrder);
         }
         catch (Exception ex)
         {
             return "出错：" + ex.Message;
         }
 
-        return "";
+        return backStr;
     }
 
     /// <summary>
