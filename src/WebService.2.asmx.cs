@@ -586,6 +586,7 @@ public partial class Service : System.Web.Services.WebService
     {
         try
         {
+            checkAuthorization();
             // 定义并连接数据库
             autoLinkDataBase.Database db = new autoLinkDataBase.Database();
             db.Type = "0";//人事数据库

@@ -298,12 +298,14 @@ public class HrJobsTests
     [Fact]
     public void getHrPersonDiff_answers_the_people_changed_after_a_time()
     {
-        string id = Emp("cynotix_xhc"), fd = "P" + id;
+        string id = Emp("cynotix_xhc"), fd = "P" + id, auth = "hr" + id + ":pw";
         Api.Sql("cynotix_xhc", "insert into YW_HR_TEMP_SYS_PERSON values (@fd, '2031-01-02 10:00:00', @id, @parent, '工程师')", "@fd", fd, "@id", id, "@parent", "H" + id);
-        var r = JObject.Parse(Api.Call("getHrPersonDiff", "fd_create_time", "2031-01-01 00:00:00").body);
-        var row = r["data"].Single(t => (string)t["fd_id"] == fd);
+        Api.Sql("cynotix", "insert into [Authorization]([Authorization]) values (@a)", "@a", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(auth)));
+        JObject Diff(string time, string user) => JObject.Parse(Api.Send("getHrPersonDiff", "fd_create_time=" + Uri.EscapeDataString(time), "application/x-www-form-urlencoded", user).body);
+        var row = Diff("2031-01-01 00:00:00", auth)["data"].Single(t => (string)t["fd_id"] == fd);
         Assert.Equal(new[] { id, id, "信息中心" }, new[] { (string)row["emp_id"], (string)row["cc_code"], (string)row["cc_desc"] });
-        Assert.DoesNotContain(JObject.Parse(Api.Call("getHrPersonDiff", "fd_create_time", "2031-01-03 00:00:00").body)["data"], t => (string)t["fd_id"] == fd);
+        Assert.DoesNotContain(Diff("2031-01-03 00:00:00", auth)["data"], t => (string)t["fd_id"] == fd);
+        Assert.Equal(400, (int)Diff("2031-01-01 00:00:00", null)["code"]);
     }
 
     // ---- Yiwei sign-ins and trips ----
