@@ -23,7 +23,7 @@ public partial class Service : System.Web.Services.WebService
         String send = "";
         try{
             Database DB = new Database();
-            string str = "select *  from VerificationCode where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode and [use] is null";
+            string str = "select *  from VerificationCode where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode and [use] is null and emp_VerificationCodeDate > DATEADD(MINUTE, -5, GETDATE())";
             DB.Type = "19";
             SqlParameter[] prams = {
                 DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id),

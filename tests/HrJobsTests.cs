@@ -200,6 +200,15 @@ public class HrJobsTests
     }
 
     [Fact]
+    public void matchVerificationCode_refuses_a_code_past_the_five_minutes_its_SMS_states()
+    {
+        string id = NewId();
+        Api.Sql("HXDZAPP", "insert into VerificationCode (emp_id, phone, emp_VerificationCode, emp_VerificationCodeDate) values (@id, @phone, '135790', DATEADD(MINUTE, -6, GETDATE()))", "@id", id, "@phone", Phone(id));
+        var r = JObject.Parse(Api.Call("matchVerificationCode", "emp_id", id, "phone", Phone(id), "VerificationCode", "135790").body);
+        Assert.Equal("无效的验证码(失效或已被使用)", (string)r["msg"]);
+    }
+
+    [Fact]
     public void h_emp_password_select_answers_the_card_and_password_from_the_prefixed_catalog()
     {
         string id = Emp("jmhy_hr");
