@@ -525,7 +525,7 @@ public partial class Service : System.Web.Services.WebService
         }
         catch (Exception err)
         {
-            return "";
+            return "出错：" + err.Message;
         }
         return (DataTableToJson(ds.Tables[0])) as string;
     }

@@ -36,7 +36,7 @@ public partial class Service : System.Web.Services.WebService
         }
         catch (Exception ex)
         {
-            return "";
+            return "出错：" + ex.Message;
         }
         return DataTableToJson(ds.Tables[0]);
 
@@ -129,7 +129,7 @@ public partial class Service : System.Web.Services.WebService
         }
         catch (Exception ex)
         {
-            return false;
+            throw;
         }
 
     }
