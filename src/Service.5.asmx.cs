@@ -90,9 +90,16 @@ public partial class Service : System.Web.Services.WebService
                 {
                     Dictionary<String, Object> item1 = new Dictionary<String, Object>();
                     JObject item = (JObject)Data[i];
+                    Td_mac = ""; sysuser = "";
                     emp_id = item["emp_id"].ToString();
-                    emp_id = emp_id.Replace("XNY", "NY");
-                    emp_id = emp_id.Substring(emp_id.Length - 6, 6);
+                    if (emp_id.StartsWith("XNY") || emp_id.StartsWith("NY") || emp_id.Length <= 6)
+                    {
+                        emp_id = emp_id.Replace("XNY", "NY");
+                    }
+                    else
+                    {
+                        emp_id = emp_id.Substring(emp_id.Length - 6, 6);
+                    }
 
                     if (item.Property("sign_date") != null)
                     {
@@ -181,6 +188,7 @@ public partial class Service : System.Web.Services.WebService
                         IsSuccess = "N";
                         msg = string.Format("{0}---{1}", msg, ext.Message.ToString());
                     }
+                    list.Add(item1);
                 }
             }
             else
@@ -266,6 +274,7 @@ public partial class Service : System.Web.Services.WebService
                     {
                         Dictionary<String, Object> item1 = new Dictionary<String, Object>();
                         JObject item = (JObject)Data[i];
+                        bukaren = ""; Td_mac = ""; bukaReason = "";
                         if (item.Property("sign_date") != null)
                         {
                             ChangeDate = item["sign_date"].ToString();
@@ -343,6 +352,7 @@ public partial class Service : System.Web.Services.WebService
                             IsSuccess = "N";
                             msg = string.Format("{0}---{1}", msg, ext.Message.ToString());
                         }
+                        list.Add(item1);
                     }
                 }
                 else

@@ -70,6 +70,7 @@ public partial class Service : System.Web.Services.WebService
                 {
                     Dictionary<string, object> ResData = new Dictionary<string, object>();
                     JObject objCS = (JObject)dataArray[i];
+                    sign_user = ""; td_mac = ""; sign_reason = ""; IsSu = 0;
                     if (objCS.Property("sign_date") != null)
                         sign_date = objCS["sign_date"].ToString();
                     else

@@ -324,11 +324,16 @@ public class HrJobsTests
     [Fact]
     public void SignInAllHR1_writes_the_four_clock_times_of_each_working_day()
     {
-        string id = Emp("hx_hhgd");
+        string id = Emp("hx_hhgd"), ny = "NY" + NewId();
+        Api.Sql("hx_hhgd", "insert into h_emp_mstr (emp_id, emp_ic, emp_state) values (@id, @ic, 1)", "@id", ny, "@ic", "IC" + ny);
         Shifts("hx_hhgd", id, ("2031-03-10", 1), ("2031-03-11", 2));
-        var r = Post("SignInAllHR1", new { Company = "1070", Data = new[] { new { emp_id = id, sign_date = "2031-03-10", end_date = "2031-03-11", td_mac = "1002" } } });
-        Assert.Equal("Y", (string)r["IsSuccess"]);
-        Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-10 12:00", "2031-03-10 13:00", "2031-03-10 17:00" }, Punches("hx_hhgd", id, "1002"));
+        Shifts("hx_hhgd", ny, ("2031-03-10", 1));
+        var r = Post("SignInAllHR1", new { Company = "1070", Data = new[] { new { emp_id = id, sign_date = "2031-03-10", end_date = "2031-03-11", td_mac = "1002" },
+            new { emp_id = ny, sign_date = "2031-03-10", end_date = "2031-03-10", td_mac = "1002" } } });
+        Assert.Equal(new[] { "Y", "Y", "Y" }, new[] { r["IsSuccess"] }.Concat(r["Data"].Select(t => t["IsSuccess"])).Select(t => (string)t));
+        var day = new[] { "2031-03-10 08:00", "2031-03-10 12:00", "2031-03-10 13:00", "2031-03-10 17:00" };
+        Assert.Equal(day, Punches("hx_hhgd", id, "1002"));
+        Assert.Equal(day, Punches("hx_hhgd", ny, "1002"));
     }
 
     [Fact]
@@ -337,7 +342,8 @@ public class HrJobsTests
         string id = Emp("cynotix_xhc");
         Api.Sql("cynotix_xhc", "insert into h_td (Td_no, Td_time, Td_mac) values (@ic, '2031-03-11 00:00', '1001')", "@ic", "IC" + id);
         var item = new { Company = "1010", factory = "", department = "", fd_number = "BK" + id, emp_id = id, Data = new[] { new { sign_date = "2031-03-11", sign_time = "2031-03-11 08:05" } } };
-        Assert.Equal("Y", (string)Post("SignInAllxxx", new { update = new[] { item } })["IsSuccess"]);
+        var r = Post("SignInAllxxx", new { update = new[] { item } });
+        Assert.Equal(new[] { "Y", "Y" }, new[] { (string)r["IsSuccess"], (string)r["Data"].Single()["IsSuccess"] });
         Assert.Equal(new[] { "2031-03-11 08:05" }, Punches("cynotix_xhc", id, "1001"));
     }
 
