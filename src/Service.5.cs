@@ -567,6 +567,7 @@ public partial class Service : System.Web.Services.WebService {
                 for (int i = 0; i < Data.Count; i++) {
                     Dictionary<string, object> item = new Dictionary<string, object>();
                     Newtonsoft.Json.Linq.JObject Dataitem = (Newtonsoft.Json.Linq.JObject)Data[i];
+                    leam_day = 0; leam_hour = 0; leam_remark = ""; leam_status = 0; isTen = 0;
                     if (Dataitem.Property("emp_id") != null) {
                         emp_id = Dataitem["emp_id"].ToString();
                     }

@@ -458,6 +458,10 @@ public class HrJobsTests
         var again = Post("LeaveApplication", Leave("2031-03-05"));
         Assert.Equal(new[] { "False", "0", "该时段已有请假" }, new[] { (string)again["IsSuccess"], (string)again["resule"], (string)again["msg"] });
         Assert.Equal(1, (int)Post("LeaveApplication", Leave("2031-03-05", 1))["resule"]);
+        var later = (JObject)JObject.FromObject(Leave("2031-04-16"))["Data"][0];
+        later.Remove("resule");
+        Post("LeaveApplication", new { Company = "1010", Data = new[] { JObject.FromObject(Leave("2031-04-09", 1))["Data"][0], later } });
+        Assert.Equal("1", Cell("cynotix_xhc", "select count(*) from h_leave_mstr where emp_id = @id and leam_begdate > '2031-04-10'", "@id", id));
 
         Assert.Equal(8, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "1" })["LeamHours"]));
         Assert.Equal(0, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "8" })["LeamHours"]));
