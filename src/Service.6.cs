@@ -374,6 +374,7 @@ public partial class Service : System.Web.Services.WebService
                     for (int i = 0; i < dy.Count; i++)
                     {
                         JObject data = (JObject)dy[i];
+                        stremplid = ""; strAmount = ""; strResult = ""; prph_money = "0";
                         if (data.Property("stremplid") != null)
                         {
                             stremplid = data["stremplid"].ToString();
@@ -597,6 +598,7 @@ public partial class Service : System.Web.Services.WebService
                     Dictionary<string, object> elitem = new Dictionary<string, object>();
 
                     JObject itmRow = (JObject)shortag[i];
+                    ov_reason = ""; ov_user = ""; IsSu = 0; ov_hour = "0";
                     if (itmRow.Property("emp_id") != null)
                     {
                         item_emp_id = itmRow["emp_id"].ToString();
@@ -658,7 +660,7 @@ public partial class Service : System.Web.Services.WebService
                         ov_user = "OA_NEW";
                     }
                     emp_id = emp_id.Replace("XNY", "NY");
-                    if (!emp_id.Contains("NY"))
+                    if (!emp_id.Contains("NY") && emp_id.Length > 6)
                     {
                         emp_id = emp_id.Substring(emp_id.Length - 6, 6);
                     }

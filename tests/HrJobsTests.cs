@@ -485,6 +485,9 @@ public class HrJobsTests
         var row = Api.Sql("cynotix_xhc", "select ov_nbr, ov_hour, ov_caltype from h_kq_over where emp_id = @id", "@id", id).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal(id + "31/03/1018:00:00", row[0]);
         Assert.Equal(new[] { 2.0, 1 }, new[] { Convert.ToDouble(row[1]), Convert.ToDouble(row[2]) });
+        var synced = new { shift_date = "2031-03-11", ov_begdate = "2031-03-11 18:00", ov_enddate = "2031-03-11 20:00", ov_caltype = 1, IsSu = 1, ov_hour = "2" };
+        Post("OvertimeApplication", new { Company = "1010", emp_id = id, Data = new object[] { synced, new { shift_date = "2031-03-12", ov_begdate = "2031-03-12 18:00", ov_enddate = "2031-03-12 20:00", ov_caltype = 1 } } });
+        Assert.Equal("1", Cell("cynotix_xhc", "select count(*) from h_kq_over where emp_id = @id and ov_begdate > '2031-03-11'", "@id", id));
     }
 
     // ---- contracts and rewards ----
@@ -529,6 +532,8 @@ public class HrJobsTests
         var row = Api.Sql("cynotix_xhc", "select emp_id, prph_type, prph_man, prph_status from h_prph_detail where prph_code = @d", "@d", doc).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal(new object[] { id, type, "000123", "Y" }, row.ItemArray);
         Assert.Equal("奖惩类型易维未找到，请联系OA管理员修改模板类型名称", (string)Post("Set_h_prph_detail", Body("1", "N"))["Msg"]);
+        var noEmployee = new { Company = "1010", Tbr = "HH000123", fdnumber = doc, data = new object[] { new { stremplid = id, strAmount = type }, new { strAmount = type } } };
+        Assert.Equal("被提报奖惩人员不能为空", (string)Post("Set_h_prph_detail", noEmployee)["Msg"]);
     }
 
     [Fact]
