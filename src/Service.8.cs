@@ -87,7 +87,7 @@ public partial class Service : System.Web.Services.WebService
                 if (!string.IsNullOrEmpty(emp_id))
                 {
                     emp_id = emp_id.Replace("XNY", "NY");
-                    if (!emp_id.Contains("NY"))
+                    if (!emp_id.Contains("NY") && emp_id.Length > 6)
                     {
                         emp_id = emp_id.Substring(emp_id.Length - 6, 6);
                     }
@@ -171,6 +171,7 @@ public partial class Service : System.Web.Services.WebService
         string sMessage = "";
         
         Dictionary<string, string> mData = new Dictionary<string, string>();
+        List<Dictionary<string, string>> DataList = new List<Dictionary<string, string>>();
 
         DataTable dtData = new DataTable();
         try
@@ -281,6 +282,7 @@ public partial class Service : System.Web.Services.WebService
                     {
                         mData.Add(dc.ColumnName, dr[dc.ColumnName].ToString().Trim());
                     }
+                    DataList.Add(mData);
                 }
 
             }
@@ -294,6 +296,7 @@ public partial class Service : System.Web.Services.WebService
         res.Add("IsSuccess", IsSuccess);
         res.Add("msg", sMessage);
         res.Add("Data", mData);
+        res.Add("DataArray", DataList);
         {
             string strResult = JsonConvert.SerializeObject(res);
             Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -513,8 +516,8 @@ public partial class Service : System.Web.Services.WebService
                                 and sys_site = '01'
                                 and a.Td_time between 
                                 case when DAY(@start_date) > sys_emp_kqdate then cast(YEAR(@start_date) as varchar) + '-' + cast(MONTH(@start_date) as varchar) + '-21'
-                                else cast(YEAR(@start_date) as varchar) + '-' + cast((MONTH(@start_date) - 1) as varchar) + '-21' end
-                                and case when DAY(@start_date) > sys_emp_kqdate then cast(YEAR(@start_date) as varchar) + '-' + cast((MONTH(@start_date) + 1) as varchar) + '-20'
+                                else cast(YEAR(DATEADD(month, -1, @start_date)) as varchar) + '-' + cast(MONTH(DATEADD(month, -1, @start_date)) as varchar) + '-21' end
+                                and case when DAY(@start_date) > sys_emp_kqdate then cast(YEAR(DATEADD(month, 1, @start_date)) as varchar) + '-' + cast(MONTH(DATEADD(month, 1, @start_date)) as varchar) + '-20'
                                 else cast(YEAR(@start_date) as varchar) + '-' + cast(MONTH(@start_date) as varchar) + '-20' end
                                 group by b.emp_id,a.Td_no,a.Td_mac";
 

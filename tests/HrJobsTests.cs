@@ -392,10 +392,12 @@ public class HrJobsTests
     public void Get_EmpLeaveApplicationInfo_answers_the_shift_that_the_leave_falls_in()
     {
         string id = Emp("JXHX");
-        Shifts("JXHX", id, ("2031-03-10", 2));
+        Shifts("JXHX", id, ("2031-03-10", 2), ("2031-03-11", 2));
         var d = Post("Get_EmpLeaveApplicationInfo", new { Company = "1100", emp_id = id, start_date = "2031-03-10 07:00", end_date = "2031-03-10 21:00" })["Data"];
         Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-10 17:00", "8", "2031-03-10 12:00" },
             new[] { "class_startov_date", "class_endov_date", "longtime", "class_startnoon_date" }.Select(k => (string)d[k]).ToArray());
+        var both = Post("Get_EmpLeaveApplicationInfo", new { Company = "1100", emp_id = id, start_date = "2031-03-10 07:00", end_date = "2031-03-11 21:00" })["DataArray"];
+        Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-11 08:00" }, both.Select(t => (string)t["class_startov_date"]).OrderBy(t => t));
     }
 
     [Fact]
@@ -411,10 +413,13 @@ public class HrJobsTests
     public void Get_TdCount_counts_trip_and_make_up_punches_of_the_attendance_month()
     {
         string id = Emp("cynotix_xhc");
-        foreach (var (t, mac) in new[] { ("2031-02-22 08:00", "1000"), ("2031-03-05 08:00", "1001"), ("2031-03-06 08:00", "1001"), ("2031-03-25 08:00", "1001") })
+        foreach (var (t, mac) in new[] { ("2031-02-22 08:00", "1000"), ("2031-03-05 08:00", "1001"), ("2031-03-06 08:00", "1001"), ("2031-03-25 08:00", "1001"),
+            ("2030-12-22 08:00", "1000"), ("2031-01-05 08:00", "1001"), ("2032-01-05 08:00", "1001") })
             Api.Sql("cynotix_xhc", "insert into h_td (Td_no, Td_time, Td_mac) values (@ic, @t, @m)", "@ic", "IC" + id, "@t", t, "@m", mac);
-        var r = Post("Get_TdCount", new { Company = "1010", emp_id = id, start_date = "2031-03-10" });
-        Assert.Equal(new[] { "1", "2" }, new[] { (string)r["Td_Count1000"], (string)r["Td_Count1001"] });
+        string[] Counts(string day) { var r = Post("Get_TdCount", new { Company = "1010", emp_id = id, start_date = day }); return new[] { (string)r["Td_Count1000"], (string)r["Td_Count1001"] }; }
+        Assert.Equal(new[] { "1", "2" }, Counts("2031-03-10"));
+        Assert.Equal(new[] { "1", "1" }, Counts("2031-01-10"));
+        Assert.Equal("1", Counts("2031-12-25")[1]);
     }
 
     [Fact]
