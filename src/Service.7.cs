@@ -365,7 +365,7 @@ public partial class Service : System.Web.Services.WebService
                         if (!Parent.Equals("K"))
                         {
                             emp_id = emp_id.Replace("XNY", "NY");
-                            if (!emp_id.Contains("NY"))
+                            if (!emp_id.Contains("NY") && emp_id.Length > 6)
                                 emp_id = emp_id.Substring(emp_id.Length - 6, 6);
                             strUser = string.Format(@" and a.emp_id = @emp_id ", emp_id);
                         }
