@@ -335,11 +335,16 @@ public class HrJobsTests
     [Fact]
     public void SignInAllHR1_writes_the_four_clock_times_of_each_working_day()
     {
-        string id = Emp("hx_hhgd");
+        string id = Emp("hx_hhgd"), ny = "NY" + NewId();
+        Api.Sql("hx_hhgd", "insert into h_emp_mstr (emp_id, emp_ic, emp_state) values (@id, @ic, 1)", "@id", ny, "@ic", "IC" + ny);
         Shifts("hx_hhgd", id, ("2031-03-10", 1), ("2031-03-11", 2));
-        var r = Post("SignInAllHR1", new { Company = "1070", Data = new[] { new { emp_id = id, sign_date = "2031-03-10", end_date = "2031-03-11", td_mac = "1002" } } });
-        Assert.Equal("Y", (string)r["IsSuccess"]);
-        Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-10 12:00", "2031-03-10 13:00", "2031-03-10 17:00" }, Punches("hx_hhgd", id, "1002"));
+        Shifts("hx_hhgd", ny, ("2031-03-10", 1));
+        var r = Post("SignInAllHR1", new { Company = "1070", Data = new[] { new { emp_id = id, sign_date = "2031-03-10", end_date = "2031-03-11", td_mac = "1002" },
+            new { emp_id = ny, sign_date = "2031-03-10", end_date = "2031-03-10", td_mac = "1002" } } });
+        Assert.Equal(new[] { "Y", "Y", "Y" }, new[] { r["IsSuccess"] }.Concat(r["Data"].Select(t => t["IsSuccess"])).Select(t => (string)t));
+        var day = new[] { "2031-03-10 08:00", "2031-03-10 12:00", "2031-03-10 13:00", "2031-03-10 17:00" };
+        Assert.Equal(day, Punches("hx_hhgd", id, "1002"));
+        Assert.Equal(day, Punches("hx_hhgd", ny, "1002"));
     }
 
     [Fact]
@@ -348,7 +353,8 @@ public class HrJobsTests
         string id = Emp("cynotix_xhc");
         Api.Sql("cynotix_xhc", "insert into h_td (Td_no, Td_time, Td_mac) values (@ic, '2031-03-11 00:00', '1001')", "@ic", "IC" + id);
         var item = new { Company = "1010", factory = "", department = "", fd_number = "BK" + id, emp_id = id, Data = new[] { new { sign_date = "2031-03-11", sign_time = "2031-03-11 08:05" } } };
-        Assert.Equal("Y", (string)Post("SignInAllxxx", new { update = new[] { item } })["IsSuccess"]);
+        var r = Post("SignInAllxxx", new { update = new[] { item } });
+        Assert.Equal(new[] { "Y", "Y" }, new[] { (string)r["IsSuccess"], (string)r["Data"].Single()["IsSuccess"] });
         Assert.Equal(new[] { "2031-03-11 08:05" }, Punches("cynotix_xhc", id, "1001"));
     }
 
@@ -397,10 +403,12 @@ public class HrJobsTests
     public void Get_EmpLeaveApplicationInfo_answers_the_shift_that_the_leave_falls_in()
     {
         string id = Emp("JXHX");
-        Shifts("JXHX", id, ("2031-03-10", 2));
+        Shifts("JXHX", id, ("2031-03-10", 2), ("2031-03-11", 2));
         var d = Post("Get_EmpLeaveApplicationInfo", new { Company = "1100", emp_id = id, start_date = "2031-03-10 07:00", end_date = "2031-03-10 21:00" })["Data"];
         Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-10 17:00", "8", "2031-03-10 12:00" },
             new[] { "class_startov_date", "class_endov_date", "longtime", "class_startnoon_date" }.Select(k => (string)d[k]).ToArray());
+        var both = Post("Get_EmpLeaveApplicationInfo", new { Company = "1100", emp_id = id, start_date = "2031-03-10 07:00", end_date = "2031-03-11 21:00" })["DataArray"];
+        Assert.Equal(new[] { "2031-03-10 08:00", "2031-03-11 08:00" }, both.Select(t => (string)t["class_startov_date"]).OrderBy(t => t));
     }
 
     [Fact]
@@ -416,10 +424,13 @@ public class HrJobsTests
     public void Get_TdCount_counts_trip_and_make_up_punches_of_the_attendance_month()
     {
         string id = Emp("cynotix_xhc");
-        foreach (var (t, mac) in new[] { ("2031-02-22 08:00", "1000"), ("2031-03-05 08:00", "1001"), ("2031-03-06 08:00", "1001"), ("2031-03-25 08:00", "1001") })
+        foreach (var (t, mac) in new[] { ("2031-02-22 08:00", "1000"), ("2031-03-05 08:00", "1001"), ("2031-03-06 08:00", "1001"), ("2031-03-25 08:00", "1001"),
+            ("2030-12-22 08:00", "1000"), ("2031-01-05 08:00", "1001"), ("2032-01-05 08:00", "1001") })
             Api.Sql("cynotix_xhc", "insert into h_td (Td_no, Td_time, Td_mac) values (@ic, @t, @m)", "@ic", "IC" + id, "@t", t, "@m", mac);
-        var r = Post("Get_TdCount", new { Company = "1010", emp_id = id, start_date = "2031-03-10" });
-        Assert.Equal(new[] { "1", "2" }, new[] { (string)r["Td_Count1000"], (string)r["Td_Count1001"] });
+        string[] Counts(string day) { var r = Post("Get_TdCount", new { Company = "1010", emp_id = id, start_date = day }); return new[] { (string)r["Td_Count1000"], (string)r["Td_Count1001"] }; }
+        Assert.Equal(new[] { "1", "2" }, Counts("2031-03-10"));
+        Assert.Equal(new[] { "1", "1" }, Counts("2031-01-10"));
+        Assert.Equal("1", Counts("2031-12-25")[1]);
     }
 
     [Fact]
@@ -463,6 +474,10 @@ public class HrJobsTests
         var again = Post("LeaveApplication", Leave("2031-03-05"));
         Assert.Equal(new[] { "False", "0", "该时段已有请假" }, new[] { (string)again["IsSuccess"], (string)again["resule"], (string)again["msg"] });
         Assert.Equal(1, (int)Post("LeaveApplication", Leave("2031-03-05", 1))["resule"]);
+        var later = (JObject)JObject.FromObject(Leave("2031-04-16"))["Data"][0];
+        later.Remove("resule");
+        Post("LeaveApplication", new { Company = "1010", Data = new[] { JObject.FromObject(Leave("2031-04-09", 1))["Data"][0], later } });
+        Assert.Equal("1", Cell("cynotix_xhc", "select count(*) from h_leave_mstr where emp_id = @id and leam_begdate > '2031-04-10'", "@id", id));
 
         Assert.Equal(8, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "1" })["LeamHours"]));
         Assert.Equal(0, Num(Post("Get_MonthHours", new { Company = "1010", emp_id = id, start_date = "2031-03-10", leam_type = "8" })["LeamHours"]));
@@ -486,6 +501,9 @@ public class HrJobsTests
         var row = Api.Sql("cynotix_xhc", "select ov_nbr, ov_hour, ov_caltype from h_kq_over where emp_id = @id", "@id", id).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal(id + "31/03/1018:00:00", row[0]);
         Assert.Equal(new[] { 2.0, 1 }, new[] { Convert.ToDouble(row[1]), Convert.ToDouble(row[2]) });
+        var synced = new { shift_date = "2031-03-11", ov_begdate = "2031-03-11 18:00", ov_enddate = "2031-03-11 20:00", ov_caltype = 1, IsSu = 1, ov_hour = "2" };
+        Post("OvertimeApplication", new { Company = "1010", emp_id = id, Data = new object[] { synced, new { shift_date = "2031-03-12", ov_begdate = "2031-03-12 18:00", ov_enddate = "2031-03-12 20:00", ov_caltype = 1 } } });
+        Assert.Equal("1", Cell("cynotix_xhc", "select count(*) from h_kq_over where emp_id = @id and ov_begdate > '2031-03-11'", "@id", id));
     }
 
     // ---- contracts and rewards ----
@@ -530,6 +548,8 @@ public class HrJobsTests
         var row = Api.Sql("cynotix_xhc", "select emp_id, prph_type, prph_man, prph_status from h_prph_detail where prph_code = @d", "@d", doc).Rows.Cast<System.Data.DataRow>().Single();
         Assert.Equal(new object[] { id, type, "000123", "Y" }, row.ItemArray);
         Assert.Equal("奖惩类型易维未找到，请联系OA管理员修改模板类型名称", (string)Post("Set_h_prph_detail", Body("1", "N"))["Msg"]);
+        var noEmployee = new { Company = "1010", Tbr = "HH000123", fdnumber = doc, data = new object[] { new { stremplid = id, strAmount = type }, new { strAmount = type } } };
+        Assert.Equal("被提报奖惩人员不能为空", (string)Post("Set_h_prph_detail", noEmployee)["Msg"]);
     }
 
     [Fact]
