@@ -104,7 +104,7 @@ public partial class Service : System.Web.Services.WebService
 
         Dictionary<string, object> dicResult = new Dictionary<string, object>();
 
-        string strSql = "SELECT * FROM [" + (Type ?? "").Replace("]", "]]") + "] "; // 表名不能作参数，按标识符加 []
+        string strSql = "SELECT * FROM " + SqlName(Type ?? "") + " "; // 表名不能作参数，按标识符加 []
         autoLinkDataBase.Database db = new autoLinkDataBase.Database();
         db.Type = "19";
         SqlParameter[] sqlparams = new SqlParameter[]
