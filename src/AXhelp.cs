@@ -18,9 +18,9 @@ public class AXhelp
     /// </summary>
     private static string Password { get { return System.Configuration.ConfigurationManager.AppSettings["AxPassword"]; } }
 
-    public static object Call(string tableName, string callName,string Comapy)
+    public static object Call(string tableName, string callName,string company)
     {
-        return Call(Comapy, tableName, callName, null);
+        return Call(company, tableName, callName, null);
     }
 
     /// <summary>
@@ -30,42 +30,42 @@ public class AXhelp
     /// <param name="callName">调用方法名</param>
     /// <param name="parmList">参数</param>
     /// <returns></returns>
-    public static object Call(string Comapy, string tableName, string callName, params object[] parmList)
+    public static object Call(string company, string tableName, string callName, params object[] parmList)
     {
         object iRetVal = null;
         Axapta ax = new Axapta();
         NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
-            if (Comapy == "hxdz")
+            if (company == "hxdz")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\CRP.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\CRP.axc");
             }
-            else if (Comapy == "hxhy")
+            else if (company == "hxhy")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\HXHY.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\HXHY.axc");
             }
-            else if (Comapy == "jxhx")
+            else if (company == "jxhx")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\JXHX.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\JXHX.axc");
             }
 
-            else if (Comapy == "hhgd")
+            else if (company == "hhgd")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\HHGD.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\HHGD.axc");
             }
-            else if (Comapy == "jmhh")
+            else if (company == "jmhh")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\JMHH.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\JMHH.axc");
             }
-            else if (Comapy == "Test")
+            else if (company == "Test")
             {
-                Comapy = "hxdz";
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\Test.axc");
+                company = "hxdz";
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\Test.axc");
             }
-            else if (Comapy == "jmhy")
+            else if (company == "jmhy")
             {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\JMHY.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\JMHY.axc");
             }
             using (AxaptaRecord rec = ax.CreateAxaptaRecord(tableName))
             {
@@ -88,14 +88,14 @@ public class AXhelp
         }
         return iRetVal;
     }
-    public static object Call(int retaea,string Comapy, string tableName, string callName, params object[] parmList)
+    public static object Call(int testServer,string company, string tableName, string callName, params object[] parmList)
     {
         object iRetVal = null;
         Axapta ax = new Axapta();
         NetworkCredential _creden = new NetworkCredential("oa_user", Password, "corp.example");
         try
         {
-                ax.LogonAs("oa_user", "corp.example", _creden, Comapy, null, null, @"C:\TEST.axc");
+                ax.LogonAs("oa_user", "corp.example", _creden, company, null, null, @"C:\TEST.axc");
             using (AxaptaRecord rec = ax.CreateAxaptaRecord(tableName))
             {
                 if (parmList == null)
