@@ -412,11 +412,11 @@ namespace autoLinkDataBase
         /// </summary>
         /// <param name="strTableName">数据库表名</param>
         /// <param name="strQryColName">过滤列名数组</param>
-        /// <param name="strQryCovValue">过滤值数组</param>
+        /// <param name="strQryColValue">过滤值数组</param>
         /// <param name="sdt">要更新的DataTable对象</param>
         /// <param name="strMsg">保存错误信息字符串</param>
         /// <returns>成功返回true失败返回false</returns>
-        public bool UpdataDbTable(string strTableName, string[] strQryColName, string[] strQryCovValue, ref DataTable sdt, ref string strMsg)
+        public bool UpdateDbTable(string strTableName, string[] strQryColName, string[] strQryColValue, ref DataTable sdt, ref string strMsg)
         {
             bool blReturn = false;
             //新建用于保存sql的DataTable对象
@@ -429,17 +429,17 @@ namespace autoLinkDataBase
             string strQry = string.Empty;
             //保存过滤参数
             List<SqlParameter> qryParams = new List<SqlParameter>();
-            // strQryCovValue is indexed in step with strQryColName, so it must be at least as
+            // strQryColValue is indexed in step with strQryColName, so it must be at least as
             // long. An empty value skips its column and adds no filter for it.
             for (int i = 0; i < strQryColName.Length; i++)
             {
-                if (strQryCovValue[i] != string.Empty)
+                if (strQryColValue[i] != string.Empty)
                 {
                     // A non-empty SERIAL filter value is remembered and then written into every
                     // inserted row that has a SERIAL column.
                     if (strQryColName[i].ToUpper() == "SERIAL")
                     {
-                        strSerial = strQryCovValue[i];
+                        strSerial = strQryColValue[i];
                     }
                     if (strQry == string.Empty)
                     {
@@ -452,9 +452,9 @@ namespace autoLinkDataBase
                     {
                         strQry += " and " + strQryColName[i] + " = @qry" + i;
                     }
-                    // strQryCovValue[i] is already known to be non-empty here, so the string.Empty
+                    // strQryColValue[i] is already known to be non-empty here, so the string.Empty
                     // fallback is never used.
-                    qryParams.Add(new SqlParameter("@qry" + i, (object)strQryCovValue[i] ?? string.Empty));
+                    qryParams.Add(new SqlParameter("@qry" + i, (object)strQryColValue[i] ?? string.Empty));
                 }
             }
             strSql += strQry;
@@ -480,16 +480,16 @@ namespace autoLinkDataBase
                     {
                         // The column name is upper-cased before it is used on nDt. DataTable
                         // column lookup ignores case unless two columns differ only by case.
-                        string strColNmae = sdt.Columns[j].ColumnName.ToUpper();
-                        if (strColNmae == "SERIAL" && strSerial != string.Empty)
+                        string strColName = sdt.Columns[j].ColumnName.ToUpper();
+                        if (strColName == "SERIAL" && strSerial != string.Empty)
                         {
-                            dr[strColNmae] = strSerial;
+                            dr[strColName] = strSerial;
                         }
                         else
                         {
                             // A column in sdt that nDt does not have throws here, and the whole
                             // call then fails with no rows written.
-                            dr[strColNmae] = sdt.Rows[i][j];
+                            dr[strColName] = sdt.Rows[i][j];
                         }
                     }
                     nDt.Rows.Add(dr);
