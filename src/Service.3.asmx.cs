@@ -626,7 +626,7 @@ public partial class Service : System.Web.Services.WebService
             //设置文件类型
             string pattern = @"^.+\.(\S+)+$";  
             Regex reg = new Regex(pattern, RegexOptions.IgnoreCase);
-            HttpContext.Current.Response.ContentType = webhttprespone.getMineType(reg.Match(fullname).Groups[1].Value.ToLower());
+            HttpContext.Current.Response.ContentType = webhttprespone.getMimeType(reg.Match(fullname).Groups[1].Value.ToLower());
             HttpContext.Current.Response.AppendHeader("Content-Disposition", "attachment;filename=" + HttpUtility.UrlEncode(fileinfo.Name, Encoding.UTF8));
         }
         catch (Exception d)

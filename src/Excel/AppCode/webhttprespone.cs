@@ -101,10 +101,10 @@ public class webhttprespone
     /// <param name="rea">输出：新的值</param>
     /// <param name="ID">原JSON包含的字段名/键名</param>
     /// <param name="result">原JSON</param>
-    /// <param name="statue">验证结果判断字段名/键名</param>
+    /// <param name="status">验证结果判断字段名/键名</param>
     /// <param name="message">错误消息的字段名/键名</param>
     /// <returns></returns>
-    public bool GetRea(out string rea, string ID, string result, string statue, string message)
+    public bool GetRea(out string rea, string ID, string result, string status, string message)
     {
         // Parses result as a flat JSON object. A missing key or a null status ends in the catch,
         // with the exception text in rea. For example {"status":0,"data":"x"} with ID "data" gives
@@ -117,8 +117,8 @@ public class webhttprespone
             Dictionary<string, object> param = (Dictionary<string, object>)dictObj;
             // Status is compared as text, so both 0 and "0" count as success; any other value
             // returns the message field instead.
-            object objinvokeJson = param[statue];
-            if (objinvokeJson.ToString() != "0")
+            object statusValue = param[status];
+            if (statusValue.ToString() != "0")
             {
                 rea = param[message].ToString();
                 return false;
@@ -181,10 +181,10 @@ public class webhttprespone
     /// <param name="url">URL</param>
     /// <param name="method">POST/GET</param>
     /// <param name="data">要发送的报文数据 jsontype默认，其他为string</param>
-    /// <param name="heard">请求头 如果没有就null</param>
+    /// <param name="requestHeaders">请求头 如果没有就null</param>
     /// <param name="rea">返回错误详情</param>
     /// <returns>true发送成功</returns>
-    public bool GetResponse(string url, string method, object data, WebHeaderCollection heard, out string rea)
+    public bool GetResponse(string url, string method, object data, WebHeaderCollection requestHeaders, out string rea)
     {
         // Same as the four-argument overload, but the caller's headers are assigned first. The
         // properties set afterwards (KeepAlive, ContentType, UserAgent) therefore take effect over
@@ -200,9 +200,9 @@ public class webhttprespone
             //1.创建HttpWebRequest对象  
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             //添加报文头数据
-            if (heard != null)
+            if (requestHeaders != null)
             {
-                request.Headers = heard;
+                request.Headers = requestHeaders;
             }
             //保持长连接
             request.KeepAlive = true;
@@ -366,10 +366,10 @@ public class webhttprespone
     /// <param name="postUrl">POST地址含参数</param>
     /// <param name="formdata">数据流</param>
     /// <param name="auth">用户和密码</param>
-    /// <param name="updatePath">上传文件路径</param>
+    /// <param name="uploadPath">上传文件路径</param>
     /// <param name="sliceSize">分片大小，0为整个文件</param>
     /// <returns></returns>
-    public static string PostFormdata(string postUrl,Dictionary<string,string> formdata, Dictionary<string,string> auth, string updatePath,int sliceSize)
+    public static string PostFormdata(string postUrl,Dictionary<string,string> formdata, Dictionary<string,string> auth, string uploadPath,int sliceSize)
     {
         // The whole multipart body is built in memory, then sent with an exact ContentLength. Each
         // field part is preceded by CRLF--boundary CRLF, the file part is named fileContent, and
@@ -389,14 +389,14 @@ public class webhttprespone
             MemoryStream stream = new MemoryStream();
             // The boundary comes from the current tick count in hex. It must not occur in any
             // field value or in the file bytes.
-            string boundry = "---------------" + DateTime.Now.Ticks.ToString("x");  //分界线，可随机数
-            byte[] SendBoundryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundry + "\r\n");
-            byte[] endBoundryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundry + "--\r\n");
-            webReq.ContentType = "multipart/form-data; boundary=" + boundry;
+            string boundary = "---------------" + DateTime.Now.Ticks.ToString("x");  //分界线，可随机数
+            byte[] SendBoundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+            byte[] endBoundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+            webReq.ContentType = "multipart/form-data; boundary=" + boundary;
             StringBuilder sendData = new StringBuilder();
             foreach(KeyValuePair<string,string> kvp in formdata)
             {
-                sendData.Append("\r\n--" + boundry + "\r\n");
+                sendData.Append("\r\n--" + boundary + "\r\n");
                 // Keys and values go in unescaped, so they must not contain quotes or line breaks.
                 sendData.Append("Content-Disposition: form-data; name=\"" + kvp.Key + "\"\r\n\r\n");
                 sendData.Append(kvp.Value.ToString());
@@ -404,12 +404,12 @@ public class webhttprespone
             
             byte[] byteArray = System.Text.Encoding.GetEncoding("utf-8").GetBytes(sendData.ToString());
             stream.Write(byteArray, 0, byteArray.Length);
-            if (updatePath != null)
+            if (uploadPath != null)
             {
-                stream.Write(SendBoundryBytes, 0, SendBoundryBytes.Length);
-                FileInfo fileInfo = new FileInfo(updatePath);
+                stream.Write(SendBoundaryBytes, 0, SendBoundaryBytes.Length);
+                FileInfo fileInfo = new FileInfo(uploadPath);
                 //文件内容
-                using (FileStream fs = new FileStream(updatePath, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(uploadPath, FileMode.Open, FileAccess.Read))
                 {
                     string layoutStr = string.Format("Content-Disposition: form-data; name=\"fileContent\"; filename=\"{0}\"\r\n" +"Content-Type: application/octet-stream\r\n\r\n", fileInfo.Name);
                     byte[] tempHeaderBytes = Encoding.UTF8.GetBytes(layoutStr);
@@ -434,7 +434,7 @@ public class webhttprespone
                     }
                 }
             }
-            stream.Write(endBoundryBytes, 0, endBoundryBytes.Length);
+            stream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
             // ContentLength must be set before GetRequestStream is called, hence the full
             // in-memory build first.
             webReq.ContentLength = stream.Length;
@@ -471,91 +471,91 @@ public class webhttprespone
     [ThreadStatic] static WebHeaderCollection headers;
     public static string ContentType { get { return contentType ?? "application/x-www-form-urlencoded;charset=UTF-8"; } set { contentType = value; } }
     public static WebHeaderCollection header { get { return headers ?? (headers = new WebHeaderCollection()); } set { headers = value; } }
-    /*静态方法获取文件mineType*/
-    public static string getMineType(string filetype)
+    /*静态方法获取文件mimeType*/
+    public static string getMimeType(string filetype)
     {
         // The match is exact and case-sensitive on an extension without a dot, so "PNG" or ".png"
         // gives "".
-        string MineType = "";
+        string MimeType = "";
         switch (filetype)
         {
             case "png":
                 {
-                    MineType = "image/png";
+                    MimeType = "image/png";
                     break;
                 }
             case "jpg":
                 {
-                    MineType = "image/jpeg";
+                    MimeType = "image/jpeg";
                     break;
                 }
             case "jpeg":
                 {
-                    MineType = "image/jpeg";
+                    MimeType = "image/jpeg";
                     break;
                 }
             case "doc":
                 {
-                    MineType = "application/msword";
+                    MimeType = "application/msword";
                     break;
                 }
             case "pdf":
                 {
-                    MineType = "application/pdf";
+                    MimeType = "application/pdf";
                     break;
                 }
             case "xls":
                 {
-                    MineType = "application/vnd.ms-excel";
+                    MimeType = "application/vnd.ms-excel";
                     break;
                 }
             case "xlsx":
                 {
-                    MineType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
+                    MimeType = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet";
                     break;
                 }
             case "7z":
                 {
-                    MineType = "application/x-7z-compressed";
+                    MimeType = "application/x-7z-compressed";
                     break;
                 }
             case "ppt":
                 {
-                    MineType = "application/vnd.ms-powerpoint";
+                    MimeType = "application/vnd.ms-powerpoint";
                     break;
                 }
             case "pptx":
                 {
-                    MineType = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
+                    MimeType = "application/vnd.openxmlformats-officedocument.presentationml.presentation";
                     break;
                 }
             case "rar":
                 {
-                    MineType = "application/x-rar-compressed";
+                    MimeType = "application/x-rar-compressed";
                     break;
                 }
             case "zip":
                 {
-                    MineType = "application/zip";
+                    MimeType = "application/zip";
                     break;
                 }
             case "txt":
                 {
-                    MineType = "text/plain";
+                    MimeType = "text/plain";
                     break;
                 }
             case "xml":
                 {
-                    MineType = "text/xml";
+                    MimeType = "text/xml";
                     break;
                 }
             case "eml":
                 {
-                    MineType = "message/rfc822";
+                    MimeType = "message/rfc822";
                     break;
                 }
         }
-        return MineType;
+        return MimeType;
     }
     /// <summary>
     /// 以Post的形式调用WebService
@@ -801,14 +801,14 @@ namespace Excel.AppCode
             this.xmltype = type;
         }
         private String FUNNAM;
-        public void SetFUNNAM(string fu)
+        public void SetFUNNAM(string funnam)
         {
-            this.FUNNAM = fu;
+            this.FUNNAM = funnam;
         }
         private String Info;
-        public void SetInfo(String fo)
+        public void SetInfo(String info)
         {
-            this.Info = fo;
+            this.Info = info;
         }
         public void CreateFirst()
         {
