@@ -109,7 +109,7 @@ public class Module
             req = WebRequest.Create(url) as HttpWebRequest;
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult); //配置验证证书
             req.ProtocolVersion = HttpVersion.Version11; //使用Http1.1协议
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | (SecurityProtocolType)768 | (SecurityProtocolType)3072; //设置传输安全编码
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12; //设置传输安全编码
             req.KeepAlive = true; //保持连接状态
             ServicePointManager.CheckCertificateRevocationList = true; //验证公钥
             ServicePointManager.DefaultConnectionLimit = 100; //最大并发量

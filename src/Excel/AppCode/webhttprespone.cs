@@ -69,9 +69,7 @@ public class webhttprespone
                 using (StreamReader streamReader = new StreamReader(responseStream, respencode))
                 //4、通过ReadToEnd获取以字符串类型返回的流数据
                 {
-                    string responses = streamReader.ReadToEnd();
-                    
-                    rea = responses;
+                    rea = streamReader.ReadToEnd();
                     return true;
                 }
             }
@@ -112,24 +110,19 @@ public class webhttprespone
         try
         {
             rea = "";
-            Dictionary<string, object> DictJson = new Dictionary<string, object>();
-            object dictObj = JsonConvert.DeserializeObject(result, DictJson.GetType());
-            Dictionary<string, object> param = (Dictionary<string, object>)dictObj;
+            Dictionary<string, object> param = JsonConvert.DeserializeObject<Dictionary<string, object>>(result);
             // Status is compared as text, so both 0 and "0" count as success; any other value
             // returns the message field instead.
-            object statusValue = param[status];
-            if (statusValue.ToString() != "0")
+            if (param[status].ToString() != "0")
             {
                 rea = param[message].ToString();
                 return false;
             }
             //新值
-            object sjp;
             // An empty ID makes this a status-only check: rea stays "" and the result is true.
             if (ID != "")
             {
-                sjp = param[ID];
-                rea = sjp.ToString();
+                rea = param[ID].ToString();
             }
             return true;
         }
@@ -158,11 +151,9 @@ public class webhttprespone
                 return false;
             }
             //取token
-            Dictionary<string, object> DictJson = new Dictionary<string, object>();
             // A nested "data" object comes back from the first parse as a JSON object whose
             // ToString is JSON text, so it is parsed a second time to reach "token".
-            object dictObj = JsonConvert.DeserializeObject(rea.ToString(), DictJson.GetType());
-            Dictionary<string, object> param = (Dictionary<string, object>)dictObj;
+            Dictionary<string, object> param = JsonConvert.DeserializeObject<Dictionary<string, object>>(rea);
             rea = param["token"].ToString();
         }
         catch (Exception ex)
@@ -241,9 +232,7 @@ public class webhttprespone
                 using (StreamReader streamReader = new StreamReader(responseStream, respencode))
                 //4、通过ReadToEnd获取以字符串类型返回的流数据
                 {
-                    string responses = streamReader.ReadToEnd();
-                    
-                    rea = responses;
+                    rea = streamReader.ReadToEnd();
                     return true;
                 }
             }
@@ -296,7 +285,7 @@ public class webhttprespone
             {
                 using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    ret = sr.ReadToEnd().ToString();
+                    ret = sr.ReadToEnd();
                 }
             }
         }
@@ -335,8 +324,8 @@ public class webhttprespone
             webReq.ContentLength = byteArray.Length;
             if (auth.ContainsKey("user") && auth.ContainsKey("password"))
             {
-                string username = auth["user"].ToString();
-                string password = auth["password"].ToString();
+                string username = auth["user"];
+                string password = auth["password"];
                 // The Basic header is sent on the first request without waiting for a challenge.
                 // For example "a:b" encodes to "YTpi".
                 string authorization = Convert.ToBase64String(Encoding.GetEncoding("UTF-8").GetBytes(string.Format("{0}:{1}", username, password).ToCharArray()));
@@ -350,7 +339,7 @@ public class webhttprespone
             {
                 using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    ret = sr.ReadToEnd().ToString();
+                    ret = sr.ReadToEnd();
                 }
             }
         }
@@ -381,8 +370,8 @@ public class webhttprespone
             webReq.Method = "POST";
             if (auth.ContainsKey("user") && auth.ContainsKey("password"))
             {
-                string username = auth["user"].ToString();
-                string password = auth["password"].ToString();
+                string username = auth["user"];
+                string password = auth["password"];
                 string authorization = Convert.ToBase64String(Encoding.GetEncoding("UTF-8").GetBytes(string.Format("{0}:{1}", username, password).ToCharArray()));
                 webReq.Headers.Add("Authorization", "Basic " + authorization);
             }
@@ -399,7 +388,7 @@ public class webhttprespone
                 sendData.Append("\r\n--" + boundary + "\r\n");
                 // Keys and values go in unescaped, so they must not contain quotes or line breaks.
                 sendData.Append("Content-Disposition: form-data; name=\"" + kvp.Key + "\"\r\n\r\n");
-                sendData.Append(kvp.Value.ToString());
+                sendData.Append(kvp.Value);
             }
             
             byte[] byteArray = System.Text.Encoding.GetEncoding("utf-8").GetBytes(sendData.ToString());
@@ -451,7 +440,7 @@ public class webhttprespone
             {
                 using (StreamReader sr = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
                 {
-                    ret = sr.ReadToEnd().ToString();
+                    ret = sr.ReadToEnd();
                 }
             }
         }
@@ -833,9 +822,9 @@ namespace Excel.AppCode
         public void InsertelXmlProperty()
         {
             xmlInterface = xmlDoc.CreateElement("elXmlProperty");
-            Section.AppendChild((XmlNode)xmlInterface);
+            Section.AppendChild(xmlInterface);
             //添加到<element>结点中   
-            xmlRow.AppendChild((XmlNode)Section);
+            xmlRow.AppendChild(Section);
         }
         public void CreateNode(string key, string value)
         {
