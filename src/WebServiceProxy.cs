@@ -23,7 +23,6 @@ public class WebServiceProxy
     /// <returns>返回动态类型</returns>
     public static string WebServiceApp(string url, string method, string param)
     {
-        // method fills the name slot and is appended as a path segment; the verb stays POST.
         return WebServiceApp(url, method, param, "", "", "POST", "application/json", "");
     }
     /// <summary>
@@ -65,7 +64,6 @@ public class WebServiceProxy
     /// <returns></returns>
     public static string WebServiceApp(string url, string name, string param, string username, string password, string Method, string ContentType, string Xml)
     {
-        // name is joined with "/", so url should not end with a slash.
         if (!String.IsNullOrEmpty(name))
         {
             url += "/" + name;
@@ -76,8 +74,6 @@ public class WebServiceProxy
         if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
         {
 
-            // Credentials are set only when both values are non-empty, and are offered in answer
-            // to the server's challenge.
             Web_Req.Credentials = new NetworkCredential(username, password);
         }
         Web_Req.ContentType = ContentType;

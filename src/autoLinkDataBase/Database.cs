@@ -32,11 +32,6 @@ namespace autoLinkDataBase
         /// check it to set a longer command timeout.
         /// </summary>
         private string strType = "0";
-        /// <summary>
-        /// There is only a setter. It only takes effect while conn is null, so set it before the
-        /// first Open or after Dispose. Close keeps the connection object, so a new code set after
-        /// Close is not used.
-        /// </summary>
         public string Type
         {
             set
@@ -50,17 +45,10 @@ namespace autoLinkDataBase
         /// </summary>
         public void Open()
         {
-            // The connection is built only once. Later calls reuse it and just reopen it if it is
-            // closed.
             if (conn == null)
             {
-                // The codes are matched exactly, case included. A code that matches no branch
-                // leaves conn null, and the State check below then throws a
-                // NullReferenceException.
                 if (strType == "1")
                 {//学研所数据库
-                    // Types "1", "7" and "8" use a one-second connect timeout. The others use 60
-                    // or 6000 seconds.
                     conn = new SqlConnection("Data Source=10.10.10.4;Initial Catalog=cynotix;Persist Security Info=True;User ID=sa;Password=***REMOVED***;Connect Timeout=1;");
                 }
                 else if (strType == "7")
@@ -144,8 +132,6 @@ namespace autoLinkDataBase
                     conn.ConnectionString = new SqlConnectionStringBuilder(conn.ConnectionString) { DataSource = dataSource }.ConnectionString;
                 }
             }
-            // A connection that is open or in another state than Closed is left as it is, so
-            // nested calls share the same open connection.
             if (conn.State == ConnectionState.Closed)
             {//判断数据库而已连接是否处于关闭状态
                 conn.Open();
@@ -159,8 +145,6 @@ namespace autoLinkDataBase
         {
             if (conn != null)
             {
-                // The connection object is kept here, unlike in Dispose, so Open can reopen the
-                // same connection.
                 conn.Close();
             }
         }
@@ -173,8 +157,6 @@ namespace autoLinkDataBase
             if (conn != null)
             {
                 conn.Dispose();
-                // Setting conn to null makes the next Open build a new connection from the current
-                // type code.
                 conn = null;
             }
         }
@@ -192,16 +174,12 @@ namespace autoLinkDataBase
                 SqlCommand cmm = new SqlCommand(strSql, conn);
                 if (strType == "3")
                 {
-                    // For type "3" this is 15 seconds, while the write paths use 6000 seconds.
-                    // Other types keep the SqlCommand default.
                     cmm.CommandTimeout = 15;
                 }
                 dr = cmm.ExecuteReader();
             }
             catch (Exception ex)
             {
-                // The message holds the full SQL text. The original exception type and stack trace
-                // are lost and only its Message is kept.
                 throw new Exception("执行" + strSql + "并填充dr时：" + ex.Message);
             }
         }
@@ -217,8 +195,6 @@ namespace autoLinkDataBase
             {
                 Open();
                 SqlDataAdapter da = new SqlDataAdapter(strSql, conn);
-                // With no table name, Fill names the tables "Table", "Table1" and so on, one for
-                // each result set.
                 da.Fill(ds);
             }
             catch (Exception ex)
@@ -243,8 +219,6 @@ namespace autoLinkDataBase
             {
                 Open();
                 SqlDataAdapter da = new SqlDataAdapter(strSql, conn);
-                // Filling an existing table of this name merges rows into it rather than replacing
-                // it.
                 da.Fill(ds, strTableName);
             }
             catch (Exception ex)
@@ -268,8 +242,6 @@ namespace autoLinkDataBase
             {
                 DataSet ds = new DataSet();
                 RunSql(strSql, ref ds);
-                // Only the first result set is returned. A query that returns no result set makes
-                // Tables[0] throw, which then surfaces as the wrapped error below.
                 dt = ds.Tables[0];
             }
             catch (Exception ex)
@@ -278,8 +250,6 @@ namespace autoLinkDataBase
             }
             finally
             {
-                // This Close repeats the one inside RunSql. Calling it again on a closed
-                // connection has no effect.
                 Close();
             }
         }
@@ -344,8 +314,6 @@ namespace autoLinkDataBase
                 cmd.ExecuteNonQuery();
                 trans.Commit();
                 returnValue = true;
-                // strMsg is appended to, never reset, so one string can gather results from
-                // several calls. The HTML break tag shows it is meant for a page.
                 strMsg += "<br>执行" + strSql + "操作成功";
             }
             catch (Exception ex)
@@ -375,8 +343,6 @@ namespace autoLinkDataBase
                 Open();
                 trans = conn.BeginTransaction();
                 SqlCommand cmm = new SqlCommand(strSql, conn);
-                // A null array means no parameters. Each SqlParameter can belong to only one
-                // command, so the same instances cannot be passed to a second call.
                 if (prams != null)
                 {
                     foreach (SqlParameter parameter in prams)
@@ -429,31 +395,22 @@ namespace autoLinkDataBase
             string strQry = string.Empty;
             //保存过滤参数
             List<SqlParameter> qryParams = new List<SqlParameter>();
-            // strQryColValue is indexed in step with strQryColName, so it must be at least as
-            // long. An empty value skips its column and adds no filter for it.
             for (int i = 0; i < strQryColName.Length; i++)
             {
                 if (strQryColValue[i] != string.Empty)
                 {
-                    // A non-empty SERIAL filter value is remembered and then written into every
-                    // inserted row that has a SERIAL column.
                     if (strQryColName[i].ToUpper() == "SERIAL")
                     {
                         strSerial = strQryColValue[i];
                     }
                     if (strQry == string.Empty)
                     {
-                        // Column names are joined into the SQL text as they are. Only the values
-                        // go in as parameters, named by their position, for example @qry2 for
-                        // index 2.
                         strQry += " where " + strQryColName[i] + " = @qry" + i;
                     }
                     else
                     {
                         strQry += " and " + strQryColName[i] + " = @qry" + i;
                     }
-                    // strQryColValue[i] is already known to be non-empty here, so the string.Empty
-                    // fallback is never used.
                     qryParams.Add(new SqlParameter("@qry" + i, (object)strQryColValue[i] ?? string.Empty));
                 }
             }
@@ -464,11 +421,7 @@ namespace autoLinkDataBase
                 //根据sql语句得到Sql数据并直接更新数据库
                 SqlDataAdapter da = new SqlDataAdapter(strSql, conn);
                 da.SelectCommand.Parameters.AddRange(qryParams.ToArray());
-                // FillSchema reads the column layout without loading rows, so nDt starts empty and
-                // every added row has the Added state.
                 da.FillSchema(nDt, SchemaType.Source); 
-                // The builder writes the INSERT command from the select. This needs a single-table
-                // select, and a key in the schema if updates are to be built.
                 SqlCommandBuilder sb = new SqlCommandBuilder(da);
                 //遍历传过来的DataTable
                 for (int i = 0; i < sdt.Rows.Count; i++)
@@ -478,8 +431,6 @@ namespace autoLinkDataBase
                     //遍历sdt每一行的每一列，填充dr并加入nDt中
                     for (int j = 0; j < sdt.Columns.Count; j++)
                     {
-                        // The column name is upper-cased before it is used on nDt. DataTable
-                        // column lookup ignores case unless two columns differ only by case.
                         string strColName = sdt.Columns[j].ColumnName.ToUpper();
                         if (strColName == "SERIAL" && strSerial != string.Empty)
                         {
@@ -487,8 +438,6 @@ namespace autoLinkDataBase
                         }
                         else
                         {
-                            // A column in sdt that nDt does not have throws here, and the whole
-                            // call then fails with no rows written.
                             dr[strColName] = sdt.Rows[i][j];
                         }
                     }
@@ -496,7 +445,6 @@ namespace autoLinkDataBase
                 }
                 //更新数据库
                 da.Update(nDt);
-                // nDt is also disposed in the finally block. Disposing twice does no harm.
                 if (nDt != null)
                 {
                     nDt.Dispose();
@@ -509,8 +457,6 @@ namespace autoLinkDataBase
             }
             catch (Exception ex)
             {
-                // Rows already sent before a failure stay in the database, because Update here
-                // runs without a transaction.
                 strMsg += "执行" + strSql + "并更新数据库时：" + ex.Message;
             }
             finally
@@ -542,7 +488,6 @@ namespace autoLinkDataBase
                 cmd.CommandTimeout = 6000;
             }
 
-            // CommandType is set on both branches. Only the transaction binding depends on bTrans.
             try
             {
                 if (bTrans)//如果需要事务控制
@@ -642,8 +587,6 @@ namespace autoLinkDataBase
         {
             //得到一个Command对象cmd 
             SqlCommand cmd = CreateCommandSql(strSql, prams, bTrans);
-            // This also gives type "7" the 6000-second timeout, in addition to the one
-            // CreateCommandSql sets for type "3".
             if (strType == "3" || strType == "7")
             {
                 cmd.CommandTimeout = 6000;
@@ -660,7 +603,6 @@ namespace autoLinkDataBase
                 }
                 else
                 {
-                    // A null ds runs the statement with no result, just as RunProc does.
                     if (ds != null)//如果提供了Dataset参数
                     {
                         //通过SqlDataAdapter来执行存储过程并填充Dataset
@@ -680,7 +622,6 @@ namespace autoLinkDataBase
                 {
                     trans.Rollback();
                 }
-                // The message says stored procedure, but this path runs SQL text.
                 throw new Exception("在执行存储过程 " + strSql + " 时：" + ex.Message);
             }
             finally
@@ -787,8 +728,6 @@ namespace autoLinkDataBase
             else
                 Param = new SqlParameter(ParamName, DbType);
             Param.Direction = Direction;
-            // An output parameter with no value keeps Value unset. Every other case, null
-            // included, assigns Value.
             if (!(Direction == ParameterDirection.Output && Value == null))
                 Param.Value = Value;
             return Param;
@@ -810,8 +749,6 @@ namespace autoLinkDataBase
             {
                 cmd.CommandTimeout = 6000;
             }
-            // This always overrides the timeout above, so every procedure run through this
-            // overload gets 8000 seconds whatever the type code.
             cmd.CommandTimeout = 8000;
             try
             {
@@ -829,8 +766,6 @@ namespace autoLinkDataBase
                     {
                         //通过SqlDataAdapter来执行存储过程并填充Dataset
                         SqlDataAdapter da = new SqlDataAdapter(cmd);
-                        // Output parameters are readable from prams after the call, because the
-                        // same parameter objects were added to the command.
                         da.Fill(ds);
                     }
                     else//如果没有提供Dataset参数
@@ -920,7 +855,6 @@ namespace autoLinkDataBase
             }
             catch (Exception err)
             {
-                // Rethrowing with "throw err" resets the stack trace to this line.
                 throw err;
             }
             finally

@@ -17,9 +17,6 @@ public class webhttprespone
     //处理get/post请求
     public bool GetResponse(string url, string method, object data, out string rea)
     {
-        // Only POST with a non-empty data.ToString() gets a body. Any failure, including a
-        // non-success HTTP status thrown by GetResponse, returns false with the exception message
-        // in rea.
         try
         {
             //创建Cookie容器 
@@ -90,7 +87,6 @@ public class webhttprespone
     /// <returns></returns>
     private static bool CheckValidationResult(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
     {
-        // A certificate is accepted only when there are no SSL policy errors.
         return errors == SslPolicyErrors.None;
     }
     /// <summary>
@@ -104,15 +100,10 @@ public class webhttprespone
     /// <returns></returns>
     public bool GetRea(out string rea, string ID, string result, string status, string message)
     {
-        // Parses result as a flat JSON object. A missing key or a null status ends in the catch,
-        // with the exception text in rea. For example {"status":0,"data":"x"} with ID "data" gives
-        // rea "x" and true.
         try
         {
             rea = "";
             Dictionary<string, object> param = JsonConvert.DeserializeObject<Dictionary<string, object>>(result);
-            // Status is compared as text, so both 0 and "0" count as success; any other value
-            // returns the message field instead.
             if (param[status].ToString() != "0")
             {
                 rea = param[message].ToString();
@@ -177,9 +168,6 @@ public class webhttprespone
     /// <returns>true发送成功</returns>
     public bool GetResponse(string url, string method, object data, WebHeaderCollection requestHeaders, out string rea)
     {
-        // Same as the four-argument overload, but the caller's headers are assigned first. The
-        // properties set afterwards (KeepAlive, ContentType, UserAgent) therefore take effect over
-        // anything the caller put there. ContentType here has no charset.
         try
         {
             //创建Cookie容器 
@@ -258,23 +246,18 @@ public class webhttprespone
         string ret = string.Empty;
         try
         {
-            // SecurityProtocol is process-wide; once an https call sets it, later connections keep
-            // it.
             if (postUrl.StartsWith("https"))
             {
                 System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11| SecurityProtocolType.Tls12;
             }
             byte[] byteArray = dataEncode.GetBytes(paramData); //转化
             HttpWebRequest webReq = (HttpWebRequest)WebRequest.Create(new Uri(postUrl));
-            // Headers are replaced only when the caller added at least one.
             if (header.AllKeys.Length > 0)
             {
                 webReq.Headers = header;
             }
             webReq.Method = "POST";
             webReq.ContentType = ContentType;
-            // The length is the encoded byte count, not the character count. For example "a=中" is
-            // 5 bytes in UTF-8.
             webReq.ContentLength = byteArray.Length;
 
             using (Stream newStream = webReq.GetRequestStream())
@@ -291,8 +274,6 @@ public class webhttprespone
         }
         catch (Exception ex)
         {
-            // The exception text is returned in place of the body, so callers cannot tell the two
-            // apart by type.
             return ex.Message;
         }
         finally
@@ -312,8 +293,6 @@ public class webhttprespone
     /// <returns></returns>
     public static string PostWebRequest(string postUrl,  string paramData, Encoding dataEncode, Dictionary<string, string> auth)
     {
-        // Auth must hold both "user" and "password" for the header to be added. A null auth ends
-        // in the catch and returns the exception message.
         string ret = string.Empty;
         try
         {
@@ -326,8 +305,6 @@ public class webhttprespone
             {
                 string username = auth["user"];
                 string password = auth["password"];
-                // The Basic header is sent on the first request without waiting for a challenge.
-                // For example "a:b" encodes to "YTpi".
                 string authorization = Convert.ToBase64String(Encoding.GetEncoding("UTF-8").GetBytes(string.Format("{0}:{1}", username, password).ToCharArray()));
                 webReq.Headers.Add("Authorization", "Basic " + authorization);
             }
@@ -360,9 +337,6 @@ public class webhttprespone
     /// <returns></returns>
     public static string PostFormdata(string postUrl,Dictionary<string,string> formdata, Dictionary<string,string> auth, string uploadPath,int sliceSize)
     {
-        // The whole multipart body is built in memory, then sent with an exact ContentLength. Each
-        // field part is preceded by CRLF--boundary CRLF, the file part is named fileContent, and
-        // the body closes with CRLF--boundary--CRLF.
         string ret = string.Empty;
         try
         {
@@ -376,8 +350,6 @@ public class webhttprespone
                 webReq.Headers.Add("Authorization", "Basic " + authorization);
             }
             MemoryStream stream = new MemoryStream();
-            // The boundary comes from the current tick count in hex. It must not occur in any
-            // field value or in the file bytes.
             string boundary = "---------------" + DateTime.Now.Ticks.ToString("x");  //分界线，可随机数
             byte[] SendBoundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
             byte[] endBoundaryBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
@@ -386,7 +358,6 @@ public class webhttprespone
             foreach(KeyValuePair<string,string> kvp in formdata)
             {
                 sendData.Append("\r\n--" + boundary + "\r\n");
-                // Keys and values go in unescaped, so they must not contain quotes or line breaks.
                 sendData.Append("Content-Disposition: form-data; name=\"" + kvp.Key + "\"\r\n\r\n");
                 sendData.Append(kvp.Value);
             }
@@ -403,8 +374,6 @@ public class webhttprespone
                     string layoutStr = string.Format("Content-Disposition: form-data; name=\"fileContent\"; filename=\"{0}\"\r\n" +"Content-Type: application/octet-stream\r\n\r\n", fileInfo.Name);
                     byte[] tempHeaderBytes = Encoding.UTF8.GetBytes(layoutStr);
                     stream.Write(tempHeaderBytes, 0, tempHeaderBytes.Length);
-                    // A sliceSize of 0 copies the whole file in 1 KB reads. Otherwise a single
-                    // Read of at most sliceSize bytes from the start is sent.
                     if (sliceSize == 0)
                     {
                         byte[] bArr = new byte[1024];
@@ -424,8 +393,6 @@ public class webhttprespone
                 }
             }
             stream.Write(endBoundaryBytes, 0, endBoundaryBytes.Length);
-            // ContentLength must be set before GetRequestStream is called, hence the full
-            // in-memory build first.
             webReq.ContentLength = stream.Length;
             stream.Position = 0L;
             byte[] formData = new byte[stream.Length];
@@ -446,8 +413,6 @@ public class webhttprespone
         }
         catch (Exception ex)
         {
-            // Failures reach the caller as an exception carrying only the original message, not
-            // its type or stack.
             throw new NullReferenceException(ex.Message);
         }
         return ret;
@@ -463,8 +428,6 @@ public class webhttprespone
     /*静态方法获取文件mimeType*/
     public static string getMimeType(string filetype)
     {
-        // The match is exact and case-sensitive on an extension without a dot, so "PNG" or ".png"
-        // gives "".
         string MimeType = "";
         switch (filetype)
         {
@@ -581,8 +544,6 @@ public class webhttprespone
     /// <returns>返回动态类型</returns>
     public static string WebServiceApp(string url, string method, string param, string username, string password)
     {
-        // The method argument lands in the name slot, so it is appended to the URL as a path
-        // segment; the HTTP verb stays POST.
         return WebServiceApp(url, method, param, username, password, "POST", "application/json", "");
     }
     /// <summary>
@@ -599,8 +560,6 @@ public class webhttprespone
     /// <returns></returns>
     public static string WebServiceApp(string url, string name, string param, string username, string password, string Method, string ContentType, string Xml)
     {
-        // name is joined with "/", so "svc.asmx" and "Get" give "svc.asmx/Get". A trailing slash
-        // on url would double it.
         if (!String.IsNullOrEmpty(name))
         {
             url += "/" + name;
@@ -611,13 +570,10 @@ public class webhttprespone
         if (!string.IsNullOrEmpty(username) && !string.IsNullOrEmpty(password))
         {
 
-            // Credentials are set only when both username and password are non-empty.
-            // NetworkCredential is offered in answer to the server's challenge.
             Web_Req.Credentials = new NetworkCredential(username, password);
         }
         Web_Req.ContentType = ContentType;
         Web_Req.ContentLength = bs.Length;
-        // At most one redirect is followed; a second one throws a WebException.
         Web_Req.MaximumAutomaticRedirections = 1;
         Web_Req.AllowAutoRedirect = true;
         Stream newStream = Web_Req.GetRequestStream();
@@ -625,9 +581,6 @@ public class webhttprespone
         newStream.Close();
         HttpWebResponse response = (HttpWebResponse)Web_Req.GetResponse();
         string succ = "";
-        // With Xml empty the body comes back as UTF-8 text. Otherwise only the inner XML of the
-        // root element is returned, so <string>abc</string> gives "abc". Errors are not caught
-        // here.
         if (String.IsNullOrEmpty(Xml))
         {
             StreamReader Reader = new StreamReader(response.GetResponseStream(), System.Text.Encoding.UTF8);
@@ -688,8 +641,6 @@ public class webhttprespone
     /// <returns>返回动态类型</returns>
     public static string WebServiceAppBasic(string url, string method, string param, string username, string password)
     {
-        // The method argument lands in the name slot, so it is appended to the URL as a path
-        // segment; the HTTP verb stays POST.
         return WebServiceAppBasic(url, method, param, username, password, "POST", "application/json", "");
     }
     /// <summary>
@@ -706,8 +657,6 @@ public class webhttprespone
     /// <returns></returns>
     public static string WebServiceAppBasic(string url, string name, string param, string username, string password, string Method, string ContentType, string Xml)
     {
-        // The header is always sent up front, even with empty credentials, in which case it
-        // encodes ":" as "Og==".
         if (!String.IsNullOrEmpty(name))
         {
             url += "/" + name;
@@ -716,7 +665,6 @@ public class webhttprespone
         HttpWebRequest Web_Req = (HttpWebRequest)HttpWebRequest.Create(url);
         Web_Req.Method = Method;
         CredentialCache mCredentialCache = new CredentialCache();
-        // The cache key uses url after name is appended, so it matches the request URI.
         mCredentialCache.Add(new Uri(url), "Basic", new NetworkCredential(username, password));
         Web_Req.Credentials = mCredentialCache;
         string codes = username + ":" + password;
@@ -801,7 +749,6 @@ namespace Excel.AppCode
         }
         public void CreateFirst()
         {
-            // GBK for XmlType.XML, GB2312 for IniPlus and any other value.
             String encoding = "GB2312";
             switch (xmltype)
             {
@@ -814,7 +761,6 @@ namespace Excel.AppCode
             }
             XmlDeclaration declaration = xmlDoc.CreateXmlDeclaration("1.0", encoding, "");
             xmlDoc.AppendChild(declaration);
-            // InsertelXmlProperty appends Section to xmlRow, so it must run after this.
             xmlRow = Module.AddRequest(xmlDoc, xmltype, FUNNAM);
             xmlDoc.AppendChild(xmlRow);
             Section = Module.AddInterface(xmlDoc, xmlRow, xmltype, Info);
@@ -839,13 +785,9 @@ namespace Excel.AppCode
         {
             try
             {
-                // Line breaks are removed before the checksum is taken, so any side that
-                // recomputes it must strip them the same way.
                 xml = xml.Replace("\n", "").Replace("\r", "");
                 xml = xml.Replace("\r\n", " ");
                 bool ifpcbs = false;
-                // Only a match after position 0 counts. When it matches, PAGTYP and FUNNAM go in
-                // ahead of DATA.
                 if (xml.IndexOf("elXmlIniPlus") > 0)
                 {
                     ifpcbs = true;
@@ -885,15 +827,12 @@ namespace Excel.AppCode
                 cmbCHECKCODE.InnerText = stringCRC32;
                 xmlelem.AppendChild(cmbCHECKCODE);               
 
-                // Each "]]>" in the payload is split across two CDATA sections so the section does
-                // not end early. For example "a]]>b" becomes "a]]]]><![CDATA[>b", which reads back
-                // as "a]]>b". message receives the whole envelope, declaration included.
+                // Each "]]>" in the payload is split across two CDATA sections so the section does not end early.
                 message = xmldoc.OuterXml.Replace(replaces, xml.Replace("]]>", "]]]]><![CDATA[>"));
 
             }
             catch (Exception ex)
             {
-                // On failure message holds the exception text, and the return is false.
                 message = ex.Message;
                 return false;
             }
