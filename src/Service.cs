@@ -28,7 +28,7 @@ public partial class Service : System.Web.Services.WebService
             valueTables.Add("AccountType", AccountType);//科目类型
             string AccountNum = AXhelp.Call(company, "TrvExpTrans", "getAccountNum", CostType).ToString();
             valueTables.Add("AccountNum", AccountNum);//科目
-            Dimension = Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
+            Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
             if (Dimension != "") { valueTables.Add("Dimension[2]", Dimension); };
             if (PayMethod != "") { valueTables.Add("PayMethod", PayMethod); };
             TransDate = TransDate.AddHours(8);
@@ -68,7 +68,7 @@ public partial class Service : System.Web.Services.WebService
             valueTables.Add("AccountType", AccountType);//科目类型
             string AccountNum = AXhelp.Call(company, "TrvExpTrans", "getAccountNum", CostType).ToString();
             valueTables.Add("AccountNum", AccountNum);//科目
-            Dimension = Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
+            Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
             if (Dimension != "") { valueTables.Add("Dimension[2]", Dimension); };
             if (PayMethod != "") { valueTables.Add("PayMethod", PayMethod); };
             TransDate = TransDate.AddHours(8);
