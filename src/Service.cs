@@ -528,6 +528,6 @@ public partial class Service : System.Web.Services.WebService
         {
             return "出错：" + err.Message;
         }
-        return (DataTableToJson(ds.Tables[0])) as string;
+        return DataTableToJson(ds.Tables[0]);
     }
 }
