@@ -470,9 +470,9 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "日报明细,emplid 工号，startTime 开始日期，endTime 结束日期")]
     public string h_diary(string emplid, DateTime startTime, DateTime endTime)
     {
-        int num = DateTime.Now.Day;
+        int day = DateTime.Now.Day;
         string diarydate = DateTime.Now.AddMonths(-2).ToString("yyyy-MM") + "-21";
-        if (num > 20)
+        if (day > 20)
         {
             diarydate = DateTime.Now.AddMonths(-1).ToString("yyyy-MM") + "-21";
         }
