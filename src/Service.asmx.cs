@@ -101,12 +101,12 @@ public partial class Service : System.Web.Services.WebService
     public bool checkDimension(string Dimension,string CostType, string company)//测试是否成本中心
     {
         string dataAreaId1 = company;
-        string dataAccount1 = "TrvExpTrans";
+        string table1 = "TrvExpTrans";
         string fucName1 = "getAccountNum";
         string table2 = "LedgerTable";
         string fucName2 = "checkDimensionB";
-        string acctType = AXhelp.Call(dataAreaId1, dataAccount1, fucName1, new object[] { CostType }).ToString();
-        return (bool)AXhelp.Call(dataAreaId1, table2, fucName2, new object[] { acctType, Dimension });
+        string accountNum = AXhelp.Call(dataAreaId1, table1, fucName1, new object[] { CostType }).ToString();
+        return (bool)AXhelp.Call(dataAreaId1, table2, fucName2, new object[] { accountNum, Dimension });
     }
 
 
