@@ -712,10 +712,10 @@ public partial class Service : System.Web.Services.WebService
             vv.Add("TrvReportDate", TrvReportDate);
             if (!AXhelp.Create("TrvExpTable", vv, company))
             {
-                string strDimension1 = AXhelp.Call(company, "TrvExpTable", "Hon_isExists", new object[] { ExpNumber }).ToString();
-                if (strDimension1 == ExpNumber)
+                string existingExpNumber = AXhelp.Call(company, "TrvExpTable", "Hon_isExists", new object[] { ExpNumber }).ToString();
+                if (existingExpNumber == ExpNumber)
                 {
-                    return strDimension1;
+                    return existingExpNumber;
                 }
                 else
                 {
@@ -789,10 +789,10 @@ public partial class Service : System.Web.Services.WebService
             vv.Add("OATitle", OATitle);
             if (!AXhelp.Create("TrvExpTable", vv, company))
             {
-                string strDimension1 = AXhelp.Call(company, "TrvExpTable", "Hon_isExists", new object[] { ExpNumber }).ToString();
-                if (strDimension1 == ExpNumber)
+                string existingExpNumber = AXhelp.Call(company, "TrvExpTable", "Hon_isExists", new object[] { ExpNumber }).ToString();
+                if (existingExpNumber == ExpNumber)
                 {
-                    return strDimension1;
+                    return existingExpNumber;
                 }
                 else
                 {
