@@ -347,9 +347,9 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "MES工艺卡写入AX,company 公司编号，ProdId 工单,OprNum 工序编号,wi_qty 过账数量,wi_bdqty 不良数量,DateWIP 日期，OprId 工序，wi_list 单据编号")]
     public bool Hon_ProdRouteJournalCreateNew(string company, string ProdId, string OprNum, decimal wi_qty, decimal wi_bdqty, string DateWIP, string OprId, string wi_list)
     {
-        bool flag = (bool)AXhelp.Call(company, "Hon_ProdRouteJournal", "CreateNew", ProdId, OprNum, wi_qty, wi_bdqty, DateWIP, OprId, wi_list);
+        bool isok = (bool)AXhelp.Call(company, "Hon_ProdRouteJournal", "CreateNew", ProdId, OprNum, wi_qty, wi_bdqty, DateWIP, OprId, wi_list);
 
-        return flag;
+        return isok;
 
     }
 
@@ -380,48 +380,48 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "创建采购价格日记账头,company 公司编号,i等于1的时候代表是采购报价 其他的代表是销售报价")]
     public string CreatePriceDiscAdmTable(string company, int i)
     {
-        string flag = "";
+        string journalNum = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTable", i);
+             journalNum = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTable", i);
         }
         catch
         {
             return "运行出错";
         }
 
-        return flag;
+        return journalNum;
     }
 
     [WebMethod(Description = "创建采购价格日记账头,company 公司编号,i等于1的时候代表是采购报价 其他的代表是销售报价,EmpName 提交人姓名")]
     public string CreatePriceDiscAdmTableNew(string company, int i,string EmpName)
     {
-        string flag = "";
+        string journalNum = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTableNew", i, EmpName);
+             journalNum = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTableNew", i, EmpName);
         }
         catch
         {
             return "运行出错";
         }
 
-        return flag;
+        return journalNum;
     }
 
     [WebMethod(Description = "创建采购价格日记账行,company 公司编号,PriceDiscJournalNum 日记账号,PriceType 价格(采购)0 或者  价格(销售)4,AccountNum 供应商编号或者 客户编号,ItemId 物料编号,Price 价格,InventSizeId 版本")]
     public string CreatePriceDiscAdmTrans(string company, string PriceDiscJournalNum,int PriceType, string AccountNum, string ItemId, decimal Price, string InventSizeId)
     {
-        string flag = "";
+        string msg = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTrans1", PriceDiscJournalNum, PriceType, AccountNum, ItemId, Price, InventSizeId);
+             msg = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTrans1", PriceDiscJournalNum, PriceType, AccountNum, ItemId, Price, InventSizeId);
         }
         catch
         {
             return "运行出错";
         }
-        return flag;
+        return msg;
     }
 
 
