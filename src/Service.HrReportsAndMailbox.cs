@@ -435,8 +435,8 @@ public partial class Service : System.Web.Services.WebService
         model.docCreator = "{\"PersonNo\":\"" + PersonNo + "\"}";
         model.docStatus = docStatus;
         model.formValues = formValues;
-        string s = service.addReview(model);
-        return s;
+        string fdId = service.addReview(model);
+        return fdId;
     }
 
     [WebMethod(Description = "docSubject 主题，fdTemplateId 流程ID，docStatus 待审:20或草稿:10，PersonNo 申请人 formValues 流程表单数据{控件ID:值，明细表ID:{明细表ID.控件ID1:[值1，值2],明细表ID.控件ID2:[值1，值2]}}多个用‘,’隔开,该方法返回OA单号和主键ID")]
@@ -455,18 +455,18 @@ public partial class Service : System.Web.Services.WebService
             model.docCreator = "{\"PersonNo\":\"" + PersonNo + "\"}";
             model.docStatus = docStatus;
             model.formValues = formValues;
-            string s = service.addReview(model);
+            string fdId = service.addReview(model);
 
             DataTable dt = new DataTable();
             string sql = string.Format("SELECT fd_number FROM [dbo].[km_review_main] WHERE [fd_id] = @fd_id ");
             SqlParameter[] param ={
-                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,s)
+                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,fdId)
                                   };
             dt = d.RunSql(sql, param);
 
             Dictionary<string, string> result = new Dictionary<string, string>();
             result.Add("Fd_number", dt.Rows[0]["fd_number"].ToString());
-            result.Add("fd_id", s);
+            result.Add("fd_id", fdId);
             result<object> pushresult = new result<object>()
             {
                 msg = "创建OA成功",
@@ -524,18 +524,18 @@ public partial class Service : System.Web.Services.WebService
                 }
                 model.attachmentForms= fileItems;
             }
-            string s = service.addReview(model);
+            string fdId = service.addReview(model);
 
             DataTable dt = new DataTable();
             string sql = string.Format("SELECT fd_number FROM [dbo].[km_review_main] WHERE [fd_id] = @fd_id ");
             SqlParameter[] param ={
-                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,s)
+                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,fdId)
                                   };
             dt = d.RunSql(sql, param);
 
             Dictionary<string, string> result = new Dictionary<string, string>();
             result.Add("Fd_number", dt.Rows[0]["fd_number"].ToString());
-            result.Add("fd_id", s);
+            result.Add("fd_id", fdId);
             result<object> pushresult = new result<object>()
             {
                 msg = "创建OA成功",
