@@ -515,11 +515,11 @@ public partial class Service : System.Web.Services.WebService
                 int i = 0;
                 foreach (Newtonsoft.Json.Linq.JObject jo in strArray)
                 {
-                    com.alrivio.oa.attachmentForm job = new com.alrivio.oa.attachmentForm();
-                    job.fdKey = jo["fdKey"].ToString();
-                    job.fdFileName= jo["fdFileName"].ToString();
-                    job.fdAttachment = Convert.FromBase64String(jo["fdAttachment"].ToString());
-                    fileItems[i] = job;
+                    com.alrivio.oa.attachmentForm fileItem = new com.alrivio.oa.attachmentForm();
+                    fileItem.fdKey = jo["fdKey"].ToString();
+                    fileItem.fdFileName= jo["fdFileName"].ToString();
+                    fileItem.fdAttachment = Convert.FromBase64String(jo["fdAttachment"].ToString());
+                    fileItems[i] = fileItem;
                     i++;
                 }
                 model.attachmentForms= fileItems;
