@@ -28,7 +28,7 @@ public partial class Service : System.Web.Services.WebService
             valueTables.Add("AccountType", AccountType);//科目类型
             string AccountNum = AXhelp.Call(company, "TrvExpTrans", "getAccountNum", CostType).ToString();
             valueTables.Add("AccountNum", AccountNum);//科目
-            Dimension = Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
+            Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
             if (Dimension != "") { valueTables.Add("Dimension[2]", Dimension); };
             if (PayMethod != "") { valueTables.Add("PayMethod", PayMethod); };
             TransDate = TransDate.AddHours(8);
@@ -68,7 +68,7 @@ public partial class Service : System.Web.Services.WebService
             valueTables.Add("AccountType", AccountType);//科目类型
             string AccountNum = AXhelp.Call(company, "TrvExpTrans", "getAccountNum", CostType).ToString();
             valueTables.Add("AccountNum", AccountNum);//科目
-            Dimension = Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
+            Dimension = AXhelp.Call(company, "TrvExpTrans", "GetDimension", ExpNumber).ToString();
             if (Dimension != "") { valueTables.Add("Dimension[2]", Dimension); };
             if (PayMethod != "") { valueTables.Add("PayMethod", PayMethod); };
             TransDate = TransDate.AddHours(8);
@@ -470,9 +470,9 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "日报明细,emplid 工号，startTime 开始日期，endTime 结束日期")]
     public string h_diary(string emplid, DateTime startTime, DateTime endTime)
     {
-        int num = DateTime.Now.Day;
+        int day = DateTime.Now.Day;
         string diarydate = DateTime.Now.AddMonths(-2).ToString("yyyy-MM") + "-21";
-        if (num > 20)
+        if (day > 20)
         {
             diarydate = DateTime.Now.AddMonths(-1).ToString("yyyy-MM") + "-21";
         }
@@ -528,6 +528,6 @@ public partial class Service : System.Web.Services.WebService
         {
             return "出错：" + err.Message;
         }
-        return (DataTableToJson(ds.Tables[0])) as string;
+        return DataTableToJson(ds.Tables[0]);
     }
 }

@@ -347,9 +347,9 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "MES工艺卡写入AX,company 公司编号，ProdId 工单,OprNum 工序编号,wi_qty 过账数量,wi_bdqty 不良数量,DateWIP 日期，OprId 工序，wi_list 单据编号")]
     public bool Hon_ProdRouteJournalCreateNew(string company, string ProdId, string OprNum, decimal wi_qty, decimal wi_bdqty, string DateWIP, string OprId, string wi_list)
     {
-        bool flag = (bool)AXhelp.Call(company, "Hon_ProdRouteJournal", "CreateNew", ProdId, OprNum, wi_qty, wi_bdqty, DateWIP, OprId, wi_list);
+        bool isok = (bool)AXhelp.Call(company, "Hon_ProdRouteJournal", "CreateNew", ProdId, OprNum, wi_qty, wi_bdqty, DateWIP, OprId, wi_list);
 
-        return flag;
+        return isok;
 
     }
 
@@ -380,48 +380,48 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "创建采购价格日记账头,company 公司编号,i等于1的时候代表是采购报价 其他的代表是销售报价")]
     public string CreatePriceDiscAdmTable(string company, int i)
     {
-        string flag = "";
+        string journalNum = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTable", i);
+             journalNum = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTable", i);
         }
         catch
         {
             return "运行出错";
         }
 
-        return flag;
+        return journalNum;
     }
 
     [WebMethod(Description = "创建采购价格日记账头,company 公司编号,i等于1的时候代表是采购报价 其他的代表是销售报价,EmpName 提交人姓名")]
     public string CreatePriceDiscAdmTableNew(string company, int i,string EmpName)
     {
-        string flag = "";
+        string journalNum = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTableNew", i, EmpName);
+             journalNum = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTableNew", i, EmpName);
         }
         catch
         {
             return "运行出错";
         }
 
-        return flag;
+        return journalNum;
     }
 
     [WebMethod(Description = "创建采购价格日记账行,company 公司编号,PriceDiscJournalNum 日记账号,PriceType 价格(采购)0 或者  价格(销售)4,AccountNum 供应商编号或者 客户编号,ItemId 物料编号,Price 价格,InventSizeId 版本")]
     public string CreatePriceDiscAdmTrans(string company, string PriceDiscJournalNum,int PriceType, string AccountNum, string ItemId, decimal Price, string InventSizeId)
     {
-        string flag = "";
+        string msg = "";
         try
         {
-             flag = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTrans1", PriceDiscJournalNum, PriceType, AccountNum, ItemId, Price, InventSizeId);
+             msg = (string)AXhelp.Call(company, "PriceDiscAdmTrans", "CreatePriceDiscAdmTrans1", PriceDiscJournalNum, PriceType, AccountNum, ItemId, Price, InventSizeId);
         }
         catch
         {
             return "运行出错";
         }
-        return flag;
+        return msg;
     }
 
 
@@ -435,8 +435,8 @@ public partial class Service : System.Web.Services.WebService
         model.docCreator = "{\"PersonNo\":\"" + PersonNo + "\"}";
         model.docStatus = docStatus;
         model.formValues = formValues;
-        string s = service.addReview(model);
-        return s;
+        string fdId = service.addReview(model);
+        return fdId;
     }
 
     [WebMethod(Description = "docSubject 主题，fdTemplateId 流程ID，docStatus 待审:20或草稿:10，PersonNo 申请人 formValues 流程表单数据{控件ID:值，明细表ID:{明细表ID.控件ID1:[值1，值2],明细表ID.控件ID2:[值1，值2]}}多个用‘,’隔开,该方法返回OA单号和主键ID")]
@@ -455,18 +455,18 @@ public partial class Service : System.Web.Services.WebService
             model.docCreator = "{\"PersonNo\":\"" + PersonNo + "\"}";
             model.docStatus = docStatus;
             model.formValues = formValues;
-            string s = service.addReview(model);
+            string fdId = service.addReview(model);
 
             DataTable dt = new DataTable();
             string sql = string.Format("SELECT fd_number FROM [dbo].[km_review_main] WHERE [fd_id] = @fd_id ");
             SqlParameter[] param ={
-                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,s)
+                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,fdId)
                                   };
             dt = d.RunSql(sql, param);
 
             Dictionary<string, string> result = new Dictionary<string, string>();
             result.Add("Fd_number", dt.Rows[0]["fd_number"].ToString());
-            result.Add("fd_id", s);
+            result.Add("fd_id", fdId);
             result<object> pushresult = new result<object>()
             {
                 msg = "创建OA成功",
@@ -515,27 +515,27 @@ public partial class Service : System.Web.Services.WebService
                 int i = 0;
                 foreach (Newtonsoft.Json.Linq.JObject jo in strArray)
                 {
-                    com.alrivio.oa.attachmentForm job = new com.alrivio.oa.attachmentForm();
-                    job.fdKey = jo["fdKey"].ToString();
-                    job.fdFileName= jo["fdFileName"].ToString();
-                    job.fdAttachment = Convert.FromBase64String(jo["fdAttachment"].ToString());
-                    fileItems[i] = job;
+                    com.alrivio.oa.attachmentForm fileItem = new com.alrivio.oa.attachmentForm();
+                    fileItem.fdKey = jo["fdKey"].ToString();
+                    fileItem.fdFileName= jo["fdFileName"].ToString();
+                    fileItem.fdAttachment = Convert.FromBase64String(jo["fdAttachment"].ToString());
+                    fileItems[i] = fileItem;
                     i++;
                 }
                 model.attachmentForms= fileItems;
             }
-            string s = service.addReview(model);
+            string fdId = service.addReview(model);
 
             DataTable dt = new DataTable();
             string sql = string.Format("SELECT fd_number FROM [dbo].[km_review_main] WHERE [fd_id] = @fd_id ");
             SqlParameter[] param ={
-                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,s)
+                                  d.MakeInParam("@fd_id",SqlDbType.VarChar,50,fdId)
                                   };
             dt = d.RunSql(sql, param);
 
             Dictionary<string, string> result = new Dictionary<string, string>();
             result.Add("Fd_number", dt.Rows[0]["fd_number"].ToString());
-            result.Add("fd_id", s);
+            result.Add("fd_id", fdId);
             result<object> pushresult = new result<object>()
             {
                 msg = "创建OA成功",
