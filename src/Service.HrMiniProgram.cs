@@ -25,7 +25,7 @@ public partial class Service : System.Web.Services.WebService
             Database DB = new Database();
             string str = "select *  from VerificationCode where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode and [use] is null and emp_VerificationCodeDate > DATEADD(MINUTE, -5, GETDATE())";
             DB.Type = "19";
-            SqlParameter[] prams = {
+            SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id),
                 DB.MakeInParam("@phone", SqlDbType.VarChar, 50, phone),
                 DB.MakeInParam("@VerificationCode", SqlDbType.VarChar, 50, VerificationCode) 
@@ -34,7 +34,7 @@ public partial class Service : System.Web.Services.WebService
  
             try
             {
-                dataset = DB.RunSql(str, prams);
+                dataset = DB.RunSql(str, parameters);
                 if (dataset == null || dataset.Rows.Count <= 0)
                 {
                     throw new Exception("无效的验证码(失效或已被使用)");
@@ -51,12 +51,12 @@ public partial class Service : System.Web.Services.WebService
             
             str = "update VerificationCode set [use] = 'Y'  where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode";
             try{
-                SqlParameter[] prams2 = {
+                SqlParameter[] parameters2 = {
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id),
                     DB.MakeInParam("@phone", SqlDbType.VarChar, 50, phone),
                     DB.MakeInParam("@VerificationCode", SqlDbType.VarChar, 50, VerificationCode) 
                 };
-                DB.RunSql(str, prams2, false);
+                DB.RunSql(str, parameters2, false);
 
             }
             catch (Exception err2)
@@ -157,10 +157,10 @@ public partial class Service : System.Web.Services.WebService
             DataTable dataset = new System.Data.DataTable();
             try
             {
-                SqlParameter[] prams ={
+                SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, "%"+emp_id+"%")
                 };
-                dataset = DB.RunSql(str, prams);
+                dataset = DB.RunSql(str, parameters);
                 
             }
             catch (Exception err)
@@ -245,10 +245,10 @@ public partial class Service : System.Web.Services.WebService
             DataTable dataset = new System.Data.DataTable();
             try
             {
-                SqlParameter[] prams ={
+                SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id)
                 };
-                dataset = DB.RunSql(str, prams);
+                dataset = DB.RunSql(str, parameters);
 
             }
             catch (Exception err)
@@ -326,15 +326,15 @@ public partial class Service : System.Web.Services.WebService
         {
             DB.Type = "hy";
         }
-        SqlParameter[] prams = {DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
+        SqlParameter[] parameters = {DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                     DB.MakeOutParam("@result", SqlDbType.Int, 4)};
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_password_select", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_password_select", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在";
-            else if (prams[1].Value.ToString() == "-2")
+            else if (parameters[1].Value.ToString() == "-2")
                 retStr = "数据库运行出错";
             else
             {
@@ -412,7 +412,7 @@ public partial class Service : System.Web.Services.WebService
         {
             DB.Type = "hy";
         }
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeOutParam("@result", SqlDbType.Int, 4),
                 DB.MakeInParam("@emp_pass",SqlDbType.Char,32,emp_pass)
@@ -420,10 +420,10 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_password_update", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_password_update", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在";
-            else if (prams[1].Value.ToString() == "-2")
+            else if (parameters[1].Value.ToString() == "-2")
                 retStr = "数据库运行出错";
         }
         catch (Exception esql)
@@ -503,7 +503,7 @@ public partial class Service : System.Web.Services.WebService
             DB.Type = "hy";
         }
         
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeOutParam("@result", SqlDbType.Int, 4),
                 DB.MakeInParam("@waged_mon",SqlDbType.Char,20,waged_mon)
@@ -511,8 +511,8 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_wage_select", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_wage_select", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在或者密码没改";
             else
             {
@@ -572,7 +572,7 @@ public partial class Service : System.Web.Services.WebService
             }
         }
 
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeInParam("@diary_date",SqlDbType.DateTime,20,transdate)
                                };
@@ -581,7 +581,7 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunSql(strsql, prams, ref dataset, false);
+            DB.RunSql(strsql, parameters, ref dataset, false);
             if (dataset == null || dataset.Tables.Count == 0)
             {
                 retStr = "数据库错误" ;
@@ -715,13 +715,13 @@ public partial class Service : System.Web.Services.WebService
             whereStr = whereStr + " and emp_addrter like '%" + cellphone.Replace("'", "''") + "%'";
         }
         
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@where",SqlDbType.VarChar,200,whereStr)
                                };
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_mstr_select", prams, ref dataset, false);
+            DB.RunProc("h_emp_mstr_select", parameters, ref dataset, false);
             DataTable dtTable = dataset.Tables[0];
             if (dtTable.Rows.Count > 0)
             {
@@ -763,11 +763,11 @@ public partial class Service : System.Web.Services.WebService
             Database DB = new Database();
             DB.Type = "11";
             string str = @"update sys_org_person set fd_password ='RESET_PASSWORD_HASH' ,fd_init_password='RESET_INIT_PASSWORD' where  fd_login_name = @emp_id ";
-            SqlParameter[] prams ={
+            SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, empid)
                 };
             DataTable dataset = new System.Data.DataTable();
-            DB.RunSql(str, prams);
+            DB.RunSql(str, parameters);
             DB.Close();
             Dictionary<string, object> keyDict = new Dictionary<string, object>();
             keyDict.Add("emp", "重置成功!");
