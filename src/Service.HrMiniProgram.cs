@@ -30,12 +30,12 @@ public partial class Service : System.Web.Services.WebService
                 DB.MakeInParam("@phone", SqlDbType.VarChar, 50, phone),
                 DB.MakeInParam("@VerificationCode", SqlDbType.VarChar, 50, VerificationCode) 
             };
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
  
             try
             {
-                dataset = DB.RunSql(str, parameters);
-                if (dataset == null || dataset.Rows.Count <= 0)
+                dtTable = DB.RunSql(str, parameters);
+                if (dtTable == null || dtTable.Rows.Count <= 0)
                 {
                     throw new Exception("无效的验证码(失效或已被使用)");
                 }
@@ -154,13 +154,13 @@ public partial class Service : System.Web.Services.WebService
                            ORDER BY 
 	                           all_id DESC ";
 
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
             try
             {
                 SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, "%"+emp_id+"%")
                 };
-                dataset = DB.RunSql(str, parameters);
+                dtTable = DB.RunSql(str, parameters);
                 
             }
             catch (Exception err)
@@ -168,7 +168,7 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(err.Message);
             }
 
-            if (dataset.Rows.Count == 0)
+            if (dtTable.Rows.Count == 0)
             {
                 throw new Exception("未找到对应人员,请核对工号");
             }
@@ -176,8 +176,8 @@ public partial class Service : System.Web.Services.WebService
             DB.Close();
             
             result<object> result = new result<object>();
-            result.data = Serialize(dataset);
-            result.count = dataset.Rows.Count;
+            result.data = Serialize(dtTable);
+            result.count = dtTable.Rows.Count;
             result.msg = "查询成功";
             result.code = 200;
             return JsonConvert.SerializeObject(result);
@@ -242,13 +242,13 @@ public partial class Service : System.Web.Services.WebService
             string str = @"SELECT dbo.GetYearAll ( @emp_id ,getdate()) - dbo.GetYearLeave ( @emp_id ,8,getdate()) AS yearhours,
 	                    cast(isnull( [dbo].[GetTxHour] ( @emp_id, '14', getdate(), 1 ), 0 ) - isnull( [dbo].[GetTxHour] ( @emp_id, '14', getdate(), 2 ), 0 ) AS FLOAT) AS monthhours ";
 
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
             try
             {
                 SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id)
                 };
-                dataset = DB.RunSql(str, parameters);
+                dtTable = DB.RunSql(str, parameters);
 
             }
             catch (Exception err)
@@ -256,14 +256,14 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(err.Message);
             }
 
-            if (dataset.Rows.Count == 0)
+            if (dtTable.Rows.Count == 0)
             {
                 throw new Exception("未找到对应人员,请核对工号");
             }
             DB.Close();
             result<object> result = new result<object>();
-            result.data = Serialize(dataset);
-            result.count = dataset.Rows.Count;
+            result.data = Serialize(dtTable);
+            result.count = dtTable.Rows.Count;
             result.msg = "查询成功";
             result.code = 200;
             return JsonConvert.SerializeObject(result);
@@ -766,7 +766,7 @@ public partial class Service : System.Web.Services.WebService
             SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, empid)
                 };
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
             DB.RunSql(str, parameters);
             DB.Close();
             Dictionary<string, object> keyDict = new Dictionary<string, object>();
