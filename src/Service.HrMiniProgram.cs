@@ -759,7 +759,7 @@ public partial class Service : System.Web.Services.WebService
     {
 
         try{
-            string ip = getIp()as string;
+            string ip = getIp();
             Database DB = new Database();
             DB.Type = "11";
             string str = @"update sys_org_person set fd_password ='RESET_PASSWORD_HASH' ,fd_init_password='RESET_INIT_PASSWORD' where  fd_login_name = @emp_id ";
