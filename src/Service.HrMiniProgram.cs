@@ -810,13 +810,13 @@ public partial class Service : System.Web.Services.WebService
             RESTDict.Add("NOTE3","");
             keyDict.Add("I_BNAME", id);
             keyDict.Add("IS_REQ", RESTDict);
-            string BDICTSTX = JsonConvert.SerializeObject(keyDict);
+            string postParams = JsonConvert.SerializeObject(keyDict);
             string strURL = "http://192.168.130.80:50000/RESTAdapter/800/OA/ZACCOUNT";
             Dictionary<string, string> headers = new Dictionary<string, string>();
             headers.Add("user", SAPUSER);
             headers.Add("password", SAPPASSWORD);
 
-            string retStr = webhttprespone.PostWebRequest(strURL, BDICTSTX, Encoding.GetEncoding("utf-8"),headers);
+            string retStr = webhttprespone.PostWebRequest(strURL, postParams, Encoding.GetEncoding("utf-8"),headers);
             if (!retStr.StartsWith("{"))
             {
                 throw new Exception("SAP返回的信息:" + retStr);
@@ -832,7 +832,7 @@ public partial class Service : System.Web.Services.WebService
             result<object> result = new result<object>();
             result.data = jsonRet["ES_RET"];
             result.code = 200;
-            result.msg = "解锁成功" + BDICTSTX;
+            result.msg = "解锁成功" + postParams;
             return JsonConvert.SerializeObject(result);
 
         }
