@@ -544,8 +544,8 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(ex.Message);
             }
             string receiver = dt.Rows[0]["emp_addrter"].ToString();
-            string context = "【ixrevo】考勤小程序验证码为:" + randomNumber + ",使用一次后失效请妥善保存。";
-            SendMessage(receiver, context);
+            string content = "【ixrevo】考勤小程序验证码为:" + randomNumber + ",使用一次后失效请妥善保存。";
+            SendMessage(receiver, content);
             db.Close();
             result<object> resultData = new result<object>();
             resultData.data = "";
@@ -792,8 +792,8 @@ public partial class Service : System.Web.Services.WebService
             {
                 throw new Exception(ex.Message);
             }
-            string context = "【ixrevo】OA重置密码验证码为:" + randomNumber + ",使用一次后或五分钟后失效请妥善保存。";
-            SendMessage(receiver, context);
+            string content = "【ixrevo】OA重置密码验证码为:" + randomNumber + ",使用一次后或五分钟后失效请妥善保存。";
+            SendMessage(receiver, content);
             db.Close();
             result<object> resultData = new result<object>();
             resultData.count = dt.Rows.Count;
