@@ -552,16 +552,14 @@ public partial class Service : System.Web.Services.WebService
             resultData.count = dt.Rows.Count;
             resultData.msg = "已发送验证码";
             resultData.code = 200;
-            string data = Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
-            return data;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
         }
         catch (Exception ex)
         {
             result<object> errorData = new result<object>();
             errorData.code = 400;
             errorData.msg = ex.Message.ToString() + "请检查输入内容";
-            string data2 = Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
-            return data2;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
         }
 
     }
@@ -661,16 +659,14 @@ public partial class Service : System.Web.Services.WebService
             resultData.count = dt.Rows.Count;
             resultData.msg = "修改成功";
             resultData.code = 200;
-            string data = Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
-            return data;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
         }
         catch (Exception ex)
         {
             result<object> errorData = new result<object>();
             errorData.code = 400;
             errorData.msg = ex.Message.ToString() + "请检查输入内容";
-            string data2 = Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
-            return data2;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
         }
 
     }

@@ -97,8 +97,7 @@ public partial class Service : System.Web.Services.WebService
                 mydata.data = responeJobj;
                 mydata.code = 200;
                 mydata.msg = "签收成功";
-                string stateData = JsonConvert.SerializeObject(mydata);
-                return stateData;
+                return JsonConvert.SerializeObject(mydata);
             }
         }
         catch (Exception ex)
@@ -107,8 +106,7 @@ public partial class Service : System.Web.Services.WebService
             myerr.code = 400;
             myerr.data = ex.Message;
             myerr.msg = "签收失败,请检查输入内容或通知相关人员";
-            string resData = JsonConvert.SerializeObject(myerr);
-            return resData;
+            return JsonConvert.SerializeObject(myerr);
         }
     }
     #endregion
