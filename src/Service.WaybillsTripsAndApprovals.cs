@@ -428,7 +428,7 @@ public partial class Service : System.Web.Services.WebService
 
 
     #region<<获取登陆账号>>
-    public string GetLogicName(string ltpaToken)
+    public string GetLoginName(string ltpaToken)
     {
         byte[] bt = Convert.FromBase64String(ltpaToken);
         int len = bt.Length;
@@ -450,7 +450,7 @@ public partial class Service : System.Web.Services.WebService
         myConn.Type = "87";
         try
         {
-            var approvalUserId = GetLogicName(ltpaToken);
+            var approvalUserId = GetLoginName(ltpaToken);
             //审批人姓名
             var dt1 = new DataTable();
             var dt2 = new DataTable();
