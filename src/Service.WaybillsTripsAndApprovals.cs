@@ -39,7 +39,7 @@ public partial class Service : System.Web.Services.WebService
             string responeJson = "";
             JObject responeJobj = new JObject();
             //字段封装
-            Dictionary<string, object> DicEncryptText = new Dictionary<string, object>();
+            Dictionary<string, object> DicRequest = new Dictionary<string, object>();
             //请求key
             Dictionary<string, string> DicReqKey = new Dictionary<string, string>();
             DicReqKey.Add("REQKEYID", "");  //请求编号
@@ -57,15 +57,15 @@ public partial class Service : System.Web.Services.WebService
             List<Dictionary<string, string>> DicitemList = new List<Dictionary<string, string>>();  //对应请求数据列表
             DicitemList.Add(DicitemData);
             DicItem.Add("item", DicitemList);
-            DicEncryptText.Add("IT_DATA", DicItem);  //对应请求数据集合
-            DicEncryptText.Add("IS_REQ", DicReqKey);     //请求KEY
+            DicRequest.Add("IT_DATA", DicItem);  //对应请求数据集合
+            DicRequest.Add("IS_REQ", DicReqKey);     //请求KEY
             // 字段转换json
-            string encryptText = JsonConvert.SerializeObject(DicEncryptText);
+            string requestJson = JsonConvert.SerializeObject(DicRequest);
             try
             {
                 webhttprespone.ContentType = "application/json;charset=UTF-8";      //可防止中文内容乱码问题
                 webhttprespone.header.Add("Authorization", "Basic " + authstr);
-                responeJson = webhttprespone.PostWebRequest(url, encryptText, Encoding.UTF8);
+                responeJson = webhttprespone.PostWebRequest(url, requestJson, Encoding.UTF8);
                 responeJobj = (JObject)JsonConvert.DeserializeObject(responeJson);
             }
             catch (Exception ex)
@@ -166,9 +166,9 @@ public partial class Service : System.Web.Services.WebService
             string url = System.Configuration.ConfigurationManager.AppSettings["TripModifyUrl"] ?? "https://xlz.easyfees.cn/fcopen/fcoutapi/FCAPPLY_OUTAPI_TripModify";
             string responeJson = "";
             JObject responeJobj = new JObject();
-            string encryptText = JsonConvert.SerializeObject(ReqObj);
+            string requestJson = JsonConvert.SerializeObject(ReqObj);
             webhttprespone.ContentType = "application/json;charset=UTF-8";      //可防止中文内容乱码问题
-            responeJson = webhttprespone.PostWebRequest(url, encryptText, Encoding.UTF8);
+            responeJson = webhttprespone.PostWebRequest(url, requestJson, Encoding.UTF8);
             if (!responeJson.StartsWith("{"))
             {
                 //费控平台返回的错误提示
@@ -382,11 +382,11 @@ public partial class Service : System.Web.Services.WebService
             string url = string.Format("http://mes.partner.example:30080/prod-api/third/oa/push/addBusinessTrip");
             string responeJson = "";
             JObject responeJobj = new JObject();
-            string encryptText = JsonConvert.SerializeObject(data);
+            string requestJson = JsonConvert.SerializeObject(data);
             webhttprespone.ContentType = "application/json;charset=UTF-8";      //可防止中文内容乱码问题
             //增加token
             webhttprespone.header.Add("token", "YOUR_API_TOKEN");
-            responeJson = webhttprespone.PostWebRequest(url, encryptText, Encoding.UTF8);
+            responeJson = webhttprespone.PostWebRequest(url, requestJson, Encoding.UTF8);
             if (!responeJson.StartsWith("{"))
             {
                 //合作方接口返回的错误提示
@@ -484,9 +484,9 @@ public partial class Service : System.Web.Services.WebService
             string json = "";
             JObject jObj = new JObject();
             //转换为字符串
-            string encryptText = JsonConvert.SerializeObject(jArray);
+            string requestJson = JsonConvert.SerializeObject(jArray);
             webhttprespone.ContentType = "application/json;charset=UTF-8";      //可防止中文内容乱码问题
-            json = webhttprespone.PostWebRequest(url, encryptText, Encoding.UTF8);
+            json = webhttprespone.PostWebRequest(url, requestJson, Encoding.UTF8);
             if (!json.StartsWith("{"))
             {
                 //其他非APP返回的错误提示
@@ -560,9 +560,9 @@ public partial class Service : System.Web.Services.WebService
             string json = "";
             JObject jObj = new JObject();
             //转换为字符串
-            string encryptText = JsonConvert.SerializeObject(jArray);
+            string requestJson = JsonConvert.SerializeObject(jArray);
             webhttprespone.ContentType = "application/json;charset=UTF-8";      //可防止中文内容乱码问题
-            json = webhttprespone.PostWebRequest(url, encryptText, Encoding.UTF8);
+            json = webhttprespone.PostWebRequest(url, requestJson, Encoding.UTF8);
             if (!json.StartsWith("{"))
             {
                 //其他非APP返回的错误提示
