@@ -652,8 +652,8 @@ public partial class Service : System.Web.Services.WebService
         {
 
             string path = ResourceRoot + @"WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
-            string fullpatch = ResolveUnderBase(path, Name + ".jpg");
-            File.Delete(fullpatch);
+            string fullpath = ResolveUnderBase(path, Name + ".jpg");
+            File.Delete(fullpath);
             result<object> re = new result<object>();
             re.msg = "删除成功";
             result = JsonConvert.SerializeObject(re);
@@ -679,8 +679,8 @@ public partial class Service : System.Web.Services.WebService
         {
 
             checkAuthorization();
-            string fullpatch = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
-            File.Delete(fullpatch);
+            string fullpath = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
+            File.Delete(fullpath);
             result<object> re = new result<object>();
             re.msg = "删除成功";
             return JsonConvert.SerializeObject(re);
