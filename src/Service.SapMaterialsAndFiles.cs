@@ -205,13 +205,13 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "SAP查询物料为大数据同步的数据会存在延迟字符串空格内容会被清除,参数为json字符串,ZGGXH:规格型号,MAKTX:物料描述,MATNR:物料编码,WERKS:工厂(1010为星河工厂)")]
     public string searchMaterial(string searchParams)
     {
-        string strNum = "";
+        string whereStr = "";
         string resultstr = "";
         try
         {
             getIp();
             //allparameter参数赋值
-            strNum = "1=1 ";
+            whereStr = "1=1 ";
             if (searchParams.Length == 0)
             {
                 throw new Exception("请输入相关的查询条件");
@@ -228,28 +228,28 @@ public partial class Service : System.Web.Services.WebService
                         case "ZGGXH":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += " and  ZGGXH = @ZGGXH ";
+                                whereStr += " and  ZGGXH = @ZGGXH ";
                                 parameters.Add(new SqlParameter("@ZGGXH", task.Value.ToString()));
                             }
                             break;
                         case "MAKTX":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and MAKTX = @MAKTX ";
+                                whereStr += "and MAKTX = @MAKTX ";
                                 parameters.Add(new SqlParameter("@MAKTX", task.Value.ToString()));
                             }
                             break;
                         case "MATNR":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and  MATNR = @MATNR ";
+                                whereStr += "and  MATNR = @MATNR ";
                                 parameters.Add(new SqlParameter("@MATNR", task.Value.ToString()));
                             }
                             break;
                         case "WERKS":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and  WERKS = @WERKS ";
+                                whereStr += "and  WERKS = @WERKS ";
                                 parameters.Add(new SqlParameter("@WERKS", task.Value.ToString()));
                             }
                             break;
@@ -259,7 +259,7 @@ public partial class Service : System.Web.Services.WebService
             }
             //连接数据库
             autoLinkDataBase.Database db = new autoLinkDataBase.Database { Type = "87" };
-            string sql = string.Format(@"select * from sap_Material  where  {0} ", strNum);
+            string sql = string.Format(@"select * from sap_Material  where  {0} ", whereStr);
             DataTable dt = new DataTable();
             dt = db.RunSql(sql, parameters.ToArray());
             db.Close();
