@@ -57,11 +57,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + ",请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -104,11 +104,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + ",请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -138,11 +138,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容";
+            re.msg = ex.Message.ToString() + "请检查输入内容";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -185,12 +185,12 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.data =d.Message;
-            re.msg = d.Message;
+            re.data =ex.Message;
+            re.msg = ex.Message;
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -270,11 +270,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容";
+            re.msg = ex.Message.ToString() + "请检查输入内容";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -354,11 +354,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "创建成功"+ postParams;
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
@@ -445,11 +445,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "查询成功" + postParams;
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
@@ -479,11 +479,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "更新成功";
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -511,11 +511,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -537,11 +537,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
         
@@ -582,11 +582,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -629,11 +629,11 @@ public partial class Service : System.Web.Services.WebService
             HttpContext.Current.Response.ContentType = webhttprespone.getMineType(reg.Match(fullname).Groups[1].Value.ToLower());
             HttpContext.Current.Response.AppendHeader("Content-Disposition", "attachment;filename=" + HttpUtility.UrlEncode(fileinfo.Name, Encoding.UTF8));
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             HttpContext.Current.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
             HttpContext.Current.Response.ContentType = "application/json; charset=utf-8";
             HttpContext.Current.Response.Write(JsonConvert.SerializeObject(re));
@@ -658,12 +658,12 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "删除成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
 
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -685,12 +685,12 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "删除成功";
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
 
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
