@@ -36,24 +36,24 @@ public partial class Service : System.Web.Services.WebService
             jo.Add("approvalTime", approvalTime);
             jo.Add("approvalUserName", approvalUserName);
             ja.Add(jo);
-            string url2 = string.Format(@"http://172.30.16.56:3080/giftRecord/getApprovalProgressFromOa");
-            string result2 = "";
-            JObject jsonResult3 = new JObject();
-            string jsonTask2 = JsonConvert.SerializeObject(ja);
+            string url = string.Format(@"http://172.30.16.56:3080/giftRecord/getApprovalProgressFromOa");
+            string json = "";
+            JObject jObj = new JObject();
+            string postParams = JsonConvert.SerializeObject(ja);
             webhttprespone.ContentType = "application/json;charset=UTF-8";
-            result2 = webhttprespone.PostWebRequest(url2, jsonTask2, Encoding.UTF8);
-            if (!result2.StartsWith("{"))
+            json = webhttprespone.PostWebRequest(url, postParams, Encoding.UTF8);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception(result2.ToString());
+                throw new Exception(json.ToString());
             }
-            jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (!jsonResult3["code"].ToString().Equals("200"))
+            jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (!jObj["code"].ToString().Equals("200"))
             {
-                throw new Exception("燧弘接口返回的错误:" + jsonResult3["message"].ToString());
+                throw new Exception("燧弘接口返回的错误:" + jObj["message"].ToString());
             }
             result<object> re = new result<object>();
             re.msg = "下发成功";
-            re.data = result2;
+            re.data = json;
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
@@ -83,24 +83,24 @@ public partial class Service : System.Web.Services.WebService
             jo.Add("approvalId", approvalId);
             jo.Add("approvalType", approvalType);
             ja.Add(jo);
-            string url2 = System.Configuration.ConfigurationManager.AppSettings["CostCenterStatusUrl"] ?? "https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus";
-            string result2 = "";
-            JObject jsonResult3 = new JObject();
-            string jsonTask2 = JsonConvert.SerializeObject(ja);
+            string url = System.Configuration.ConfigurationManager.AppSettings["CostCenterStatusUrl"] ?? "https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus";
+            string json = "";
+            JObject jObj = new JObject();
+            string postParams = JsonConvert.SerializeObject(ja);
             webhttprespone.ContentType = "application/json;charset=UTF-8";
-            result2 = webhttprespone.PostWebRequest(url2, jsonTask2, Encoding.UTF8);
-            if (!result2.StartsWith("{"))
+            json = webhttprespone.PostWebRequest(url, postParams, Encoding.UTF8);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception(result2.ToString());
+                throw new Exception(json.ToString());
             }
-            jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (!jsonResult3["code"].ToString().Equals("200"))
+            jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (!jObj["code"].ToString().Equals("200"))
             {
-                throw new Exception("快舟接口返回的错误:" + jsonResult3["msg"].ToString());
+                throw new Exception("快舟接口返回的错误:" + jObj["msg"].ToString());
             }
             result<object> re = new result<object>();
             re.msg = "操作成功";
-            re.data = result2;
+            re.data = json;
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
@@ -169,18 +169,18 @@ public partial class Service : System.Web.Services.WebService
             heads.Add("user", "OA");
             heads.Add("password", "<SAP_PASSWORD>");
 
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["ES_RATE"];
+            re.data = jObj["ES_RATE"];
             re.msg = "查询成功";
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
@@ -339,18 +339,18 @@ public partial class Service : System.Web.Services.WebService
                 heads["user"] = "Test";
                 heads["password"] = "<SAP_TEST_PASSWORD>";
             }
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["ES_RET"];
+            re.data = jObj["ES_RET"];
             re.msg = "创建成功"+ postParams;
             return JsonConvert.SerializeObject(re);
         }
@@ -430,18 +430,18 @@ public partial class Service : System.Web.Services.WebService
                 heads["user"] = "Test";
                 heads["password"] = "<SAP_TEST_PASSWORD>";
             }
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["IT_DATA"];
+            re.data = jObj["IT_DATA"];
             re.msg = "查询成功" + postParams;
             return JsonConvert.SerializeObject(re);
         }
