@@ -25,17 +25,17 @@ public partial class Service : System.Web.Services.WebService
             Database DB = new Database();
             string str = "select *  from VerificationCode where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode and [use] is null and emp_VerificationCodeDate > DATEADD(MINUTE, -5, GETDATE())";
             DB.Type = "19";
-            SqlParameter[] prams = {
+            SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id),
                 DB.MakeInParam("@phone", SqlDbType.VarChar, 50, phone),
                 DB.MakeInParam("@VerificationCode", SqlDbType.VarChar, 50, VerificationCode) 
             };
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
  
             try
             {
-                dataset = DB.RunSql(str, prams);
-                if (dataset == null || dataset.Rows.Count <= 0)
+                dtTable = DB.RunSql(str, parameters);
+                if (dtTable == null || dtTable.Rows.Count <= 0)
                 {
                     throw new Exception("无效的验证码(失效或已被使用)");
                 }
@@ -51,12 +51,12 @@ public partial class Service : System.Web.Services.WebService
             
             str = "update VerificationCode set [use] = 'Y'  where emp_id = @emp_id and phone = @phone and emp_VerificationCode = @VerificationCode";
             try{
-                SqlParameter[] prams2 = {
+                SqlParameter[] parameters2 = {
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id),
                     DB.MakeInParam("@phone", SqlDbType.VarChar, 50, phone),
                     DB.MakeInParam("@VerificationCode", SqlDbType.VarChar, 50, VerificationCode) 
                 };
-                DB.RunSql(str, prams2, false);
+                DB.RunSql(str, parameters2, false);
 
             }
             catch (Exception err2)
@@ -154,13 +154,13 @@ public partial class Service : System.Web.Services.WebService
                            ORDER BY 
 	                           all_id DESC ";
 
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
             try
             {
-                SqlParameter[] prams ={
+                SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, "%"+emp_id+"%")
                 };
-                dataset = DB.RunSql(str, prams);
+                dtTable = DB.RunSql(str, parameters);
                 
             }
             catch (Exception err)
@@ -168,7 +168,7 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(err.Message);
             }
 
-            if (dataset.Rows.Count == 0)
+            if (dtTable.Rows.Count == 0)
             {
                 throw new Exception("未找到对应人员,请核对工号");
             }
@@ -176,8 +176,8 @@ public partial class Service : System.Web.Services.WebService
             DB.Close();
             
             result<object> result = new result<object>();
-            result.data = Serialize(dataset);
-            result.count = dataset.Rows.Count;
+            result.data = Serialize(dtTable);
+            result.count = dtTable.Rows.Count;
             result.msg = "查询成功";
             result.code = 200;
             return JsonConvert.SerializeObject(result);
@@ -242,13 +242,13 @@ public partial class Service : System.Web.Services.WebService
             string str = @"SELECT dbo.GetYearAll ( @emp_id ,getdate()) - dbo.GetYearLeave ( @emp_id ,8,getdate()) AS yearhours,
 	                    cast(isnull( [dbo].[GetTxHour] ( @emp_id, '14', getdate(), 1 ), 0 ) - isnull( [dbo].[GetTxHour] ( @emp_id, '14', getdate(), 2 ), 0 ) AS FLOAT) AS monthhours ";
 
-            DataTable dataset = new System.Data.DataTable();
+            DataTable dtTable = new System.Data.DataTable();
             try
             {
-                SqlParameter[] prams ={
+                SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, emp_id)
                 };
-                dataset = DB.RunSql(str, prams);
+                dtTable = DB.RunSql(str, parameters);
 
             }
             catch (Exception err)
@@ -256,14 +256,14 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(err.Message);
             }
 
-            if (dataset.Rows.Count == 0)
+            if (dtTable.Rows.Count == 0)
             {
                 throw new Exception("未找到对应人员,请核对工号");
             }
             DB.Close();
             result<object> result = new result<object>();
-            result.data = Serialize(dataset);
-            result.count = dataset.Rows.Count;
+            result.data = Serialize(dtTable);
+            result.count = dtTable.Rows.Count;
             result.msg = "查询成功";
             result.code = 200;
             return JsonConvert.SerializeObject(result);
@@ -326,15 +326,15 @@ public partial class Service : System.Web.Services.WebService
         {
             DB.Type = "hy";
         }
-        SqlParameter[] prams = {DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
+        SqlParameter[] parameters = {DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                     DB.MakeOutParam("@result", SqlDbType.Int, 4)};
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_password_select", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_password_select", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在";
-            else if (prams[1].Value.ToString() == "-2")
+            else if (parameters[1].Value.ToString() == "-2")
                 retStr = "数据库运行出错";
             else
             {
@@ -412,7 +412,7 @@ public partial class Service : System.Web.Services.WebService
         {
             DB.Type = "hy";
         }
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeOutParam("@result", SqlDbType.Int, 4),
                 DB.MakeInParam("@emp_pass",SqlDbType.Char,32,emp_pass)
@@ -420,10 +420,10 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_password_update", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_password_update", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在";
-            else if (prams[1].Value.ToString() == "-2")
+            else if (parameters[1].Value.ToString() == "-2")
                 retStr = "数据库运行出错";
         }
         catch (Exception esql)
@@ -503,7 +503,7 @@ public partial class Service : System.Web.Services.WebService
             DB.Type = "hy";
         }
         
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeOutParam("@result", SqlDbType.Int, 4),
                 DB.MakeInParam("@waged_mon",SqlDbType.Char,20,waged_mon)
@@ -511,8 +511,8 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_wage_select", prams, ref dataset, false);
-            if (prams[1].Value.ToString() == "-1")
+            DB.RunProc("h_emp_wage_select", parameters, ref dataset, false);
+            if (parameters[1].Value.ToString() == "-1")
                 retStr = "工号不存在或者密码没改";
             else
             {
@@ -572,7 +572,7 @@ public partial class Service : System.Web.Services.WebService
             }
         }
 
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@emp_id",SqlDbType.Char,12,emp_id),
                 DB.MakeInParam("@diary_date",SqlDbType.DateTime,20,transdate)
                                };
@@ -581,7 +581,7 @@ public partial class Service : System.Web.Services.WebService
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunSql(strsql, prams, ref dataset, false);
+            DB.RunSql(strsql, parameters, ref dataset, false);
             if (dataset == null || dataset.Tables.Count == 0)
             {
                 retStr = "数据库错误" ;
@@ -715,13 +715,13 @@ public partial class Service : System.Web.Services.WebService
             whereStr = whereStr + " and emp_addrter like '%" + cellphone.Replace("'", "''") + "%'";
         }
         
-        SqlParameter[] prams = {
+        SqlParameter[] parameters = {
                 DB.MakeInParam("@where",SqlDbType.VarChar,200,whereStr)
                                };
         DataSet dataset = new DataSet();
         try
         {
-            DB.RunProc("h_emp_mstr_select", prams, ref dataset, false);
+            DB.RunProc("h_emp_mstr_select", parameters, ref dataset, false);
             DataTable dtTable = dataset.Tables[0];
             if (dtTable.Rows.Count > 0)
             {
@@ -759,15 +759,15 @@ public partial class Service : System.Web.Services.WebService
     {
 
         try{
-            string ip = getIp()as string;
+            string ip = getIp();
             Database DB = new Database();
             DB.Type = "11";
             string str = @"update sys_org_person set fd_password ='RESET_PASSWORD_HASH' ,fd_init_password='RESET_INIT_PASSWORD' where  fd_login_name = @emp_id ";
-            SqlParameter[] prams ={
+            SqlParameter[] parameters ={
                     DB.MakeInParam("@emp_id", SqlDbType.VarChar, 50, empid)
                 };
-            DataTable dataset = new System.Data.DataTable();
-            DB.RunSql(str, prams);
+            DataTable dtTable = new System.Data.DataTable();
+            DB.RunSql(str, parameters);
             DB.Close();
             Dictionary<string, object> keyDict = new Dictionary<string, object>();
             keyDict.Add("emp", "重置成功!");
@@ -810,13 +810,13 @@ public partial class Service : System.Web.Services.WebService
             RESTDict.Add("NOTE3","");
             keyDict.Add("I_BNAME", id);
             keyDict.Add("IS_REQ", RESTDict);
-            string BDICTSTX = JsonConvert.SerializeObject(keyDict);
+            string postParams = JsonConvert.SerializeObject(keyDict);
             string strURL = "http://192.168.130.80:50000/RESTAdapter/800/OA/ZACCOUNT";
             Dictionary<string, string> headers = new Dictionary<string, string>();
             headers.Add("user", SAPUSER);
             headers.Add("password", SAPPASSWORD);
 
-            string retStr = webhttprespone.PostWebRequest(strURL, BDICTSTX, Encoding.GetEncoding("utf-8"),headers);
+            string retStr = webhttprespone.PostWebRequest(strURL, postParams, Encoding.GetEncoding("utf-8"),headers);
             if (!retStr.StartsWith("{"))
             {
                 throw new Exception("SAP返回的信息:" + retStr);
@@ -832,7 +832,7 @@ public partial class Service : System.Web.Services.WebService
             result<object> result = new result<object>();
             result.data = jsonRet["ES_RET"];
             result.code = 200;
-            result.msg = "解锁成功" + BDICTSTX;
+            result.msg = "解锁成功" + postParams;
             return JsonConvert.SerializeObject(result);
 
         }

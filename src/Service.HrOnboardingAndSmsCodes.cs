@@ -544,24 +544,22 @@ public partial class Service : System.Web.Services.WebService
                 throw new Exception(ex.Message);
             }
             string receiver = dt.Rows[0]["emp_addrter"].ToString();
-            string context = "【ixrevo】考勤小程序验证码为:" + randomNumber + ",使用一次后失效请妥善保存。";
-            SendMessage(receiver, context);
+            string content = "【ixrevo】考勤小程序验证码为:" + randomNumber + ",使用一次后失效请妥善保存。";
+            SendMessage(receiver, content);
             db.Close();
             result<object> resultData = new result<object>();
             resultData.data = "";
             resultData.count = dt.Rows.Count;
             resultData.msg = "已发送验证码";
             resultData.code = 200;
-            string data = Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
-            return data;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
         }
         catch (Exception ex)
         {
             result<object> errorData = new result<object>();
             errorData.code = 400;
             errorData.msg = ex.Message.ToString() + "请检查输入内容";
-            string data2 = Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
-            return data2;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
         }
 
     }
@@ -661,16 +659,14 @@ public partial class Service : System.Web.Services.WebService
             resultData.count = dt.Rows.Count;
             resultData.msg = "修改成功";
             resultData.code = 200;
-            string data = Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
-            return data;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(resultData);
         }
         catch (Exception ex)
         {
             result<object> errorData = new result<object>();
             errorData.code = 400;
             errorData.msg = ex.Message.ToString() + "请检查输入内容";
-            string data2 = Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
-            return data2;
+            return Newtonsoft.Json.JsonConvert.SerializeObject(errorData);
         }
 
     }
@@ -792,8 +788,8 @@ public partial class Service : System.Web.Services.WebService
             {
                 throw new Exception(ex.Message);
             }
-            string context = "【ixrevo】OA重置密码验证码为:" + randomNumber + ",使用一次后或五分钟后失效请妥善保存。";
-            SendMessage(receiver, context);
+            string content = "【ixrevo】OA重置密码验证码为:" + randomNumber + ",使用一次后或五分钟后失效请妥善保存。";
+            SendMessage(receiver, content);
             db.Close();
             result<object> resultData = new result<object>();
             resultData.count = dt.Rows.Count;

@@ -36,32 +36,32 @@ public partial class Service : System.Web.Services.WebService
             jo.Add("approvalTime", approvalTime);
             jo.Add("approvalUserName", approvalUserName);
             ja.Add(jo);
-            string url2 = string.Format(@"http://172.30.16.56:3080/giftRecord/getApprovalProgressFromOa");
-            string result2 = "";
-            JObject jsonResult3 = new JObject();
-            string jsonTask2 = JsonConvert.SerializeObject(ja);
+            string url = string.Format(@"http://172.30.16.56:3080/giftRecord/getApprovalProgressFromOa");
+            string json = "";
+            JObject jObj = new JObject();
+            string postParams = JsonConvert.SerializeObject(ja);
             webhttprespone.ContentType = "application/json;charset=UTF-8";
-            result2 = webhttprespone.PostWebRequest(url2, jsonTask2, Encoding.UTF8);
-            if (!result2.StartsWith("{"))
+            json = webhttprespone.PostWebRequest(url, postParams, Encoding.UTF8);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception(result2.ToString());
+                throw new Exception(json.ToString());
             }
-            jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (!jsonResult3["code"].ToString().Equals("200"))
+            jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (!jObj["code"].ToString().Equals("200"))
             {
-                throw new Exception("燧弘接口返回的错误:" + jsonResult3["message"].ToString());
+                throw new Exception("燧弘接口返回的错误:" + jObj["message"].ToString());
             }
             result<object> re = new result<object>();
             re.msg = "下发成功";
-            re.data = result2;
+            re.data = json;
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + ",请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -83,32 +83,32 @@ public partial class Service : System.Web.Services.WebService
             jo.Add("approvalId", approvalId);
             jo.Add("approvalType", approvalType);
             ja.Add(jo);
-            string url2 = System.Configuration.ConfigurationManager.AppSettings["CostCenterStatusUrl"] ?? "https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus";
-            string result2 = "";
-            JObject jsonResult3 = new JObject();
-            string jsonTask2 = JsonConvert.SerializeObject(ja);
+            string url = System.Configuration.ConfigurationManager.AppSettings["CostCenterStatusUrl"] ?? "https://costcenter-api.example/finance/pc/costCenter/updateCostCenterStatus";
+            string json = "";
+            JObject jObj = new JObject();
+            string postParams = JsonConvert.SerializeObject(ja);
             webhttprespone.ContentType = "application/json;charset=UTF-8";
-            result2 = webhttprespone.PostWebRequest(url2, jsonTask2, Encoding.UTF8);
-            if (!result2.StartsWith("{"))
+            json = webhttprespone.PostWebRequest(url, postParams, Encoding.UTF8);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception(result2.ToString());
+                throw new Exception(json.ToString());
             }
-            jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (!jsonResult3["code"].ToString().Equals("200"))
+            jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (!jObj["code"].ToString().Equals("200"))
             {
-                throw new Exception("快舟接口返回的错误:" + jsonResult3["msg"].ToString());
+                throw new Exception("快舟接口返回的错误:" + jObj["msg"].ToString());
             }
             result<object> re = new result<object>();
             re.msg = "操作成功";
-            re.data = result2;
+            re.data = json;
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + ",请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -138,11 +138,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容";
+            re.msg = ex.Message.ToString() + "请检查输入内容";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -169,28 +169,28 @@ public partial class Service : System.Web.Services.WebService
             heads.Add("user", "OA");
             heads.Add("password", "<SAP_PASSWORD>");
 
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["ES_RATE"];
+            re.data = jObj["ES_RATE"];
             re.msg = "查询成功";
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.data =d.Message;
-            re.msg = d.Message;
+            re.data =ex.Message;
+            re.msg = ex.Message;
             resultstr = JsonConvert.SerializeObject(re);
         }
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
@@ -205,13 +205,13 @@ public partial class Service : System.Web.Services.WebService
     [WebMethod(Description = "SAP查询物料为大数据同步的数据会存在延迟字符串空格内容会被清除,参数为json字符串,ZGGXH:规格型号,MAKTX:物料描述,MATNR:物料编码,WERKS:工厂(1010为星河工厂)")]
     public string searchMaterial(string searchParams)
     {
-        string strNum = "";
+        string whereStr = "";
         string resultstr = "";
         try
         {
             getIp();
             //allparameter参数赋值
-            strNum = "1=1 ";
+            whereStr = "1=1 ";
             if (searchParams.Length == 0)
             {
                 throw new Exception("请输入相关的查询条件");
@@ -228,28 +228,28 @@ public partial class Service : System.Web.Services.WebService
                         case "ZGGXH":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += " and  ZGGXH = @ZGGXH ";
+                                whereStr += " and  ZGGXH = @ZGGXH ";
                                 parameters.Add(new SqlParameter("@ZGGXH", task.Value.ToString()));
                             }
                             break;
                         case "MAKTX":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and MAKTX = @MAKTX ";
+                                whereStr += "and MAKTX = @MAKTX ";
                                 parameters.Add(new SqlParameter("@MAKTX", task.Value.ToString()));
                             }
                             break;
                         case "MATNR":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and  MATNR = @MATNR ";
+                                whereStr += "and  MATNR = @MATNR ";
                                 parameters.Add(new SqlParameter("@MATNR", task.Value.ToString()));
                             }
                             break;
                         case "WERKS":
                             if (task.Value.ToString().Replace(" ", "").Length > 0)
                             {
-                                strNum += "and  WERKS = @WERKS ";
+                                whereStr += "and  WERKS = @WERKS ";
                                 parameters.Add(new SqlParameter("@WERKS", task.Value.ToString()));
                             }
                             break;
@@ -259,7 +259,7 @@ public partial class Service : System.Web.Services.WebService
             }
             //连接数据库
             autoLinkDataBase.Database db = new autoLinkDataBase.Database { Type = "87" };
-            string sql = string.Format(@"select * from sap_Material  where  {0} ", strNum);
+            string sql = string.Format(@"select * from sap_Material  where  {0} ", whereStr);
             DataTable dt = new DataTable();
             dt = db.RunSql(sql, parameters.ToArray());
             db.Close();
@@ -270,11 +270,11 @@ public partial class Service : System.Web.Services.WebService
             re.code = 200;
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容";
+            re.msg = ex.Message.ToString() + "请检查输入内容";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -339,26 +339,26 @@ public partial class Service : System.Web.Services.WebService
                 heads["user"] = "Test";
                 heads["password"] = "<SAP_TEST_PASSWORD>";
             }
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["ES_RET"];
+            re.data = jObj["ES_RET"];
             re.msg = "创建成功"+ postParams;
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
@@ -430,26 +430,26 @@ public partial class Service : System.Web.Services.WebService
                 heads["user"] = "Test";
                 heads["password"] = "<SAP_TEST_PASSWORD>";
             }
-            string result2 = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
-            if (!result2.StartsWith("{"))
+            string json = webhttprespone.PostWebRequest(url, postParams, Encoding.GetEncoding("utf-8"), heads);
+            if (!json.StartsWith("{"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
-            JObject jsonResult3 = (JObject)JsonConvert.DeserializeObject(result2);
-            if (jsonResult3["ES_RET"]["CODE"].ToString().Equals("E"))
+            JObject jObj = (JObject)JsonConvert.DeserializeObject(json);
+            if (jObj["ES_RET"]["CODE"].ToString().Equals("E"))
             {
-                throw new Exception("SAP返回的信息:" + result2.ToString());
+                throw new Exception("SAP返回的信息:" + json.ToString());
             }
             result<object> re = new result<object>();
-            re.data = jsonResult3["IT_DATA"];
+            re.data = jObj["IT_DATA"];
             re.msg = "查询成功" + postParams;
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
@@ -479,11 +479,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "更新成功";
             resultstr = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             resultstr = JsonConvert.SerializeObject(re);
         }
         return resultstr;
@@ -511,11 +511,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -537,11 +537,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
         
@@ -582,11 +582,11 @@ public partial class Service : System.Web.Services.WebService
             re.msg = "上传成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -629,11 +629,11 @@ public partial class Service : System.Web.Services.WebService
             HttpContext.Current.Response.ContentType = webhttprespone.getMimeType(reg.Match(fullname).Groups[1].Value.ToLower());
             HttpContext.Current.Response.AppendHeader("Content-Disposition", "attachment;filename=" + HttpUtility.UrlEncode(fileinfo.Name, Encoding.UTF8));
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查输入内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查输入内容或通知相关人员";
             HttpContext.Current.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
             HttpContext.Current.Response.ContentType = "application/json; charset=utf-8";
             HttpContext.Current.Response.Write(JsonConvert.SerializeObject(re));
@@ -652,18 +652,18 @@ public partial class Service : System.Web.Services.WebService
         {
 
             string path = ResourceRoot + @"WXuploadImg\" + DateTime.Now.ToString("yyyyMMdd");
-            string fullpatch = ResolveUnderBase(path, Name + ".jpg");
-            File.Delete(fullpatch);
+            string fullpath = ResolveUnderBase(path, Name + ".jpg");
+            File.Delete(fullpath);
             result<object> re = new result<object>();
             re.msg = "删除成功";
             result = JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
 
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查内容或通知相关人员";
             result = JsonConvert.SerializeObject(re);
         }
         return result;
@@ -679,18 +679,18 @@ public partial class Service : System.Web.Services.WebService
         {
 
             checkAuthorization();
-            string fullpatch = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
-            File.Delete(fullpatch);
+            string fullpath = ResolveUnderBase(ResourceRoot + @"WebErpFile\", ModuleFile);
+            File.Delete(fullpath);
             result<object> re = new result<object>();
             re.msg = "删除成功";
             return JsonConvert.SerializeObject(re);
         }
-        catch (Exception d)
+        catch (Exception ex)
         {
 
             result<object> re = new result<object>();
             re.code = 400;
-            re.msg = d.Message.ToString() + "请检查内容或通知相关人员";
+            re.msg = ex.Message.ToString() + "请检查内容或通知相关人员";
             return JsonConvert.SerializeObject(re);
         }
     }
