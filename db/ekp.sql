@@ -213,7 +213,7 @@ CREATE TABLE ekp_19107c9e09ea9a7c84a7 (
 )
 GO
 
--- ekp_API: the outside endpoints that Service.5.cs takes by program, company, plant and system (IsFormal): the Landezo MES
+-- ekp_API: the outside endpoints that Service.AssetsMroAndLeave.cs takes by program, company, plant and system (IsFormal): the Landezo MES
 -- (honqm15, honqm13) and SAP's REST adapter (INVENTORYQUERY, ASSETSCHANGE), with the account each is called with.
 CREATE TABLE ekp_API (
     ID int IDENTITY(1,1) PRIMARY KEY,
