@@ -263,7 +263,7 @@ public partial class Service : System.Web.Services.WebService
         return Convert.ToString(value).Replace("'", "''");
     }
 
-    public Dictionary<string, string> getinsertStr(string[] field, object[] vlues)
+    public Dictionary<string, string> getinsertStr(string[] field, object[] values)
     {
         Dictionary<string, string> d = new Dictionary<string, string> { };
         string fieldstr = "";
@@ -273,7 +273,7 @@ public partial class Service : System.Web.Services.WebService
         {
             fieldstr += ("[" + (s ?? "").Replace("]", "]]") + "],");
         }
-        foreach (var s in vlues)
+        foreach (var s in values)
         {
             valuesstr = valuesstr + "'" + SqlLiteral(s) + "',";
         }

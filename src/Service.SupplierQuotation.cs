@@ -326,7 +326,7 @@ public partial class Service : System.Web.Services.WebService
         {
             string sql = "";
             string res = "";
-            List<SqlParameter> prams = new List<SqlParameter>();
+            List<SqlParameter> parameters = new List<SqlParameter>();
             // 操作类型 OPtype  update delete insert
             // 表名     TABLE
             // 主键  ID
@@ -339,18 +339,18 @@ public partial class Service : System.Web.Services.WebService
                 switch (item["OPtype"].ToString())
                 {
                     case "insert":
-                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", string.Join(",", item["sqlfield"].ToString().Split(',').Select(SqlName)), string.Join(",", SqlList(item["sqlvalue"].ToString()).Select(v => SqlValue(v, prams))), SqlName(item["TABLE"].ToString()));
+                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", string.Join(",", item["sqlfield"].ToString().Split(',').Select(SqlName)), string.Join(",", SqlList(item["sqlvalue"].ToString()).Select(v => SqlValue(v, parameters))), SqlName(item["TABLE"].ToString()));
                         break;
                     case "update":
-                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", string.Join(",", SqlList(item["sqlfield"].ToString()).Select(f => SqlName(f.Substring(0, f.IndexOf('='))) + " = " + SqlValue(f.Substring(f.IndexOf('=') + 1), prams))), SqlName(item["TABLE"].ToString()), SqlValue(item["ID"].ToString(), prams));
+                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", string.Join(",", SqlList(item["sqlfield"].ToString()).Select(f => SqlName(f.Substring(0, f.IndexOf('='))) + " = " + SqlValue(f.Substring(f.IndexOf('=') + 1), parameters))), SqlName(item["TABLE"].ToString()), SqlValue(item["ID"].ToString(), parameters));
                         break;
                     case "delete":
-                        sql += string.Format("delete from {0} where  ID  in ({1}) ", SqlName(item["TABLE"].ToString()), string.Join(",", SqlList(item["list"].ToString()).Select(v => SqlValue(v, prams))));
+                        sql += string.Format("delete from {0} where  ID  in ({1}) ", SqlName(item["TABLE"].ToString()), string.Join(",", SqlList(item["list"].ToString()).Select(v => SqlValue(v, parameters))));
                         break;
                 }
             }
 
-            autoSql.RunSql(sql, ref res, prams.ToArray());
+            autoSql.RunSql(sql, ref res, parameters.ToArray());
             autoSql.Close();
 
             if (Regex.Match(res, "操作失败").Success)
@@ -590,12 +590,12 @@ public partial class Service : System.Web.Services.WebService
     /// <summary>
     /// 一个 SQL 常量（'文本'、N'文本'、数字、NULL）加为参数，返回参数名
     /// </summary>
-    private static string SqlValue(string literal, List<SqlParameter> prams)
+    private static string SqlValue(string literal, List<SqlParameter> parameters)
     {
         literal = literal.Trim();
         Match quoted = Regex.Match(literal, "^[Nn]?'(.*)'$", RegexOptions.Singleline);
         object value = quoted.Success ? quoted.Groups[1].Value.Replace("''", "'") : literal.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? (object)DBNull.Value : literal;
-        prams.Add(new SqlParameter("@p" + prams.Count, value));
-        return prams[prams.Count - 1].ParameterName;
+        parameters.Add(new SqlParameter("@p" + parameters.Count, value));
+        return parameters[parameters.Count - 1].ParameterName;
     }
 }
