@@ -28,7 +28,7 @@ public partial class Service : System.Web.Services.WebService
             throw new Exception("请检查json格式");
         }
         JObject ParmObj = (JObject)JsonConvert.DeserializeObject(data);
-        Dictionary<string, List<object>> reture_temp = new Dictionary<string, List<object>> { };
+        Dictionary<string, List<object>> return_temp = new Dictionary<string, List<object>> { };
         List<object> errItem = new List<object> { };
         List<object> SucItem = new List<object> { };
         JObjectToDic(ParmObj);
@@ -144,11 +144,11 @@ public partial class Service : System.Web.Services.WebService
                     jobj = jToken.ToObject<JObject>();
                     Dictionary<string, object> returnContent = new Dictionary<string, object> { };
 
-                    foreach (var jObject in jobj)
+                    foreach (var pair in jobj)
                     {
-                        if (jObject.Key != "CHSURE" && ((JObject)jToken)[jObject.Key].ToString().Trim() != "")
+                        if (pair.Key != "CHSURE" && ((JObject)jToken)[pair.Key].ToString().Trim() != "")
                         {
-                            returnContent.Add(jObject.Key, ((JObject)jToken)[jObject.Key]);
+                            returnContent.Add(pair.Key, ((JObject)jToken)[pair.Key]);
                         }
 
                     }
@@ -165,10 +165,10 @@ public partial class Service : System.Web.Services.WebService
 
                 };
                 string faileMsg = "";
-                foreach (var VARIABLE in map)
+                foreach (var entry in map)
                 {
 
-                    JToken v = VARIABLE.Value;
+                    JToken v = entry.Value;
                      hid = ((JObject)v)["HID"].ToString();
                      rid = ((JObject)v)["RID"].ToString();
 
@@ -227,26 +227,26 @@ public partial class Service : System.Web.Services.WebService
             {
                 throw new Exception("缺少关键数据结构:IT_DATA");
             }
-            reture_temp.Add("EData", errItem);
-            reture_temp.Add("SData", SucItem);
-            result<object> reture_obj = new result<dynamic>();
-            reture_obj.data = reture_temp;
-            reture_obj.count = i;
-            reture_obj.msg = "全部处理成功";
-            reture_obj.code = 200;
-            ret = JsonConvert.SerializeObject(reture_obj);
+            return_temp.Add("EData", errItem);
+            return_temp.Add("SData", SucItem);
+            result<object> return_obj = new result<dynamic>();
+            return_obj.data = return_temp;
+            return_obj.count = i;
+            return_obj.msg = "全部处理成功";
+            return_obj.code = 200;
+            ret = JsonConvert.SerializeObject(return_obj);
         }
 
         catch (Exception ex)
         {
-            result<object> reture_obj = new result<dynamic>();
-            reture_obj.code = 400;
-            reture_obj.count = i;
-            reture_temp.Add("EData", errItem);
-            reture_temp.Add("SData", SucItem);
-            reture_obj.data = reture_temp;
-            reture_obj.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
-            ret = JsonConvert.SerializeObject(reture_obj);
+            result<object> return_obj = new result<dynamic>();
+            return_obj.code = 400;
+            return_obj.count = i;
+            return_temp.Add("EData", errItem);
+            return_temp.Add("SData", SucItem);
+            return_obj.data = return_temp;
+            return_obj.msg = ex.Message.ToString() + ",请检查输入内容或通知相关人员";
+            ret = JsonConvert.SerializeObject(return_obj);
         }
         finally
         {
@@ -378,7 +378,7 @@ public partial class Service : System.Web.Services.WebService
         string jsonStr = "";
         bool IsSuccess = true;
         string resule = "";
-        Dictionary<string, object> resutDic = new Dictionary<string, object> { };
+        Dictionary<string, object> resultDic = new Dictionary<string, object> { };
         try
         {
             //接收post过来的json
@@ -389,7 +389,7 @@ public partial class Service : System.Web.Services.WebService
             jsonStr = Encoding.UTF8.GetString(buffers);
             Dictionary<string, object> jsonparms = JsonConvert.DeserializeObject(jsonStr, typeof(Dictionary<string, object>)) as Dictionary<string, object>;
 
-            resutDic.Add("Parms", jsonStr);
+            resultDic.Add("Parms", jsonStr);
 
             #endregion
 
@@ -406,12 +406,12 @@ public partial class Service : System.Web.Services.WebService
             string phone = "";
             string ch = "";
             string jx = "";
-            foreach (JObject test in jsonA)
+            foreach (JObject emp in jsonA)
             {
-                enp_name = test["enp_name"].ToString();
-                phone = test["phone"].ToString();
-                ch = test["CH"].ToString();
-                jx = test["JX"].ToString();
+                enp_name = emp["enp_name"].ToString();
+                phone = emp["phone"].ToString();
+                ch = emp["CH"].ToString();
+                jx = emp["JX"].ToString();
                 string[] param = { enp_name, ch, jx };
                 string body = string.Format(msg, param);
                 body = "【示例公司】  " + body;
@@ -431,15 +431,15 @@ public partial class Service : System.Web.Services.WebService
             IsSuccess = false;
             resule = ex.Message;
         }
-        resutDic.Add("IsSuccess", IsSuccess);
-        resutDic.Add("resule", resule);
+        resultDic.Add("IsSuccess", IsSuccess);
+        resultDic.Add("resule", resule);
 
-        string test1 = JsonConvert.SerializeObject(resutDic);
+        string returnStr = JsonConvert.SerializeObject(resultDic);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(test1);
+        Context.Response.Write(returnStr);
         Context.Response.End();
-        return test1;
+        return returnStr;
     }
     #endregion
     #region 获取MD5
@@ -584,18 +584,18 @@ public partial class Service : System.Web.Services.WebService
                 GetResult(endXmlStr);
             }
         }
-        Dictionary<string, object> sampleDic_hader = new Dictionary<string, object>();
+        Dictionary<string, object> sampleDic_header = new Dictionary<string, object>();
         Dictionary<string, object> sampleDic = new Dictionary<string, object>();
         string type1 = "E";
-        sampleDic_hader.Add("RETKEYID", "");
-        sampleDic_hader.Add("CODE", type1);//S E
-        sampleDic_hader.Add("MSG", code);
-        sampleDic_hader.Add("KEY1", "");
-        sampleDic_hader.Add("KEY2", "");
-        sampleDic_hader.Add("KEY3", "");
-        sampleDic_hader.Add("WERKS", "");
-        sampleDic_hader.Add("LGORT", "");
-        sampleDic.Add("ES_RET", sampleDic_hader);
+        sampleDic_header.Add("RETKEYID", "");
+        sampleDic_header.Add("CODE", type1);//S E
+        sampleDic_header.Add("MSG", code);
+        sampleDic_header.Add("KEY1", "");
+        sampleDic_header.Add("KEY2", "");
+        sampleDic_header.Add("KEY3", "");
+        sampleDic_header.Add("WERKS", "");
+        sampleDic_header.Add("LGORT", "");
+        sampleDic.Add("ES_RET", sampleDic_header);
 
         string returnStr = Newtonsoft.Json.JsonConvert.SerializeObject(sampleDic);
         Context.Response.Charset = "UTF-8";
@@ -772,7 +772,7 @@ public partial class Service : System.Web.Services.WebService
         item_dic2.Add("item", item_dic);
         sampleDic.Add("IT_DATA", item_dic2);
 
-        Dictionary<string, object> sampleDic_hader = new Dictionary<string, object>();
+        Dictionary<string, object> sampleDic_header = new Dictionary<string, object>();
         string type1 = "S";
         string code = "获取成功";
         if (mess.Length > 0)
@@ -780,15 +780,15 @@ public partial class Service : System.Web.Services.WebService
             type1 = "E";
             code = mess;
         }
-        sampleDic_hader.Add("RETKEYID", "");
-        sampleDic_hader.Add("CODE", type1);//S E
-        sampleDic_hader.Add("MSG", code);
-        sampleDic_hader.Add("KEY1", "");
-        sampleDic_hader.Add("KEY2", "");
-        sampleDic_hader.Add("KEY3", "");
-        sampleDic_hader.Add("WERKS", "");
-        sampleDic_hader.Add("LGORT", "");
-        sampleDic.Add("ES_RET", sampleDic_hader);
+        sampleDic_header.Add("RETKEYID", "");
+        sampleDic_header.Add("CODE", type1);//S E
+        sampleDic_header.Add("MSG", code);
+        sampleDic_header.Add("KEY1", "");
+        sampleDic_header.Add("KEY2", "");
+        sampleDic_header.Add("KEY3", "");
+        sampleDic_header.Add("WERKS", "");
+        sampleDic_header.Add("LGORT", "");
+        sampleDic.Add("ES_RET", sampleDic_header);
 
 
         string returnStr = Newtonsoft.Json.JsonConvert.SerializeObject(sampleDic);
