@@ -60,10 +60,10 @@ public partial class Service : System.Web.Services.WebService
             string su_no = m["su_no"].ToString();
             if (qc12h == null || qc12h.Rows.Count <= 0)
             {
-                Dictionary<string, string> jsonMesReqPlan22 = new Dictionary<string, string>();
-                jsonMesReqPlan22.Add("suNo", su_no);
+                Dictionary<string, string> jsonMesReq = new Dictionary<string, string>();
+                jsonMesReq.Add("suNo", su_no);
 
-                string inputjson = JsonConvert.SerializeObject(jsonMesReqPlan22);
+                string inputjson = JsonConvert.SerializeObject(jsonMesReq);
 
                 string jsonResult = webhttprespone.WebServiceAppBasic("http://192.168.130.84:9207/stg/api/v2/getQc12Data", "", inputjson, "", "");
                 Dictionary<string, object> re = (Dictionary<string, object>)JsonConvert.DeserializeObject(jsonResult, typeof(Dictionary<string, object>));
@@ -178,10 +178,10 @@ public partial class Service : System.Web.Services.WebService
             DataTable qc12h = new DataTable();
             if (qc12h == null || qc12h.Rows.Count <= 0)
             {
-                Dictionary<string, string> jsonMesReqPlan22 = new Dictionary<string, string>();
-                jsonMesReqPlan22.Add("suNo", su_no);
+                Dictionary<string, string> jsonMesReq = new Dictionary<string, string>();
+                jsonMesReq.Add("suNo", su_no);
 
-                string inputjson = JsonConvert.SerializeObject(jsonMesReqPlan22);
+                string inputjson = JsonConvert.SerializeObject(jsonMesReq);
 
                 string jsonResult = webhttprespone.WebServiceAppBasic("http://192.168.130.84:9207/stg/api/v2/getQc12Data", "", inputjson, "", "");
                 Dictionary<string, object> re = (Dictionary<string, object>)JsonConvert.DeserializeObject(jsonResult, typeof(Dictionary<string, object>));
@@ -447,28 +447,28 @@ public partial class Service : System.Web.Services.WebService
 
                     //取HID RID 校验 是否存在
                     // 检查字段
-                    bool v = false;
+                    bool keyMissing = false;
                     if (!Dic1.ContainsKey("HID") || Dic1["HID"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:HID,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("RID") || Dic1["RID"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:RID,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("WLH") || Dic1["WLH"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:WLH,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("ZLIFNR") || Dic1["ZLIFNR"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:ZLIFNR,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
-                    if (v)
+                    if (keyMissing)
                     {
                         Dictionary<string, string> Dtrunpos = JObjectToDic(data1);
                         EData.Add(Dtrunpos);
