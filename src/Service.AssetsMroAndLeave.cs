@@ -13,8 +13,8 @@ public partial class Service : System.Web.Services.WebService {
             System.IO.Stream stream = System.Web.HttpContext.Current.Request.InputStream;
             byte[] b = new byte[stream.Length];
             stream.Read(b, 0, (int)stream.Length);
-            string session = System.Text.Encoding.UTF8.GetString(b);
-            Dictionary<string, object> Json = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(session, typeof(Dictionary<string, object>));
+            string body = System.Text.Encoding.UTF8.GetString(b);
+            Dictionary<string, object> Json = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(body, typeof(Dictionary<string, object>));
 
 
             lr.Add("qty", MesHonqm15_GetData(Json));
@@ -22,8 +22,8 @@ public partial class Service : System.Web.Services.WebService {
             lr.Add("code", 200);
             returnJson = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
-        catch (Exception r) {
-            lr.Add("msg", r.Message);
+        catch (Exception ex) {
+            lr.Add("msg", ex.Message);
             lr.Add("code", 0);
             lr.Add("qty", 0);
             returnJson = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
@@ -100,9 +100,9 @@ public partial class Service : System.Web.Services.WebService {
             throw new Exception("设备管理编号,设备编号/物料号,设备类别,功能位置,库位代号 必须填一项");
         }
 
-        string tt = webhttprespone.WebServiceAppBasic(url, "landezo/honqm15/getDataD1.ws", Newtonsoft.Json.JsonConvert.SerializeObject(Json), UserName, UserPassWord);
+        string responseJson = webhttprespone.WebServiceAppBasic(url, "landezo/honqm15/getDataD1.ws", Newtonsoft.Json.JsonConvert.SerializeObject(Json), UserName, UserPassWord);
 
-        Dictionary<string, object> data = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(tt, typeof(Dictionary<string, object>));
+        Dictionary<string, object> data = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(responseJson, typeof(Dictionary<string, object>));
         int qty = 0;
         if (data.ContainsKey("data")) {
             Newtonsoft.Json.Linq.JObject Data = (Newtonsoft.Json.Linq.JObject)data["data"];
@@ -135,8 +135,8 @@ public partial class Service : System.Web.Services.WebService {
             System.IO.Stream stream = System.Web.HttpContext.Current.Request.InputStream;
             byte[] b = new byte[stream.Length];
             stream.Read(b, 0, (int)stream.Length);
-            string session = System.Text.Encoding.UTF8.GetString(b);
-            Dictionary<string, object> Json = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(session, typeof(Dictionary<string, object>));
+            string body = System.Text.Encoding.UTF8.GetString(b);
+            Dictionary<string, object> Json = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(body, typeof(Dictionary<string, object>));
 
             string SearchNo = "";
             if (string.IsNullOrEmpty(SearchNo) && Json.ContainsKey("devNo")) {
@@ -205,11 +205,11 @@ public partial class Service : System.Web.Services.WebService {
                     UserPassWord = dt.Rows[0]["UserPassWord"].ToString();
                 }
 
-                returnJson = webhttprespone.WebServiceAppBasic(url, "INVENTORYQUERY", session, UserName, UserPassWord);
+                returnJson = webhttprespone.WebServiceAppBasic(url, "INVENTORYQUERY", body, UserName, UserPassWord);
                 #endregion
             }
         }
-        catch (Exception r) {
+        catch (Exception ex) {
             r1.Add("SLABS", 0);
             r1.Add("LGORT", "");
             r1.Add("ZSYLYL", 0);
@@ -218,7 +218,7 @@ public partial class Service : System.Web.Services.WebService {
 
             r2.Add("item", item);
             lr.Add("ET_DATA", r2);
-            lr.Add("ES_RET", new Dictionary<string, object> { { "CODE", "E" }, { "MSG", r.Message } });
+            lr.Add("ES_RET", new Dictionary<string, object> { { "CODE", "E" }, { "MSG", ex.Message } });
             returnJson = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
 
         }
@@ -236,13 +236,13 @@ public partial class Service : System.Web.Services.WebService {
     [System.Web.Services.WebMethod(Description = "MRO物品转移报废上传MES")]
     public string Honqm13_SaveData() {
         string Ret = "";
-        string Parmss = "";
+        string body = "";
         try {
             System.IO.Stream stream = System.Web.HttpContext.Current.Request.InputStream;
             byte[] b = new byte[stream.Length];
             stream.Read(b, 0, (int)stream.Length);
-            Parmss = System.Text.Encoding.UTF8.GetString(b);
-            Dictionary<string, object> Parms = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(Parmss, typeof(Dictionary<string, object>));
+            body = System.Text.Encoding.UTF8.GetString(b);
+            Dictionary<string, object> Parms = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(body, typeof(Dictionary<string, object>));
             string url = "";
             string condition = " ";
             string UserName = "";
@@ -304,11 +304,11 @@ public partial class Service : System.Web.Services.WebService {
             lr.Add("Parms", Json);
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
-        catch (Exception r) {
+        catch (Exception ex) {
             Dictionary<string, object> lr = new Dictionary<string, object>();
-            lr.Add("msg", r.Message);
+            lr.Add("msg", ex.Message);
             lr.Add("code", 0);
-            lr.Add("Parms", Parmss);
+            lr.Add("Parms", body);
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
 
@@ -358,8 +358,8 @@ public partial class Service : System.Web.Services.WebService {
             lr.Add("msg", "");
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
-        catch (Exception r) {
-            lr.Add("msg", r.Message);
+        catch (Exception ex) {
+            lr.Add("msg", ex.Message);
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
         Context.Response.ContentEncoding = System.Text.Encoding.GetEncoding("UTF-8");
@@ -412,8 +412,8 @@ public partial class Service : System.Web.Services.WebService {
             lr.Add("msg", msg);
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
-        catch (Exception r) {
-            lr.Add("msg", r.Message);
+        catch (Exception ex) {
+            lr.Add("msg", ex.Message);
             Ret = Newtonsoft.Json.JsonConvert.SerializeObject(lr);
         }
         Context.Response.ContentEncoding = System.Text.Encoding.GetEncoding("UTF-8");
@@ -472,14 +472,14 @@ public partial class Service : System.Web.Services.WebService {
             Obj.Add("I_TEST_RUN", "");
 
             string json = Newtonsoft.Json.JsonConvert.SerializeObject(Obj);
-            string objct = webhttprespone.WebServiceAppBasic(url, "ASSETSCHANGE", json, UserName, UserPassWord);
+            string responseJson = webhttprespone.WebServiceAppBasic(url, "ASSETSCHANGE", json, UserName, UserPassWord);
 
-            Dictionary<string, object> lr = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(objct, typeof(Dictionary<string, object>));
+            Dictionary<string, object> lr = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(responseJson, typeof(Dictionary<string, object>));
             Dictionary<string, object> ES_RET = (Dictionary<string, object>)Newtonsoft.Json.JsonConvert.DeserializeObject(lr["ES_RET"].ToString(), typeof(Dictionary<string, object>));
             return ES_RET["CODE"].ToString() + ":" + ES_RET["MSG"].ToString();
         }
-        catch (Exception r) {
-            return "E:" + r.Message;
+        catch (Exception ex) {
+            return "E:" + ex.Message;
         }
 
     }
@@ -667,9 +667,9 @@ public partial class Service : System.Web.Services.WebService {
             }
 
         }
-        catch (Exception r) {
+        catch (Exception ex) {
             resule = -1;
-            msg = r.Message;
+            msg = ex.Message;
             IsSuccess = false;
         }
 
