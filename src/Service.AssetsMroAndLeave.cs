@@ -608,8 +608,7 @@ public partial class Service : System.Web.Services.WebService {
                         throw new Exception("数据leam_user没传");
                     }
                     if (Dataitem.Property("leas_id") != null) {
-                        double f = Convert.ToDouble(Dataitem["leas_id"].ToString());
-                        leas_id = (int)f;
+                        leas_id = (int)Convert.ToDouble(Dataitem["leas_id"].ToString());
                     }
                     else {
                         throw new Exception("数据leas_id没传");
