@@ -50,7 +50,7 @@ public partial class Service : System.Web.Services.WebService
 
             if (AllData.ContainsKey("Company"))
             {
-                Company = AllData["Company"].ToString().ToString();
+                Company = AllData["Company"].ToString();
             }
             else
             { 
@@ -59,17 +59,17 @@ public partial class Service : System.Web.Services.WebService
             
             if (AllData.ContainsKey("factory"))
             {
-                factory = AllData["factory"].ToString().ToString();
+                factory = AllData["factory"].ToString();
             }
 
             if (AllData.ContainsKey("department"))
             {
-                department = AllData["department"].ToString().ToString();
+                department = AllData["department"].ToString();
             }
 
             if (AllData.ContainsKey("fd_number"))
             {
-                fd_number = AllData["fd_number"].ToString().ToString();
+                fd_number = AllData["fd_number"].ToString();
             }
             string DB_Type = YwType(Company);
             if (!string.IsNullOrEmpty(DB_Type))
