@@ -60,10 +60,10 @@ public partial class Service : System.Web.Services.WebService
             string su_no = m["su_no"].ToString();
             if (qc12h == null || qc12h.Rows.Count <= 0)
             {
-                Dictionary<string, string> jsonMesReqPlan22 = new Dictionary<string, string>();
-                jsonMesReqPlan22.Add("suNo", su_no);
+                Dictionary<string, string> jsonMesReq = new Dictionary<string, string>();
+                jsonMesReq.Add("suNo", su_no);
 
-                string inputjson = JsonConvert.SerializeObject(jsonMesReqPlan22);
+                string inputjson = JsonConvert.SerializeObject(jsonMesReq);
 
                 string jsonResult = webhttprespone.WebServiceAppBasic("http://192.168.130.84:9207/stg/api/v2/getQc12Data", "", inputjson, "", "");
                 Dictionary<string, object> re = (Dictionary<string, object>)JsonConvert.DeserializeObject(jsonResult, typeof(Dictionary<string, object>));
@@ -178,10 +178,10 @@ public partial class Service : System.Web.Services.WebService
             DataTable qc12h = new DataTable();
             if (qc12h == null || qc12h.Rows.Count <= 0)
             {
-                Dictionary<string, string> jsonMesReqPlan22 = new Dictionary<string, string>();
-                jsonMesReqPlan22.Add("suNo", su_no);
+                Dictionary<string, string> jsonMesReq = new Dictionary<string, string>();
+                jsonMesReq.Add("suNo", su_no);
 
-                string inputjson = JsonConvert.SerializeObject(jsonMesReqPlan22);
+                string inputjson = JsonConvert.SerializeObject(jsonMesReq);
 
                 string jsonResult = webhttprespone.WebServiceAppBasic("http://192.168.130.84:9207/stg/api/v2/getQc12Data", "", inputjson, "", "");
                 Dictionary<string, object> re = (Dictionary<string, object>)JsonConvert.DeserializeObject(jsonResult, typeof(Dictionary<string, object>));
@@ -326,7 +326,7 @@ public partial class Service : System.Web.Services.WebService
         {
             string sql = "";
             string res = "";
-            List<SqlParameter> prams = new List<SqlParameter>();
+            List<SqlParameter> parameters = new List<SqlParameter>();
             // 操作类型 OPtype  update delete insert
             // 表名     TABLE
             // 主键  ID
@@ -339,18 +339,18 @@ public partial class Service : System.Web.Services.WebService
                 switch (item["OPtype"].ToString())
                 {
                     case "insert":
-                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", string.Join(",", item["sqlfield"].ToString().Split(',').Select(SqlName)), string.Join(",", SqlList(item["sqlvalue"].ToString()).Select(v => SqlValue(v, prams))), SqlName(item["TABLE"].ToString()));
+                        sql += string.Format("INSERT INTO {2}({0}) VALUES({1}) ", string.Join(",", item["sqlfield"].ToString().Split(',').Select(SqlName)), string.Join(",", SqlList(item["sqlvalue"].ToString()).Select(v => SqlValue(v, parameters))), SqlName(item["TABLE"].ToString()));
                         break;
                     case "update":
-                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", string.Join(",", SqlList(item["sqlfield"].ToString()).Select(f => SqlName(f.Substring(0, f.IndexOf('='))) + " = " + SqlValue(f.Substring(f.IndexOf('=') + 1), prams))), SqlName(item["TABLE"].ToString()), SqlValue(item["ID"].ToString(), prams));
+                        sql += string.Format(@"UPDATE {1} SET  {0} WHERE ID = {2} ", string.Join(",", SqlList(item["sqlfield"].ToString()).Select(f => SqlName(f.Substring(0, f.IndexOf('='))) + " = " + SqlValue(f.Substring(f.IndexOf('=') + 1), parameters))), SqlName(item["TABLE"].ToString()), SqlValue(item["ID"].ToString(), parameters));
                         break;
                     case "delete":
-                        sql += string.Format("delete from {0} where  ID  in ({1}) ", SqlName(item["TABLE"].ToString()), string.Join(",", SqlList(item["list"].ToString()).Select(v => SqlValue(v, prams))));
+                        sql += string.Format("delete from {0} where  ID  in ({1}) ", SqlName(item["TABLE"].ToString()), string.Join(",", SqlList(item["list"].ToString()).Select(v => SqlValue(v, parameters))));
                         break;
                 }
             }
 
-            autoSql.RunSql(sql, ref res, prams.ToArray());
+            autoSql.RunSql(sql, ref res, parameters.ToArray());
             autoSql.Close();
 
             if (Regex.Match(res, "操作失败").Success)
@@ -447,28 +447,28 @@ public partial class Service : System.Web.Services.WebService
 
                     //取HID RID 校验 是否存在
                     // 检查字段
-                    bool v = false;
+                    bool keyMissing = false;
                     if (!Dic1.ContainsKey("HID") || Dic1["HID"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:HID,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("RID") || Dic1["RID"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:RID,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("WLH") || Dic1["WLH"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:WLH,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
                     if (!Dic1.ContainsKey("ZLIFNR") || Dic1["ZLIFNR"].Trim().Length == 0)
                     {
                         vs.Add("第" + index + "行必须关键字:ZLIFNR,且不为空");
-                        v = true;
+                        keyMissing = true;
                     }
-                    if (v)
+                    if (keyMissing)
                     {
                         Dictionary<string, string> Dtrunpos = JObjectToDic(data1);
                         EData.Add(Dtrunpos);
@@ -590,12 +590,12 @@ public partial class Service : System.Web.Services.WebService
     /// <summary>
     /// 一个 SQL 常量（'文本'、N'文本'、数字、NULL）加为参数，返回参数名
     /// </summary>
-    private static string SqlValue(string literal, List<SqlParameter> prams)
+    private static string SqlValue(string literal, List<SqlParameter> parameters)
     {
         literal = literal.Trim();
         Match quoted = Regex.Match(literal, "^[Nn]?'(.*)'$", RegexOptions.Singleline);
         object value = quoted.Success ? quoted.Groups[1].Value.Replace("''", "'") : literal.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? (object)DBNull.Value : literal;
-        prams.Add(new SqlParameter("@p" + prams.Count, value));
-        return prams[prams.Count - 1].ParameterName;
+        parameters.Add(new SqlParameter("@p" + parameters.Count, value));
+        return parameters[parameters.Count - 1].ParameterName;
     }
 }
