@@ -63,11 +63,11 @@ public partial class Service : System.Web.Services.WebService
                                             and d.duty_desc not like '%手工外包服务人员%'
                                             and a.ht_enabled = 1
                                             ORDER BY a.HT_ID,a.HT_LINE ";
-                SqlParameter[] prams ={
+                SqlParameter[] parameters ={
                                                    db.MakeInParam("@startDate",SqlDbType.NVarChar, 50,startDate),
                                                    db.MakeInParam("@endDate",SqlDbType.NVarChar, 50,endDate)};
                 DataTable dt = new DataTable();
-                dt = db.RunSql(sql, prams);
+                dt = db.RunSql(sql, parameters);
                 string strSql = "";
                 foreach (DataRow item in dt.Rows)
                 {
@@ -81,10 +81,10 @@ public partial class Service : System.Web.Services.WebService
                     {
                         emp_id = "HH" + emp_id;
                     }
-                    SqlParameter[] prams1 ={
+                    SqlParameter[] parameters1 ={
                                                    db.MakeInParam("@fd_no",SqlDbType.NVarChar, 50,emp_id)};
                     DataTable dt1 = new DataTable();
-                    dt1 = db.RunSql(strSql, prams1);
+                    dt1 = db.RunSql(strSql, parameters1);
                     string fd_id = "";
                     if (dt1 != null && dt1.Rows.Count > 0)
                     {
@@ -153,10 +153,10 @@ public partial class Service : System.Web.Services.WebService
             {
                 db.Type = ywtype;
                 string sql = string.Format(@"select * from H_HT_1 where ht_enabled = 1 and ht_new_flag = 1 and HT_TYPE = '001' and HT_ID = @HT_ID ", emp_id);
-                SqlParameter[] prams1 ={
+                SqlParameter[] parameters1 ={
                                                    db.MakeInParam("@HT_ID",SqlDbType.NVarChar, 50,emp_id)};
                 DataTable dt = new DataTable();
-                dt = db.RunSql(sql, prams1);
+                dt = db.RunSql(sql, parameters1);
                 string strSql = "";
                 foreach (DataRow item in dt.Rows)
                 {
@@ -242,13 +242,13 @@ public partial class Service : System.Web.Services.WebService
                                                        UPDATE H_HT_1 SET ht_enabled = 0 , ht_new_flag = 0 where HT_CODE =  @HT_CODE ;", oa_number, startDate, endDate, sys_user, item["HT_CODE"].ToString().Trim());
                     db = new Database();
                     db.Type = ywtype;
-                    SqlParameter[] prams2 ={ db.MakeInParam("@OA_number",SqlDbType.NVarChar, 50,oa_number),
+                    SqlParameter[] parameters2 ={ db.MakeInParam("@OA_number",SqlDbType.NVarChar, 50,oa_number),
                                              db.MakeInParam("@startDate",SqlDbType.NVarChar, 50,startDate),
                                              db.MakeInParam("@endDate",SqlDbType.NVarChar, 50,endDate),
                                              db.MakeInParam("@SYS_USER",SqlDbType.NVarChar, 50,sys_user),
                                              db.MakeInParam("@HT_CODE",SqlDbType.NVarChar, 50,item["HT_CODE"].ToString().Trim())};
 
-                    db.RunSql(strSql, prams2, false);
+                    db.RunSql(strSql, parameters2, false);
                 }
                 returnResult.Add("IsSuccess", true);
                 returnResult.Add("Msg", "");
@@ -355,7 +355,7 @@ public partial class Service : System.Web.Services.WebService
             }
             string ywtype = YwType(Company);
             Tbr = Tbr.ToUpper().Replace("HH", "");
-            SqlParameter[] prams ={
+            SqlParameter[] parameters ={
                                                    db.MakeInParam("@fd_number",SqlDbType.VarChar, 50,fdnumber)};
             if (!string.IsNullOrEmpty(ywtype))
             {
@@ -364,13 +364,13 @@ public partial class Service : System.Web.Services.WebService
                 if (IsUpdateStatus.Equals("Y"))
                 {
                     strSql = @"update h_prph_detail set prph_status='Y',prphd_eff_date=getdate()   where prph_code= @fd_number  and prph_status='N'";
-                    db.RunSql(strSql, prams, false);
+                    db.RunSql(strSql, parameters, false);
                 }
                 else
                 {
                     /*修改删除之前先清除该单据数据*/
                     strSql = @"delete from h_prph_detail where prph_code= @fd_number ";
-                    db.RunSql(strSql, prams, false);
+                    db.RunSql(strSql, parameters, false);
                     for (int i = 0; i < dy.Count; i++)
                     {
                         JObject data = (JObject)dy[i];
@@ -414,7 +414,7 @@ public partial class Service : System.Web.Services.WebService
                             prph_money = "0";
                         }
 
-                        prams = new SqlParameter[]{
+                        parameters = new SqlParameter[]{
                                                    db.MakeInParam("@Name",SqlDbType.NVarChar, 50,fdnumber),
                                                    db.MakeInParam("@man",SqlDbType.NVarChar, 20,Tbr),
                                                    db.MakeInParam("@stremplid",SqlDbType.NVarChar, 20,stremplid),
@@ -423,16 +423,16 @@ public partial class Service : System.Web.Services.WebService
                                                    db.MakeOutParam("@outResult",SqlDbType.Int,4),
                                                    db.MakeInParam("@prph_money",SqlDbType.Decimal, 30,prph_money)
                                          };
-                        db.RunProc("h_prph_detail_insertD", prams, true);
-                        if (prams[5].Value.ToString() == "1")
+                        db.RunProc("h_prph_detail_insertD", parameters, true);
+                        if (parameters[5].Value.ToString() == "1")
                         {
                             throw new Exception("工号有问题");
                         }
-                        if (prams[5].Value.ToString() == "2")
+                        if (parameters[5].Value.ToString() == "2")
                         {
                             throw new Exception("奖惩类型易维未找到，请联系OA管理员修改模板类型名称");
                         }
-                        if (prams[5].Value.ToString() == "3")
+                        if (parameters[5].Value.ToString() == "3")
                         {
                             throw new Exception("找不到最大值");
                         }
@@ -505,9 +505,9 @@ public partial class Service : System.Web.Services.WebService
             if (!string.IsNullOrEmpty(ywtype))
             {
                 db.Type = ywtype;
-                SqlParameter[] prams = new SqlParameter[] { };
+                SqlParameter[] parameters = new SqlParameter[] { };
                 string strSql = @"select * from h_prph_type";
-                dt = db.RunSql(strSql, prams);
+                dt = db.RunSql(strSql, parameters);
             }
         }
         catch (Exception ex)
@@ -672,7 +672,7 @@ public partial class Service : System.Web.Services.WebService
                         where emp_id = @emp_id and ( @ov_begdate  > ov_begdate and  @ov_begdate  < ov_enddate))) and (not exists(select 1 from h_kq_over  where emp_id = @emp_id 
                         and (( @ov_begdate  <= ov_begdate and  @ov_enddate  >= ov_enddate) or (@ov_begdate > ov_begdate and @ov_begdate < ov_enddate )  or (@ov_enddate > ov_begdate and @ov_enddate < ov_enddate ) )))";
                         errmsg = "";
-                        SqlParameter[] prams = new SqlParameter[]{
+                        SqlParameter[] parameters = new SqlParameter[]{
                                                db.MakeInParam("@emp_id",SqlDbType.NVarChar, 50,emp_id),
                                                db.MakeInParam("@shift_date",SqlDbType.NVarChar, 20,shift_date),
                                                db.MakeInParam("@ov_begdate",SqlDbType.NVarChar, 20,ov_begdate),
@@ -681,7 +681,7 @@ public partial class Service : System.Web.Services.WebService
                                                db.MakeInParam("@ov_reason",SqlDbType.NVarChar, 500,ov_reason),
                                                db.MakeInParam("@ov_user",SqlDbType.NVarChar, 20,ov_user),
                                                db.MakeInParam("@ov_caltype",SqlDbType.NVarChar, 20,ov_caltype)};
-                        if (db.RunSql(strSql, ref errmsg, prams))
+                        if (db.RunSql(strSql, ref errmsg, parameters))
                         {
                             elitem.Add("IsSuccess", "Y");
                             elitem.Add("msg", "写入成功");
