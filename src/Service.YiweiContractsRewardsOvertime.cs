@@ -33,7 +33,7 @@ public partial class Service : System.Web.Services.WebService
             string Company = "1010";
             string startDate = input["startDate"].ToString();//开始日期
             string endDate = input["endDate"].ToString();//结束日期
-            string mustSign = input["emp_id"].ToString();
+            string input_emp_id = input["emp_id"].ToString();
 
             if (input.Property("Company") != null)
             {
