@@ -583,21 +583,21 @@ public partial class Service : System.Web.Services.WebService
                 }
 
                 db.Type = ywtype;
-                JArray shortag = new JArray();
+                JArray dataArray = new JArray();
                 if (args.ContainsKey("Data"))
                 {
-                    shortag = (JArray)args["Data"];
+                    dataArray = (JArray)args["Data"];
                 }
                 else
                 {
                     throw new Exception("数据Data没传，请添加明细表数据");
                 }
 
-                for (int i = 0; i < shortag.Count; i++)
+                for (int i = 0; i < dataArray.Count; i++)
                 {
                     Dictionary<string, object> elitem = new Dictionary<string, object>();
 
-                    JObject itmRow = (JObject)shortag[i];
+                    JObject itmRow = (JObject)dataArray[i];
                     ov_reason = ""; ov_user = ""; IsSu = 0; ov_hour = "0";
                     if (itmRow.Property("emp_id") != null)
                     {
