@@ -265,9 +265,9 @@ public partial class Service : System.Web.Services.WebService
 				
 			}
         }
-        catch (Exception s)
+        catch (Exception ex)
         {
-            mes = s.Message;
+            mes = ex.Message;
             issucceed = false;
         }
         result.Add("IsSuccess", issucceed);
