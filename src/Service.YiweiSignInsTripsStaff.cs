@@ -39,7 +39,7 @@ public partial class Service : System.Web.Services.WebService
             int IsSu = 0;
             string td_mac = "";
             string td_nbr = "";
-            Database ManDatabse = new Database();
+            Database ManDatabase = new Database();
             if (mTable.ContainsKey("Company"))
                 CompanyID = mTable["Company"].ToString();
             else
@@ -59,7 +59,7 @@ public partial class Service : System.Web.Services.WebService
                     throw new Exception("没有传入补卡人员");
                 emp_id = emp_id.Replace("XNY", "NY");
                 //获取易维考勤数据库链接
-                ManDatabse.Type = dbType;
+                ManDatabase.Type = dbType;
 
                 JArray dataArray = new JArray();
                 if (mTable.ContainsKey("Data"))
@@ -97,13 +97,13 @@ public partial class Service : System.Web.Services.WebService
                         {
                             SqlParameter[] para =
                             {
-                            ManDatabse.MakeInParam("@emp_id",SqlDbType.NVarChar,10,emp_id),
-                            ManDatabse.MakeInParam("@td_nbr",SqlDbType.NVarChar,20,td_nbr),
-                            ManDatabse.MakeInParam("@td_time",SqlDbType.NVarChar,20,sign_time),
-                            ManDatabse.MakeInParam("@td_reason",SqlDbType.NVarChar,20,sign_reason),
-                            ManDatabse.MakeInParam("@Td_mac",SqlDbType.NVarChar,20,td_mac)
+                            ManDatabase.MakeInParam("@emp_id",SqlDbType.NVarChar,10,emp_id),
+                            ManDatabase.MakeInParam("@td_nbr",SqlDbType.NVarChar,20,td_nbr),
+                            ManDatabase.MakeInParam("@td_time",SqlDbType.NVarChar,20,sign_time),
+                            ManDatabase.MakeInParam("@td_reason",SqlDbType.NVarChar,20,sign_reason),
+                            ManDatabase.MakeInParam("@Td_mac",SqlDbType.NVarChar,20,td_mac)
                             };
-                            ManDatabse.RunProc("SignIn", para, true);
+                            ManDatabase.RunProc("SignIn", para, true);
                             ResData.Add("IsSuccess", "Y");
                             ResData.Add("msg", "写入成功");
                             ResData.Add("IsSu", 1);
@@ -168,7 +168,7 @@ public partial class Service : System.Web.Services.WebService
             int j = 0;
             string BillCode = "";
             string fd_number = "";
-            Database ManDatabse = new Database();
+            Database ManDatabase = new Database();
             if (mTable.ContainsKey("Company"))
                 CompanyID = mTable["Company"].ToString();
             else
@@ -186,7 +186,7 @@ public partial class Service : System.Web.Services.WebService
             string dbType = YwType(CompanyID);
             if (!string.IsNullOrEmpty(dbType))
             {
-                ManDatabse.Type = dbType;
+                ManDatabase.Type = dbType;
 
                 JArray dataArray = new JArray();
                 if (mTable.ContainsKey("Data"))
@@ -217,11 +217,11 @@ public partial class Service : System.Web.Services.WebService
 	                where a.emp_id = @emp_id and a.shift_date >= @sign_start  and a.shift_date <= @sign_end";
                     SqlParameter[] para1 =
                     {
-                        ManDatabse.MakeInParam("@emp_id",SqlDbType.NVarChar,50,emp_id),
-                        ManDatabse.MakeInParam("@sign_start",SqlDbType.NVarChar,50,sign_start),
-                        ManDatabse.MakeInParam("@sign_end",SqlDbType.NVarChar,50,sign_end)
+                        ManDatabase.MakeInParam("@emp_id",SqlDbType.NVarChar,50,emp_id),
+                        ManDatabase.MakeInParam("@sign_start",SqlDbType.NVarChar,50,sign_start),
+                        ManDatabase.MakeInParam("@sign_end",SqlDbType.NVarChar,50,sign_end)
                     };
-                    DataTable dtManList = ManDatabse.RunSql(strSql1, para1);
+                    DataTable dtManList = ManDatabase.RunSql(strSql1, para1);
                     DateTime dteStart = Convert.ToDateTime(sign_start);
                     DateTime dteEnd = Convert.ToDateTime(sign_end);
                     string sMessage = "";
@@ -250,7 +250,7 @@ public partial class Service : System.Web.Services.WebService
                                     j++;
                                     if (j == 50)
                                     {
-                                        if (!ManDatabse.RunSql(strSql))
+                                        if (!ManDatabase.RunSql(strSql))
                                             sMessage = sMessage + "\r\n" + strSql + "\r\n" + "执行失败";
                                         strSql = "";
                                         j = 0;
@@ -262,7 +262,7 @@ public partial class Service : System.Web.Services.WebService
                     }
                     if (!string.IsNullOrEmpty(strSql))
                     {
-                        if (!ManDatabse.RunSql(strSql))
+                        if (!ManDatabase.RunSql(strSql))
                             sMessage = sMessage + "\r\n" + strSql + "\r\n" + "执行失败";
                         strSql = "";
                         j = 0;
@@ -333,7 +333,7 @@ public partial class Service : System.Web.Services.WebService
             string CompanyID = "";
             string emp_id = "";
             string Parent = "";
-            Database ManDatabse = new Database();
+            Database ManDatabase = new Database();
             if (mTable.ContainsKey("Company"))
                 CompanyID = mTable["Company"].ToString();
             else
@@ -355,7 +355,7 @@ public partial class Service : System.Web.Services.WebService
             {
 
                 //获取易维考勤数据库链接
-                ManDatabse.Type = dbType;
+                ManDatabase.Type = dbType;
 
                 string strUser = "";
                 if (!string.IsNullOrEmpty(emp_id))
@@ -402,7 +402,7 @@ public partial class Service : System.Web.Services.WebService
 
                 SqlParameter[] para =
                 {
-                    ManDatabse.MakeInParam("@emp_id",SqlDbType.NVarChar,50,emp_id)
+                    ManDatabase.MakeInParam("@emp_id",SqlDbType.NVarChar,50,emp_id)
                 };
                 string strSql = @"select a.duty_id,b.duty_desc,a.cc_code,c.cc_desc,a.post_id,d.post_desc,
                                 a.emp_id,a.emp_name,a.emp_name_py,a.emp_ic,a.emp_state,a.emp_free,a.emp_ov
@@ -426,7 +426,7 @@ public partial class Service : System.Web.Services.WebService
                                 LEFT join h_postion d on a.post_id = d.post_id
                                 LEFT join h_duty_category_ration_set e on e.ration_duty_id = a.duty_id and a.emp_category = e.ration_category_id
                                 where 1 = 1   " + strUser;
-                dt = ManDatabse.RunSql(strSql, para);
+                dt = ManDatabase.RunSql(strSql, para);
                 DataRow[] _drs = dt.Select(" emp_id = '"+ emp_id + "' ");
                 bool jszd = true ;
                 foreach (DataRow dr in _drs)
