@@ -461,20 +461,20 @@ public partial class Service : System.Web.Services.WebService
                         {
                             data.Add(col.ColumnName, dr[col.ColumnName].ToString().Trim());
                         }
-                        string n_knn = dr["emp_id"].ToString().Replace("NY", "XNY");
+                        string oa_emp_id = dr["emp_id"].ToString().Replace("NY", "XNY");
                         string emp_id_child = "";
                         DataTable odt = new DataTable();
                         if (CompanyID.Equals("1020"))
                         {
-                            emp_id_child = "JY" + n_knn;
+                            emp_id_child = "JY" + oa_emp_id;
                         }
                         else if (CompanyID.Equals("1100"))
                         {
-                            emp_id_child = "JX" + n_knn;
+                            emp_id_child = "JX" + oa_emp_id;
                         }
                         else if (CompanyID.Equals("1180"))
                         {
-                            emp_id_child = n_knn.StartsWith("S") ? n_knn : ("S" + n_knn);
+                            emp_id_child = oa_emp_id.StartsWith("S") ? oa_emp_id : ("S" + oa_emp_id);
                         }
                         string strSql1 = @" select fd_id from sys_org_element where fd_org_type = 8 and fd_is_available = 1 and fd_is_business = 1 ";
                         OAManDatabase.Type = "87";
@@ -492,7 +492,7 @@ public partial class Service : System.Web.Services.WebService
                         {
                             SqlParameter[] para2 =
                             {
-                                OAManDatabase.MakeInParam("@emp_id_child",SqlDbType.NVarChar,50,n_knn)
+                                OAManDatabase.MakeInParam("@emp_id_child",SqlDbType.NVarChar,50,oa_emp_id)
                             };
                             para1 = para2;
                             odt = OAManDatabase.RunSql(string.Format("{0} AND fd_no = @emp_id_child", strSql1), para1);
