@@ -44,7 +44,7 @@ public partial class Service : System.Web.Services.WebService
             string emp_id = "";
             string shift_date = "";
 
-            autoLinkDataBase.Database des = new autoLinkDataBase.Database();
+            autoLinkDataBase.Database db = new autoLinkDataBase.Database();
 
             if (TempParms.ContainsKey("Company"))
             {
@@ -81,7 +81,7 @@ public partial class Service : System.Web.Services.WebService
             string Sitetype = YwType(company);
             if (!string.IsNullOrEmpty(Sitetype))
             {
-                des.Type = Sitetype;
+                db.Type = Sitetype;
             
                 string strWhere = " where 1 = 1";
                 if (!string.IsNullOrEmpty(emp_id))
@@ -99,8 +99,8 @@ public partial class Service : System.Web.Services.WebService
                 }
             
                 SqlParameter[] Param = new SqlParameter[] { 
-                    des.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
-                    des.MakeInParam("@shift_date", SqlDbType.NVarChar, 50, shift_date),
+                    db.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
+                    db.MakeInParam("@shift_date", SqlDbType.NVarChar, 50, shift_date),
                     };
                 string sql = @"select a.emp_id,a.shift_date,b.class_desc,
                                 case a.shift_flag when 1 then '平时'
@@ -125,7 +125,7 @@ public partial class Service : System.Web.Services.WebService
                                 inner join h_class b on a.shift_class = b.class_id 
                                 left join h_diary c on a.emp_id = c.emp_id and c.diary_date = a.shift_date" + strWhere;
 
-                 dtData = des.RunSql(sql, Param);
+                 dtData = db.RunSql(sql, Param);
                 foreach (DataRow dr in dtData.Rows)
                 {
                     mData = new Dictionary<string, string>();
@@ -190,7 +190,7 @@ public partial class Service : System.Web.Services.WebService
             string start_date = "";
             string end_date = "";
 
-            autoLinkDataBase.Database des = new autoLinkDataBase.Database();
+            autoLinkDataBase.Database db = new autoLinkDataBase.Database();
 
             if (TempParms.ContainsKey("Company"))
             {
@@ -235,7 +235,7 @@ public partial class Service : System.Web.Services.WebService
             string Sitetype = YwType(company);
             if (!string.IsNullOrEmpty(Sitetype))
             {
-                des.Type = Sitetype;
+                db.Type = Sitetype;
             
                 string strWhere = " where 1 = 1 ";
                 if (!string.IsNullOrEmpty(emp_id))
@@ -254,9 +254,9 @@ public partial class Service : System.Web.Services.WebService
                 }
             
                 SqlParameter[] Param = new SqlParameter[] { 
-                    des.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
-                    des.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
-                    des.MakeInParam("@end_date", SqlDbType.NVarChar, 50, end_date),
+                    db.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
+                    db.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
+                    db.MakeInParam("@end_date", SqlDbType.NVarChar, 50, end_date),
                     };
                 string sql = @"select a.*,
                                 case a.shift_flag when 1 then 
@@ -274,7 +274,7 @@ public partial class Service : System.Web.Services.WebService
                                 from h_shift a 
                                 inner join h_class b on a.shift_class = b.class_id " + strWhere;
 
-                 dtData = des.RunSql(sql, Param);
+                 dtData = db.RunSql(sql, Param);
                 foreach (DataRow dr in dtData.Rows)
                 {
                     mData = new Dictionary<string, string>();
@@ -337,7 +337,7 @@ public partial class Service : System.Web.Services.WebService
             string emp_id = "";
             string start_date = "";
 
-            autoLinkDataBase.Database des = new autoLinkDataBase.Database();
+            autoLinkDataBase.Database db = new autoLinkDataBase.Database();
 
             if (TempParms.ContainsKey("Company"))
             {
@@ -374,7 +374,7 @@ public partial class Service : System.Web.Services.WebService
             string Sitetype = YwType(company);
             if (!string.IsNullOrEmpty(Sitetype))
             {
-                des.Type = Sitetype;
+                db.Type = Sitetype;
             
                 if (!string.IsNullOrEmpty(emp_id))
                 {
@@ -389,13 +389,13 @@ public partial class Service : System.Web.Services.WebService
                 }
             
                 SqlParameter[] Param = new SqlParameter[] { 
-                        des.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
-                        des.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
+                        db.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
+                        db.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
                     };
                 string sql = @"SELECT dbo.GetYearAll ( @emp_id ,cast(@start_date as datetime)) - dbo.GetYearLeave ( @emp_id ,8,cast(@start_date as datetime)) AS yearhours,
 	                    cast(isnull( [dbo].[GetTxHour] ( @emp_id, '14', cast(@start_date as datetime), 1 ), 0 ) - isnull( [dbo].[GetTxHour] ( @emp_id, '14', cast(@start_date as datetime), 2 ), 0 ) AS FLOAT) AS monthhours ";
 
-                 dtData = des.RunSql(sql, Param);
+                 dtData = db.RunSql(sql, Param);
                 if (dtData.Rows.Count > 0)
                 {
                     yearhours = dtData.Rows[0]["yearhours"].ToString();
@@ -452,7 +452,7 @@ public partial class Service : System.Web.Services.WebService
             string emp_id = "";
             string start_date = "";
 
-            autoLinkDataBase.Database des = new autoLinkDataBase.Database();
+            autoLinkDataBase.Database db = new autoLinkDataBase.Database();
 
             if (TempParms.ContainsKey("Company"))
             {
@@ -489,7 +489,7 @@ public partial class Service : System.Web.Services.WebService
             string Sitetype = YwType(company);
             if (!string.IsNullOrEmpty(Sitetype))
             {
-                des.Type = Sitetype;
+                db.Type = Sitetype;
             
                 if (!string.IsNullOrEmpty(emp_id))
                 {
@@ -504,8 +504,8 @@ public partial class Service : System.Web.Services.WebService
                 }
             
                 SqlParameter[] Param = new SqlParameter[] { 
-                        des.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
-                        des.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
+                        db.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
+                        db.MakeInParam("@start_date", SqlDbType.NVarChar, 50, start_date),
                     };
                 string sql = @"select b.emp_id,a.Td_no,a.Td_mac,COUNT(1) AS Td_Count
                                 from H_td a
@@ -521,7 +521,7 @@ public partial class Service : System.Web.Services.WebService
                                 else cast(YEAR(@start_date) as varchar) + '-' + cast(MONTH(@start_date) as varchar) + '-20' end
                                 group by b.emp_id,a.Td_no,a.Td_mac";
 
-                 dtData = des.RunSql(sql, Param);
+                 dtData = db.RunSql(sql, Param);
                 foreach (DataRow dr in dtData.Rows)
                 {
                     if (dr["Td_mac"].ToString().Equals("1000"))
@@ -587,7 +587,7 @@ public partial class Service : System.Web.Services.WebService
             string end_date = "";
             string start_time = "";
             string end_time = "";
-            autoLinkDataBase.Database des = new autoLinkDataBase.Database();
+            autoLinkDataBase.Database db = new autoLinkDataBase.Database();
 
             if (TempParms.ContainsKey("Company"))
             {
@@ -648,7 +648,7 @@ public partial class Service : System.Web.Services.WebService
             string Sitetype = YwType(company);
             if (!string.IsNullOrEmpty(Sitetype))
             {
-                des.Type = Sitetype;
+                db.Type = Sitetype;
             
                 if (!string.IsNullOrEmpty(emp_id))
                 {
@@ -663,9 +663,9 @@ public partial class Service : System.Web.Services.WebService
                 }
             
                 SqlParameter[] Param = new SqlParameter[] { 
-                        des.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
-                        des.MakeInParam("@start_date", SqlDbType.NVarChar, 50, Convert.ToDateTime(start_date).ToString("yyyy-MM-dd") + " " + start_time),
-                        des.MakeInParam("@end_date", SqlDbType.NVarChar, 50, Convert.ToDateTime(end_date).ToString("yyyy-MM-dd") + " " + end_time),
+                        db.MakeInParam("@emp_id", SqlDbType.NVarChar, 50, emp_id),
+                        db.MakeInParam("@start_date", SqlDbType.NVarChar, 50, Convert.ToDateTime(start_date).ToString("yyyy-MM-dd") + " " + start_time),
+                        db.MakeInParam("@end_date", SqlDbType.NVarChar, 50, Convert.ToDateTime(end_date).ToString("yyyy-MM-dd") + " " + end_time),
                     };
                 string sql = @"select cast((CEILING((sum(DATEDIFF(minute,start_dateam,end_dateam) + DATEDIFF(minute,start_datenoon,end_datenoon))) / 30.0 ) / 2.0) AS decimal(18,1))   AS time_diff,
                                 cast(CEILING(cast((CEILING((sum(DATEDIFF(minute,start_dateam,end_dateam) + DATEDIFF(minute,start_datenoon,end_datenoon))) / 30.0 ) / 2.0) AS decimal(18,1)) / 4 ) / 2.0 AS decimal(18,1))  as day_diff
@@ -691,7 +691,7 @@ public partial class Service : System.Web.Services.WebService
                                 OR (start_date1 between @start_date and @end_date and end_date1 between @start_date and @end_date )
                                 ) b";
 
-                 dtData = des.RunSql(sql, Param);
+                 dtData = db.RunSql(sql, Param);
                 if (dtData.Rows.Count > 0)
                 {
                     time_diff = dtData.Rows[0]["time_diff"].ToString();
