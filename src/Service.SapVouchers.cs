@@ -406,15 +406,15 @@ public partial class Service : System.Web.Services.WebService
                 }
                 items.Add(AddObject(Fd_Number, index, "S", "", HKONTNEW, WRBTR, "", "", "", RSTGR, "", Fd_Number + SGTXT, LIFNR, PRCTR, WAERS, ""));
 
-                string BKHID1 = "";
-                string BKTID1 = "";
+                string HBKID1 = "";
+                string HKTID1 = "";
                 if (HKONT.Substring(0, 4).Equals("1002") || HKONT.Substring(0, 4).Equals("1012"))
                 {
-                    BKHID1 = HBKID;
-                    BKTID1 = HKTID;
+                    HBKID1 = HBKID;
+                    HKTID1 = HKTID;
                 }
                 index = index + 1;
-                items.Add(AddObject(Fd_Number, index, "H", "", HKONT, WRBTR, "", BKHID1, BKTID1, RSTGR, "", Fd_Number + SGTXT, "", PRCTR, WAERS, VBUND));
+                items.Add(AddObject(Fd_Number, index, "H", "", HKONT, WRBTR, "", HBKID1, HKTID1, RSTGR, "", Fd_Number + SGTXT, "", PRCTR, WAERS, VBUND));
 
             }
 
