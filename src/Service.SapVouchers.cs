@@ -352,14 +352,14 @@ public partial class Service : System.Web.Services.WebService
                         DMBTR = SFJE;
                     }
 
-                    string HBKID11 = "";
+                    string PRCTRV = "";
                     if (HKONTV.Substring(0, 4).Equals("6601"))
                     {
-                        HBKID11 = "";
+                        PRCTRV = "";
                     }
                     else
                     {
-                        HBKID11 = PRCTR;
+                        PRCTRV = PRCTR;
                         KOSTL = "";
                     }
 
@@ -378,7 +378,7 @@ public partial class Service : System.Web.Services.WebService
                     }
 
                     items.Add(AddObject(Fd_Number, index, "S", "", HKONTV, DMBTR, "", HBKID2, HKTID2, RSTGR, KOSTL,
-                        Fd_NumberOld + SJFYR + MDD + SKR + SGTXT, "", HBKID11, WAERS, VBUNDV));
+                        Fd_NumberOld + SJFYR + MDD + SKR + SGTXT, "", PRCTRV, WAERS, VBUNDV));
 
                     if (FPLX.Equals("增值税专用发票"))
                     {
