@@ -376,12 +376,12 @@ public partial class Service : System.Web.Services.WebService
         }
         ReturnInfo.Add("IsSuccess", IsSuccess);
         ReturnInfo.Add("msg", msg);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 
     [WebMethod(Description = "ZPPT096线边差异盘点申请表 ZPPFU_OA_002（PP03）")]
@@ -530,12 +530,12 @@ public partial class Service : System.Web.Services.WebService
         ReturnInfo.Add("IsSuccess", IsSuccess);
         ReturnInfo.Add("msg", msg);
         ReturnInfo.Add("CODE", code);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 
     [WebMethod(Description = "SETZSDT023")]
@@ -611,11 +611,11 @@ public partial class Service : System.Web.Services.WebService
         }
         ReturnInfo.Add("msg", msg);
         ReturnInfo.Add("CODE", code);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 }
