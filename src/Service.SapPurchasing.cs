@@ -547,7 +547,7 @@ public partial class Service : System.Web.Services.WebService
         string code = "";
         Dictionary<string, string> Headers = new Dictionary<string, string>();
         DataTable RtnTable = new DataTable();
-        Dictionary<string, object> ReqParma = new Dictionary<string, object>();
+        Dictionary<string, object> ReqParms = new Dictionary<string, object>();
         try
         {
             Stream poststream = HttpContext.Current.Request.InputStream;
