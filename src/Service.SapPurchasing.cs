@@ -557,17 +557,17 @@ public partial class Service : System.Web.Services.WebService
             Dictionary<string, object> Retjson = JsonConvert.DeserializeObject<Dictionary<string, object>>(parms);
             ReturnInfo.Add("Parms", parms);
             string Is600 = "";
-            JObject obj1  = new JObject();
+            JObject obj  = new JObject();
             if (Retjson.ContainsKey("Is600"))
             {
                 Is600 = Retjson["Is600"].ToString();
             }
             if (Retjson.ContainsKey("obj"))
             {
-                obj1 = (JObject)Retjson["obj"];
+                obj = (JObject)Retjson["obj"];
             }
 
-            string SAPParms = JsonConvert.SerializeObject(obj1);
+            string SAPParms = JsonConvert.SerializeObject(obj);
             string url = "";
             ReturnInfo.Add("SAPParms", SAPParms);
 
