@@ -76,7 +76,7 @@ public partial class Service : System.Web.Services.WebService
             {
                 strSapParms = JsonConvert.SerializeObject(objsap);
             }
-            string strStringReturn = "";
+            string strFullURL = "";
             dicOb.Add("SAPParms", strSapParms);
 
             Dictionary<string, string> dicSapConn = new Dictionary<string, string>();
@@ -84,17 +84,17 @@ public partial class Service : System.Web.Services.WebService
             {
                 dicSapConn.Add("user", SAPUSER);
                 dicSapConn.Add("password", SAPPASSWORD);
-                strStringReturn = SAPHXURL800 + strURL;
+                strFullURL = SAPHXURL800 + strURL;
             }
             else
             {
                 dicSapConn.Add("user", SAPUSERTest);
                 dicSapConn.Add("password", SAPPASSWORDTest);
-                strStringReturn = SAPURLTest600 + strURL;
+                strFullURL = SAPURLTest600 + strURL;
             }
 
 
-            string strResultJson = webhttprespone.PostWebRequest(strStringReturn, strSapParms, Encoding.GetEncoding("utf-8"), dicSapConn);
+            string strResultJson = webhttprespone.PostWebRequest(strFullURL, strSapParms, Encoding.GetEncoding("utf-8"), dicSapConn);
 
             if (!strResultJson.StartsWith("{"))
             {
@@ -212,7 +212,7 @@ public partial class Service : System.Web.Services.WebService
             string SapParmsTemp = JsonConvert.SerializeObject(SapParms);
 
 
-            string strStringReturn = "";
+            string strFullURL = "";
             dicOb.Add("SAPParms", SapParmsTemp);
 
             Dictionary<string, string> dicSapConn = new Dictionary<string, string>();
@@ -220,17 +220,17 @@ public partial class Service : System.Web.Services.WebService
             {
                 dicSapConn.Add("user", SAPUSER);
                 dicSapConn.Add("password", SAPPASSWORD);
-                strStringReturn = SAPHXURL800 + strURL;
+                strFullURL = SAPHXURL800 + strURL;
             }
             else
             {
                 dicSapConn.Add("user", SAPUSERTest);
                 dicSapConn.Add("password", SAPPASSWORDTest);
-                strStringReturn = SAPURLTest600 + strURL;
+                strFullURL = SAPURLTest600 + strURL;
             }
 
 
-            string strResultJson = webhttprespone.PostWebRequest(strStringReturn, SapParmsTemp, Encoding.GetEncoding("utf-8"), dicSapConn);
+            string strResultJson = webhttprespone.PostWebRequest(strFullURL, SapParmsTemp, Encoding.GetEncoding("utf-8"), dicSapConn);
 
             if (!strResultJson.StartsWith("{"))
             {
@@ -494,7 +494,7 @@ public partial class Service : System.Web.Services.WebService
             string SapParmsTemp = JsonConvert.SerializeObject(dicSapRoot);
 
 
-            string strStringReturn = "";
+            string strFullURL = "";
             dicOb.Add("SAPParms", SapParmsTemp);
 
             Dictionary<string, string> dicSapConn = new Dictionary<string, string>();
@@ -502,17 +502,17 @@ public partial class Service : System.Web.Services.WebService
             {
                 dicSapConn.Add("user", SAPUSER);
                 dicSapConn.Add("password", SAPPASSWORD);
-                strStringReturn = SAPHXURL800 + strURL;
+                strFullURL = SAPHXURL800 + strURL;
             }
             else
             {
                 dicSapConn.Add("user", SAPUSERTest);
                 dicSapConn.Add("password", SAPPASSWORDTest);
-                strStringReturn = SAPURLTest600 + strURL;
+                strFullURL = SAPURLTest600 + strURL;
             }
 
 
-            string strResultJson = webhttprespone.PostWebRequest(strStringReturn, SapParmsTemp, Encoding.GetEncoding("utf-8"), dicSapConn);
+            string strResultJson = webhttprespone.PostWebRequest(strFullURL, SapParmsTemp, Encoding.GetEncoding("utf-8"), dicSapConn);
 
             if (!strResultJson.StartsWith("{"))
             {
