@@ -701,9 +701,9 @@ public partial class Service : System.Web.Services.WebService
                 +mesResult["ErrorMsg"].ToString()); }
 
 
-            JArray mesRrow = (JArray)mesResult["Data"];
-            if (mesRrow.Count > 0) {
-                string bo_type = mesRrow[0]["Remk"].ToString();
+            JArray mesRow = (JArray)mesResult["Data"];
+            if (mesRow.Count > 0) {
+                string bo_type = mesRow[0]["Remk"].ToString();
                 if (bo_type.Length >=3)
                 {
                     bo_type = bo_type.Substring(0, 3);
