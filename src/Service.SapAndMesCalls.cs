@@ -726,8 +726,8 @@ public partial class Service : System.Web.Services.WebService
 
                  string url = "http://192.168.130.46:10010/HBASE/api/rest_j/v1/snoBaseInfo";
 
-                string strOther_Accredence = WebServiceProxy.WebServiceApp(url, "", param);
-                JObject joResult = (JObject)JsonConvert.DeserializeObject(strOther_Accredence, typeof(JObject));
+                string strSnoBaseInfo = WebServiceProxy.WebServiceApp(url, "", param);
+                JObject joResult = (JObject)JsonConvert.DeserializeObject(strSnoBaseInfo, typeof(JObject));
                 JObject objData = (JObject)joResult["data"];
                 JArray snoList = (JArray)objData["snoList"];
                 int? itemId = -1;
