@@ -376,12 +376,12 @@ public partial class Service : System.Web.Services.WebService
         }
         ReturnInfo.Add("IsSuccess", IsSuccess);
         ReturnInfo.Add("msg", msg);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 
     [WebMethod(Description = "ZPPT096线边差异盘点申请表 ZPPFU_OA_002（PP03）")]
@@ -530,12 +530,12 @@ public partial class Service : System.Web.Services.WebService
         ReturnInfo.Add("IsSuccess", IsSuccess);
         ReturnInfo.Add("msg", msg);
         ReturnInfo.Add("CODE", code);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 
     [WebMethod(Description = "SETZSDT023")]
@@ -547,7 +547,7 @@ public partial class Service : System.Web.Services.WebService
         string code = "";
         Dictionary<string, string> Headers = new Dictionary<string, string>();
         DataTable RtnTable = new DataTable();
-        Dictionary<string, object> ReqParma = new Dictionary<string, object>();
+        Dictionary<string, object> ReqParms = new Dictionary<string, object>();
         try
         {
             Stream poststream = HttpContext.Current.Request.InputStream;
@@ -557,17 +557,17 @@ public partial class Service : System.Web.Services.WebService
             Dictionary<string, object> Retjson = JsonConvert.DeserializeObject<Dictionary<string, object>>(parms);
             ReturnInfo.Add("Parms", parms);
             string Is600 = "";
-            JObject obj1  = new JObject();
+            JObject obj  = new JObject();
             if (Retjson.ContainsKey("Is600"))
             {
                 Is600 = Retjson["Is600"].ToString();
             }
             if (Retjson.ContainsKey("obj"))
             {
-                obj1 = (JObject)Retjson["obj"];
+                obj = (JObject)Retjson["obj"];
             }
 
-            string SAPParms = JsonConvert.SerializeObject(obj1);
+            string SAPParms = JsonConvert.SerializeObject(obj);
             string url = "";
             ReturnInfo.Add("SAPParms", SAPParms);
 
@@ -611,11 +611,11 @@ public partial class Service : System.Web.Services.WebService
         }
         ReturnInfo.Add("msg", msg);
         ReturnInfo.Add("CODE", code);
-        string result5 = JsonConvert.SerializeObject(ReturnInfo);
+        string retStr = JsonConvert.SerializeObject(ReturnInfo);
         Context.Response.ContentEncoding = Encoding.GetEncoding("UTF-8");
         Context.Response.ContentType = "application/json; charset=utf-8";
-        Context.Response.Write(result5);
+        Context.Response.Write(retStr);
         Context.Response.End();
-        return result5;
+        return retStr;
     }
 }

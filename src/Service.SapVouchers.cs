@@ -352,14 +352,14 @@ public partial class Service : System.Web.Services.WebService
                         DMBTR = SFJE;
                     }
 
-                    string HBKID11 = "";
+                    string PRCTRV = "";
                     if (HKONTV.Substring(0, 4).Equals("6601"))
                     {
-                        HBKID11 = "";
+                        PRCTRV = "";
                     }
                     else
                     {
-                        HBKID11 = PRCTR;
+                        PRCTRV = PRCTR;
                         KOSTL = "";
                     }
 
@@ -378,7 +378,7 @@ public partial class Service : System.Web.Services.WebService
                     }
 
                     items.Add(AddObject(Fd_Number, index, "S", "", HKONTV, DMBTR, "", HBKID2, HKTID2, RSTGR, KOSTL,
-                        Fd_NumberOld + SJFYR + MDD + SKR + SGTXT, "", HBKID11, WAERS, VBUNDV));
+                        Fd_NumberOld + SJFYR + MDD + SKR + SGTXT, "", PRCTRV, WAERS, VBUNDV));
 
                     if (FPLX.Equals("增值税专用发票"))
                     {
@@ -406,15 +406,15 @@ public partial class Service : System.Web.Services.WebService
                 }
                 items.Add(AddObject(Fd_Number, index, "S", "", HKONTNEW, WRBTR, "", "", "", RSTGR, "", Fd_Number + SGTXT, LIFNR, PRCTR, WAERS, ""));
 
-                string BKHID1 = "";
-                string BKTID1 = "";
+                string HBKID1 = "";
+                string HKTID1 = "";
                 if (HKONT.Substring(0, 4).Equals("1002") || HKONT.Substring(0, 4).Equals("1012"))
                 {
-                    BKHID1 = HBKID;
-                    BKTID1 = HKTID;
+                    HBKID1 = HBKID;
+                    HKTID1 = HKTID;
                 }
                 index = index + 1;
-                items.Add(AddObject(Fd_Number, index, "H", "", HKONT, WRBTR, "", BKHID1, BKTID1, RSTGR, "", Fd_Number + SGTXT, "", PRCTR, WAERS, VBUND));
+                items.Add(AddObject(Fd_Number, index, "H", "", HKONT, WRBTR, "", HBKID1, HKTID1, RSTGR, "", Fd_Number + SGTXT, "", PRCTR, WAERS, VBUND));
 
             }
 
