@@ -32,7 +32,7 @@ public static class Dates
             {
                 string col = t[p].Text.Replace("\"", "\"\""), to = $"tsql_convert('datetime', new.\"{col}\")";
                 foreach (var (when, name) in new[] { ("INSERT", "i"), ($"UPDATE OF \"{col}\"", "u") })
-                    t.Add(new Tok(K.Raw, $"; CREATE TRIGGER \"{table}_{col}_{name}\" AFTER {when} ON \"{table}\" WHEN new.\"{col}\" IS NOT {to} " +
+                    t.Add(new Tok(TokKind.Raw, $"; CREATE TRIGGER \"{table}_{col}_{name}\" AFTER {when} ON \"{table}\" WHEN new.\"{col}\" IS NOT {to} " +
                                          $"BEGIN UPDATE \"{table}\" SET \"{col}\" = {to} WHERE rowid = new.rowid; END"));
             }
         }
@@ -66,7 +66,7 @@ public static class Dates
         for (int i = 1; i < t.Count - 1; i++)
         {
             bool between = t[i].Is("between");
-            if (!between && !(t[i].Kind == K.Op && Comparisons.Contains(t[i].Text))) continue;
+            if (!between && !(t[i].Kind == TokKind.Op && Comparisons.Contains(t[i].Text))) continue;
             int ls = Start(t, i - 1), re = End(t, i + 1);
             bool left = Column(t, ls, i - 1, columns), right = Column(t, i + 1, re, columns);
             if (between)
@@ -88,7 +88,7 @@ public static class Dates
     static bool Column(List<Tok> t, int from, int to, HashSet<string> columns) =>
         to >= from && t[to].IsName && (to == from || (to == from + 2 && t[from].IsName && t[from + 1].Op("."))) && columns.Contains(t[to].Text);
 
-    static bool IsEnd(Tok x) => x.Op(",") || x.Op(";") || (x.Kind == K.Op && Comparisons.Contains(x.Text)) || (x.Kind == K.Word && Ends.Contains(x.Text));
+    static bool IsEnd(Tok x) => x.Op(",") || x.Op(";") || (x.Kind == TokKind.Op && Comparisons.Contains(x.Text)) || (x.Kind == TokKind.Word && Ends.Contains(x.Text));
 
     /// <summary>The first token of the operand that ends at token to.</summary>
     static int Start(List<Tok> t, int to)
@@ -118,7 +118,7 @@ public static class Dates
 
     static void Wrap(List<Tok> t, int from, int to)
     {
-        t.Insert(to + 1, new Tok(K.Op, ")"));
-        t.InsertRange(from, new[] { new Tok(K.Word, "tsql_convert"), new Tok(K.Op, "("), new Tok(K.Str, "datetime"), new Tok(K.Op, ",") });
+        t.Insert(to + 1, new Tok(TokKind.Op, ")"));
+        t.InsertRange(from, new[] { new Tok(TokKind.Word, "tsql_convert"), new Tok(TokKind.Op, "("), new Tok(TokKind.Str, "datetime"), new Tok(TokKind.Op, ",") });
     }
 }

@@ -180,7 +180,7 @@ public class Engine : IRewriteContext
         if (p >= t.Count) throw Syntax(t, p);
         var x = t[p];
         if (x.Op(";")) { p++; return null; }
-        if (x.Kind != K.Word) throw Syntax(t, p);
+        if (x.Kind != TokKind.Word) throw Syntax(t, p);
         Tok next = p + 1 < t.Count ? t[p + 1] : null;
         int e;
         switch (x.Lower)
@@ -210,7 +210,7 @@ public class Engine : IRewriteContext
             case "else":
             case "end":
                 throw Syntax(t, p);
-            case "set" when next != null && next.Kind == K.Var:
+            case "set" when next != null && next.Kind == TokKind.Var:
                 e = End(t, p + 3, "expr");
                 var set = new Stmt { Kind = "set", Toks = t.GetRange(p + 1, e - p - 1) };
                 p = e;
@@ -245,7 +245,7 @@ public class Engine : IRewriteContext
 
     static bool IsStart(List<Tok> t, int i)
     {
-        if (t[i].Kind != K.Word || !Starts.Contains(t[i].Text)) return false;
+        if (t[i].Kind != TokKind.Word || !Starts.Contains(t[i].Text)) return false;
         if (t[i].Is("with")) return i + 2 < t.Count && t[i + 1].IsName && t[i + 2].Is("as");
         return true;
     }
@@ -286,7 +286,7 @@ public class Engine : IRewriteContext
     static List<(string Name, string Type)> Params(List<Tok> t, ref int p)
     {
         var list = new List<(string, string)>();
-        while (p < t.Count && t[p].Kind == K.Var)
+        while (p < t.Count && t[p].Kind == TokKind.Var)
         {
             string name = t[p++].Text;
             list.Add((name, Type(t, ref p)));
@@ -407,8 +407,8 @@ public class Engine : IRewriteContext
 
     object Eval(List<Tok> expr)
     {
-        if (expr.Count == 1 && expr[0].Kind == K.Var && frame.Vars.TryGetValue(expr[0].Text, out var v)) return v.Value;
-        var t = new List<Tok> { new Tok(K.Word, "select") };
+        if (expr.Count == 1 && expr[0].Kind == TokKind.Var && frame.Vars.TryGetValue(expr[0].Text, out var v)) return v.Value;
+        var t = new List<Tok> { new Tok(TokKind.Word, "select") };
         t.AddRange(expr);
         return Scalar(t);
     }

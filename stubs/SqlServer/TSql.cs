@@ -16,27 +16,27 @@
 using System.Globalization;
 using System.Text;
 
-public enum K { Word, Quoted, Str, Num, Var, Op, Raw }
+public enum TokKind { Word, Quoted, Str, Num, Var, Op, Raw }
 
 public class Tok
 {
-    public K Kind;
+    public TokKind Kind;
     public string Text;
     public int Pos;
-    public Tok(K kind, string text, int pos = -1) { Kind = kind; Text = text; Pos = pos; }
-    public bool Is(string word) => (Kind == K.Word) && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
-    public bool IsAny(params string[] words) => Kind == K.Word && words.Any(w => string.Equals(Text, w, StringComparison.OrdinalIgnoreCase));
-    public bool Op(string op) => Kind == K.Op && Text == op;
-    public bool IsName => Kind == K.Word || Kind == K.Quoted;
+    public Tok(TokKind kind, string text, int pos = -1) { Kind = kind; Text = text; Pos = pos; }
+    public bool Is(string word) => (Kind == TokKind.Word) && string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
+    public bool IsAny(params string[] words) => Kind == TokKind.Word && words.Any(w => string.Equals(Text, w, StringComparison.OrdinalIgnoreCase));
+    public bool Op(string op) => Kind == TokKind.Op && Text == op;
+    public bool IsName => Kind == TokKind.Word || Kind == TokKind.Quoted;
     public string Lower => Text.ToLowerInvariant();
 
     public string Sql()
     {
         switch (Kind)
         {
-            case K.Quoted: return "\"" + Text.Replace("\"", "\"\"") + "\"";
-            case K.Str: return "'" + Text.Replace("'", "''") + "'";
-            case K.Var: return Text.ToLowerInvariant();
+            case TokKind.Quoted: return "\"" + Text.Replace("\"", "\"\"") + "\"";
+            case TokKind.Str: return "'" + Text.Replace("'", "''") + "'";
+            case TokKind.Var: return Text.ToLowerInvariant();
             default: return Text;
         }
     }
@@ -64,30 +64,30 @@ public static class Lexer
             if (char.IsWhiteSpace(c)) { i++; continue; }
             if (c == '-' && At(s, i + 1) == '-') { while (i < s.Length && s[i] != '\n') i++; continue; }
             if ((c == 'N' || c == 'n') && At(s, i + 1) == '\'') { i++; c = '\''; }
-            if (c == '\'') { list.Add(new Tok(K.Str, Quoted(s, ref i, '\'', '\''), start)); continue; }
-            if (c == '[') { list.Add(new Tok(K.Quoted, Quoted(s, ref i, '[', ']'), start)); continue; }
+            if (c == '\'') { list.Add(new Tok(TokKind.Str, Quoted(s, ref i, '\'', '\''), start)); continue; }
+            if (c == '[') { list.Add(new Tok(TokKind.Quoted, Quoted(s, ref i, '[', ']'), start)); continue; }
             if (char.IsDigit(c) || (c == '.' && char.IsDigit(At(s, i + 1))))
             {
                 while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
-                list.Add(new Tok(K.Num, s.Substring(start, i - start), start));
+                list.Add(new Tok(TokKind.Num, s.Substring(start, i - start), start));
                 continue;
             }
             if (c == '@')
             {
                 i++;
                 while (i < s.Length && (IsWordChar(s[i]) || s[i] == '@')) i++;
-                list.Add(new Tok(K.Var, s.Substring(start, i - start), start));
+                list.Add(new Tok(TokKind.Var, s.Substring(start, i - start), start));
                 continue;
             }
             if (IsWordChar(c))
             {
                 while (i < s.Length && IsWordChar(s[i])) i++;
-                list.Add(new Tok(K.Word, s.Substring(start, i - start), start));
+                list.Add(new Tok(TokKind.Word, s.Substring(start, i - start), start));
                 continue;
             }
             string two = i + 1 < s.Length ? s.Substring(i, 2) : "";
-            if (Ops2.Contains(two)) { list.Add(new Tok(K.Op, two, start)); i += 2; continue; }
-            list.Add(new Tok(K.Op, c.ToString(), start));
+            if (Ops2.Contains(two)) { list.Add(new Tok(TokKind.Op, two, start)); i += 2; continue; }
+            list.Add(new Tok(TokKind.Op, c.ToString(), start));
             i++;
         }
         return list;
@@ -182,7 +182,7 @@ public static class Rewrite
         Schemas(t, ctx);
         Functions(t);
         Top(t);
-        if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(K.Word, "into"));
+        if (t.Count > 1 && t[0].Is("insert") && !t[1].Is("into")) t.Insert(1, new Tok(TokKind.Word, "into"));
         if (t.Count > 1 && t[0].Is("create") && t[1].Is("table")) { CreateTable(t); Dates.Triggers(t); }
         Aliases(t);
         Plus(t, ctx);
@@ -231,7 +231,7 @@ public static class Rewrite
             if (i >= 2 && t[i - 1].Op(".") && t[i - 2].IsName)
             {
                 ctx.Attach(t[i - 2].Text);
-                t[i - 2] = new Tok(K.Quoted, t[i - 2].Lower);
+                t[i - 2] = new Tok(TokKind.Quoted, t[i - 2].Lower);
             }
             i--;
         }
@@ -242,18 +242,18 @@ public static class Rewrite
         for (int i = 0; i < t.Count; i++)
         {
             var x = t[i];
-            if (x.Kind != K.Word || i + 1 >= t.Count || !t[i + 1].Op("(")) continue;
+            if (x.Kind != TokKind.Word || i + 1 >= t.Count || !t[i + 1].Op("(")) continue;
             if (i > 0 && t[i - 1].Op(".")) continue;
-            if (Renamed.TryGetValue(x.Text, out var name)) t[i] = new Tok(K.Word, name);
-            else if (x.Is("getdate") && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(K.Raw, Now); }
-            else if (DatePartFunctions.Contains(x.Text) && i + 2 < t.Count && t[i + 2].Kind == K.Word) t[i + 2] = new Tok(K.Str, t[i + 2].Lower);
+            if (Renamed.TryGetValue(x.Text, out var name)) t[i] = new Tok(TokKind.Word, name);
+            else if (x.Is("getdate") && t.Count > i + 2 && t[i + 2].Op(")")) { t.RemoveRange(i + 1, 2); t[i] = new Tok(TokKind.Raw, Now); }
+            else if (DatePartFunctions.Contains(x.Text) && i + 2 < t.Count && t[i + 2].Kind == TokKind.Word) t[i + 2] = new Tok(TokKind.Str, t[i + 2].Lower);
             else if (x.Is("convert"))
             {
                 int close = Lexer.Close(t, i + 1), comma = Comma(t, i + 2, close);
                 string type = Lexer.Render(t.GetRange(i + 2, comma - i - 2));
                 t.RemoveRange(i + 2, comma - i - 2);
-                t.Insert(i + 2, new Tok(K.Str, type));
-                t[i] = new Tok(K.Word, "tsql_convert");
+                t.Insert(i + 2, new Tok(TokKind.Str, type));
+                t[i] = new Tok(TokKind.Word, "tsql_convert");
             }
             else if (x.Is("cast"))
             {
@@ -266,8 +266,8 @@ public static class Rewrite
                 }
                 string type = Lexer.Render(t.GetRange(asAt + 1, close - asAt - 1));
                 t.RemoveRange(asAt, close - asAt);
-                t.InsertRange(i + 2, new[] { new Tok(K.Str, type), new Tok(K.Op, ",") });
-                t[i] = new Tok(K.Word, "tsql_convert");
+                t.InsertRange(i + 2, new[] { new Tok(TokKind.Str, type), new Tok(TokKind.Op, ",") });
+                t[i] = new Tok(TokKind.Word, "tsql_convert");
             }
         }
     }
@@ -293,7 +293,7 @@ public static class Rewrite
             if (i + 1 >= t.Count || !t[i + 1].Is("top")) continue;
             var n = t[i + 2];
             t.RemoveRange(i + 1, 2);
-            t.Add(new Tok(K.Word, "limit"));
+            t.Add(new Tok(TokKind.Word, "limit"));
             t.Add(n);
         }
     }
@@ -301,7 +301,7 @@ public static class Rewrite
     static void Aliases(List<Tok> t)
     {
         for (int i = 0; i + 1 < t.Count; i++)
-            if (t[i].Is("as") && t[i + 1].Kind == K.Str) t[i + 1] = new Tok(K.Quoted, t[i + 1].Text);
+            if (t[i].Is("as") && t[i + 1].Kind == TokKind.Str) t[i + 1] = new Tok(TokKind.Quoted, t[i + 1].Text);
         for (int i = 0; i < t.Count; i++)
         {
             if (!t[i].Is("select")) continue;
@@ -313,12 +313,12 @@ public static class Rewrite
                 {
                     if (t[end].Op("(")) depth++;
                     else if (t[end].Op(")")) { if (--depth < 0) break; }
-                    else if (depth == 0 && (t[end].Op(",") || (t[end].Kind == K.Word && ItemStops.Contains(t[end].Text)))) break;
+                    else if (depth == 0 && (t[end].Op(",") || (t[end].Kind == TokKind.Word && ItemStops.Contains(t[end].Text)))) break;
                 }
-                if (end - p >= 3 && t[p].Kind == K.Str && t[p + 1].Op("="))
+                if (end - p >= 3 && t[p].Kind == TokKind.Str && t[p + 1].Op("="))
                 {
-                    var alias = new Tok(K.Quoted, t[p].Text);
-                    t.Insert(end, new Tok(K.Word, "as"));
+                    var alias = new Tok(TokKind.Quoted, t[p].Text);
+                    t.Insert(end, new Tok(TokKind.Word, "as"));
                     t.Insert(end + 1, alias);
                     t.RemoveRange(p, 2);
                 }
@@ -348,15 +348,15 @@ public static class Rewrite
                     if (t[j].Op(dir > 0 ? "(" : ")")) depth++;
                     else if (t[j].Op(dir > 0 ? ")" : "(")) { if (--depth < 0) break; }
                     else if (depth == 0 && t[j].Op("+")) text.Add(j);
-                    else if (depth == 0 && (t[j].Kind == K.Op && t[j].Text != "." && t[j].Text != "||" || t[j].IsAny("and", "or", "when", "then", "else", "end", "select", "from", "where", "as", "like", "in", "set", "values", "on", "is"))) break;
+                    else if (depth == 0 && (t[j].Kind == TokKind.Op && t[j].Text != "." && t[j].Text != "||" || t[j].IsAny("and", "or", "when", "then", "else", "end", "select", "from", "where", "as", "like", "in", "set", "values", "on", "is"))) break;
                 }
-        foreach (int i in text) t[i] = new Tok(K.Op, "||");
+        foreach (int i in text) t[i] = new Tok(TokKind.Op, "||");
     }
 
     static int OperandBefore(List<Tok> t, int plus)
     {
         int j = plus - 1;
-        if (t[j].Op(")")) { j = Lexer.Open(t, j); if (j > 0 && t[j - 1].Kind == K.Word) j--; return j; }
+        if (t[j].Op(")")) { j = Lexer.Open(t, j); if (j > 0 && t[j - 1].Kind == TokKind.Word) j--; return j; }
         while (j >= 2 && t[j - 1].Op(".") && t[j - 2].IsName) j -= 2;
         return j;
     }
@@ -365,7 +365,7 @@ public static class Rewrite
     {
         int j = plus + 1;
         if (j >= t.Count) return j;
-        if (t[j].Kind == K.Word && j + 1 < t.Count && t[j + 1].Op("(")) return Lexer.Close(t, j + 1);
+        if (t[j].Kind == TokKind.Word && j + 1 < t.Count && t[j + 1].Op("(")) return Lexer.Close(t, j + 1);
         if (t[j].Op("(")) return Lexer.Close(t, j);
         while (j + 2 < t.Count && t[j + 1].Op(".") && t[j + 2].IsName) j += 2;
         return j;
@@ -380,15 +380,15 @@ public static class Rewrite
             var last = t[to];
             return last.Kind switch
             {
-                K.Str => true,
-                K.Var => IsTextType(ctx.VariableType(last.Text)),
-                K.Word or K.Quoted => ctx.IsTextColumn(last.Text),
+                TokKind.Str => true,
+                TokKind.Var => IsTextType(ctx.VariableType(last.Text)),
+                TokKind.Word or TokKind.Quoted => ctx.IsTextColumn(last.Text),
                 _ => false
             };
         }
-        if (first.Kind == K.Word)
+        if (first.Kind == TokKind.Word)
         {
-            if (first.Is("tsql_convert")) return t[from + 2].Kind == K.Str && IsTextType(t[from + 2].Text);
+            if (first.Is("tsql_convert")) return t[from + 2].Kind == TokKind.Str && IsTextType(t[from + 2].Text);
             if (first.IsAny("ifnull", "coalesce", "max", "min"))
                 for (int a = from + 2; a < to; a = Comma(t, a, to) + 1)
                     if (IsString(t, a, Comma(t, a, to) - 1, ctx, text)) return true;
@@ -417,7 +417,7 @@ public static class Rewrite
     {
         for (int i = 0; i < t.Count; i++)
         {
-            if (t[i].Kind != K.Var) continue;
+            if (t[i].Kind != TokKind.Var) continue;
             if (ctx.VariableType(t[i].Text) == null)
                 throw new TsqlError(137, $"Must declare the scalar variable \"{t[i].Text}\".", 15);
         }
@@ -471,11 +471,11 @@ public static class Rewrite
         var body = new List<Tok>();
         foreach (var d in output)
         {
-            if (body.Count > 0) body.Add(new Tok(K.Op, ","));
+            if (body.Count > 0) body.Add(new Tok(TokKind.Op, ","));
             body.AddRange(d);
         }
         t.RemoveRange(open + 1, t.Count - open - 1);
         t.AddRange(body);
-        t.Add(new Tok(K.Op, ")"));
+        t.Add(new Tok(TokKind.Op, ")"));
     }
 }

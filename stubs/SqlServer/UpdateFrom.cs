@@ -34,21 +34,21 @@ public static class UpdateFrom
         var conditions = new List<List<Tok>> { items[target].on, t.GetRange(where + 1, t.Count - where - 1) };
         var result = new List<Tok> { t[0] };
         result.AddRange(items[target].table);
-        result.Add(new Tok(K.Word, "as"));
+        result.Add(new Tok(TokKind.Word, "as"));
         result.Add(t[1]);
         result.AddRange(t.GetRange(2, from - 2));
-        result.Add(new Tok(K.Word, "from"));
+        result.Add(new Tok(TokKind.Word, "from"));
         foreach (var other in items.Where((x, i) => i != target))
         {
             result.AddRange(other.table);
-            result.Add(new Tok(K.Quoted, other.alias));
+            result.Add(new Tok(TokKind.Quoted, other.alias));
         }
         for (int i = 0; i < conditions.Count; i++)
         {
-            result.Add(new Tok(K.Word, i == 0 ? "where" : "and"));
-            result.Add(new Tok(K.Op, "("));
+            result.Add(new Tok(TokKind.Word, i == 0 ? "where" : "and"));
+            result.Add(new Tok(TokKind.Op, "("));
             result.AddRange(conditions[i]);
-            result.Add(new Tok(K.Op, ")"));
+            result.Add(new Tok(TokKind.Op, ")"));
         }
         t.Clear();
         t.AddRange(result);
