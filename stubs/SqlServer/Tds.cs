@@ -410,7 +410,7 @@ public class TdsSession
             {
                 w.U8(0xAC);
                 w.U16((ushort)args.IndexOf(a));
-                w.BVarchar(a.Name ?? "");
+                w.BVarchar(a.Name);
                 w.U8(1);
                 w.U32(0);
                 w.U16(0x0009);
