@@ -1,6 +1,6 @@
 // The TDS protocol (MS-TDS 7.4) of the SQL Server stand-in, one TdsSession per client connection: PRELOGIN (encryption
 // not supported), LOGIN7 (the database it names is the catalog; any user and password), SQL batches, RPC (sp_executesql
-// and stored procedures by name, with OUTPUT parameters and the return status), Transaction Manager requests (begin,
+// and stored procedures by name, with OUTPUT parameters; the return status is 0), Transaction Manager requests (begin,
 // commit, rollback), attention. Results go back as COLMETADATA/ROW/DONE tokens, errors as ERROR tokens.
 using System.Buffers.Binary;
 using System.Globalization;
