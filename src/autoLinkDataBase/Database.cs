@@ -335,7 +335,7 @@ namespace autoLinkDataBase
         /// <param name="strSql">要执行的sql语句</param>
         /// <param name="strMsg">错误信息</param>
         /// <returns>执行成功返回true执行失败返回false</returns>
-        public bool RunSql(string strSql, ref string strMsg, SqlParameter[] prams)
+        public bool RunSql(string strSql, ref string strMsg, SqlParameter[] parameters)
         {
             bool returnValue = false;
             try
@@ -343,9 +343,9 @@ namespace autoLinkDataBase
                 Open();
                 trans = conn.BeginTransaction();
                 SqlCommand cmm = new SqlCommand(strSql, conn);
-                if (prams != null)
+                if (parameters != null)
                 {
-                    foreach (SqlParameter parameter in prams)
+                    foreach (SqlParameter parameter in parameters)
                     {
                         cmm.Parameters.Add(parameter);
                     }
@@ -473,10 +473,10 @@ namespace autoLinkDataBase
         /// 创建Command对象，执行指定的procName存储过程，并返回执行结果
         /// </summary>
         /// <param name="procName">存储过程名字</param>
-        /// <param name="prams">存储过程输入或输出参数值</param>
+        /// <param name="parameters">存储过程输入或输出参数值</param>
         /// <param name="bTrans">是非需要进行事务控制？</param>
         /// <returns>Command对象，返回的执行结果</returns>
-        private SqlCommand CreateCommand(string procName, SqlParameter[] prams, bool bTrans)
+        private SqlCommand CreateCommand(string procName, SqlParameter[] parameters, bool bTrans)
         {
             //打开连接
             Open();
@@ -504,9 +504,9 @@ namespace autoLinkDataBase
                     //设置执行类型
                     cmd.CommandType = CommandType.StoredProcedure;
                 }
-                if (prams != null)//如果参数传了处理
+                if (parameters != null)//如果参数传了处理
                 {
-                    foreach (SqlParameter parameter in prams)
+                    foreach (SqlParameter parameter in parameters)
                     {
                         cmd.Parameters.Add(parameter);
                     }
@@ -526,10 +526,10 @@ namespace autoLinkDataBase
         /// 创建Command对象，用于执行指定的sql语句
         /// </summary>
         /// <param name="strSql">sql语句</param>
-        /// <param name="prams">sql语句参数值</param>
+        /// <param name="parameters">sql语句参数值</param>
         /// <param name="bTrans">是非需要进行事务控制？</param>
         /// <returns>Command对象</returns>
-        private SqlCommand CreateCommandSql(string strSql, SqlParameter[] prams, bool bTrans)
+        private SqlCommand CreateCommandSql(string strSql, SqlParameter[] parameters, bool bTrans)
         {
             //打开连接
             Open();
@@ -557,9 +557,9 @@ namespace autoLinkDataBase
                     //设置执行类型
                     cmd.CommandType = CommandType.Text;
                 }
-                if (prams != null)//如果参数传了处理
+                if (parameters != null)//如果参数传了处理
                 {
-                    foreach (SqlParameter parameter in prams)
+                    foreach (SqlParameter parameter in parameters)
                     {
                         cmd.Parameters.Add(parameter);
                     }
@@ -581,12 +581,12 @@ namespace autoLinkDataBase
         /// </summary>
         /// <param name="strSql">sql语句</param>
         /// <param name="ds">要填充的Dataset对象</param>
-        /// <param name="prams">参数数组</param>
+        /// <param name="parameters">参数数组</param>
         /// <param name="bTrans">是否开启SQL事务的布尔类型变量  BC.TS.YS06191009编码</param>
-        public void RunSql(string strSql, SqlParameter[] prams, ref DataSet ds, bool bTrans)
+        public void RunSql(string strSql, SqlParameter[] parameters, ref DataSet ds, bool bTrans)
         {
             //得到一个Command对象cmd 
-            SqlCommand cmd = CreateCommandSql(strSql, prams, bTrans);
+            SqlCommand cmd = CreateCommandSql(strSql, parameters, bTrans);
             if (strType == "3" || strType == "7")
             {
                 cmd.CommandTimeout = 6000;
@@ -651,12 +651,12 @@ namespace autoLinkDataBase
         /// 执行带参数的sql语句
         /// </summary>
         /// <param name="strSql">sql语句</param>
-        /// <param name="prams">参数数组</param>
+        /// <param name="parameters">参数数组</param>
         /// <param name="bTrans">是否开启SQL事务的布尔类型变量  BC.TS.YS06191009编码</param>
-        public void RunSql(string strSql, SqlParameter[] prams, bool bTrans)
+        public void RunSql(string strSql, SqlParameter[] parameters, bool bTrans)
         {
             //得到一个Command对象cmd 
-            SqlCommand cmd = CreateCommandSql(strSql, prams, bTrans);
+            SqlCommand cmd = CreateCommandSql(strSql, parameters, bTrans);
             if (strType == "3")
             {
                 cmd.CommandTimeout = 6000;
@@ -738,13 +738,13 @@ namespace autoLinkDataBase
         /// 可以执行带事务控制的存储过程
         /// </summary>
         /// <param name="procName">存储过程名字</param>
-        /// <param name="prams">存储过程输入或输出参数值</param>
+        /// <param name="parameters">存储过程输入或输出参数值</param>
         /// <param name="bTrans">是非需要进行事务控制？</param>
         ///  <param name="ds">要填充的Dataset对象</param>
-        public void RunProc(string procName, SqlParameter[] prams, ref DataSet ds, bool bTrans)
+        public void RunProc(string procName, SqlParameter[] parameters, ref DataSet ds, bool bTrans)
         {
             //得到一个Command对象cmd 
-            SqlCommand cmd = CreateCommand(procName, prams, bTrans);
+            SqlCommand cmd = CreateCommand(procName, parameters, bTrans);
             if (strType == "3")
             {
                 cmd.CommandTimeout = 6000;
@@ -793,10 +793,10 @@ namespace autoLinkDataBase
                 Close();
             }
         }
-        public void RunProc(string procName, SqlParameter[] prams, bool bTrans)
+        public void RunProc(string procName, SqlParameter[] parameters, bool bTrans)
         {
             //得到一个Command对象cmd 
-            SqlCommand cmd = CreateCommand(procName, prams, bTrans);
+            SqlCommand cmd = CreateCommand(procName, parameters, bTrans);
             if (strType == "3")
             {
                 cmd.CommandTimeout = 6000;
